@@ -1,0 +1,18 @@
+using System.Windows.Forms;
+
+
+namespace IxmeZo.Utility.SANConfig.SANConfigApp
+{
+	/// <summary>
+	/// Summit device
+	/// </summary>
+	internal class Summit : DeviceBase
+	{
+		/// <summary>
+		/// Adds nothing to DeviceBase; both arguments pass straight to the base constructor.
+		/// </summary>
+		public Summit(string devType, string hostName) : base (devType, hostName) 
+		{
+		}
+	}
+}
