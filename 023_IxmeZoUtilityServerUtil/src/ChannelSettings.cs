@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
+using EventLogger = IxmeZo.Utility.SANConfig.CommonLib.Logger;
 
 namespace IxmeZo.Utility.ServerUtil
 {
