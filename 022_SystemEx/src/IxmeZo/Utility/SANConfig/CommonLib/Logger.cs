@@ -18,7 +18,12 @@ namespace IxmeZo.Utility.SANConfig.CommonLib
         {
             EventError,
             EventWarning,
-            EventInformation
+            EventInformation,
+            // The names the SAN configuration callers use.
+            Error = EventError,
+            Warning = EventWarning,
+            Information = EventInformation,
+            Informational = EventInformation
         };
 
         public Logger()

@@ -1,0 +1,48 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace IxmeZo.Utility.SANConfig.CommonLib
+{
+    /// <summary>
+    /// Shared paths and helpers of the SAN configuration parts.
+    /// </summary>
+    public class Utils
+    {
+        /// <summary>
+        /// Folder of the known-systems list and the cached SAN descriptions (&lt;name&gt;.xml).
+        /// </summary>
+        public static string sanConfigFileDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\IxmeZo";
+
+        /// <summary>
+        /// The known-systems list.
+        /// </summary>
+        public static string sanConfigFile = sanConfigFileDir + "\\K2Config.xml";
+
+        /// <summary>
+        /// Runs a command and waits for it to end.
+        /// </summary>
+        /// <returns>The command's standard output.</returns>
+        /// <exception cref="Exception">If the command could not be run.</exception>
+        public static StreamReader Execute(string cmdLine, string arguments)
+        {
+            Process p = new Process();
+            try
+            {
+                p.StartInfo.FileName = cmdLine;
+                p.StartInfo.Arguments = arguments;
+                p.StartInfo.UseShellExecute = false;
+                p.StartInfo.CreateNoWindow = true;
+                p.StartInfo.RedirectStandardOutput = true;
+
+                p.Start();
+                p.WaitForExit();
+            }
+            catch
+            {
+                throw new Exception("Failed to execute the command " + cmdLine + " " + arguments + ".");
+            }
+            return p.StandardOutput;
+        }
+    }
+}
