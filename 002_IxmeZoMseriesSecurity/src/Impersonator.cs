@@ -63,9 +63,10 @@ namespace IxmeZo.Mseries.Security
 			platformID = Environment.OSVersion.Platform;
 			version = Environment.OSVersion.Version;
 
-			if(platformID == PlatformID.Win32NT && 
-			   version.Major >= 5 && 
-			   version.Minor > 0)
+			// Windows XP (5.1) and later; on Unix (Mono) the advapi32 calls go to the stand-in in stubs/Windows.
+			if((platformID == PlatformID.Win32NT && 
+			   (version.Major > 5 || 
+			   (version.Major == 5 && version.Minor > 0))) || platformID == PlatformID.Unix)
 			{
 				this.dualToken = dualToken;
 
