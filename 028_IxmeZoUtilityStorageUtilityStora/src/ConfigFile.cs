@@ -191,12 +191,12 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			if (winSecurity)
 			{
 				m_globalSection.SetAttribute("WindowsSecurity", "Yes");
-				m_globalSection.SetAttribute("enforceACLs", "Yes");
-				m_globalSection.SetAttribute("UnixIdFabrication", "Yes");
-				m_globalSection.SetAttribute("UnixDirectoryMode", "0700");
-				m_globalSection.SetAttribute("UnixFileMode", "0600");
-				m_globalSection.SetAttribute("UnixNobodyGid", "60001");
-				m_globalSection.SetAttribute("UnixNobodyUid", "60001");
+				m_globalSection.SetAttribute("EnforceACLs", "Yes");
+				m_globalSection.SetAttribute("UnixIdFabricationOnWindows", "Yes");
+				m_globalSection.SetAttribute("UnixDirectoryCreationModeOnWindows", "0700");
+				m_globalSection.SetAttribute("UnixFileCreationModeOnWindows", "0600");
+				m_globalSection.SetAttribute("UnixNobodyGidOnWindows", "60001");
+				m_globalSection.SetAttribute("UnixNobodyUidOnWindows", "60001");
 			}
 			else
 			{

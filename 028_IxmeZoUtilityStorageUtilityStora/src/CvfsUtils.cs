@@ -238,10 +238,9 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			int numOfFailToLabel = 0;
 			try
 			{
-				// The second-to-last word of "Done. x of y disks have volume labels." is checked
-				// against the label count from the cvlabels file; if it is not a number, the raw
-				// output is thrown.
-				numOfFailToLabel = Convert.ToInt32 (strs[strs.Length-2]);
+				// The x of "Done. x of y disks have volume labels." is checked against the label
+				// count from the cvlabels file; if it is not a number, the raw output is thrown.
+				numOfFailToLabel = Convert.ToInt32 (strs[1]);
 			}
 			catch
 			{

@@ -18,6 +18,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 		private string			m_cvfsRoot;
 		private ArrayList		m_logicalDisksList;
 		private bool			m_bIsSummit;
+		// Mono has no system directory; there the Windows path is used, as any other path is.
+		private static readonly string SystemDirectory = Environment.SystemDirectory.Length > 0 ? Environment.SystemDirectory : @"C:\Windows\System32";
 
 		public FileSystemMgr()
 		{
@@ -390,10 +392,10 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 		///</summary>
 		public bool IsWriteFilterEnabled()
 		{
-			if (File.Exists(Environment.SystemDirectory + "\\FBWFMGR.exe") == false)
+			if (File.Exists(SystemDirectory + "\\FBWFMGR.exe") == false)
 				return false;
 
-			string output = Utils.ExecuteProc(Environment.SystemDirectory + "\\FBWFMGR.exe", "/displayConfig");
+			string output = Utils.ExecuteProc(SystemDirectory + "\\FBWFMGR.exe", "/displayConfig");
 			string[] lines = output.Split('\n');
 			bool foundCurKSession = false;
 			foreach (string line in lines)
@@ -419,7 +421,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 		///</summary>
 		public void SetWriteFilter(bool bEnable)
 		{
-			if(File.Exists(Environment.SystemDirectory + "\\FBWFMGR.exe") == false)
+			if(File.Exists(SystemDirectory + "\\FBWFMGR.exe") == false)
 				throw new Exception("FBWFMgr doesn't exist.");
 
 			string command = "";
@@ -435,7 +437,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				expectedOutput = "File-based write filter will be disabled on the next reboot";
 			}
 
-			string output = Utils.ExecuteProc(Environment.SystemDirectory + "\\FBWFMGR.exe", command);
+			string output = Utils.ExecuteProc(SystemDirectory + "\\FBWFMGR.exe", command);
 			if(output.StartsWith(expectedOutput) == false)
 				throw new Exception("The command failed with message: " + expectedOutput);
 		}
@@ -956,7 +958,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			m_cnfgFile.SetMetaStripeDisk(metaDisk);
 		}
 		#region Methods obsolete
-		public string CreateConfigFilesEx(bool windowSecurity, int rtios, ArrayList disksInfoList, bool redundant, string metaDisk, string journalDisk)
+		public string CreateConfigFilesEx(bool reserved, bool windowSecurity, int rtios, ArrayList disksInfoList, bool redundant, string metaDisk, string journalDisk)
 		{
 			if (redundant)
 			{

@@ -37,6 +37,33 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             return null;
         }
 
+        /// <summary>
+        /// Loads the RAID library once for each vendor it supports, keeps those whose controllers
+        /// are present, and starts an empty storage tree document.
+        /// </summary>
+        public void Initialize()
+        {
+            m_doc = new XmlDocument();
+            m_doc.LoadXml("<ns:Data xmlns:ns=\"" + W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI + "\"/>");
+            m_manager = new XmlNamespaceManager(m_doc.NameTable);
+            m_manager.AddNamespace("ns", W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI);
+            m_diskUtils = new DiskUtil[Utils.MAX_NUMBER_VENDORS];
+            m_nVendorCount = 0;
+            for (int n = 0; n < Utils.MAX_NUMBER_VENDORS; n++)
+            {
+                DiskUtil du = new DiskUtil();
+                try
+                {
+                    du.Init(n);
+                }
+                catch (System.Runtime.InteropServices.COMException)
+                {
+                    continue;
+                }
+                m_diskUtils[m_nVendorCount++] = du;
+            }
+        }
+
 #region IStorageMgr2 Members
 
         public void GetControllerDump(string vendorName, string controllerName)
@@ -241,7 +268,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             {
                 IDiskUtil du = GetCurrentDU(vendorName);
                 int ctrlID = Convert.ToInt32(controllerName.TrimStart("Controller".ToCharArray()));
-                int lunNum = Convert.ToInt32(lunName.TrimStart("LUN".ToCharArray()));
+                int lunNum = Convert.ToInt32(lunName.TrimStart("RANKLUN".ToCharArray()));
                 du.IdentLun(ctrlID, lunNum, ((int)IdentLunMethod.LED));
             }
             catch (Exception ex)
@@ -256,7 +283,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             {
                 IDiskUtil du = GetCurrentDU(vendorName);
                 int ctrlID = Convert.ToInt32(controllerName.TrimStart("Controller".ToCharArray()));
-                int lunNum = Convert.ToInt32(lunName.TrimStart("LUN".ToCharArray()));
+                int lunNum = Convert.ToInt32(lunName.TrimStart("RANKLUN".ToCharArray()));
                 du.IdentLun(ctrlID, lunNum, 0);
             }
             catch (Exception ex)
@@ -1006,7 +1033,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             m_doc.Save(file);
         }
 
-        public void BindLun(string vendorName, string controllerName, int bindType, ArrayList disksList, int fullBind, int sysType, out long token)
+        public void BindLun(string vendorName, string controllerName, int bindType, ArrayList disksList, int fullBind, int lunsPerRank, int sysType, ref long token)
         {
             IDiskUtil du = GetCurrentDU(vendorName);
             int ctrlID = Convert.ToInt32(controllerName.TrimStart("Controller".ToCharArray()));
@@ -1067,8 +1094,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                     lun.SetBound(1);
 
                     token = DateTime.Now.Ticks;
-                    if (vendorName != "K2-RC6" || fullBind != 0)
-                        m_bindingLuns.Add(token, lun);
+                    m_bindingLuns.Add(token, lun);
                     return;
                 }
             }

@@ -1,6 +1,6 @@
 using System;
 using System.Collections;
-using IxmeZo.Utility.StorageUtility.StorageUtilSrvInterface;
+using IxmeZo.Utility.StorageUtility.StorageUtilSrvInterfaces;
 using System.Text.RegularExpressions;
 
 namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv

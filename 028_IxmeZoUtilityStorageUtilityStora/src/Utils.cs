@@ -130,7 +130,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			exitCode = 0;
 			try
 			{
-				p.StartInfo.FileName = cmdLine;
+				p.StartInfo.FileName = cmdLine.Replace('\\', Path.DirectorySeparatorChar);
 				p.StartInfo.Arguments = arguments;
 				p.StartInfo.UseShellExecute = false;
 				p.StartInfo.CreateNoWindow = true;
