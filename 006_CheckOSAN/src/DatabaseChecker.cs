@@ -17,8 +17,9 @@ namespace CheckOSAN
         bool _verbose;
 
         //Log file names and paths
-        static string DbCheckLogName = "DbErrorReport.log";
-        static string logFolderPath = @"C:\logs";
+        static string DbCheckLogName = "DBErrorReport.log";
+        // The separator follows the platform, so the report is found where it was written.
+        static string logFolderPath = @"C:\logs".Replace('\\', Path.DirectorySeparatorChar);
 
         public DatabaseChecker(bool verbose)
         {
@@ -32,7 +33,7 @@ namespace CheckOSAN
         {
             get
             {
-                return $@"{logFolderPath}\{DbCheckLogName}";
+                return Path.Combine(logFolderPath, DbCheckLogName);
             }
         }
 
@@ -48,7 +49,7 @@ namespace CheckOSAN
                 Print("Beginning database check at {0}.", DateTime.Now);
 
                 //If the log already exists & we want to delete, print delete style output
-                if (File.Exists($@"{logFolderPath}\{DbCheckLogName}"))
+                if (File.Exists(LogFilePath))
                 {
                     // The report from the previous scan switches this run to deletion. This class
                     // never removes the report, so every later run deletes again.

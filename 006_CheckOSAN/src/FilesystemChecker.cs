@@ -14,7 +14,8 @@ namespace CheckOSAN
     class FilesystemChecker
     {
         static string fsCheckLogName = "FsErrorReport.log";
-        static string logFolderPath = @"C:\logs";
+        // The separator follows the platform, so the report is found where it was written.
+        static string logFolderPath = @"C:\logs".Replace('\\', Path.DirectorySeparatorChar);
 
         bool _verbose;
 
@@ -30,7 +31,7 @@ namespace CheckOSAN
         {
             get
             {
-                return $@"{logFolderPath}\{fsCheckLogName}";
+                return Path.Combine(logFolderPath, fsCheckLogName);
             }
         }
 
@@ -46,7 +47,7 @@ namespace CheckOSAN
                 // The report from the previous scan switches this run to deletion. This class
                 // never removes the report, so later runs keep taking the deletion path until the
                 // file is gone.
-                if (File.Exists($@"{logFolderPath}\{fsCheckLogName}"))
+                if (File.Exists(LogFilePath))
                 {
                     PerformDeletion(nonInteractiveMode);
                 }
@@ -128,8 +129,9 @@ namespace CheckOSAN
             Print("{0} orphaned media directories found [elapsed time {1}ms]", orphanedDirs.Count(), stopwatch.ElapsedMilliseconds);
             long deletedBytes = 0;
             // Overwrites any earlier report. The first column must be the full folder path,
-            // because PerformDeletion deletes exactly that path.
-            TextWriter orphanedFilesWriter = File.CreateText(LogFilePath);
+            // because PerformDeletion deletes exactly that path. The report is written only once
+            // every row is known, so a failed scan leaves no report for the next run to delete.
+            TextWriter orphanedFilesWriter = new StringWriter();
             orphanedFilesWriter.WriteLine("FileName\tCreationDate\tLastWriteDate\tSizeInKBytes");
             foreach (Clip orphanedClip in orphanedDirs)
             {
@@ -143,7 +145,7 @@ namespace CheckOSAN
                 orphanedFilesWriter.WriteLine($"{path}\t{Directory.GetCreationTime(path)}\t" +
                     $"{Directory.GetLastWriteTime(path)}\t{clipSizeKBytes:f2}");
             }
-            orphanedFilesWriter.Close();
+            File.WriteAllText(LogFilePath, orphanedFilesWriter.ToString());
             Print("Results saved to {0}", LogFilePath);
 
             // For example, 3,145,728 bytes gives 3.00 MB.

@@ -71,7 +71,7 @@ namespace CheckOSAN
                 {
                     // Get the name of the logfile from the next argument
                     a++;
-                    if (a == args.Length)
+                    if (a == args.Length - 1)
                     {
                         System.Console.WriteLine("Must specify log filename with -l argument.");
                         return 1;
@@ -88,7 +88,7 @@ namespace CheckOSAN
                 else if (args[a].ToLower() == "-u")
                 {
                     a++;
-                    if (a == args.Length)
+                    if (a == args.Length - 1)
                     {
                         System.Console.WriteLine("Must specify username.");
                         return 1;
@@ -98,7 +98,7 @@ namespace CheckOSAN
                 else if (args[a].ToLower() == "-p")
                 {
                     a++;
-                    if (a == args.Length)
+                    if (a == args.Length - 1)
                     {
                         System.Console.WriteLine("Must specify password.");
                         return 1;
@@ -108,7 +108,7 @@ namespace CheckOSAN
                 else if (args[a].ToLower() == "-dom")
                 {
                     a++;
-                    if (a == args.Length)
+                    if (a == args.Length - 1)
                     {
                         System.Console.WriteLine("Must specify domain.");
                         return 1;
@@ -200,17 +200,17 @@ namespace CheckOSAN
             System.Console.WriteLine("-f");
             System.Console.WriteLine("Filesystem check (find media directories in the filesystem which are not ");
             System.Console.WriteLine("referenced by the database)");
-            System.Console.WriteLine("    A) If FSErrorReport.log does not exist, perform a new scan and save results");
+            System.Console.WriteLine("    A) If FsErrorReport.log does not exist, perform a new scan and save results");
             System.Console.WriteLine("       to file (non-destructive)");
-            System.Console.WriteLine("    B) If FSErrorReport.log exists, read list of orphaned media directories");
+            System.Console.WriteLine("    B) If FsErrorReport.log exists, read list of orphaned media directories");
             System.Console.WriteLine("       from file, and delete them (destructive).");
             System.Console.WriteLine();
             System.Console.WriteLine("-d");
             System.Console.WriteLine("Database check (find database entries without matching media directory,");
             System.Console.WriteLine("and movie XML file entries with missing essence/index files).");
-            System.Console.WriteLine("    A) If DbErrorReport.log does not exist, perform a new scan and save results");
+            System.Console.WriteLine("    A) If DBErrorReport.log does not exist, perform a new scan and save results");
             System.Console.WriteLine("       to file (non-destructive)");
-            System.Console.WriteLine("    B) If DbErrorReport.log exists, read list of orphaned database entries");
+            System.Console.WriteLine("    B) If DBErrorReport.log exists, read list of orphaned database entries");
             System.Console.WriteLine("       from file, and delete them (destructive).");
             System.Console.WriteLine();
             System.Console.WriteLine("-n");
