@@ -141,15 +141,14 @@ namespace IxmeZo.Mseries.QtCreator
 
     }
     /// <summary>
-    /// Opens for write with read sharing, creating the file if absent; OpenAlways keeps an existing
-    /// file rather than truncating it.
+    /// Opens for write with read sharing, creating the file if absent and truncating an existing one.
     /// </summary>
     private FileStream MovieOpen(string movieName)
 	{
     	  SafeFileHandle movieHandle = null;
           uint  DesiredAccess = (uint)EFileAccess.GenericWrite;
           uint  ShareMode = (uint) EFileShare.Read;
-          uint  CreationDisposition = (uint)ECreationDisposition.OpenAlways;
+          uint  CreationDisposition = (uint)ECreationDisposition.CreateAlways;
           uint  FlagsAndAttributes =  (uint)EFileAttributes.Normal;
           movieHandle = FileMethods.CreateFileW ( movieName, DesiredAccess,
                  ShareMode, IntPtr.Zero, CreationDisposition, FlagsAndAttributes, IntPtr.Zero);

@@ -611,8 +611,8 @@ namespace IxmeZo.Mseries.QtCreator
 			// at 24 bits.
 			chunkSizeInBytes = (int)((uint)131072 * sampleWidth / 8);
 
-			// count this chunk size in frames
-			chunkSizeInFrames = chunkSizeInBytes / (sampleWidth * timeScale); 
+			// count this chunk size in frames: samples per chunk over samples per frame
+			chunkSizeInFrames = (float)chunkSizeInBytes * 8 / sampleWidth * frameRate / ((float)timeScale * timeShift);
 		}
 
         public override Tapt CreateTapt()

@@ -1702,10 +1702,14 @@ namespace IxmeZo.Mseries.QtCreator
                 }
             }
 
-            // The trailing partial chunk gets its stco entry here. No stsc row is added for it, so
-            // it inherits the last recorded frames-per-chunk count.
+            // The trailing partial chunk gets its stco entry here, and its own stsc row when its
+            // frame count differs from the last one recorded.
             if (countOfIFramesInParent > 0)
             {
+                if (countOfIFramesInParent != lastChunkCountWritten)
+                {
+                    stsc.AddValues(firstChunkCount, countOfIFramesInParent, 1);
+                }
                 stco.AddValues(chunkOffset, bytesOfIFramesInParent);
                 if (bytesOfIFramesInParent > maximumBufferSizeNeeded)
                 {
