@@ -101,7 +101,9 @@ namespace IxmeZo.Mseries.ScheduleEditor
                     // Terminate self.
                     if (this.ischeduleEditor != null)
                     {
-                        Marshal.ReleaseComObject(this.ischeduleEditor);
+                        // Only a COM object is released; an in-process EventServer is dropped.
+                        if (Marshal.IsComObject(this.ischeduleEditor))
+                            Marshal.ReleaseComObject(this.ischeduleEditor);
                         // After release, every forwarding method below throws
                         // NullReferenceException.
                         this.ischeduleEditor = null;

@@ -1,0 +1,39 @@
+// Stand-in host of the K2 AppService's remoting side, which is not here: it publishes the project's
+// ScheduleEditor (003) over the EventServer stand-in (stubs/Interop/EventServerLib) on loopback TCP,
+// as the AppService does for SyncView clients.
+//   AppService.exe [port]     port 0 or none: a free port. Prints the object's URL, then runs
+//                             until Enter is pressed or standard input closes.
+using System;
+using System.Collections;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+using Interop.EventServerLib;
+
+namespace IxmeZo.AppServer
+{
+	static class AppServiceHost
+	{
+		static int Main(string[] args)
+		{
+			Hashtable props = new Hashtable();
+			props["name"] = "AppService";
+			props["port"] = args.Length > 0 ? Int32.Parse(args[0]) : 0;
+			props["bindTo"] = "127.0.0.1";
+			props["machineName"] = "127.0.0.1";
+			TcpChannel channel = new TcpChannel(props, null, null);
+			ChannelServices.RegisterChannel(channel, false);
+
+			IxmeZo.Mseries.ScheduleEditor.ScheduleEditor editor = new IxmeZo.Mseries.ScheduleEditor.ScheduleEditor(new ScheduleEditorClass());
+			RemotingServices.Marshal(editor, "ScheduleEditor");
+			string url = ((ChannelDataStore)channel.ChannelData).ChannelUris[0] + "/ScheduleEditor";
+			Console.WriteLine("ScheduleEditor: {0}", url);
+			Console.WriteLine("Press Enter to stop.");
+			Console.ReadLine();
+
+			RemotingServices.Disconnect(editor);
+			ChannelServices.UnregisterChannel(channel);
+			return 0;
+		}
+	}
+}
