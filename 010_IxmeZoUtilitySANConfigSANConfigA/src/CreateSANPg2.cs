@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Xml;
 
 using IxmeZo.Utility.SANConfig.CommonLib;
-using IxmeZo.Utility.SANConfig.Wizard;
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using IxmeZo.Utility.SANConfig.CommonLib;
 using IxmeZo.Utility.SANConfig.SANConfigApp;
-using IxmeZo.Utility.SANConfig.Trapper;
 using System.Xml;
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Xml;
 using IxmeZo.Utility.SANConfig.CommonLib;
 using IxmeZo.Utility.SANConfig.SANConfigApp;
-using IxmeZo.Utility.SANConfig.Trapper;
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {

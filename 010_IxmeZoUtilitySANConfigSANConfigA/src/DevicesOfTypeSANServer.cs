@@ -2,13 +2,9 @@ using System;
 using System.Collections;
 using System.Windows.Forms;
 
-using IxmeZo.Utility.Credentials;
-using IxmeZo.Utility.SANConfig.Nl;
 
 using IxmeZo.Utility.SANConfig.CommonLib;
-using IxmeZo.Utility.SANConfig.iScsiClient;
 
-using IxmeZo.Utility.SANConfig.SANConfigApp.Res;
 
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp

@@ -1,5 +1,3 @@
-using IxmeZo.Utility.SANConfigCommonLib;
-using IxmeZo.Utility.SANConfigCommonInterface;
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Drawing;
 using System.Windows.Forms;
 using IxmeZo.Utility.SANConfig.CommonLib;
-using IxmeZo.Utility.SANConfig.CommonLib.Logger;
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {

@@ -11,7 +11,6 @@ using System.Net;
 
 using IxmeZo.Utility.SANConfig.CommonLib;
 using IxmeZo.Utility.SANConfig.SANServerInterface;
-using IxmeZo.Utility.K2ConfigDataStoreProxy;
 using EventSeverity = IxmeZo.Utility.SANConfig.CommonLib.Logger.EventSeverity;
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp

@@ -7,10 +7,8 @@ using System.Net;
 using System.Windows.Forms;
 using System.Xml;
 using IxmeZo.Utility.SANConfig.CommonLib;
-using IxmeZo.Utility.SANConfig.ClientConfigLib;
-using IxmeZo.Utility.SANConfig.ServerConfigLib;
+using EventSeverity = IxmeZo.Utility.SANConfig.CommonLib.Logger.EventSeverity;
 
-using MXF.iControl;
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {

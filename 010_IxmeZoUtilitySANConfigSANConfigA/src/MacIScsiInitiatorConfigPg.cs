@@ -6,13 +6,9 @@ using System.Net;
 using System.Windows.Forms;
 using System.Xml;
 
-using IxmeZo.Utility.SANConfig.SANConfigCommonLib;
 using IxmeZo.Utility.SANConfig.SANConfigApp;
-using IxmeZo.Utility.SANConfig.SANClientIScsiInterface;
 using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
 using IxmeZo.Utility.SANConfig.CommonLib;
-using IxmeZo.Utility.SANConfig.CredentialsInterface;
-using IxmeZo.Utility.SANConfig.SANServiceInterface;
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {

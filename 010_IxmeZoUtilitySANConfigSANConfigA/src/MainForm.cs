@@ -20,7 +20,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
         private System.Windows.Forms.MenuItem menuItem5;
         private System.Windows.Forms.StatusBar statusBar1;
-        private SANResourceGroup.SANTreeView sanTreeView;
+        private SANTreeView sanTreeView;
         private System.Windows.Forms.Splitter splitterBar;
         public System.Windows.Forms.ToolBar AppToolBar;
         public System.Windows.Forms.MainMenu appMainMenu;
@@ -115,7 +115,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             this.statusBar1 = new System.Windows.Forms.StatusBar();
             this.splitterBar = new System.Windows.Forms.Splitter();
             this.openscsdFileDialog = new System.Windows.Forms.OpenFileDialog();
-            this.sanTreeView = new IxmeZo.Utility.SANConfig.SANResourceGroup.SANTreeView();
+            this.sanTreeView = new SANTreeView();
             this.SuspendLayout();
             // 
             // AppToolBar

@@ -6,7 +6,6 @@ using System.Collections;
 using System.Xml;
 using IxmeZo.Utility.SANConfig.CommonLib;
 using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
-using IxmeZo.Utility.SANConfig.CommonClientLib;
 using IxmeZo.Utility.SANConfig.MxClientInterface;
 using System.Runtime.Remoting;
 

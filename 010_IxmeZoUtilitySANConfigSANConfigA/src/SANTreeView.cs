@@ -11,6 +11,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
     using System.Windows.Forms;
     using System.Xml;
     using IxmeZo.Mseries.Security;
+    using IxmeZo.Utility.FSMDisplay;
     using IxmeZo.Utility.SANConfig.CommonLib;
     using IxmeZo.Utility.SANConfig.SANServerInterface;
 

@@ -1,10 +1,5 @@
 using System;
 using System.Windows.Forms;
-using IxmeZo.Utility.SANConfig.Common;
-using IxmeZo.Utility.SANConfig.SANTreeNodes;
-using IxmeZo.Utility.SANConfig.SANConfigClasses;
-using IxmeZo.Utility.SANConfig.SANServiceClasses;
-using Credentials;
 using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
 using IxmeZo.Utility.SANConfig.SANServerInterface;
 

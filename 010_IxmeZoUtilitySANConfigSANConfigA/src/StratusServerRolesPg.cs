@@ -5,7 +5,6 @@ using System.Collections;
 using System.Xml;
 using System.Windows.Forms;
 using IxmeZo.Utility.SANConfig.CommonLib;
-using IxmeZo.Utility.SANConfig.ConfigDataStore;
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {

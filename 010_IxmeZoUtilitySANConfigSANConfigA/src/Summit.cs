@@ -1,6 +1,8 @@
 using System.Windows.Forms;
 
 
+using DeviceBase = IxmeZo.Utility.SANConfig.SANConfigApp.MX;
+
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {
 	/// <summary>

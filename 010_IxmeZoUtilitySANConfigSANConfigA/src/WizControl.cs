@@ -27,7 +27,11 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		/// <summary>
 		/// Indicates the HttpProxyServer role.
 		/// </summary>
-		ProxyHttpServer = 4
+		ProxyHttpServer = 4,
+		/// <summary>
+		/// Indicates the NonK2iSCSIClient role.
+		/// </summary>
+		NonK2iSCSIClient = 5
 	}
 
 	/// <summary>
@@ -124,6 +128,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		/// Each value is a distinct single bit, so combined buttons can be tested with a bitwise
 		/// AND. A new button needs the next unused power of two, which is 0x20.
 		/// </summary>
+		None = 0x00,
 		Back = 0x01,
 		Next = 0x02,
 		Finish = 0x04,

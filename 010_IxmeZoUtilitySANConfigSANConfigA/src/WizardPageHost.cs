@@ -4,8 +4,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {
 	public class WizardPageHost : WizardForm
 	{
-		private IxmeZo.Utility.SANConfig.SANConfigCommonLib.SANDescriptor sanConfig;
-		private IxmeZo.Utility.SANConfig.SANConfigCommonLib.Device deviceConfig;
+		private SANDescriptor sanConfig;
+		private Device deviceConfig;
 
 		public WizardPageHost()
 		{
@@ -84,22 +84,22 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		/// The Set and Get methods only hold references for the pages. The Get methods return null
 		/// until the matching Set has been called.
 		/// </summary>
-		public override void SetSANConfig( IxmeZo.Utility.SANConfig.SANConfigCommonLib.SANDescriptor sanDesc )
+		public override void SetSANConfig( SANDescriptor sanDesc )
 		{
 			sanConfig = sanDesc;
 		}
 
-		public override void SetDeviceConfig( IxmeZo.Utility.SANConfig.SANConfigCommonLib.Device device )
+		public override void SetDeviceConfig( Device device )
 		{
 			deviceConfig = device;
 		}
 
-		public override IxmeZo.Utility.SANConfig.SANConfigCommonLib.SANDescriptor GetSANConfig( )
+		public override SANDescriptor GetSANConfig( )
 		{
 			return sanConfig;
 		}
 
-		public override IxmeZo.Utility.SANConfig.SANConfigCommonLib.Device GetDeviceConfig( )
+		public override Device GetDeviceConfig( )
 		{
 			return deviceConfig;
 		}

@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using System.Windows.Forms;
-using IxmeZo.Utility.SANConfig.SANConfigCommonLib;
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {
 	/// <summary>
@@ -11,7 +10,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 	public class XsanLicensePg : WizardPage
 	{
 		private SANDescriptor sanDesc;
-		private IxmeZo.Utility.SANConfig.SANConfigCommonLib.MacClient device;
+		private MacClient device;
 		private XsanLicenseConfiguration xsanConfig;
 		private bool xmlNodeCreated;
 		ValidationReportFrm report = new ValidationReportFrm();
@@ -173,7 +172,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			sanDesc = Wizard.GetSANConfig();
 			// The device must be a MacClient, because its XsanLicenseInformation is read straight
 			// away.
-			device = Wizard.GetDeviceConfig() as IxmeZo.Utility.SANConfig.SANConfigCommonLib.MacClient;
+			device = Wizard.GetDeviceConfig() as MacClient;
 			xsanConfig = device.XsanLicenseInformation;
 			if( Wizard.IsNavigableWizard )
 			{

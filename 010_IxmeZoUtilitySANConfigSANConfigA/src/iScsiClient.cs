@@ -1,6 +1,5 @@
 using System;
 using IxmeZo.Utility.SANConfig.CommonLib;
-using IxmeZo.Utility.SANConfig.SANConfigApp.iScsi;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Http;

@@ -5,6 +5,8 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Xml ;
 
+using DeviceBase = IxmeZo.Utility.SANConfig.SANConfigApp.MX;
+
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {
 	/// <summary>

@@ -12,6 +12,8 @@ using System.ComponentModel;
 
 using System.Net.Sockets;
 
+using DeviceBase = IxmeZo.Utility.SANConfig.SANConfigApp.MX;
+
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {
 	/// <summary>

@@ -6,6 +6,8 @@ using System.Xml;
 using System.Net;
 using IxmeZo.Utility.SANConfig.CommonLib;
 
+using DeviceBase = IxmeZo.Utility.SANConfig.SANConfigApp.MX;
+
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {
     /// <summary>

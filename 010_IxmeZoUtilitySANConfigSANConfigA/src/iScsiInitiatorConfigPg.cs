@@ -6,11 +6,14 @@ using System.Windows.Forms;
 using System.Net;
 using System.Xml;
 using IxmeZo.Utility.SANConfig.CommonLib;
-using SANCfgCommonInterface;
-using SANServerInterface;
-using iScsiClientInterface;
-using MxInterface;
-using StorageUtilSrvInterfaces;
+using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
+using IxmeZo.Utility.SANConfig.SANServerInterface;
+using IxmeZo.Utility.SANConfig.iScsiClientInterface;
+using IxmeZo.Utility.SANConfig.MxClientInterface;
+using IxmeZo.Utility.StorageUtility.StorageUtilSrvInterfaces;
+
+using DeviceBase = IxmeZo.Utility.SANConfig.SANConfigApp.MX;
+using SANConfigWizard = IxmeZo.Utility.SANConfig.SANConfigApp.WizardForm;
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {
@@ -29,7 +32,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		private System.Windows.Forms.ColumnHeader columnHeader4;
 		private System.ComponentModel.IContainer components = null;
 		private SANDescriptor sanDesc;
-		private CommonLib.Device device;
+		private Device device;
 		/// <summary>
 		/// ToeInfoStruct values are boxed in these lists. A changed copy only counts once it is
 		/// stored back at its index, as every caller does.

@@ -20,6 +20,21 @@ namespace IxmeZo.Utility.SANConfig.CommonLib
         public static string sanConfigFile = sanConfigFileDir + "\\K2Config.xml";
 
         /// <summary>
+        /// Event log source of the configuration application.
+        /// </summary>
+        public static string GVAProductName = "IxmeZo K2 Config";
+
+        /// <summary>
+        /// Splits "domain\user" into its two parts; a name without a domain gives an empty domain.
+        /// </summary>
+        public static void ExtractDomain(string user, out string domain, out string name)
+        {
+            int index = user.IndexOf('\\');
+            domain = index < 0 ? string.Empty : user.Substring(0, index);
+            name = user.Substring(index + 1);
+        }
+
+        /// <summary>
         /// Runs a command and waits for it to end.
         /// </summary>
         /// <returns>The command's standard output.</returns>
