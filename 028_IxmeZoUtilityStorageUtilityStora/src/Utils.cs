@@ -131,7 +131,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			try
 			{
 				p.StartInfo.FileName = cmdLine.Replace('\\', Path.DirectorySeparatorChar);
-				p.StartInfo.Arguments = arguments;
+				// Mono splits the arguments as a shell does, where a backslash escapes the next character.
+				p.StartInfo.Arguments = Path.DirectorySeparatorChar == '\\' ? arguments : arguments.Replace("\\", "\\\\");
 				p.StartInfo.UseShellExecute = false;
 				p.StartInfo.CreateNoWindow = true;
 				p.StartInfo.RedirectStandardOutput = true;
