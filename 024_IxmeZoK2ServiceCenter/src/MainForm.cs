@@ -116,6 +116,8 @@ namespace IxmeZo.K2.ServiceCenter
 		private ColumnHeader columnHeader5;
 		private CheckBox hotK2BinCheckbox;
 		private bool bHotK2BinConfigLoaded;
+		// Pages selected at least once; Apply saves the registry pages only when they were.
+		private bool[] m_pageVisited = new bool[7];
 		private string m_FBWFPath;
 
 		public MainForm()
@@ -1428,6 +1430,7 @@ namespace IxmeZo.K2.ServiceCenter
 		/// </summary>
 		private void tabCtrl_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
+			m_pageVisited[tabCtrl.SelectedIndex] = true;
 			// HotBin page
 			if (tabCtrl.SelectedIndex == 1)
 			{
@@ -2653,11 +2656,13 @@ namespace IxmeZo.K2.ServiceCenter
 				// A validation failure ends only that page's Save method, and the later Save
 				// methods still run. Their order matters: SaveHotK2BinSettings can replace the
 				// service account set by SaveHotBinSettings.
-				SaveHotBinSettings();
-				SaveMelletorSettings();
+				// A page that was never selected shows its unchecked designer state, not the
+				// stored settings, so it is not saved.
+				if (m_pageVisited[1]) SaveHotBinSettings();
+				if (m_pageVisited[2]) SaveMelletorSettings();
 				SaveDGSettings();
-				SaveXmlImportSettings();
-				SaveP2ImportSettings();
+				if (m_pageVisited[4]) SaveXmlImportSettings();
+				if (m_pageVisited[5]) SaveP2ImportSettings();
 				SaveHotK2BinSettings();
 				SetImportServiceSettings();
 				// Do this last so FBWF isn't enabled ahead of time.
@@ -2976,6 +2981,7 @@ namespace IxmeZo.K2.ServiceCenter
 					}
 					if (regKey != null)
 					{
+						regKey.SetValue("Enable", System.Convert.ToInt32(MelletorCheckBox.Checked));
 						regKey.SetValue("SrcBin", tbxSrcDir.Text);
 						regKey.SetValue("DstBin", tbxDstBin.Text);
 						regKey.SetValue("PollInterval", (int) melletorCheckFreq.Value);

@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using IxmeZo.K2.ServiceCenter;
+using Microsoft.Win32;
+using Xunit;
+
+namespace K2Tools.Tests
+{
+    // 024 K2ServiceCenter: the settings window, driven as a user would, with every dialog it
+    // opens answered by the test.
+    // 001 and 009 read the same C:\profile\config files in the working folder.
+    [Collection("C:\\profile\\config")]
+    public class ServiceCenterTests
+    {
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        static T Get<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, Any).GetValue(o);
+        }
+
+        static object Call(object o, string name, params object[] args)
+        {
+            return o.GetType().GetMethod(name, Any).Invoke(o, args.Length == 0 ? null : args);
+        }
+
+        // Pages behind a refused licence can't be shown, so their buttons are pressed by calling
+        // their click handlers.
+        static void Click(object form, string handler)
+        {
+            Call(form, handler, null, EventArgs.Empty);
+        }
+
+        // Runs act while a timer answers each modal dialog: message boxes get reply(text) and
+        // their texts are returned; other forms are filled and answered by fill.
+        static List<string> Answering(Action act, Func<string, DialogResult> reply, Func<Form, DialogResult> fill = null)
+        {
+            List<string> messages = new List<string>();
+            HashSet<Form> seen = new HashSet<Form>();
+            Timer timer = new Timer { Interval = 50 };
+            timer.Tick += delegate
+            {
+                foreach (Form f in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<Form>(Application.OpenForms)))
+                {
+                    if (!f.Modal || !f.Visible || !seen.Add(f))
+                        continue;
+                    FieldInfo text = f.GetType().GetField("msgbox_text", Any);
+                    if (text != null)
+                    {
+                        messages.Add((string)text.GetValue(f));
+                        f.DialogResult = reply((string)text.GetValue(f));
+                    }
+                    else
+                    {
+                        f.DialogResult = fill(f);
+                    }
+                }
+            };
+            timer.Start();
+            try { act(); }
+            finally { timer.Dispose(); }
+            return messages;
+        }
+
+        // C:\profile\config\<name> as the code names it. Under MONO_IOMAP a file opens from the
+        // folders C:/profile/config while File.Exists looks for the flat name, so that links to it.
+        static string ProfileConfig(string name)
+        {
+            string path = "C:\\profile\\config\\" + name;
+            Directory.CreateDirectory("C:/profile/config");
+            System.Diagnostics.Process.Start("ln", "-sfn \"C:/profile/config/" + name + "\" \"" + path + "\"").WaitForExit();
+            return path;
+        }
+
+        static MainForm Open()
+        {
+            Registry.LocalMachine.CreateSubKey("Software\\IxmeZo Group").Close();
+            MainForm form = new MainForm();
+            form.Show();
+            return form;
+        }
+
+        [Fact]
+        public void LicensedTabsAreRefusedAndDisabled()
+        {
+            MainForm form = Open();
+            TabControl tabs = Get<TabControl>(form, "tabCtrl");
+            string[] boxes = { "MelletorCheckBox", "DGCheckBox", "XmlImportCheckBox", "P2ImportCheckBox", "hotK2BinCheckbox" };
+            for (int page = 2; page <= 6; page++)
+            {
+                CheckBox box = Get<CheckBox>(form, boxes[page - 2]);
+                box.Checked = true;
+                List<string> asked = Answering(() => tabs.SelectedIndex = page, m => DialogResult.No);
+                Assert.Single(asked);
+                Assert.Contains("is not licensed", asked[0]);
+                Assert.False(box.Enabled);
+                Assert.False(box.Checked);
+            }
+            form.Close();
+        }
+
+        // Behind the licence check: each registry page loads its key and saves it back, and
+        // Melletor's Enable comes back as 1 once the page is enabled again.
+        [Theory]
+        [InlineData("MelletorBin", "LoadMelleTorConfig", "SaveMelletorSettings", "MelletorCheckBox", "tbxSrcDir", "tbxDstBin", "melletorCheckFreq")]
+        [InlineData("XmlImport", "LoadXmlImportConfig", "SaveXmlImportSettings", "XmlImportCheckBox", "tbxXmlSrcDir", "tbxXmlDstBin", "xmlCheckFreq")]
+        [InlineData("P2Import", "LoadP2ImportConfig", "SaveP2ImportSettings", "P2ImportCheckBox", "tbxP2SrcDir", "tbxP2DstBin", "p2CheckFreq")]
+        public void RegistryPageLoadsAndSaves(string key, string load, string save, string enable, string src, string dst, string poll)
+        {
+            string source = "V:\\" + key;
+            Directory.CreateDirectory(source);
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey("Software\\IxmeZo Group\\" + key))
+            {
+                k.SetValue("Enable", 0);
+                k.SetValue("SrcBin", source);
+                k.SetValue("DstBin", "V:\\default");
+                k.SetValue("PollInterval", 12);
+                k.SetValue("DelInterval", 3);
+            }
+            MainForm form = Open();
+            Call(form, load);
+            Assert.False(Get<CheckBox>(form, enable).Checked);
+            Assert.Equal(source, Get<TextBox>(form, src).Text);
+            Assert.Equal(12m, Get<NumericUpDown>(form, poll).Value);
+
+            Get<CheckBox>(form, enable).Checked = true;
+            Get<TextBox>(form, dst).Text = "V:\\Imported";
+            Assert.Empty(Answering(() => Call(form, save), m => DialogResult.OK));
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey("Software\\IxmeZo Group\\" + key))
+            {
+                Assert.Equal(1, k.GetValue("Enable"));
+                Assert.Equal("V:\\Imported", k.GetValue("DstBin"));
+                Assert.Equal(12, k.GetValue("PollInterval"));
+                Assert.Equal(3, k.GetValue("DelInterval"));
+            }
+            form.Close();
+        }
+
+        // Behind the licence check: the DG page lists the servers of the file 001 reads, adds one
+        // through NewServerForm and writes the list, bins and capacity back.
+        [Fact]
+        public void DGPageAddsAServerThroughNewServerForm()
+        {
+            string file = ProfileConfig("CatchServerMonitorConfig.xml");
+            File.WriteAllText(file, "<Config><Systems><System><Address>localhost:8080</Address><Type>DG System</Type></System></Systems>" +
+                "<K2><CatchServerBin>DG</CatchServerBin><ShallowCopyBin>DG_Tracking</ShallowCopyBin><Capacity>120</Capacity></K2></Config>");
+            MainForm form = Open();
+            Call(form, "LoadDGConfig");
+            ListView servers = Get<ListView>(form, "catchServerList");
+            Assert.Single(servers.Items);
+            Assert.Equal("V:\\DG", Get<TextBox>(form, "dstBinTxb").Text);
+
+            Answering(() => Click(form, "addBtn_Click"), m => DialogResult.OK, f =>
+            {
+                Get<TextBox>(f, "tbxAddress").Text = "localhost:8081";
+                Get<ComboBox>(f, "cbxType").SelectedItem = "Vyvx System";
+                return DialogResult.OK;
+            });
+            Get<TextBox>(form, "maxHoursTxb").Text = "50";
+            Assert.Empty(Answering(() => Call(form, "SaveDGSettings"), m => DialogResult.OK));
+
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            doc.Load(file);
+            Assert.Equal("localhost:8080 DG System|localhost:8081 Vyvx System", string.Join("|",
+                System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<System.Xml.XmlNode>(doc.SelectNodes("//System")), n => n["Address"].InnerText + " " + n["Type"].InnerText)));
+            Assert.Equal("DG", doc.SelectSingleNode("//K2/CatchServerBin").InnerText);
+            Assert.Equal("50", doc.SelectSingleNode("//K2/Capacity").InnerText);
+            form.Close();
+        }
+
+        // Start-up without HKLM\Software\IxmeZo Group: the program says so and exits. Run from Main
+        // in a domain of its own whose registry (MONO_REGISTRY_PATH) is an empty folder.
+        [Fact]
+        public void StartWithoutTheGroupKeySaysSoAndExits()
+        {
+            Registry.LocalMachine.OpenSubKey("Software");
+            AppDomain domain = AppDomain.CreateDomain("EmptyRegistry", null, AppDomain.CurrentDomain.SetupInformation);
+            Starter starter;
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "k2sc-" + Guid.NewGuid().ToString("N")));
+            try
+            {
+                starter = (Starter)domain.CreateInstanceAndUnwrap(typeof(Starter).Assembly.FullName, typeof(Starter).FullName);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", null);
+            }
+            string[] said = starter.Start();
+            AppDomain.Unload(domain);
+            Assert.Single(said);
+            Assert.StartsWith("You don't have enough priviledge", said[0]);
+        }
+
+        public class Starter : MarshalByRefObject
+        {
+            public Starter()
+            {
+                Registry.LocalMachine.OpenSubKey("Software");
+            }
+
+            public string[] Start()
+            {
+                return Answering(() => typeof(MainForm).GetMethod("Main", Any).Invoke(null, null),
+                    m => m.Contains("write filter") ? DialogResult.Cancel : DialogResult.OK).ToArray();
+            }
+        }
+    }
+}
