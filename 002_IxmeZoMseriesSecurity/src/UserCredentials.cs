@@ -27,6 +27,7 @@ namespace IxmeZo.Mseries.Security
 		static private ICryptoTransform encryptor = symmetricKey.CreateEncryptor(keyBytes, initVectorBytes);
 		static private ICryptoTransform decryptor = symmetricKey.CreateDecryptor(keyBytes, initVectorBytes);
 
+		[NonSerialized]
 		private Random random;
 		private System.Text.StringBuilder builder;
 		private Hashtable tokenMap;

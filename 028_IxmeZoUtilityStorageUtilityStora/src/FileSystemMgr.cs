@@ -18,8 +18,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 		private string			m_cvfsRoot;
 		private ArrayList		m_logicalDisksList;
 		private bool			m_bIsSummit;
-		// Mono has no system directory; there the Windows path is used, as any other path is.
-		private static readonly string SystemDirectory = Environment.SystemDirectory.Length > 0 ? Environment.SystemDirectory : @"C:\Windows\System32";
+		// Mono has no system directory; there the Windows one is taken as a path like any other.
+		private static readonly string SystemDirectory = Environment.SystemDirectory.Length > 0 ? Environment.SystemDirectory : Path.GetFullPath(@"C:\Windows\System32");
 
 		public FileSystemMgr()
 		{

@@ -1171,7 +1171,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             // check the file
             try
             {
-                if (!System.IO.File.Exists(strFileName))
+                if (!System.IO.File.Exists(Path.GetFullPath(strFileName)))
                 {
                     throw new Exception("Cannot access the specified microcode file " + strFileName + ".");
                 }
@@ -1200,7 +1200,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             // check the file
             try
             {
-                if (!System.IO.File.Exists(strFileName))
+                if (!System.IO.File.Exists(Path.GetFullPath(strFileName)))
                 {
                     throw new Exception("Cannot access the specified microcode file " + strFileName + ".");
                 }
@@ -1235,7 +1235,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             int ctrlID = Convert.ToInt32(strControllerName.TrimStart("Controller".ToCharArray()));
             try
             {
-                if (!File.Exists(strFile))
+                if (!File.Exists(Path.GetFullPath(strFile)))
                 {
                     throw new Exception("Cannot access the specified firmware file " + strFile + ".");
                 }

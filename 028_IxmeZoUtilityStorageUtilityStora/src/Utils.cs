@@ -130,7 +130,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			exitCode = 0;
 			try
 			{
-				p.StartInfo.FileName = cmdLine.Replace('\\', Path.DirectorySeparatorChar);
+				p.StartInfo.FileName = Path.GetFullPath(cmdLine.Replace('\\', Path.DirectorySeparatorChar));
 				// Mono splits the arguments as a shell does, where a backslash escapes the next character.
 				p.StartInfo.Arguments = Path.DirectorySeparatorChar == '\\' ? arguments : arguments.Replace("\\", "\\\\");
 				p.StartInfo.UseShellExecute = false;

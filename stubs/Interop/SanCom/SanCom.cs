@@ -450,24 +450,24 @@ namespace Interop.SanCom
 		/// </summary>
 		public void LoadRaidMicrocodeInband(int ctrl, string file, int downloadType)
 		{
-			if (!File.Exists(file))
+			if (!File.Exists(Path.GetFullPath(file)))
 				throw new COMException("Failed to open the firmware file.", unchecked((int)0x80040101));
 			if (downloadType == 2)
 				Write(ctrl, "Load" + downloadType, DateTime.Now.Ticks.ToString());
 			else
-				Write(ctrl, "Microcode", Path.GetFileNameWithoutExtension(file));
+				Write(ctrl, "Microcode", Path.GetFileNameWithoutExtension(file.Replace('\\', '/')));
 		}
 
 		/// <summary>Sets the firmware revision of one disk, or of every disk for 255.</summary>
 		public void DownloadDiskFirmware(int ctrl, int disk, string file)
 		{
-			if (!File.Exists(file))
+			if (!File.Exists(Path.GetFullPath(file)))
 				throw new COMException("Failed to open the firmware file.", unchecked((int)0x80040101));
 			RaidState.Use(true, delegate(XmlDocument doc)
 			{
 				XmlNodeList disks = disk == 255 ? Ctrl(doc, ctrl).SelectNodes("Disk") : DiskOf(doc, ctrl, disk).SelectNodes(".");
 				foreach (XmlElement d in disks)
-					d.SetAttribute("Rev", Path.GetFileNameWithoutExtension(file));
+					d.SetAttribute("Rev", Path.GetFileNameWithoutExtension(file.Replace('\\', '/')));
 				return null;
 			});
 		}
