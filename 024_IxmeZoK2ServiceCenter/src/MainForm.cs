@@ -1255,7 +1255,7 @@ namespace IxmeZo.K2.ServiceCenter
 				string msg = "The write filter is enabled. Before making a change you must disable the write filter, which requires a restart. Click OK to restart and disable the write filter.";
 				if (DialogResult.OK == MessageBox.Show(msg, "WriteFilterAlert", MessageBoxButtons.OKCancel)) 
 				{
-					System.Diagnostics.ProcessStartInfo psInfo = new System.Diagnostics.ProcessStartInfo(String.Format("{0}\\FBWFMGR.exe", System.Environment.SystemDirectory), "/disable");
+					System.Diagnostics.ProcessStartInfo psInfo = new System.Diagnostics.ProcessStartInfo(Path.Combine(System.Environment.SystemDirectory, "FBWFMGR.exe"), "/disable");
 					psInfo.RedirectStandardOutput = true;
 					psInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 					psInfo.UseShellExecute = false;
@@ -1285,7 +1285,7 @@ namespace IxmeZo.K2.ServiceCenter
 		/// </summary>
 		private static bool WriteFilterIsEnabled()
 		{
-			string strFileName = System.Environment.SystemDirectory + "\\FBWFMGR.exe";
+			string strFileName = Path.Combine(System.Environment.SystemDirectory, "FBWFMGR.exe");
 			
 			// Check if this machine has been installed with write filter. 
 			if(File.Exists(strFileName))
@@ -2636,7 +2636,7 @@ namespace IxmeZo.K2.ServiceCenter
 				string msg = "The write filter is enabled. All changes cannot be saved. Click OK to restart and disable the write filter.";
 				if (DialogResult.OK == MessageBox.Show(msg, "WriteFilterAlert", MessageBoxButtons.OKCancel)) 
 				{
-					System.Diagnostics.ProcessStartInfo psInfo = new System.Diagnostics.ProcessStartInfo(String.Format("{0}\\FBWFMGR.exe", System.Environment.SystemDirectory), "/disable");
+					System.Diagnostics.ProcessStartInfo psInfo = new System.Diagnostics.ProcessStartInfo(Path.Combine(System.Environment.SystemDirectory, "FBWFMGR.exe"), "/disable");
 					psInfo.RedirectStandardOutput = true;
 					psInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 					psInfo.UseShellExecute = false;
@@ -3391,13 +3391,13 @@ namespace IxmeZo.K2.ServiceCenter
 		private bool EnableWriteFilter()
 		{
 			// Save the settings and enable write filter here. Please note that we should always restart the service here.
-			if (File.Exists(String.Format("{0}\\FBWFMGR.exe", System.Environment.SystemDirectory)))
+			if (File.Exists(Path.Combine(System.Environment.SystemDirectory, "FBWFMGR.exe")))
 			{
 				// Restart the IxmeZo Import Service
 				RestartService("IxmeZo Import Service");
 				
 				// Write filter is installed.
-				System.Diagnostics.ProcessStartInfo psInfo = new System.Diagnostics.ProcessStartInfo(String.Format("{0}\\FBWFMGR.exe", System.Environment.SystemDirectory), "/enable");
+				System.Diagnostics.ProcessStartInfo psInfo = new System.Diagnostics.ProcessStartInfo(Path.Combine(System.Environment.SystemDirectory, "FBWFMGR.exe"), "/enable");
 				psInfo.RedirectStandardOutput = true;
 				psInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 				psInfo.UseShellExecute = false;
