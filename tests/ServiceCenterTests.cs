@@ -24,7 +24,8 @@ namespace K2Tools.Tests
 
         static object Call(object o, string name, params object[] args)
         {
-            return o.GetType().GetMethod(name, Any).Invoke(o, args.Length == 0 ? null : args);
+            Type type = o as Type ?? o.GetType();
+            return type.GetMethod(name, Any).Invoke(o is Type ? null : o, args.Length == 0 ? null : args);
         }
 
         // Pages behind a refused licence can't be shown, so their buttons are pressed by calling
@@ -75,12 +76,113 @@ namespace K2Tools.Tests
             return path;
         }
 
+        // The write filter stand-in, linked into the working folder where the program looks for
+        // FBWFMGR.exe under Mono, with its state (current and next session).
+        static string WriteFilter(string current, string next)
+        {
+            string tool = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../stubs/Windows/Tools/FBWFMGR");
+            System.Diagnostics.Process.Start("ln", "-sfn \"" + Path.GetFullPath(tool) + "\" FBWFMGR.exe").WaitForExit();
+            string state = Path.Combine(Environment.GetEnvironmentVariable("K2_STATION") ?? ".", "FBWF/state");
+            Directory.CreateDirectory(Path.GetDirectoryName(state));
+            File.WriteAllText(state, current + " " + next + "\n");
+            return state;
+        }
+
+        // The service file of the ServiceController and WMI stand-ins for "IxmeZo Import Service".
+        static string ImportService(string lines)
+        {
+            string station = Environment.GetEnvironmentVariable("K2_STATION") ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../station");
+            string file = Path.Combine(station, "services/IxmeZo Import Service");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, lines);
+            return file;
+        }
+
+        static RegistryKey HotBinKey(string source)
+        {
+            RegistryKey k = Registry.LocalMachine.CreateSubKey("Software\\IxmeZo Group\\HotBin");
+            k.SetValue("Enable", 1);
+            k.SetValue("SrcBin", source);
+            k.SetValue("DstBin", "V:\\IMPORTS");
+            k.SetValue("DelInterval", 604800);
+            k.SetValue("PollInterval", 10);
+            k.SetValue("QTImportDelay", 20);
+            return k;
+        }
+
         static MainForm Open()
         {
             Registry.LocalMachine.CreateSubKey("Software\\IxmeZo Group").Close();
             MainForm form = new MainForm();
             form.Show();
             return form;
+        }
+
+        // Start-up gate: only the current session's filter state counts.
+        [Fact]
+        public void WriteFilterGateReadsTheCurrentSession()
+        {
+            WriteFilter("enabled", "disabled");
+            Assert.True((bool)Call(typeof(MainForm), "WriteFilterIsEnabled"));
+            WriteFilter("disabled", "enabled");
+            Assert.False((bool)Call(typeof(MainForm), "WriteFilterIsEnabled"));
+        }
+
+        // HotBin: the page loads the key, Apply saves it (days back to seconds), leaves the pages
+        // never opened alone, sets the import service to start automatically, restarts it and
+        // turns the write filter on for the next session.
+        [Fact]
+        public void HotBinApplySavesAndRestartsTheImportService()
+        {
+            string state = WriteFilter("disabled", "disabled");
+            string service = ImportService("State=Stopped\nStartMode=Manual\n");
+            HotBinKey("V:\\IMPORTS").Close();
+            Registry.LocalMachine.CreateSubKey("Software\\IxmeZo Group\\XmlImport").SetValue("Enable", 1);
+            MainForm form = Open();
+            Get<TabControl>(form, "tabCtrl").SelectedIndex = 1;
+            Assert.True(Get<CheckBox>(form, "HotBinCheckBox").Checked);
+            Assert.Equal(7m, Get<NumericUpDown>(form, "hotbinCleanFreq").Value);
+            Assert.Equal(20m, Get<NumericUpDown>(form, "qtImportDelay").Value);
+
+            Get<TextBox>(form, "dstHotbin").Text = "V:\\Clips";
+            Get<NumericUpDown>(form, "hotbinCleanFreq").Value = 2;
+            List<string> said = Answering(() => Get<Button>(form, "ApplyAllChangesButton").PerformClick(), m => DialogResult.Cancel);
+            Assert.Single(said);
+            Assert.StartsWith("All configuration settings are saved", said[0]);
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey("Software\\IxmeZo Group\\HotBin"))
+            {
+                Assert.Equal("V:\\Clips", k.GetValue("DstBin"));
+                Assert.Equal(172800, k.GetValue("DelInterval"));
+                Assert.Equal(1, k.GetValue("Enable"));
+            }
+            Assert.Equal(1, Registry.LocalMachine.OpenSubKey("Software\\IxmeZo Group\\XmlImport").GetValue("Enable"));
+            Assert.Contains("StartMode=Auto", File.ReadAllText(service));
+            Assert.Contains("State=Running", File.ReadAllText(service));
+            Assert.Equal("disabled enabled", File.ReadAllText(state).Trim());
+            form.Close();
+        }
+
+        // HotBin with a source on a remote share: Apply asks for the account in UserInfoForm and
+        // the import service runs as that account.
+        [Fact]
+        public void NetworkSourceAsksForTheServiceAccount()
+        {
+            WriteFilter("disabled", "disabled");
+            string service = ImportService("State=Running\nStartName=LocalSystem\n");
+            HotBinKey("\\\\nas\\media\\in").Close();
+            MainForm form = Open();
+            Get<TabControl>(form, "tabCtrl").SelectedIndex = 1;
+            Answering(() => Get<Button>(form, "ApplyAllChangesButton").PerformClick(), m => DialogResult.Cancel, f =>
+            {
+                Assert.IsType<Credentials.UserInfoForm>(f);
+                Get<TextBox>(f, "tbxUserName").Text = "ingest";
+                Get<TextBox>(f, "tbxPassword").Text = "secret";
+                Get<TextBox>(f, "tbxDomain").Text = "NAS";
+                return DialogResult.OK;
+            });
+            Assert.Contains("StartName=NAS\\ingest", File.ReadAllText(service));
+            Assert.Equal("\\\\nas\\media\\in", Registry.LocalMachine.OpenSubKey("Software\\IxmeZo Group\\HotBin").GetValue("SrcBin"));
+            form.Close();
         }
 
         [Fact]
@@ -168,6 +270,43 @@ namespace K2Tools.Tests
                 System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<System.Xml.XmlNode>(doc.SelectNodes("//System")), n => n["Address"].InnerText + " " + n["Type"].InnerText)));
             Assert.Equal("DG", doc.SelectSingleNode("//K2/CatchServerBin").InnerText);
             Assert.Equal("50", doc.SelectSingleNode("//K2/Capacity").InnerText);
+            form.Close();
+        }
+
+        // Behind the licence check: the HotBinExport page lists the rules of the file 009 reads,
+        // adds one through ExportRuleForm (one rule per bin) and writes them back.
+        [Fact]
+        public void HotBinExportAddsARuleThroughExportRuleForm()
+        {
+            string file = ProfileConfig("HotBinExportConfig.xml");
+            File.WriteAllText(file, "<Config><ExportRules><ExportRule><Source><Bin>V:/default</Bin><IncludeSubBins>1</IncludeSubBins><Criteria></Criteria></Source>" +
+                "<Destination><Folder>F:\\Clips</Folder><Type>MXF</Type><Option></Option></Destination></ExportRule></ExportRules><StreamCount>2</StreamCount></Config>");
+            MainForm form = Open();
+            Call(form, "LoadHotK2BinConfig");
+            ListView rules = Get<ListView>(form, "exportRuleList");
+            Assert.Single(rules.Items);
+            Assert.Equal(2m, Get<NumericUpDown>(form, "numStreamUD").Value);
+
+            Get<CheckBox>(form, "hotK2BinCheckbox").Checked = true;
+            foreach (string bin in new[] { "V:/news", "V:/NEWS" })
+            {
+                Answering(() => Click(form, "btnAdd_Click"), m => DialogResult.OK, f =>
+                {
+                    Get<TextBox>(f, "tbxBin").Text = bin;
+                    Get<TextBox>(f, "tbxFolder").Text = "F:\\P2";
+                    Get<ComboBox>(f, "cbxType").Text = "P2";
+                    return DialogResult.OK;
+                });
+            }
+            Assert.Equal(2, rules.Items.Count);
+            Assert.Empty(Answering(() => Call(form, "SaveHotK2BinSettings"), m => DialogResult.OK));
+
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            doc.Load(file);
+            Assert.Equal("V:/default F:\\Clips MXF 1|V:/news F:\\P2 P2 0", string.Join("|",
+                System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<System.Xml.XmlNode>(doc.SelectNodes("//ExportRule")),
+                    n => n["Source"]["Bin"].InnerText + " " + n["Destination"]["Folder"].InnerText + " " + n["Destination"]["Type"].InnerText + " " + n["Source"]["IncludeSubBins"].InnerText)));
+            Assert.Equal("2", doc.SelectSingleNode("/Config/StreamCount").InnerText);
             form.Close();
         }
 
