@@ -402,7 +402,8 @@ namespace Atlas.SoftwareConfiguration.Services.K2ConfigDataStoreService
 			get
 			{
 				this.RaiseExceptionIfNecessary();
-				return ((string)(this.results[0]));
+				// the operation returns nothing, so there are no results to read
+				return this.results == null ? null : ((string)(this.results[0]));
 			}
 		}
 	}
@@ -424,7 +425,8 @@ namespace Atlas.SoftwareConfiguration.Services.K2ConfigDataStoreService
 			get
 			{
 				this.RaiseExceptionIfNecessary();
-				return ((string)(this.results[0]));
+				// the operation returns nothing, so there are no results to read
+				return this.results == null ? null : ((string)(this.results[0]));
 			}
 		}
 	}

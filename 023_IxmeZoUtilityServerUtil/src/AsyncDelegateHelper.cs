@@ -164,6 +164,11 @@ namespace IxmeZo.Utility.ServerUtil
                     if (stopwatch.ElapsedMilliseconds > warningThreshold)
                     {
                         string warningMsg = "Timeout warning: " + functionName + " function took " + durationInSeconds.ToString(".###") + " seconds to complete.";
+                        if (null == eventLog)
+                        {
+                            SetupEventLog();
+                        }
+                        eventLog.WriteEntry(warningMsg, EventLogEntryType.Warning);
                     }
                 }
                 if (eventLog != null)

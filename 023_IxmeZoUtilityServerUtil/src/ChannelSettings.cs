@@ -276,7 +276,7 @@ namespace IxmeZo.Utility.ServerUtil
                                 int _timeOut = int.Parse(xTimeout.InnerText);
                                 if (_timeOut < 1 || _timeOut > Constants.TRANSFER_QUEUE_MAX_TIMEOUT)
                                 {
-                                    xTimeout.InnerText = Constants.TRANSFER_QUEUE_MAX_TIMEOUT.ToString();
+                                    xTimeout.InnerText = Constants.TRANSFER_QUEUE_TIMEOUT.ToString();
                                     recreateSettings = true;
                                 }
                                 else
