@@ -40,7 +40,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgMgr
             ChannelSettings.GetSANConfigChannelSettings("IxmeZo K2 Config", out httpPort, out tcpPort, out requestTimeout);
 
             IDictionary props = new Hashtable();
-            props["timeout"] = requestTimeout;
+            props["timeout"] = requestTimeout * 1000;
             props["proxyName"] = null;
             props["proxyPort"] = -1;
             BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
@@ -160,7 +160,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgMgr
                 if (string.Empty == serverName || false == GetConfigurationFromServer(serverName))
                 {
                     string cachedFileName = serverRoot.GetAttribute("Name");
-                    string cachFilePath = Utils.sanConfigFileDir + "\\" + cachedFileName;
+                    string cachFilePath = Utils.sanConfigFileDir + "\\" + cachedFileName + ".xml";
                     if (File.Exists(cachFilePath))
                     {
                         try

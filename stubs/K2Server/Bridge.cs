@@ -1,0 +1,123 @@
+// Stand-in for the K2 server's Bridge object (URI Bridge): the iSCSI bridge's HBAs (this
+// machine's adapters, with the settings given here), and the media drives it exposes as targets,
+// taken from the file system configuration it is given; kept per host in the station folder.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Text.RegularExpressions;
+using System.Xml;
+using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
+using IxmeZo.Utility.SANConfig.SANServerInterface;
+
+namespace K2Server
+{
+    public class Bridge : MarshalByRefObject, IBridge, IPurge
+    {
+        const string ConfigFile = "bridge.cfg";
+        const string HbaFile = "bridgehba.txt";
+        const string ExposedFile = "bridgedrives.txt";
+        const string TargetFile = "bridgetarget.txt";
+
+        /// <summary>
+        /// Exposes the drives of the file system configuration and withdraws those no longer in it.
+        /// </summary>
+        public bool ConfigureiSCSIMediaDrives(out int drivesAdded, out int drivesRemoved)
+        {
+            List<string> drives = ConfiguredDrives();
+            List<string> exposed = HostState.ReadLines(ExposedFile);
+            drivesAdded = drives.Except(exposed).Count();
+            drivesRemoved = exposed.Except(drives).Count();
+            HostState.WriteLines(ExposedFile, drives);
+            return true;
+        }
+
+        public bool EnumerateiSCSIMediaDrives(ref ArrayList exposedDrives, ref ArrayList unexposedDrives)
+        {
+            List<string> exposed = HostState.ReadLines(ExposedFile);
+            exposedDrives = new ArrayList(exposed);
+            unexposedDrives = new ArrayList(ConfiguredDrives().Except(exposed).ToList());
+            return true;
+        }
+
+        /// <summary>
+        /// The [Disk name] sections of the file system configuration.
+        /// </summary>
+        static List<string> ConfiguredDrives()
+        {
+            string cfg = HostState.Read(ConfigFile) ?? "";
+            return Regex.Matches(cfg, @"^\s*\[Disk\s+(\S+)\]", RegexOptions.Multiline).Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+        }
+
+        /// <summary>
+        /// The Fibre Channel host adapters of this machine, or empty when there is none.
+        /// </summary>
+        public string GetFCHBAInformation()
+        {
+            const string fcHosts = "/sys/class/fc_host";
+            return Directory.Exists(fcHosts) ? string.Join(", ", Directory.GetDirectories(fcHosts).Select(Path.GetFileName)) : string.Empty;
+        }
+
+        /// <summary>
+        /// &lt;iSCSIBridgeConfiguration&gt;&lt;iSCSIHBA Label MACAddress IPAddress SubnetMask/&gt;...
+        /// </summary>
+        public bool GetISCSIHBAConfiguration(ref string hbaConfiguration)
+        {
+            Dictionary<string, string> settings = HostState.ReadValues(HbaFile);
+            XmlDocument doc = new XmlDocument();
+            XmlElement root = doc.CreateElement("iSCSIBridgeConfiguration");
+            doc.AppendChild(root);
+            foreach (XmlElement adapter in SANDevice.NetworkConfiguration().SelectNodes("/NetworkConfiguration/NetworkAdapter"))
+            {
+                string mac = adapter.GetAttribute("MACAddress");
+                string[] set = settings.ContainsKey(mac) ? settings[mac].Split(' ') : null;
+                XmlElement hba = doc.CreateElement("iSCSIHBA");
+                hba.SetAttribute("Label", adapter.GetAttribute("Label"));
+                hba.SetAttribute("MACAddress", mac);
+                hba.SetAttribute("IPAddress", set == null ? adapter.GetAttribute("IPAddress") : set[0]);
+                hba.SetAttribute("SubnetMask", set == null ? adapter.GetAttribute("SubnetMask") : set[1]);
+                root.AppendChild(hba);
+            }
+            hbaConfiguration = doc.OuterXml;
+            return true;
+        }
+
+        /// <summary>
+        /// MB/s of this machine's fastest running adapter.
+        /// </summary>
+        public bool GetToeBandwidth(out int bandwidth)
+        {
+            bandwidth = (int)(NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus == OperationalStatus.Up)
+                .Select(n => { try { return n.Speed; } catch (Exception) { return 0L; } })
+                .DefaultIfEmpty(0L).Max() / 8000000);
+            return true;
+        }
+
+        public bool SetFSConfigurationFile(string configuration)
+        {
+            HostState.Write(ConfigFile, configuration);
+            return true;
+        }
+
+        public bool SetISCSIHBAConfiguration(string macAddress, string ipAddress, string subnetMask)
+        {
+            HostState.SetValue(HbaFile, macAddress, ipAddress + " " + subnetMask);
+            return true;
+        }
+
+        public bool WritePersistentTargetName(string targetName)
+        {
+            HostState.Write(TargetFile, targetName);
+            return true;
+        }
+
+        public bool Purge()
+        {
+            HostState.Delete(ConfigFile, HbaFile, ExposedFile, TargetFile);
+            return true;
+        }
+    }
+}

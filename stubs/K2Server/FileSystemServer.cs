@@ -1,0 +1,96 @@
+// Stand-in for the K2 server's FileSystemServer object (URI FileSystemServer): the file system's
+// configuration file, the server priority (0 = primary), the movie export settings and the RVIO
+// values of each client, kept per host in the station folder.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
+using IxmeZo.Utility.SANConfig.SANServerInterface;
+
+namespace K2Server
+{
+    public class FileSystemServer : MarshalByRefObject, IFileSystemServer, IPurge
+    {
+        const string ConfigFile = "fs.cfg";
+        const string SettingsFile = "fsserver.txt";
+        const string RvioFile = "rvio.txt";
+
+        public string GetFSConfigurationFile()
+        {
+            return HostState.Read(ConfigFile) ?? string.Empty;
+        }
+
+        public bool SetFSConfigurationFile(string configuration)
+        {
+            HostState.Write(ConfigFile, configuration);
+            return true;
+        }
+
+        public bool GetFileSystemServerPriority(out int priority) { return GetSetting("Priority", out priority); }
+        public bool SetFileSystemServerPriority(int priority) { return SetSetting("Priority", priority); }
+        public bool GetMXFExportType(out int exportType) { return GetSetting("MXFExportType", out exportType); }
+        public bool SetMXFExportType(int exportType) { return SetSetting("MXFExportType", exportType); }
+        public bool GetReferenceMovieType(out int movieType) { return GetSetting("ReferenceMovieType", out movieType); }
+        public bool SetReferenceMovieType(int movieType) { return SetSetting("ReferenceMovieType", movieType); }
+
+        static bool GetSetting(string key, out int value)
+        {
+            return int.TryParse(HostState.GetValue(SettingsFile, key), out value);
+        }
+
+        static bool SetSetting(string key, int value)
+        {
+            HostState.SetValue(SettingsFile, key, value.ToString());
+            return true;
+        }
+
+        public bool IsPrimary()
+        {
+            int priority;
+            return GetFileSystemServerPriority(out priority) && priority == 0;
+        }
+
+        public bool GetRvioValue(string host, out uint rvioValue)
+        {
+            rvioValue = 0;
+            string value;
+            return HostState.ReadValues(RvioFile).TryGetValue(host, out value) && uint.TryParse(value, out rvioValue);
+        }
+
+        public bool SetRvioValue(string host, uint rvioValue)
+        {
+            HostState.SetValue(RvioFile, host, rvioValue.ToString());
+            return true;
+        }
+
+        public bool RemoveRvioValue(string host)
+        {
+            Dictionary<string, string> values = HostState.ReadValues(RvioFile);
+            if (!values.Remove(host))
+                return false;
+            HostState.WriteValues(RvioFile, values);
+            return true;
+        }
+
+        public bool ReadRvioFile(out Hashtable rvioValues)
+        {
+            rvioValues = new Hashtable();
+            foreach (KeyValuePair<string, string> kv in HostState.ReadValues(RvioFile))
+                rvioValues[kv.Key] = uint.Parse(kv.Value);
+            return true;
+        }
+
+        public bool WriteRvioFile(Hashtable rvioValues)
+        {
+            HostState.WriteValues(RvioFile, rvioValues.Cast<DictionaryEntry>().ToDictionary(e => e.Key.ToString(), e => e.Value.ToString()));
+            return true;
+        }
+
+        public bool Purge()
+        {
+            HostState.Delete(ConfigFile, SettingsFile, RvioFile);
+            return true;
+        }
+    }
+}
