@@ -20,7 +20,15 @@ namespace K2Tools.Examples
                     Console.WriteLine("  " + t.Name);
                 return 1;
             }
-            example.GetMethod("Run").Invoke(null, new object[] { args.Skip(1).ToArray() });
+            try
+            {
+                example.GetMethod("Run").Invoke(null, new object[] { args.Skip(1).ToArray() });
+            }
+            catch (TargetInvocationException ex)
+            {
+                Console.WriteLine("{0}: {1}", ex.InnerException.GetType().Name, ex.InnerException.Message);
+                return 1;
+            }
             return 0;
         }
     }
