@@ -102,7 +102,7 @@ namespace IxmeZo.K2.ServiceCenter
 			// 
 			this.lblType.Location = new System.Drawing.Point(16, 138);
 			this.lblType.Name = "lblType";
-			this.lblType.Size = new System.Drawing.Size(112, 16);
+			this.lblType.Size = new System.Drawing.Size(120, 16);
 			this.lblType.Text = "Generated File Type:";
 			// 
 			// cbxType
