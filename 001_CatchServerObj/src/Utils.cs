@@ -31,5 +31,13 @@ namespace CatchServerObj
 		public static string COMP_TYPE_SD = "SD";
 		public static string COMP_TYPE_720p = "720p";
 		public static string COMP_TYPE_1080i = "1080i";
+
+		/// <summary>
+		/// Result codes of the media manager calls.
+		/// </summary>
+		public enum HRESULT
+		{
+			S_OK = 0
+		}
 	}
 }

@@ -1,6 +1,6 @@
 using IxmeZo.Mseries.TransferQueue;
 using IxmeZo.Mseries.AppServerLog;
-using LicenseServer;
+using Interop.LicenseServer;
 
 namespace CatchServerObj
 {

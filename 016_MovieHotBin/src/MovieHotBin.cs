@@ -277,7 +277,7 @@ namespace MovieHotBin
 				// Form the destination bin path
 				int indexOfSlash = m_destBin.IndexOf('\\');
 				int indexOfDotXml = xmlFileName.LastIndexOf(".xml");
-				int lastIndexOfSlash = xmlFileName.LastIndexOf('\\');
+				int lastIndexOfSlash = xmlFileName.LastIndexOf(Path.DirectorySeparatorChar);
 				String destFilePath = 
 					String.Format("{0}\\media\\{1}\\{2}.cmf", m_destBin.Substring(0, indexOfSlash), m_destBin.Substring(indexOfSlash+1), xmlFileName.Substring(lastIndexOfSlash+1, indexOfDotXml - lastIndexOfSlash -1));
 
@@ -927,7 +927,7 @@ namespace MovieHotBin
                             strSegmentXml);
                     }
                 }
-                else if (trackType == "DnxHdVideoTrack")
+                else if (trackType == "PdrDnxHdVideoTrack")
                 {
                     String dnxHdSegment = String.Empty;
                     String fileType = String.Empty;
@@ -1013,7 +1013,8 @@ namespace MovieHotBin
                     || trackType == "PdrDvcpro25Track" || trackType == "PdrDvcpro50Track" || trackType == "PdrDvcproHdTrack"
                     || trackType == "PdrMpegStdDefVideoTrack"
                     || trackType == "PdrMpegHiDefVideoTrack" 
-                    || trackType == "PdrAvciVideoTrack" )
+                    || trackType == "PdrAvciVideoTrack"
+                    || trackType == "PdrAvcVideoTrack" || trackType == "PdrDnxHdVideoTrack" )
                 {
                     strTrackXml = BuildTrackXml(trackType, nsmgr, idxFileGen, xmlDoc, trackNode, strVideoFormat, fileMap);
                 }
@@ -1153,7 +1154,7 @@ namespace MovieHotBin
 			for (int i=0; i<fileList.Length; ++i)
 			{
 				FileInfo file = new FileInfo(fileList[i]);
-				if (file.Extension != "xml")
+				if (file.Extension != ".xml")
 				{
 					continue;
 				}

@@ -129,7 +129,7 @@ namespace IxmeZo.MediaMgr
 		public void GetCurrentBin(ref string location, ref string bin)
 		{
 			List<string> volumes = m_store.Volumes();
-			location = volumes.Count > 0 ? m_store.VolumeFolder(volumes[0]) : m_store.VolumeFolder("V:");
+			location = volumes.Count > 0 ? volumes[0] : "V:";
 			bin = "default";
 		}
 
@@ -231,7 +231,8 @@ namespace IxmeZo.MediaMgr
 		/// <summary>
 		/// Waits up to timeoutMs for the asset table to change since the last call, and reports the
 		/// changes as PdrDB notices (MovieAdded with the clip's marks, MovieModified, MovieRenamed
-		/// with the new names, MovieDeleted).
+		/// with the new names, MovieDeleted). A notice names the volume as asset names do ("V:"),
+		/// so that DatasetName/GroupName is a bin name such as "V:/default".
 		/// </summary>
 		public void GetXmlChanges(int timeoutMs, ref int changes, ref string xml)
 		{
@@ -257,7 +258,7 @@ namespace IxmeZo.MediaMgr
 					else if (old.Name != a.Name || old.Bin != a.Bin || old.Volume != a.Volume)
 					{
 						sb.Append(Notice("MovieRenamed", old, String.Format("<RenameNotice MovieName=\"{0}\" GroupName=\"{1}\" DatasetName=\"{2}\" />",
-							Esc(a.Name), Esc(a.Bin), Esc(m_store.VolumeFolder(a.Volume)))));
+							Esc(a.Name), Esc(a.Bin), Esc(a.Volume))));
 						n++;
 					}
 					else if (old.LastChanged != a.LastChanged)
@@ -290,7 +291,7 @@ namespace IxmeZo.MediaMgr
 		string Notice(string type, AssetRecord a, string inner)
 		{
 			return String.Format("<Notice EventType=\"{0}\" MovieName=\"{1}\" GroupName=\"{2}\" DatasetName=\"{3}\">{4}</Notice>",
-				type, Esc(a.Name), Esc(a.Bin), Esc(m_store.VolumeFolder(a.Volume)), inner);
+				type, Esc(a.Name), Esc(a.Bin), Esc(a.Volume), inner);
 		}
 
 		static string Esc(string s)

@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using IxmeZo.MediaMgr.Model;
 using IxmeZo.Mseries.TransferQueue;
+using Interop.IndexFileGenerator;
 
 namespace IxmeZo.MediaMgr
 {
@@ -148,15 +149,15 @@ namespace IxmeZo.MediaMgr
 			try
 			{
 				if (IsLocal(host))
-					File.Copy(path, media);
+					File.Copy(IndexFile.Native(path), media);
 				else
 					using (WebClient wc = new WebClient())
 						wc.DownloadFile("http://" + host + "/" + path.TrimStart('/'), media);
 				string idx = Path.Combine(folder, fileName.Replace('.', '_') + ".idx");
 				string aspect, segXml;
 				int rate, size;
-				new Interop.IndexFileGenerator.IndexFileGenObjClass().CreateMpegVideoIndexFile(idx, media, "", 0, -1, 0, out aspect, out rate, out size, out segXml);
-				Interop.IndexFileGenerator.IndexFile header = Interop.IndexFileGenerator.IndexFile.ReadHeader(idx);
+				new IndexFileGenObjClass().CreateMpegVideoIndexFile(idx, media, "", 0, -1, 0, out aspect, out rate, out size, out segXml);
+				IndexFile header = IndexFile.ReadHeader(idx);
 				int frames = header.Frames;
 				string xml = String.Format("<XML xmlns=\"PdrDB__1.0\"><Header Version=\"1.0\" /><Data><Movie MovieName=\"{0}\" MarkIn=\"0\" MarkOut=\"{1}\" VideoFormat=\"{2}\"><Attributes />"
 					+ "<Track TrackType=\"PdrMpegStdDefVideoTrack\" TrackNumber=\"1\" TrackLength=\"{1}\"><Segment Duration=\"{1}\" StartPosition=\"0\" NumExtensions=\"0\">"
@@ -185,7 +186,7 @@ namespace IxmeZo.MediaMgr
 			List<string> media = m_store.MediaFiles(a);
 			if (media.Count == 0)
 				throw new FileNotFoundException("Clip has no media: " + asset);
-			using (FileStream output = File.Create(path))
+			using (FileStream output = File.Create(IndexFile.Native(path)))
 			{
 				foreach (string f in media)
 					using (FileStream input = File.OpenRead(f))

@@ -23,9 +23,15 @@ namespace Interop.IndexFileGenerator
 		public List<long> Offsets = new List<long>();
 		public List<int> Sizes = new List<int>();
 
+		/// <summary>A path the callers join with backslashes, in this platform's form.</summary>
+		public static string Native(string path)
+		{
+			return path.Replace('\\', Path.DirectorySeparatorChar);
+		}
+
 		public void Write(string path)
 		{
-			using (BinaryWriter w = new BinaryWriter(File.Create(path)))
+			using (BinaryWriter w = new BinaryWriter(File.Create(Native(path))))
 			{
 				uint[] head = { MediaType, 0, 0, (uint)(Frames * 2), (uint)Math.Max(0, Offsets.Count - 1), FrameRate, LinesPerFrame, 2, 0, 0, (uint)BitRate, 1, HeaderSize };
 				foreach (uint v in head)
@@ -41,7 +47,7 @@ namespace Interop.IndexFileGenerator
 
 		public static IndexFile ReadHeader(string path)
 		{
-			using (BinaryReader r = new BinaryReader(File.OpenRead(path)))
+			using (BinaryReader r = new BinaryReader(File.OpenRead(Native(path))))
 			{
 				IndexFile f = new IndexFile();
 				f.MediaType = r.ReadUInt32();
@@ -97,7 +103,7 @@ namespace Interop.IndexFileGenerator
 		/// <summary>Writes an index of frames of equal size over the whole file.</summary>
 		static IndexFile Even(string src, uint type, uint rate, uint lines, int frames)
 		{
-			long length = new FileInfo(src).Length;
+			long length = new FileInfo(IndexFile.Native(src)).Length;
 			IndexFile idx = new IndexFile { MediaType = type, FrameRate = rate, LinesPerFrame = lines, Frames = frames };
 			int size = frames > 0 ? (int)(length / frames) : 0;
 			for (int i = 0; i < frames; i++)
@@ -129,13 +135,13 @@ namespace Interop.IndexFileGenerator
 		public void GenerateDvVideoIndexFile(string idxFile, string src, string videoFormat, int markIn, int markOut, out string aspectRatio, out int dvType, out int sampleRate)
 		{
 			byte[] head = new byte[80];
-			using (FileStream fs = File.OpenRead(src))
+			using (FileStream fs = File.OpenRead(IndexFile.Native(src)))
 				fs.Read(head, 0, head.Length);
 			uint rate = (head[3] & 0x80) != 0 ? 1u : RateOf(videoFormat);
 			string f = (videoFormat ?? "").ToUpper();
 			int factor = LinesOf(videoFormat, rate) > 625 ? 4 : f.Contains("50") && !f.Contains("_50") ? 2 : 1;
 			int frameSize = (rate == 1 ? 144000 : 120000) * factor;
-			long length = new FileInfo(src).Length;
+			long length = new FileInfo(IndexFile.Native(src)).Length;
 			IndexFile idx = Even(src, IndexFile.Video, rate, LinesOf(videoFormat, rate), (int)(length / frameSize));
 			idx.Write(idxFile);
 			aspectRatio = "4:3";
@@ -165,7 +171,7 @@ namespace Interop.IndexFileGenerator
 		/// code; the sequence header gives the size, aspect ratio and frame rate.</summary>
 		public void CreateMpegVideoIndexFile(string idxFile, string src, string videoFormat, int markIn, int markOut, int isD10, out string aspectRatio, out int sampleRate, out int sampleSize, out string segmentXml)
 		{
-			byte[] data = File.ReadAllBytes(src);
+			byte[] data = File.ReadAllBytes(IndexFile.Native(src));
 			IndexFile idx = new IndexFile { MediaType = IndexFile.Video, FrameRate = RateOf(videoFormat), LinesPerFrame = LinesOf(videoFormat, RateOf(videoFormat)) };
 			aspectRatio = "4:3";
 			int height = 0;
