@@ -39,7 +39,7 @@ namespace K2Tools.Tests
 
         public void Dispose()
         {
-            if (dataStore != null) { dataStore.Kill(); dataStore.WaitForExit(); }
+            if (dataStore != null && !dataStore.HasExited) { dataStore.Kill(); dataStore.WaitForExit(); }
         }
 
         [Fact]
