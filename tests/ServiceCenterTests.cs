@@ -36,7 +36,8 @@ namespace K2Tools.Tests
         }
 
         // Runs act while a timer answers each modal dialog: message boxes get reply(text) and
-        // their texts are returned; other forms are filled and answered by fill.
+        // their texts are returned; other forms are filled and answered by fill. Forms of other
+        // threads (other tests) are left alone.
         static List<string> Answering(Action act, Func<string, DialogResult> reply, Func<Form, DialogResult> fill = null)
         {
             List<string> messages = new List<string>();
@@ -46,7 +47,7 @@ namespace K2Tools.Tests
             {
                 foreach (Form f in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<Form>(Application.OpenForms)))
                 {
-                    if (!f.Modal || !f.Visible || !seen.Add(f))
+                    if (f.InvokeRequired || !f.Modal || !f.Visible || !seen.Add(f))
                         continue;
                     FieldInfo text = f.GetType().GetField("msgbox_text", Any);
                     if (text != null)
