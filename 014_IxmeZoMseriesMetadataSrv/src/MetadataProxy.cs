@@ -1156,8 +1156,8 @@ namespace IxmeZo.Mseries.MetadataSrv
           volume = path.Substring(0, separatorPos + 1);
       }
       int conCnt = 0;
-      // There are only two slots, so this lookup relies on a volume, or the empty path, being
-      // served by at most two connections.
+      // There are only two slots: a volume is served by at most two connections, and the empty path
+      // takes the first two (the server pair that Connect makes first).
       MetadataConnection[] volMatch = new MetadataConnection[2];
 
       // The lock covers only the scan. The waits below run without it, so Disconnect and other
@@ -1166,7 +1166,7 @@ namespace IxmeZo.Mseries.MetadataSrv
       {
         foreach (MetadataConnection mdcon in _connectionList)
         {
-          if (volume == string.Empty || mdcon.IsAssignedVolume(volume) == true)
+          if ((volume == string.Empty || mdcon.IsAssignedVolume(volume) == true) && conCnt < volMatch.Length)
             volMatch[conCnt++] = mdcon;
         }
       }
@@ -1636,8 +1636,7 @@ namespace IxmeZo.Mseries.MetadataSrv
 
         MetadataConnection backup;
         MetadataConnection primary;
-        // With "" every connection matches. This works only while there are at most two
-        // connections in total, because of the two-slot lookup.
+        // With "" the first two connections match.
         GetPrimaryConnection("", out primary, out backup);
         ClientUpdateDelegate del = new ClientUpdateDelegate(primary.ClientUpdate);
         IAsyncResult delResult = del.BeginInvoke(notice, out mssError, null, del);
@@ -2012,6 +2011,32 @@ namespace IxmeZo.Mseries.MetadataSrv
         retVal = GetChanges(ref iterCount, ref index, maxCount, all);
       }
       return retVal;
+    }
+
+    /// <summary>
+    /// A snapshot of the volume's clips from its primary server, with the change position to pass
+    /// to GetChanges.
+    /// </summary>
+    public void Copy(string volume, UInt32 flags, out object snapshot, out UInt32 iterCount, out int index)
+    {
+      Exception mssError;
+
+      MetadataConnection backup;
+      MetadataConnection primary;
+      GetPrimaryConnection(volume, out primary, out backup);
+      CopyDelegate del = new CopyDelegate(primary.Copy);
+      IAsyncResult delResult = del.BeginInvoke(volume, flags, out snapshot, out iterCount, out index, out mssError, null, del);
+      if (WaitForDelegate(primary, backup, delResult, LongTimeout) == true)
+      {
+        del.EndInvoke(out snapshot, out iterCount, out index, out mssError, delResult);
+        if (ProcessDelegateReturn(primary, backup, delResult, mssError) == false)
+          Copy(volume, flags, out snapshot, out iterCount, out index);
+      }
+      else
+      {
+        AbandonDelegate(delResult);
+        Copy(volume, flags, out snapshot, out iterCount, out index);
+      }
     }
 
     public object GetExtensionProperty(string volume, string extensionId, string propertyQuery, out bool valid)

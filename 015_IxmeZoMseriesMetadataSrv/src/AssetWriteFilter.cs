@@ -82,6 +82,8 @@ namespace IxmeZo.Mseries.MetadataSrv
 
         static AssetWriteFilter()
         {
+            _pendingRefFileThread.IsBackground = true;
+            _pendingProxyDeletionThread.IsBackground = true;
             _pendingRefFileThread.Start();
             _pendingProxyDeletionThread.Start();
         }
@@ -1020,7 +1022,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                             XmlElement update = notification.CreateElement("ns:Notice");
                             update.SetAttribute("ClientId", "MetadataSrv");
                             update.SetAttribute("DatasetName", notice.GetAttribute("DatasetName"));
-                            update.SetAttribute("sql", string.Format("update Movie set construction='DoneConstruction' where id='{0}'", notice.GetAttribute("MovieId").Replace("'", "''")));
+                            update.SetAttribute("sql", string.Format("update Movie set construction='DoneConstruction' where id='{0}'", notice.GetAttribute("AssetId").Replace("'", "''")));
                             notification.AppendChild(update);
                             string xmlNotice = notification.OuterXml;    
                             DBCoreAccess.PostUpdate(xmlNotice);

@@ -375,7 +375,7 @@ namespace IxmeZo.Mseries.MetadataSrv
 			LogAccess.Trace("Ethernet switch IP: {0}", fomCfg.m_ipSwitchAddr);
 			// A null result means the key or value is absent; the default delay is then written
 			// back to the registry. The cast below expects a DWORD value.
-			object value = Registry.GetValue(keyPath, FOMConstants.POWERDOWN_DELAY_LABEL, 0);
+			object value = Registry.GetValue(keyPath, FOMConstants.POWERDOWN_DELAY_LABEL, null);
 			if(value == null)
 			{
 				fomCfg.m_powerDownDelay = FOMConstants.POWERDOWN_DELAY;

@@ -138,7 +138,7 @@ namespace IxmeZo.Mseries.MetadataSrv
 
 				ComResult cc = serialPortMonitor.Write(dataBuffer, 1);
 	            
-				if(cc == ComResult.COM_NOT_SUCCESS)
+				if(cc == ComResult.COM_FAILED)
 				{
 					LogAccess.Trace("Write of Heartbeat failed on COM1");
 					return;

@@ -10,13 +10,5 @@ namespace IxmeZo.Mseries.MetadataSrv
         COM_ABORTED
     }
 
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public struct HeartBeatStruct
-    {
-        public int       hmon_version;
-        public int       hmon_heartbeat;
-        public int       hmon_active;
-        public int       hmon_mbz_reserved;
-    }
 
 }

@@ -355,7 +355,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             FileSystemRights retFrs = (FileSystemRights)0;
             switch (permission)
             {
-                case Permissions.DACLControl:
+                case Permissions.ChangePermissions:
                     retFrs = _ChangePermissions;
                     break;
                 case Permissions.Explore:

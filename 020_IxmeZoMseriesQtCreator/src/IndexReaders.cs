@@ -13,14 +13,15 @@ namespace IxmeZo.Mseries.QtCreator
     }
 
     /// <summary>
-    /// Video index file: the header, then from RecordOffset one 16 byte record per frame
-    /// (LastRecord - FirstRecord of them), little-endian: frame offset (8 bytes), frame size (4),
-    /// picture type (4). Constant bit rate media (DV, AVC-Intra) needs no records.
+    /// Video index file: the header, then from RecordOffset one 16 byte record per frame, records
+    /// FirstRecord to LastRecord as far as the file holds them, little-endian: frame offset (8 bytes),
+    /// frame size (4), picture type (4). Constant bit rate media (DV, AVC-Intra) needs no records.
     /// </summary>
     public class VideoIndexReader : IndexReader
     {
         private const uint RECORD_SIZE = 16;
 
+        private uint recordCount;
         private bool isCBG;
         private uint firstFrameSize;
 
@@ -40,7 +41,8 @@ namespace IxmeZo.Mseries.QtCreator
         public VideoIndexReader(string fileName)
             : base(fileName)
         {
-            uint records = LastRecord - FirstRecord;
+            long inFile = Math.Max(0, (fh.Length - RecordOffset) / RECORD_SIZE);
+            uint records = recordCount = (uint)Math.Min(LastRecord - FirstRecord + 1L, inFile);
             index = 0;
             if (records == 0)
             {
@@ -59,7 +61,7 @@ namespace IxmeZo.Mseries.QtCreator
         public VideoIndexInfo GetNext()
         {
             VideoIndexInfo info = new VideoIndexInfo();
-            if (index >= LastRecord - FirstRecord || fh == null)
+            if (index >= recordCount || fh == null)
             {
                 return info;
             }

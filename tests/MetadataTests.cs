@@ -1,0 +1,285 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Runtime.Remoting;
+using System.Text;
+using System.Threading;
+using IxmeZo.Mseries.MetadataSrv;
+using Xunit;
+
+namespace K2Tools.Tests
+{
+    // A MetadataSrv.exe process on 127.0.0.1:50000 (or another loopback address) with its own
+    // registry (MONO_REGISTRY_PATH) and a volume folder "<temp>/V:".
+    public class MetadataServer : MetadataServerProcess
+    {
+        public MetadataServer() : base("127.0.0.1", 1) { }
+    }
+
+    public class MetadataServerProcess : IDisposable
+    {
+        public static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "mds" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        public readonly string Volume;
+        public readonly string Address;
+        Process process;
+
+        public MetadataServerProcess(string address, int referenceFileType)
+        {
+            Address = address;
+            Volume = Path.Combine(Root, "V:");
+            Directory.CreateDirectory(Volume);
+            Registry(@"software\ixmezo group\man\vfs", "0", "string", Volume);
+            Registry(@"software\ixmezo group\man", "ReferenceFileType", "int", referenceFileType.ToString());
+            File.Copy(Path.Combine(Bin, "MetadataSrv.exe"), Path.Combine(Root, "MetadataSrv.exe"));
+            File.WriteAllText(Path.Combine(Root, "MetadataSrv.exe.config"),
+                File.ReadAllText(Path.Combine(Bin, "MetadataSrv.exe.config")).Replace("127.0.0.1", address));
+            WaitForPort(false);
+            ProcessStartInfo start = new ProcessStartInfo("mono", "MetadataSrv.exe")
+            {
+                WorkingDirectory = Root, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["MONO_PATH"] = Bin;
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
+            process = Process.Start(start);
+            process.OutputDataReceived += (s, e) => { lock (Log) Log.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            WaitForPort(true);
+        }
+
+        public readonly StringBuilder Log = new StringBuilder();
+
+        // A value in this server's registry (the files of Mono's registry)
+        public void Registry(string key, string name, string type, string value)
+        {
+            string dir = Path.Combine(Root, "registry", "LocalMachine", key.Replace('\\', '/'));
+            Directory.CreateDirectory(dir);
+            string file = Path.Combine(dir, "values.xml");
+            string values = File.Exists(file) ? File.ReadAllText(file).Replace("</values>", "") : "<values>\n";
+            File.WriteAllText(file, values + string.Format("<value name=\"{0}\" type=\"{1}\">{2}</value>\n</values>", name, type, System.Security.SecurityElement.Escape(value)));
+        }
+
+        void WaitForPort(bool listening)
+        {
+            for (int i = 0; i < 150; i++)
+            {
+                bool open;
+                try { using (new TcpClient(Address, 50000)) open = true; }
+                catch (SocketException) { open = false; }
+                if (open == listening) return;
+                Thread.Sleep(200);
+            }
+            throw new InvalidOperationException("port 50000 on " + Address + (listening ? " never opened" : " stays busy"));
+        }
+
+        public void Dispose()
+        {
+            process.StandardInput.WriteLine();                        // "Press any key to close"
+            if (!process.WaitForExit(15000))
+                process.Kill();
+        }
+    }
+
+    // 013/014/015 metadata server through 014's MetadataProxy
+    public class MetadataTests : IClassFixture<MetadataServer>
+    {
+        readonly MetadataServer server;
+        readonly string bin;
+
+        public MetadataTests(MetadataServer server)
+        {
+            this.server = server;
+            bin = server.Volume + "\\b" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        }
+
+        static T Connected<T>(string address, string volume, Func<MetadataProxy, string, T> use)
+        {
+            MetadataProxy proxy = new MetadataProxy();
+            proxy.ConnectEx(address, null, new string[] { volume }, false);
+            try
+            {
+                return use(proxy, proxy.RegisterClientEx("tests", "", "", "", false));
+            }
+            finally
+            {
+                proxy.Disconnect();
+            }
+        }
+
+        static string Clip(string id, string name = "clip")
+        {
+            return "<Asset AssetId='" + id + "' Name='" + name + "'><Attributes Construction='DoneConstruction' Locked='false'/></Asset>";
+        }
+
+        [Fact]
+        public void ConnectFromTheRegistryRunsTheExampleClient()
+        {
+            server.Registry(@"software\ixmezo group\man", "FSM1", "string", "localhost");
+            ProcessStartInfo start = new ProcessStartInfo("mono", "Examples.exe MetadataProxy")
+            {
+                WorkingDirectory = MetadataServerProcess.Bin, UseShellExecute = false, RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(server.Root, "registry");
+            Process example = Process.Start(start);
+            string output = example.StandardOutput.ReadToEnd();
+            Assert.True(example.WaitForExit(60000));
+            Assert.Contains("connected to the registry's servers, volume " + server.Volume, output);
+            Assert.Contains("clip name now: edited", output);
+            Assert.Contains("clip exists after delete: False", output);
+            Assert.Equal(0, example.ExitCode);
+        }
+
+        [Fact]
+        public void RegisteredClientConnectsAndTheAdminAnswers()
+        {
+            string client = Connected("localhost", server.Volume, (proxy, id) =>
+            {
+                Assert.True(proxy.IsServerConnected(server.Volume));
+                Assert.Equal(new[] { server.Volume }, (string[])proxy.GetVolumes());
+                Assert.False(proxy.AssetExists(id, server.Volume + "\\nothing"));
+                return id;
+            });
+            Assert.NotEmpty(client);
+            IMetadataSrvAdmin admin = (IMetadataSrvAdmin)Activator.GetObject(typeof(IMetadataSrvAdmin), "tcp://localhost:50000/IMetadataSrvAdmin");
+            Assert.True(admin.IsOnline);
+            Assert.True(admin.IsPrimary);                                // no file-system heartbeat: the only server
+            Assert.False(admin.IsFailoverRunning);
+        }
+
+        [Fact]
+        public void AssetsAreCreatedEditedFlushedListedAndDeleted()
+        {
+            string id = Guid.NewGuid().ToString(), clip = bin + "\\clip";
+            Connected("localhost", server.Volume, (proxy, client) =>
+            {
+                proxy.CreateBin(client, bin);
+                proxy.CreateAsset(client, clip, Clip(id));
+                proxy.CloseAsset(client, server.Volume, id);
+                Assert.True(proxy.AssetExists(client, clip));
+                bool readWrite, valid;
+                proxy.OpenAsset(client, clip, proxy.OpenReadWrite, out readWrite);
+                Assert.True(readWrite);
+                proxy.ModifyAsset(client, server.Volume, id, clip, 0, Clip(id, "whole"), null);
+                proxy.ModifyAsset(client, server.Volume, id, clip, 0, "<Modify><Attrib xpath='Asset/@Name' value='edited'/></Modify>", null);
+                string file = Path.Combine(bin.Replace('\\', '/') + "/clip.cmf", "clip.xml");
+                for (int i = 0; i < 40 && !File.ReadAllText(file).Contains("edited"); i++)
+                    Thread.Sleep(250);                                   // flushed after 5 s
+                Assert.Contains("Name=\"edited\"", File.ReadAllText(file));
+
+                proxy.WriteThumbnail(client, server.Volume, id, new byte[] { 1, 2, 3 });
+                proxy.WriteAttachment(client, server.Volume, id, "note", "text");
+                Assert.Equal("text", proxy.ReadAttachment(client, server.Volume, id, "note", out valid));
+                Assert.Equal(new byte[] { 1, 2, 3 }, (byte[])proxy.ReadThumbnail(client, server.Volume, id, clip, out valid));
+                proxy.CloseAsset(client, server.Volume, id);
+
+                int count;
+                ushort result = proxy.EnumerateAssets(client, bin, out count);
+                Assert.Equal(new[] { "clip" }, (string[])proxy.GetResultProperty(result, "Name", 0, count, out count));
+                result = proxy.SelectAssets(client, server.Volume, "Name LIKE 'cl%' AND AssetId = '" + id + "'", out count);
+                Assert.Equal(new[] { id }, (string[])proxy.GetResultProperty(result, "Id", 0, count, out count));
+                proxy.DeleteAsset(client, clip);
+                Assert.False(proxy.AssetExists(client, clip));
+                return 0;
+            });
+        }
+
+        [Fact]
+        public void BinsAreCreatedListedRenamedAndDeleted()
+        {
+            Connected("localhost", server.Volume, (proxy, client) =>
+            {
+                proxy.CreateBin(client, bin);
+                proxy.CreateBin(client, bin + "\\sub");
+                int count;
+                ushort result = proxy.EnumerateBins(client, bin, out count);
+                Assert.Equal(new[] { "sub" }, (string[])proxy.GetResultProperty(result, "Name", 0, count, out count));
+                proxy.RenameBin(client, bin + "\\sub", "renamed");
+                Assert.True(proxy.BinExists(client, bin + "\\renamed"));
+                Assert.False(proxy.BinExists(client, bin + "\\sub"));
+                proxy.DeleteBin(client, bin);
+                Assert.False(proxy.BinExists(client, bin));
+                return 0;
+            });
+        }
+
+        [Fact]
+        public void UnregisteredClientAndBadQueryFailAsComErrors()
+        {
+            Connected("localhost", server.Volume, (proxy, client) =>
+            {
+                Assert.Throws<System.Runtime.InteropServices.COMException>(() => proxy.CreateBin("no-such-client", bin));
+                int count;
+                Assert.Throws<System.Runtime.InteropServices.COMException>(() => proxy.SelectAssets(client, server.Volume, "Name ~ 'x'", out count));
+                return 0;
+            });
+        }
+
+        // The clip of 020's tests, with its index files, as an asset of the server
+        static void ReferenceClip(MetadataProxy proxy, string client, string volume, string clip)
+        {
+            string id = Guid.NewGuid().ToString();
+            proxy.CreateAsset(client, clip, Clip(id));
+            string folder = clip.Replace('\\', '/') + ".cmf";
+            foreach (string idx in new[] { "video_dv.idx", "audio1_pcm.idx" })
+            {
+                MemoryStream m = new MemoryStream();
+                BinaryWriter w = new BinaryWriter(m);
+                foreach (uint v in new uint[] { idx.StartsWith("audio") ? 2u : 1u, 0, 0, 120, 0, 0, 0, 2, 0, 0, 25000000, 1, 512 })
+                    w.Write(v);
+                m.SetLength(512);
+                File.WriteAllBytes(Path.Combine(folder, idx), m.ToArray());
+            }
+            proxy.ModifyAsset(client, volume, id, clip, 0, string.Format(@"<Asset xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' AssetId='{0}' MarkIn='0' MarkOut='120'>
+  <Attributes Construction='DoneConstruction' Locked='false'/>
+  <Track xsi:type='VideoTrack'><Segment xsi:type='VideoSegment' MediaIn='0' MediaOut='120'>
+    <HiResFormat VideoType='Format525' VideoCompressionType='DVCPRO25'><MediaFile FileName='video.dv'/></HiResFormat></Segment></Track>
+  <Track xsi:type='AudioTrack'><Segment xsi:type='AudioSegment' MediaIn='0' MediaOut='120'>
+    <HiResFormat AudioType='Pcm16'><MediaFile FileName='audio1.pcm'/></HiResFormat></Segment></Track></Asset>", id), null);
+            proxy.CloseAsset(client, volume, id);
+        }
+
+        static byte[] WaitForFile(string path)
+        {
+            for (int i = 0; i < 60 && !File.Exists(path); i++)
+                Thread.Sleep(250);
+            Thread.Sleep(500);
+            return File.ReadAllBytes(path);
+        }
+
+        [Fact]
+        public void ClosedClipGetsItsReferenceMovie()
+        {
+            string clip = bin + "\\clip";
+            Connected("localhost", server.Volume, (proxy, client) =>
+            {
+                proxy.CreateBin(client, bin);
+                ReferenceClip(proxy, client, server.Volume, clip);
+                return 0;
+            });
+            byte[] mov = WaitForFile(bin.Replace('\\', '/') + "/clip.cmf/clip.mov");
+            Assert.Equal("moov", Encoding.ASCII.GetString(mov, (int)(mov[3] + 4), 4));   // after ftyp
+        }
+
+        [Fact]
+        public void ReferenceFileType2WritesTheMxfReference()
+        {
+            using (MetadataServerProcess mxf = new MetadataServerProcess("127.0.0.2", 2))
+            {
+                string clip = mxf.Volume + "\\clip";
+                Connected("127.0.0.2", mxf.Volume, (proxy, client) =>
+                {
+                    ReferenceClip(proxy, client, mxf.Volume, clip);
+                    return 0;
+                });
+                byte[] file = WaitForFile(clip.Replace('\\', '/') + ".cmf/clip.mxf");
+                Assert.Equal(new byte[] { 0x06, 0x0e, 0x2b, 0x34 }, file.Take(4));
+                Assert.Contains("video.dv", Encoding.BigEndianUnicode.GetString(file.Skip(1).ToArray()) + Encoding.BigEndianUnicode.GetString(file));
+            }
+        }
+    }
+}
