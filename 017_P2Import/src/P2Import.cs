@@ -385,6 +385,11 @@ namespace P2Import
 
                 foreach (string cFile in filesList)
                 {
+                    // Each XML is imported in its own try, so a bad file is renamed .failed alone and
+                    // the pass goes on with the next one.
+                    toBeDeleted.Clear();
+                    try
+                    {
                     string videoFormat = string.Empty;
                     int duration = 0;
                     string clipName = string.Empty;
@@ -468,9 +473,8 @@ namespace P2Import
                     }
 
                     // A missing ClipName, Duration, VideoFormat, Codec, FrameRate or
-                    // StartByteOffset node throws a NullReferenceException. That goes to the outer
-                    // catch and ends this whole poll pass, and the XML is left in place to be
-                    // retried.
+                    // StartByteOffset node throws a NullReferenceException. The catch below renames
+                    // the XML .failed and the pass goes on.
                     clipName = clipContent.SelectSingleNode("./ns:ClipName", xmlnsManager).InnerText;
 
                     try
@@ -893,10 +897,9 @@ namespace P2Import
                         // renamed, so they are not picked up again.
                         File.Delete(cFile);
                     }
-                }
-            }
-            catch (Exception ex)
-            {
+                    }
+                    catch (Exception ex)
+                    {
                 String exceptionMsg = String.Format("Import failed: {0}", ex.Message);
                 LogMessage(EntryPtMsgType.Err_Error, exceptionMsg);
 
@@ -913,8 +916,7 @@ namespace P2Import
                     catch { }
                 }
 
-                // This list grows across every clip in the pass. An exception here can also delete
-                // files belonging to clips processed earlier in the same pass.
+                // The list holds only this clip's files; it is cleared before each XML.
                 foreach (string s in toBeDeleted)
                 {
                     if (File.Exists(s))
@@ -922,6 +924,18 @@ namespace P2Import
                         File.Delete(s);
                     }
                 }
+                simpleEditor = null;
+                if (File.Exists(cFile))
+                {
+                    LogMessage(EntryPtMsgType.Err_Info, string.Format("XML File {0} is not imported. Rename it to {0}.failed", cFile));
+                    File.Move(cFile, cFile + ".failed");
+                }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogMessage(EntryPtMsgType.Err_Error, String.Format("Import failed: {0}", ex.Message));
             }
         }
 

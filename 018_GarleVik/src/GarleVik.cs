@@ -401,7 +401,7 @@ namespace GarleVik
 
                 // An existing program of the same name stops the import before anything is moved
                 // into the temp bin.
-                String destinationLocation = String.Format("edl/cmf//local/{0}/{1}", m_destBin, movieName);
+                String destinationLocation = String.Format("edl/cmf//local/{0}/{1}", m_destBin.Replace('\\', '/'), movieName);
 
                 if (m_iMediaMgr.AssetExists(destinationLocation))
                 {
@@ -604,7 +604,7 @@ namespace GarleVik
 
                 string str = xmlDoc.OuterXml;
 
-                String destinationLocation = String.Format("edl/cmf//local/{0}/{1}", m_destBin, movieName);
+                String destinationLocation = String.Format("edl/cmf//local/{0}/{1}", m_destBin.Replace('\\', '/'), movieName);
                 m_iMediaMgr.CreateAssetFromXml(destinationLocation, str);
 
                 object[] result = (object[])m_iMediaMgr.GetProperty(destinationLocation,
@@ -690,9 +690,8 @@ namespace GarleVik
         {
             try
             {
-                // The path starts with "//", so it searches the whole document and not just this
-                // movie's children.
-                XmlNodeList nList = xmlNode.SelectNodes("//ns:XML/ns:Track", nsMgr);
+                // The movie's tracks, which are built under XML/Data/Movie.
+                XmlNodeList nList = xmlNode.SelectNodes("//ns:XML/ns:Data/ns:Movie/ns:Track", nsMgr);
 
                 for(int i=0;i<nList.Count;i++)
                 {
@@ -715,7 +714,7 @@ namespace GarleVik
             try
             {
                 // this is the path to the newly create file, which we will search for in DB
-                String movieSrcName = String.Format("edl/cmf//local/{0}_Temp/{1}", m_destBin, clipName);
+                String movieSrcName = String.Format("edl/cmf//local/{0}_Temp/{1}", m_destBin.Replace('\\', '/'), clipName);
                 ISimpleEditor simpleEditor = m_iMediaMgr.CreateEditor(movieSrcName);
                 string oldMovieXml = string.Empty;
                 simpleEditor.GetXml(String.Empty, ref oldMovieXml);
@@ -1083,7 +1082,7 @@ namespace GarleVik
                         String clipName = (String)elementClips[index];
                         if (clipName.Length > 0 && !clipName.Equals("BLACK"))
                         {
-                            m_iMediaMgr.DeleteAsset(String.Format("edl/cmf//local/{0}_Temp/{1}", m_destBin, clipName));
+                            m_iMediaMgr.DeleteAsset(String.Format("edl/cmf//local/{0}_Temp/{1}", m_destBin.Replace('\\', '/'), clipName));
                             LogMessage(EntryPtMsgType.MsgInformational, string.Format("Clip {0} has been deleted successfully", clipName));
                         }
                     }
@@ -1116,7 +1115,7 @@ namespace GarleVik
                     if (element.StartsWith(" file"))
                     {
                         // The section text starts with " file", so the number runs from index 5 to
-                        // the next space. For " file 3 = a.mpg", entryPointID is 3 and media is
+                        // the next space. For " file3 = a.mpg", entryPointID is 3 and media is
                         // "a.mpg", taken from two characters after '=' up to the first CRLF.
                         int entryPointID = Convert.ToInt32(element.Substring(5, element.IndexOf(' ', 5) - 5));
                         String media = element.Substring(element.IndexOf('=') + 2, element.IndexOf("\r\n") - element.IndexOf('=') - 2);
@@ -1153,7 +1152,7 @@ namespace GarleVik
                 }
 
                 // Moving EDL file to the new folder
-                int idx = fileName.LastIndexOf('\\');
+                int idx = fileName.LastIndexOf(Path.DirectorySeparatorChar);
                 String fileDst = strFolder + "\\" + fileName.Substring(idx + 1, fileName.Length - idx - 1);
                 try
                 {
@@ -1181,9 +1180,9 @@ namespace GarleVik
         /// </summary>
         private static bool IsInsideFolder(String folder, String path)
         {
-            String baseFull = Path.GetFullPath(String.IsNullOrEmpty(folder) ? "." : folder)
+            String baseFull = Path.GetFullPath(String.IsNullOrEmpty(folder) ? "." : folder.Replace('\\', Path.DirectorySeparatorChar))
                 .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            String full = Path.GetFullPath(path);
+            String full = Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar));
             return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
         }
 
@@ -1468,8 +1467,7 @@ namespace GarleVik
             foreach (string fileInFolderName in filesInFolder)
             {
                 FileInfo fileInFolder = new FileInfo(fileInFolderName);
-                // This compares against "edl" with no dot. FileInfo.Extension includes the dot.
-                if (fileInFolder.Extension != "edl") continue;
+                if (fileInFolder.Extension != ".edl") continue;
 
                 if (fileInFolder.CreationTime > this.m_lastCreateTime)
                 {

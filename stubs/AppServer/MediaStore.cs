@@ -258,26 +258,34 @@ namespace IxmeZo.MediaMgr
 			foreach (XmlElement e in doc.GetElementsByTagName("MediaFile")) nodes.Add(e);
 			foreach (XmlElement e in nodes)
 			{
-				string name = e.GetAttribute("FileName").Replace('\\', '/');
-				if (name.Length == 0)
-					continue;
-				string folder = ClipFolder(a);
-				string master = e.GetAttribute("MasterId");
-				if (master.Length == 0 && name.Contains("/"))
-				{
-					master = name.Substring(0, name.LastIndexOf('/'));
-					if (FindById(master) == null)
-						master = "";
-				}
-				if (master.Length > 0)
-				{
-					AssetRecord src = FindById(master);
-					if (src != null)
-						folder = ClipFolder(src);
-				}
-				files.Add(Path.Combine(folder, name.Substring(name.LastIndexOf('/') + 1)));
+				string file = MediaFile(a, e.GetAttribute("FileName"), e.GetAttribute("MasterId"));
+				if (file != null)
+					files.Add(file);
 			}
 			return files;
+		}
+
+		/// <summary>The full path of a media file a clip names: in its own folder, or in the folder of
+		/// the clip whose id is the master id or prefixes the name ("id/file").</summary>
+		public string MediaFile(AssetRecord a, string fileName, string master = "")
+		{
+			string name = fileName.Replace('\\', '/');
+			if (name.Length == 0)
+				return null;
+			string folder = ClipFolder(a);
+			if (master.Length == 0 && name.Contains("/"))
+			{
+				master = name.Substring(0, name.LastIndexOf('/'));
+				if (FindById(master) == null)
+					master = "";
+			}
+			if (master.Length > 0)
+			{
+				AssetRecord src = FindById(master);
+				if (src != null)
+					folder = ClipFolder(src);
+			}
+			return Path.Combine(folder, name.Substring(name.LastIndexOf('/') + 1));
 		}
 	}
 }

@@ -51,11 +51,21 @@ namespace IxmeZo.MediaMgr
 			m_store.WriteClip(m_asset, xml);
 		}
 
+		/// <summary>The clip XML, with its media and index file names as full paths.</summary>
 		public void GetXml(string query, ref string xml)
 		{
-			XmlDocument doc = m_store.ReadClip(Asset());
+			AssetRecord a = Asset();
+			XmlDocument doc = m_store.ReadClip(a);
 			if (doc == null)
 				throw new FileNotFoundException("Clip XML missing for " + m_asset);
+			foreach (XmlElement seg in doc.GetElementsByTagName("MediaSegment", Ns))
+			{
+				string file = m_store.MediaFile(a, seg.GetAttribute("FileName"));
+				if (file != null && seg.HasAttribute("IndexFileName"))
+					seg.SetAttribute("IndexFileName", Path.Combine(Path.GetDirectoryName(file), Path.GetFileName(seg.GetAttribute("IndexFileName").Replace('\\', '/'))));
+				if (file != null)
+					seg.SetAttribute("FileName", file);
+			}
 			xml = doc.OuterXml;
 		}
 

@@ -129,7 +129,7 @@ namespace IxmeZo.MediaMgr
 		}
 
 		/// <summary>Copies the source file into a new clip of the destination bin, with its index file
-		/// and a clip XML of one track of the file's kind.</summary>
+		/// and a clip XML of one video track of the whole file; marks and lengths count fields.</summary>
 		void Import(Item item)
 		{
 			string host, kind, path, dhost, dkind, asset;
@@ -143,7 +143,6 @@ namespace IxmeZo.MediaMgr
 			if (!Directory.Exists(m_store.BinFolder(volume, bin)))
 				throw new DirectoryNotFoundException("Bin does not exist: " + volume + "/" + bin);
 			string fileName = Path.GetFileName(path.Replace('\\', '/'));
-			string ext = Path.GetExtension(fileName).TrimStart('.');
 			string media = Path.Combine(folder, fileName);
 			Directory.CreateDirectory(folder);
 			try
@@ -158,12 +157,12 @@ namespace IxmeZo.MediaMgr
 				int rate, size;
 				new IndexFileGenObjClass().CreateMpegVideoIndexFile(idx, media, "", 0, -1, 0, out aspect, out rate, out size, out segXml);
 				IndexFile header = IndexFile.ReadHeader(idx);
-				int frames = header.Frames;
-				string xml = String.Format("<XML xmlns=\"PdrDB__1.0\"><Header Version=\"1.0\" /><Data><Movie MovieName=\"{0}\" MarkIn=\"0\" MarkOut=\"{1}\" VideoFormat=\"{2}\"><Attributes />"
-					+ "<Track TrackType=\"PdrMpegStdDefVideoTrack\" TrackNumber=\"1\" TrackLength=\"{1}\"><Segment Duration=\"{1}\" StartPosition=\"0\" NumExtensions=\"0\">"
-					+ "<MediaSegment FileType=\"FileType{3}\" MediaIn=\"0\" MediaOut=\"{1}\" FileName=\"{4}\" IndexFileName=\"{5}\" SampleRate=\"{6}\" SampleSize=\"{7}\" VideoFormat=\"{2}\"><MpegSegment AspectRatio=\"{8}\">{9}</MpegSegment></MediaSegment>"
+				int fields = header.Frames * 2;
+				string xml = String.Format("<XML xmlns=\"PdrDB__1.0\"><Header Version=\"1.0\" /><Data><Movie MovieName=\"{0}\" MarkIn=\"0\" MarkOut=\"{1}\" VideoFormat=\"{2}\"><Attributes /><TrackCount NumVideo=\"1\" NumAudio=\"0\" />"
+					+ "<Track TrackType=\"PdrMpegStdDefVideoTrack\" TrackNumber=\"1\" TrackLength=\"{1}\" NumSegments=\"1\"><Segment Duration=\"{1}\" StartPosition=\"0\" NumExtensions=\"0\">"
+					+ "<MediaSegment FileType=\"FileTypeMpegVideo\" MediaIn=\"0\" MediaOut=\"{1}\" FileName=\"{3}\" IndexFileName=\"{4}\" SampleRate=\"{5}\" SampleSize=\"{6}\" VideoFormat=\"{2}\"><MpegSegment AspectRatio=\"{7}\">{8}</MpegSegment></MediaSegment>"
 					+ "</Segment></Track></Movie></Data></XML>",
-					Esc(clip), frames, header.VideoFormat, Esc(ext), Esc(fileName), Esc(Path.GetFileName(idx)), rate, size, aspect, segXml);
+					Esc(clip), fields, header.VideoFormat, Esc(fileName), Esc(Path.GetFileName(idx)), rate, size, aspect, segXml);
 				m_store.WriteClip(asset, xml);
 			}
 			catch
