@@ -539,7 +539,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
             m_loadFirmwareThread = null;
 
             m_loadFirmwareStarted = false;
-            m_redundant = (addressCtrl2 == null) || (addressCtrl2 == string.Empty);
+            m_redundant = !string.IsNullOrEmpty(addressCtrl2);
 
             // The designer leaves manualCheckBox unchecked, so manual input starts disabled. This
             // is the same rule as manualCheckBox_CheckedChanged.
@@ -717,8 +717,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 
         protected bool ConnectToController2()
         {
-            // An empty second address ends the wizard here through TaskComplete.
-            if (m_addressCtrl2 == string.Empty)
+            // An empty or missing second address ends the wizard here through TaskComplete.
+            if (string.IsNullOrEmpty(m_addressCtrl2))
             {
                 m_progressStatus = ProgressStatus.Done;
                 TaskComplete();
@@ -1143,9 +1143,15 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
             const Int32 timeoutLoops    = timeoutTotal / timeoutEach;  
              
             Int32 loop = 0;
-            bool pingSuccess = true;
+            bool pingSuccess = false;
+            // Controller 2 is pinged before its session is opened in ConnectToController2.
+            if (m_redundant && m_connection2 == null)
+            {
+                m_connection2 = new ThreadConnectionToMSeries(m_username, m_password, m_addressCtrl2);
+            }
             while (!pingSuccess && loop < timeoutLoops)
             {
+                loop++;
                 Thread.Sleep(timeoutEach);
                 if (m_connection1 == null || (m_redundant && m_connection2 == null))
                 {
@@ -1158,7 +1164,10 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                 }
             }
 
-            if (loop >= timeoutLoops)
+            // Runs on the wait thread: the controls are updated on the UI thread.
+            this.Invoke((MethodInvoker)delegate
+            {
+            if (!pingSuccess)
             {
                 UpdateOutput(Environment.NewLine + "Waiting for reboot timed out. No connection to Controller 1." + Environment.NewLine);
                 rebootStatus.ImageIndex = RED;
@@ -1171,6 +1180,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                 nextButton.Enabled = true;
             }
             m_progressBar.Hide();
+            });
         }
 
         /// <summary>
@@ -1701,12 +1711,12 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                         }
                     }
 
-                    UpdateOutput(Environment.NewLine + "No socket connection to read from." + Environment.NewLine);
+                    this.Invoke(new UpdateOutputDelgate(UpdateOutput), Environment.NewLine + "No socket connection to read from." + Environment.NewLine);
                     break;
                 }
                 else
                 {
-                    UpdateOutput(text);
+                    this.Invoke(new UpdateOutputDelgate(UpdateOutput), text);
                     ProcessNewText(text);
                 }
             }

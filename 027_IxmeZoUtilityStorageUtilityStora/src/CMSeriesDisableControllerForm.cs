@@ -3,7 +3,6 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
     using System;
     using System.Windows.Forms;
 
-    using CommonUtil;
 
     /// <summary>
     ///  Form to disable a controller of an M-Series chassis
@@ -402,7 +401,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 
             this.m_disableControllerStarted = false;
 
-            this.m_redundant = addressCtrl2 == null || addressCtrl2 == string.Empty;
+            this.m_redundant = !string.IsNullOrEmpty(addressCtrl2);
 
             // Matches the input controls to the checkbox's starting state, with the same rule as
             // manualCheckBox_CheckedChanged.
@@ -809,12 +808,12 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                 // and the thread exits.
                 if (this.m_currentConnection.ReadText(ref recvText, 4096) > 0)
                 {
-                    this.UpdateOutput(recvText);
+                    this.Invoke(new UpdateOutputDelgate(this.UpdateOutput), recvText);
                     this.ProcessNewText(recvText);
                 }
                 else
                 {
-                    this.UpdateOutput(Environment.NewLine + "No socket connection to read from." + Environment.NewLine);
+                    this.Invoke(new UpdateOutputDelgate(this.UpdateOutput), Environment.NewLine + "No socket connection to read from." + Environment.NewLine);
                     return;
                 }
             }

@@ -327,7 +327,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
             m_requestLogsThread = null;
             m_getLogsStarted = false;
 
-            m_redundant = (addressCtrl2 == null || addressCtrl2 == string.Empty);
+            m_redundant = !string.IsNullOrEmpty(addressCtrl2);
 
             // Matches the enabled state that manualCheckBox_CheckedChanged would set, since that
             // handler only runs on a change.
@@ -833,11 +833,11 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                 // starts a new one.
                 if (m_currentConnection.ReadText(ref newText, 4096u) <= 0)
                 {
-                    UpdateOutput(Environment.NewLine + "No socket connection to read from." + Environment.NewLine);
+                    Invoke(new UpdateOutputDelgate(UpdateOutput), Environment.NewLine + "No socket connection to read from." + Environment.NewLine);
                     break;
                 }
 
-                UpdateOutput(newText);
+                Invoke(new UpdateOutputDelgate(UpdateOutput), newText);
                 ProcessNewText(newText);
             }
         }

@@ -87,9 +87,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 						onBindingError.Invoke(this, new EventArgs());
 				}
 				catch {}
-				// Errors are written to the "Binding on Controller" row, not the row named after
-				// the controller that AddItem created.
-				m_progressForm.UpdateItem("Binding on Controller", sMsg, progTime, "");
+				m_progressForm.UpdateItem("Binding on " + m_strControllerName, sMsg, progTime, "");
 				return;
 			} 
 			catch (Exception exp)
@@ -100,7 +98,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 						onBindingError.Invoke(this, new EventArgs());
 				}
 				catch {}
-				m_progressForm.UpdateItem("Binding on Controller", "Error: " + exp.Message, progTime, "");
+				m_progressForm.UpdateItem("Binding on " + m_strControllerName, "Error: " + exp.Message, progTime, "");
 				return;
 			}
 			
@@ -140,11 +138,11 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 							//have to do this last
 							if (-2147219452 == ex.ErrorCode)
 							{
-								m_progressForm.UpdateItem("Binding on Controller", "Failed.", progTime, "");
+								m_progressForm.UpdateItem("Binding on " + m_strControllerName, "Failed.", progTime, "");
 							}
 							else
 							{
-								m_progressForm.UpdateItem("Binding on Controller", "Failed to check the binding progress. " + sMsg, progTime, "");
+								m_progressForm.UpdateItem("Binding on " + m_strControllerName, "Failed to check the binding progress. " + sMsg, progTime, "");
 							}
 						}
 						catch {}
@@ -160,7 +158,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 						{
 							if (onBindingError != null)							
 								onBindingError.Invoke(this, new EventArgs());
-							m_progressForm.UpdateItem("Binding on Controller", "Failed to check the binding progress: " + exp.Message, progTime, "");
+							m_progressForm.UpdateItem("Binding on " + m_strControllerName, "Failed to check the binding progress: " + exp.Message, progTime, "");
 						}
 						catch {}
 						return;

@@ -54,7 +54,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 		{
 			DateTime currentTime = DateTime.Now;
 			string progTime = currentTime.ToString("T",DateTimeFormatInfo.InvariantInfo);
-			m_bindProgForm.AddItem("Loading Controller Microcode", "In progress", progTime, "0%");
+			m_bindProgForm.AddItem(m_bController ? "Loading Controller Microcode" : "Loading Disk Enclosure Microcode", "In progress", progTime, "0%");
 				
 			// Only these K2 models get the controller-up check, the failover sequence and the
 			// enclosure progress polling; other vendors take the plain load path below.
@@ -520,13 +520,13 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 				{
 					// The completion code is 0 for controllers, 2 for K2-RC6 controllers and 1 for
 					// enclosures, so listeners can tell the cases apart.
-					m_bindProgForm.UpdateItem("Load Controller Microcode", "Done", progTime, "100%");
+					m_bindProgForm.UpdateItem("Loading Controller Microcode", "Done", progTime, "100%");
 					if (onLoadMcComplete != null)
 						onLoadMcComplete.Invoke(this, m_strVendorName == "K2-RC6"?new MsgEventArgs("", 2):new MsgEventArgs("", 0));
 				}
 				else
 				{
-					m_bindProgForm.UpdateItem("Load Disk Enclosure Microcode", "Done", progTime, "100%");
+					m_bindProgForm.UpdateItem("Loading Disk Enclosure Microcode", "Done", progTime, "100%");
 					if (onLoadMcComplete != null)
 						onLoadMcComplete.Invoke(this, new MsgEventArgs("", 1));
 				}
