@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using IxmeZo.Mseries.MetadataSrv;
 using Xunit;
@@ -45,6 +46,8 @@ namespace K2Tools.Tests
             start.EnvironmentVariables["MONO_PATH"] = Bin;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
+            start.EnvironmentVariables["K2_STATION"] = Root;           // accounts the logon stand-in accepts
+            File.WriteAllText(Path.Combine(Root, "accounts"), "root:secret\n");
             process = Process.Start(start);
             process.OutputDataReceived += (s, e) => { lock (Log) Log.AppendLine(e.Data); };
             process.BeginOutputReadLine();
@@ -217,6 +220,31 @@ namespace K2Tools.Tests
                 Assert.Throws<System.Runtime.InteropServices.COMException>(() => proxy.SelectAssets(client, server.Volume, "Name ~ 'x'", out count));
                 return 0;
             });
+        }
+
+        [Fact]
+        public void BinAccessRulesHoldForAClientRegisteredWithCredentials()
+        {
+            string user = System.Net.Dns.GetHostName() + "\\root";
+            MetadataProxy proxy = new MetadataProxy();
+            proxy.ConnectEx("localhost", null, new string[] { server.Volume }, false);
+            try
+            {
+                string refused = proxy.RegisterClientEx("tests", "root", "wrong", "", false);    // logon fails: not registered
+                Assert.Throws<System.Runtime.InteropServices.COMException>(() => proxy.CreateBin(refused, bin));
+                string client = proxy.RegisterClientEx("tests", "root", "secret", "", false);
+                proxy.CreateBin(client, bin);
+                proxy.CreateBin(client, bin + "\\sub");
+                proxy.SetAccessRules(client, bin, "<Security><Permissions><Entity User='" + user + "' WriteDeny='1'/></Permissions></Security>");
+                string rules = proxy.GetAccessRules(client, bin + "\\sub");
+                Assert.Matches("User=\"" + Regex.Escape(user) + "\"[^>]*WriteDeny=\"1\"[^>]*>\\s*<Inherited[^>]*WriteDeny=\"1\"", rules);
+                Assert.False(proxy.VerifyPermission(client, bin + "\\sub", Permissions.Write));
+                Assert.True(proxy.VerifyPermission(client, bin + "\\sub", Permissions.Read));
+            }
+            finally
+            {
+                proxy.Disconnect();
+            }
         }
 
         // The clip of 020's tests, with its index files, as an asset of the server

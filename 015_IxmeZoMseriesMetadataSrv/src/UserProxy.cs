@@ -6,6 +6,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Xml;
 using IxmeZo.Mseries.Security;
+using Stubs.AccessControl;
 
 namespace IxmeZo.Mseries.MetadataSrv
 {
@@ -157,14 +158,14 @@ namespace IxmeZo.Mseries.MetadataSrv
                 using (_uc.Impersonate())
                 {
                     DirectoryInfo di = new DirectoryInfo(path);
-                    DirectorySecurity sec = di.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access);
+                    DirectorySecurity sec = FolderAccess.Get(di);
                     rules = sec.GetAccessRules(true, true, typeof(SecurityIdentifier));
                 }
 	        }
             else
             {
                 DirectoryInfo di = new DirectoryInfo(path);
-                DirectorySecurity sec = di.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access);
+                DirectorySecurity sec = FolderAccess.Get(di);
                 rules = sec.GetAccessRules(true, true, typeof(SecurityIdentifier));
             }
 
@@ -188,7 +189,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 }
                 else
                 {
-                    upi = new UserPermissionInfo(user, r.IdentityReference.Translate(typeof(NTAccount)).ToString());
+                    upi = new UserPermissionInfo(user, FolderAccess.Account(r.IdentityReference).ToString());
                     _userRights.Add(user, upi);
                 }
 
@@ -305,16 +306,14 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             using (_uc.Impersonate())
             {
-                sec = di.GetAccessControl();
+                sec = FolderAccess.Get(di);
                 rules = sec.GetAccessRules(true, true, typeof(SecurityIdentifier));
-                user = WindowsIdentity.GetCurrent();
-                prin = new WindowsPrincipal(user);
                 frs = PermissionToFileSystemRights(permission);
                 foreach (FileSystemAccessRule r in rules)
                 {
-                    string ruser = r.IdentityReference.Translate(typeof(NTAccount)).ToString();
+                    string ruser = FolderAccess.Account(r.IdentityReference).ToString();
 
-                    if (user.User.Equals(r.IdentityReference) || prin.IsInRole((SecurityIdentifier)r.IdentityReference))
+                    if (FolderAccess.IsInRole((SecurityIdentifier)r.IdentityReference))
                     {
                         if (r.AccessControlType.Equals(AccessControlType.Deny))
                         {
@@ -383,9 +382,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             string localUser = domArr[domArr.Length - 1];
             if (domArr.Length > 1)
             {
-                string binding = "WinNT://" + System.Net.Dns.GetHostName() + "/" + localUser;
-                DirectoryEntry dirEntry = new DirectoryEntry(binding, null, null, AuthenticationTypes.Secure);
-                sid = new SecurityIdentifier((byte[])dirEntry.Properties["objectSid"][0], 0);
+                sid = FolderAccess.Sid(System.Net.Dns.GetHostName() + "\\" + localUser);
             }
             else
             {
@@ -403,7 +400,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             bool bSetSecAccessRules = false;
             AuthorizationRuleCollection rules;
             DirectoryInfo di = new DirectoryInfo(path);
-            DirectorySecurity ds = di.GetAccessControl();
+            DirectorySecurity ds = FolderAccess.Get(di);
             rules = ds.GetAccessRules(true, true, typeof(SecurityIdentifier));
 
             // Remove Access Rules that allow/deny Read, Write, Explore anywhere in the dacl.
@@ -484,7 +481,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 }
                 if (bSetSecAccessRules)
                 {
-                    di.SetAccessControl(ds);
+                    FolderAccess.Set(di, ds);
                 }
             }
         }
