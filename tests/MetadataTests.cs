@@ -247,6 +247,34 @@ namespace K2Tools.Tests
             }
         }
 
+        [Fact]
+        public void CachedClipsFollowTheServerAndTheBinPermissions()
+        {
+            string user = System.Net.Dns.GetHostName() + "\\root";
+            MetadataProxy proxy = new MetadataProxy();
+            proxy.ConnectEx("localhost", null, new string[] { server.Volume }, true);
+            try
+            {
+                string client = proxy.RegisterClientEx("tests", "root", "secret", "", false);
+                proxy.CreateBin(client, bin);
+                string id = Guid.NewGuid().ToString();
+                proxy.CreateAsset(client, bin + "\\clip", Clip(id));
+                proxy.CloseAsset(client, server.Volume, id);
+                int count = 0;
+                for (int i = 0; i < 40 && count == 0; i++, Thread.Sleep(250))
+                    proxy.CloseResults(proxy.EnumerateAssets(client, bin, out count));   // from the cache, kept current
+                Assert.Equal(1, count);
+                Assert.Equal(id, proxy.GetAssetId(bin + "\\clip"));
+                proxy.SetAccessRules(client, bin, "<Security><Permissions><Entity User='" + user + "' ExploreDeny='1'/></Permissions></Security>");
+                proxy.CloseResults(proxy.SelectAssets(client, server.Volume, "AssetId = '" + id + "'", out count));
+                Assert.Equal(0, count);                                 // the bin may not be explored
+            }
+            finally
+            {
+                proxy.Disconnect();
+            }
+        }
+
         // The clip of 020's tests, with its index files, as an asset of the server
         static void ReferenceClip(MetadataProxy proxy, string client, string volume, string clip)
         {
