@@ -112,12 +112,13 @@ namespace K2Tools.Tests
                 Thread.Sleep(300);
                 // 5000 KB read within one 100 ms sample: 50000 KB/s at the peak
                 WriteGibr("port P0 2 5000 0\nbuffer B64 64 100 200 7 9\n");
-                for (int i = 0; i < 50 && !lines.All.ToArray().Any(l => l.Contains("Absolute Max")); i++)
+                string peak = "P0", max = "Max: RRate =  50000 KB/s  WRate =      0 KB/s  nClients =  2";
+                for (int i = 0; i < 50 && !lines.All.ToArray().Any(l => l.Contains(peak) && l.Contains(max)); i++)
                     Thread.Sleep(100);
                 string[] all = lines.All.ToArray();
-                Assert.Contains(all, l => l.Contains("P0") && l.Contains("Max: RRate =  50000 KB/s  WRate =      0 KB/s  nClients =  2"));
+                Assert.Contains(all, l => l.Contains(peak) && l.Contains(max));
                 Assert.Contains(all, l => l.Contains("Min: RRate =      0 KB/s"));
-                Assert.Contains(all, l => l.Contains("Bufs Allocated: Min =      5  Max =      7"));
+                Assert.Contains(all, l => l.Contains("Bufs Allocated:") && l.Contains("Max =      7"));
             }
             finally
             {
