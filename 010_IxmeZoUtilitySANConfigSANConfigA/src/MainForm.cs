@@ -350,6 +350,9 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             ch["timeout"] = (int)sanConfigCallTO * 1000;    // Millisecs
             ch["proxyName"] = null;
             ch["proxyPort"] = -1;
+            // Mono's HTTP remoting client keeps each call's connection: the default limit of two
+            // per host would stall the third call to a device.
+            ch["clientConnectionLimit"] = 1000;
 
             BinaryServerFormatterSinkProvider provider_server = new BinaryServerFormatterSinkProvider();
             provider_server.TypeFilterLevel = TypeFilterLevel.Full;     // This allow marshalling of DataSets
