@@ -11,6 +11,11 @@ namespace CatchServerObj
 		/// </summary>
 		protected string m_address;
 
+		/// <summary>
+		/// Set by Stop; the engine's threads end when they see it.
+		/// </summary>
+		protected bool m_stop;
+
 		public BaseEngine()
 		{
 		}
@@ -18,6 +23,11 @@ namespace CatchServerObj
 		public string GetAddress()
 		{
 			return m_address;
+		}
+
+		public void Stop()
+		{
+			m_stop = true;
 		}
 	}
 }

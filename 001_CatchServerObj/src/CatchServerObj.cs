@@ -371,6 +371,8 @@ namespace CatchServerObj
             {
                if(engine.GetAddress().Equals(address))
                {
+                  // The engine's threads end, so a later add for the address starts one engine.
+                  engine.Stop();
                   m_engines.Remove(engine);
                   break;
                }
@@ -572,7 +574,11 @@ namespace CatchServerObj
          lock(m_serverMap)
          {
             // Monitor, type entry and engine are removed together, so a later add for the address
-            // starts cleanly.
+            // starts cleanly. The monitor stops pinging, so it cannot add the engine back.
+            if (m_serverMap.ContainsKey(address))
+            {
+               ((BaseMonitor)m_serverMap[address]).StopMonitoring();
+            }
             m_serverMap.Remove(address);
          }
 
@@ -647,7 +653,8 @@ namespace CatchServerObj
       //
       private void GetConfiguration()
       {
-         string filePath = CATCH_SERVER_MONITOR_CONFIG_FILE;
+         // The separator follows the platform, so File.Exists finds the file XmlDocument.Load opens.
+         string filePath = CATCH_SERVER_MONITOR_CONFIG_FILE.Replace('\\', Path.DirectorySeparatorChar);
 
          if(File.Exists(filePath))
          {

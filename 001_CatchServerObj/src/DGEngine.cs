@@ -35,7 +35,7 @@ namespace CatchServerObj
 		// initialize the system, creat pull and ingest tasks
 		public void Initialize()
 		{
-			// Both loops run for the life of the process; as background threads they do not keep
+			// Both loops run until Stop is called; as background threads they do not keep
 			// it alive on shutdown.
 			m_pullThread = new Thread(new ThreadStart(this.PullThreadProc));
 			m_pullThread.IsBackground = true;
@@ -51,7 +51,7 @@ namespace CatchServerObj
 		//
 		private void PullThreadProc()
 		{
-			while (true)
+			while (!m_stop)
 			{
 				try
 				{
@@ -128,7 +128,7 @@ namespace CatchServerObj
 		//
 		private void IngestThreadProc()
 		{
-			while (true)
+			while (!m_stop)
 			{
 				string strSpotName = "";
 
@@ -193,6 +193,8 @@ namespace CatchServerObj
 							// Only one transfer is in flight per engine, because the wait below
 							// blocks this thread until the item finishes.
 							IngestAsset(strSpotName, (string)m_metadataList[strSpotName], out nToken);
+							// Waits only for a transfer that was queued.
+							WaitForXfrComplete(nToken);
 						}
 						catch (System.Runtime.InteropServices.COMException comExp)
 						{
@@ -215,8 +217,6 @@ namespace CatchServerObj
 							HandleXfrErr(strSpotName);
 						}
 
-						// Runs even when the ingest threw, with nToken still 0.
-						WaitForXfrComplete(nToken);
 					}
 					else
 					{

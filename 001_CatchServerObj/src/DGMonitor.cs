@@ -142,7 +142,7 @@ namespace CatchServerObj
 		{
 			int nTries=0;
 
-			while (true)
+			while (!IsStopped())
 			{
 				// Sleeps before each ping, so the first check comes five minutes after
 				// construction.

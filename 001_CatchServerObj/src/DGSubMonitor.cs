@@ -184,7 +184,7 @@ namespace CatchServerObj
 		//
 		public void DgMonitorProc()
 		{
-			while (true)
+			while (!m_monitor.IsStopped())
 			{
 				if (!m_bAlive)
 				{
