@@ -53,9 +53,10 @@ namespace K2Server
 
         public bool GetRvioValue(string host, out uint rvioValue)
         {
+            // A client with no entry in the rvio file has no reserved bandwidth: 0.
             rvioValue = 0;
             string value;
-            return HostState.ReadValues(RvioFile).TryGetValue(host, out value) && uint.TryParse(value, out rvioValue);
+            return !HostState.ReadValues(RvioFile).TryGetValue(host, out value) || uint.TryParse(value, out rvioValue);
         }
 
         public bool SetRvioValue(string host, uint rvioValue)
@@ -67,9 +68,9 @@ namespace K2Server
         public bool RemoveRvioValue(string host)
         {
             Dictionary<string, string> values = HostState.ReadValues(RvioFile);
-            if (!values.Remove(host))
-                return false;
-            HostState.WriteValues(RvioFile, values);
+            // A client with no entry has nothing to remove.
+            if (values.Remove(host))
+                HostState.WriteValues(RvioFile, values);
             return true;
         }
 
