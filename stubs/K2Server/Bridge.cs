@@ -85,13 +85,14 @@ namespace K2Server
         }
 
         /// <summary>
-        /// MB/s of this machine's fastest running adapter.
+        /// MB/s of this machine's fastest running adapter; one whose link speed is not known (a
+        /// virtual adapter) counts as gigabit, the speed of a bridge's TOE ports.
         /// </summary>
         public bool GetToeBandwidth(out int bandwidth)
         {
             bandwidth = (int)(NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus == OperationalStatus.Up)
-                .Select(n => { try { return n.Speed; } catch (Exception) { return 0L; } })
+                .Select(n => { try { return n.Speed > 0 ? n.Speed : 1000000000L; } catch (Exception) { return 1000000000L; } })
                 .DefaultIfEmpty(0L).Max() / 8000000);
             return true;
         }
