@@ -85,15 +85,22 @@ namespace K2Server
         }
 
         /// <summary>
-        /// MB/s of this machine's fastest running adapter; one whose link speed is not known (a
-        /// virtual adapter) counts as gigabit, the speed of a bridge's TOE ports.
+        /// MB/s of this machine's fastest running adapter, from its link speed in Mb/s
+        /// (/sys/class/net/&lt;name&gt;/speed; Mono gives no speed for a link that does not report
+        /// one). A link of unknown speed (a virtual adapter) counts as gigabit, the speed of a
+        /// bridge's TOE ports.
         /// </summary>
         public bool GetToeBandwidth(out int bandwidth)
         {
-            bandwidth = (int)(NetworkInterface.GetAllNetworkInterfaces()
+            bandwidth = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus == OperationalStatus.Up)
-                .Select(n => { try { return n.Speed > 0 ? n.Speed : 1000000000L; } catch (Exception) { return 1000000000L; } })
-                .DefaultIfEmpty(0L).Max() / 8000000);
+                .Select(n =>
+                {
+                    int mbps;
+                    try { return int.TryParse(File.ReadAllText("/sys/class/net/" + n.Name + "/speed").Trim(), out mbps) && mbps > 0 ? mbps : 1000; }
+                    catch (Exception) { return 1000; }
+                })
+                .DefaultIfEmpty(0).Max() / 8;
             return true;
         }
 
