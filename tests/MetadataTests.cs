@@ -28,16 +28,18 @@ namespace K2Tools.Tests
         public readonly string Address;
         Process process;
 
-        public MetadataServerProcess(string address, int referenceFileType)
+        public MetadataServerProcess(string address, int referenceFileType, string volume = null, Action<MetadataServerProcess> configure = null)
         {
             Address = address;
-            Volume = Path.Combine(Root, "V:");
+            Volume = volume ?? Path.Combine(Root, "V:");
             Directory.CreateDirectory(Volume);
             Registry(@"software\ixmezo group\man\vfs", "0", "string", Volume);
             Registry(@"software\ixmezo group\man", "ReferenceFileType", "int", referenceFileType.ToString());
             File.Copy(Path.Combine(Bin, "MetadataSrv.exe"), Path.Combine(Root, "MetadataSrv.exe"));
             File.WriteAllText(Path.Combine(Root, "MetadataSrv.exe.config"),
                 File.ReadAllText(Path.Combine(Bin, "MetadataSrv.exe.config")).Replace("127.0.0.1", address));
+            if (configure != null)
+                configure(this);
             WaitForPort(false);
             ProcessStartInfo start = new ProcessStartInfo("mono", "MetadataSrv.exe")
             {
@@ -335,6 +337,104 @@ namespace K2Tools.Tests
                 byte[] file = WaitForFile(clip.Replace('\\', '/') + ".cmf/clip.mxf");
                 Assert.Equal(new byte[] { 0x06, 0x0e, 0x2b, 0x34 }, file.Take(4));
                 Assert.Contains("video.dv", Encoding.BigEndianUnicode.GetString(file.Skip(1).ToArray()) + Encoding.BigEndianUnicode.GetString(file));
+            }
+        }
+    }
+}
+
+namespace K2Tools.Tests
+{
+    // 015 failover monitor with two servers (127.0.0.3 primary, 127.0.0.4 backup) on one volume: the
+    // StorNext heartbeat stand-in (FsmHeartbeat.exe) for each, the serial link stand-in between them
+    public class MetadataFailoverTests
+    {
+        readonly string suffix = Guid.NewGuid().ToString("N").Substring(0, 6);
+        readonly string volume = Path.Combine(Path.GetTempPath(), "pair" + Guid.NewGuid().ToString("N").Substring(0, 6), "V:");
+
+        Process Heartbeat(params string[] args)
+        {
+            return Process.Start(new ProcessStartInfo("mono", "FsmHeartbeat.exe " + string.Join(" ", args))
+            {
+                WorkingDirectory = MetadataServerProcess.Bin, UseShellExecute = false, RedirectStandardOutput = true
+            });
+        }
+
+        MetadataServerProcess Server(string address, string fileSystem, string peer)
+        {
+            return new MetadataServerProcess(address, 1, volume, s =>
+            {
+                s.Registry(@"software\ixmezo group\man", "RedundantFSM", "string", peer);
+                s.Registry(@"software\ixmezo group\man", "EthernetSwitchIPAddress", "string", "127.0.0.1");
+                s.Registry(@"software\ixmezo group\man\vfs", "0FileSystemName", "string", fileSystem);
+                File.WriteAllText(Path.Combine(s.Root, "COM1"), address + ":47001 " + peer + ":47001");
+            });
+        }
+
+        static IMetadataSrvAdmin Admin(string address)
+        {
+            return (IMetadataSrvAdmin)Activator.GetObject(typeof(IMetadataSrvAdmin), "tcp://" + address + ":50000/IMetadataSrvAdmin");
+        }
+
+        static bool Within(int seconds, Func<bool> condition)
+        {
+            for (int i = 0; i < seconds * 2 && !condition(); i++)
+                Thread.Sleep(500);
+            return condition();
+        }
+
+        [Fact]
+        public void BackupBecomesPrimaryWhenThePrimarysFileSystemHeartbeatStops()
+        {
+            Directory.CreateDirectory(volume);
+            Process a = Heartbeat("fsA" + suffix, "active"), b = Heartbeat("fsB" + suffix, "standby", "fsA" + suffix);
+            try
+            {
+                using (Server("127.0.0.3", "fsA" + suffix, "127.0.0.4"))
+                using (Server("127.0.0.4", "fsB" + suffix, "127.0.0.3"))
+                {
+                    Assert.True(Admin("127.0.0.3").IsFailoverRunning);
+                    Assert.True(Admin("127.0.0.3").IsPrimary);
+                    Assert.False(Admin("127.0.0.4").IsPrimary);
+                    a.Kill();                                            // the primary's file system stops
+                    Assert.True(Within(30, () => Admin("127.0.0.4").IsPrimary && !Admin("127.0.0.3").IsPrimary));
+                }
+            }
+            finally
+            {
+                if (!a.HasExited) a.Kill();
+                b.Kill();
+            }
+        }
+
+        [Fact]
+        public void ClientCallsGoToTheBackupWhenThePrimaryStops()
+        {
+            Directory.CreateDirectory(volume);
+            Process a = Heartbeat("fsA" + suffix, "active"), b = Heartbeat("fsB" + suffix, "standby", "fsA" + suffix);
+            MetadataProxy proxy = new MetadataProxy();
+            MetadataServerProcess primary = null;
+            try
+            {
+                primary = Server("127.0.0.3", "fsA" + suffix, "127.0.0.4");
+                using (MetadataServerProcess backup = Server("127.0.0.4", "fsB" + suffix, "127.0.0.3"))
+                {
+                    proxy.ConnectEx("127.0.0.3", "127.0.0.4", new string[] { volume }, false);
+                    string client = proxy.RegisterClientEx("tests", "", "", "", false);
+                    proxy.CreateBin(client, volume + "\\before");
+                    primary.Dispose();                                   // the primary server and its file system stop
+                    primary = null;
+                    a.Kill();
+                    proxy.CreateBin(client, volume + "\\after");       // waits for the backup to take over
+                    Assert.True(Directory.Exists(Path.Combine(volume, "after")));
+                    Assert.True(Admin("127.0.0.4").IsPrimary);
+                }
+            }
+            finally
+            {
+                proxy.Disconnect();
+                if (primary != null) primary.Dispose();
+                if (!a.HasExited) a.Kill();
+                b.Kill();
             }
         }
     }

@@ -180,14 +180,15 @@ namespace IxmeZo.Mseries.MetadataSrv {
         }
 
         public void ResendRegisteredClients() {
-            try {
-                lock(_userMap) {
-                    foreach(KeyValuePair<String, UserCredentialInfo> item in _userMap) {
+            lock(_userMap) {
+                foreach(KeyValuePair<String, UserCredentialInfo> item in _userMap) {
+                    // One client the server refuses does not keep the others from being registered.
+                    try {
                         MetadataSrv.RegisterClientEx(item.Value.Machine, item.Value.User, item.Value.Password, item.Value.Domain, item.Value.Encrypted, item.Value.ClientId);
                     }
+                    catch {
+                    }
                 }
-            }
-            catch {
             }
         }
 
@@ -297,6 +298,10 @@ namespace IxmeZo.Mseries.MetadataSrv {
                             if((bPrimary == false) && (serverPrimary == true)) {
                                 LogAccess.LogMsg("RunConnectionMonitor: '{0}' taking over as primary server", _serverName);
                                 PrepareNewPrimary(false);
+                            }
+                            else if((bPrimary == true) && (serverPrimary == false)) {
+                                LogAccess.LogMsg("RunConnectionMonitor: '{0}' is now a backup server", _serverName);
+                                IsPrimary = false;
                             }
 
                             if(serverPrimary && _useClipCache) {

@@ -1286,6 +1286,8 @@ namespace IxmeZo.Mseries.MetadataSrv
             // cluster to settle.
             for (int retry = 0; retry < MaxReconnectRetries; retry++)
             {
+              // Waits first, so the connection monitor (500 ms polls) has seen a server that has gone.
+              Thread.Sleep(ReconnectTimeout);
               //Failover, backup said it is now the primary, old primary is the backup.
               if (backup.IsPrimary)
               {
@@ -1304,7 +1306,6 @@ namespace IxmeZo.Mseries.MetadataSrv
               {
                 LogAccess.LogMsg("{0}: Failed to reconnect to server {1} - Attempt #{2}", logMsg, primary.ServerName, retry + 1);
               }
-              Thread.Sleep(ReconnectTimeout);
             }
           }
         }

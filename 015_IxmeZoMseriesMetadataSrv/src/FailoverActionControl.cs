@@ -39,7 +39,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             {
                 LogAccess.Trace("Local server not ok: handing the primary role to the peer");
                 _monitor.SetActiveServer(false);
-                _monitor.GetFssMon().RelinquishRedundancy();
+                Relinquish();
             }
             else if (!localOk)
             {
@@ -47,10 +47,25 @@ namespace IxmeZo.Mseries.MetadataSrv
                 if (!_monitor.GetExitEvent().WaitOne(_powerDownDelay * 1000, false) && !_monitor.IsLocalFsmOk())
                 {
                     _monitor.SetActiveServer(false);
-                    _monitor.GetFssMon().RelinquishRedundancy();
+                    Relinquish();
                 }
             }
             _monitor.AdjustReattempts();
+        }
+
+        /// <summary>
+        /// Stops the local file system services so the peer's take over; a failure is logged.
+        /// </summary>
+        private void Relinquish()
+        {
+            try
+            {
+                _monitor.GetFssMon().RelinquishRedundancy();
+            }
+            catch (Exception e)
+            {
+                LogAccess.WarningMsg("Could not stop the file system services: {0}", e.Message);
+            }
         }
     }
 }

@@ -190,7 +190,7 @@ namespace IxmeZo.Mseries.MetadataSrv
 
     internal class SerialPortCom
     {
-        private System.IO.Ports.SerialPort  serialPort;
+        private Stubs.SerialLink.SerialPort  serialPort;
         private bool readSuccess;
 
         public SerialPortCom()
@@ -210,7 +210,7 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             try
             {
-                serialPort = new System.IO.Ports.SerialPort();
+                serialPort = new Stubs.SerialLink.SerialPort();
 
                 serialPort.PortName = "COM1";
                 serialPort.BaudRate = 9600;
