@@ -367,6 +367,18 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             ValidateAssetPath(ref assetPath);
 
+            // A reference file being made for this asset is aborted, and a waiting one dropped.
+            lock (_pendingRefFileCreationList)
+            {
+                _pendingRefFileCreationList.RemoveAll(a => string.Equals(a.AssetPath, assetPath, StringComparison.OrdinalIgnoreCase));
+                if (_workingRefFileAsset != null && string.Equals(_workingRefFileAsset.AssetPath, assetPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    _refFileAbortFinished.Reset();
+                    XmlToQt.AbortQtInProgress(true);
+                }
+            }
+            _refFileAbortFinished.WaitOne(30000, false);
+
             DirectoryInfo info = new DirectoryInfo(assetPath);
 
             // No directory so nothing to do
