@@ -194,6 +194,33 @@ namespace K2Tools.Tests
         }
 
         [Fact]
+        public void AssetFolderThatCannotBeDeletedIsRenamed()
+        {
+            string id = Guid.NewGuid().ToString(), clip = bin + "\\clip";
+            string held = bin.Replace('\\', '/') + "/clip.cmf/held.dat";
+            Connected("localhost", server.Volume, (proxy, client) =>
+            {
+                proxy.CreateBin(client, bin);
+                proxy.CreateAsset(client, clip, Clip(id));
+                proxy.CloseAsset(client, server.Volume, id);
+                File.WriteAllText(held, "in use");
+                Process.Start("chattr", "+i " + held).WaitForExit();     // a file the server cannot delete
+                try
+                {
+                    proxy.DeleteAsset(client, clip);
+                    Assert.False(proxy.AssetExists(client, clip));
+                    Assert.True(File.Exists(bin.Replace('\\', '/') + "/~clip.bad/held.dat"));
+                }
+                finally
+                {
+                    Process.Start("chattr", "-i " + held.Replace("clip.cmf", "~clip.bad")).WaitForExit();
+                    Process.Start("chattr", "-i " + held).WaitForExit();
+                }
+                return 0;
+            });
+        }
+
+        [Fact]
         public void BinsAreCreatedListedRenamedAndDeleted()
         {
             Connected("localhost", server.Volume, (proxy, client) =>
