@@ -1,6 +1,7 @@
 // Stand-in for a Mac client's MacClient object (URI MacClient): the Xsan registration, the
 // mounted volume and the conversion state, kept per host in the station folder. The operating
-// system and software reported are this machine's.
+// system and software reported are this machine's; lines OSType=... and OSVersion=... in the host's
+// macclient.txt give the operating system of another Mac (an Xsan licence is asked up to OS X 10.6).
 using System;
 using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
 
@@ -31,8 +32,8 @@ namespace K2Server
 
         public bool GetOperatingSystemInformation(ref string osType, ref string osVersion)
         {
-            osType = Environment.OSVersion.Platform.ToString();
-            osVersion = Environment.OSVersion.Version.ToString();
+            osType = Get("OSType") ?? Environment.OSVersion.Platform.ToString();
+            osVersion = Get("OSVersion") ?? Environment.OSVersion.Version.ToString();
             return true;
         }
 
