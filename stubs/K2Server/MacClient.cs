@@ -45,10 +45,11 @@ namespace K2Server
 
         public bool GetXsanRegistration(out string serialNumber, out string registeredTo, out string organization)
         {
-            serialNumber = Get("SerialNumber");
-            registeredTo = Get("RegisteredTo");
-            organization = Get("Organization");
-            return serialNumber != null;
+            // An unregistered Xsan has empty fields.
+            serialNumber = Get("SerialNumber") ?? string.Empty;
+            registeredTo = Get("RegisteredTo") ?? string.Empty;
+            organization = Get("Organization") ?? string.Empty;
+            return serialNumber.Length > 0;
         }
 
         public bool RegisterXsan(string serialNumber, string registeredTo, string organization)
