@@ -27,9 +27,10 @@ namespace K2Server
 
         public bool GetLicensingServers(out string server1, out string server2)
         {
-            server1 = HostState.GetValue(ServersFile, "Server1");
-            server2 = HostState.GetValue(ServersFile, "Server2");
-            return server1 != null;
+            // No servers file yet: empty names.
+            server1 = HostState.GetValue(ServersFile, "Server1") ?? string.Empty;
+            server2 = HostState.GetValue(ServersFile, "Server2") ?? string.Empty;
+            return server1.Length > 0;
         }
 
         public bool WriteLicensingServersFile(string server1, string server2)
