@@ -245,11 +245,11 @@ namespace IxmeZo.Utility.SANConfig.SANCfgMgr
                     if ((sanTypeString.Equals(SANTypeEnum.SAN_TYPE_AXIOM_MDC1.ToString())) ||
                         (sanTypeString.Equals(SANTypeEnum.SAN_TYPE_AXIOM_MDC2.ToString())))
                     {
-                        FSMdFSSvrConfigNode = deviceElement.SelectSingleNode("IsolatedMetadataFileSystemServerConfiguration");
+                        FSMdFSSvrConfigNode = FSSrvConfigNode.SelectSingleNode("IsolatedMetadataFileSystemServerConfiguration");
                     }
                     else
                     {
-                        FSMdFSSvrConfigNode = deviceElement.SelectSingleNode("FileSystemServerConfiguration");
+                        FSMdFSSvrConfigNode = FSSrvConfigNode.SelectSingleNode("FileSystemServerConfiguration");
                     }
 
                     if (null != FSMdFSSvrConfigNode)

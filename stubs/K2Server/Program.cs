@@ -4,6 +4,8 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Http;
@@ -11,6 +13,7 @@ using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Serialization.Formatters;
 using System.Threading;
+using Microsoft.Win32;
 
 using IxmeZo.Utility.SANConfig.MxClientInterface;
 using IxmeZo.Utility.SANConfig.iScsiClientInterface;
@@ -32,6 +35,9 @@ namespace K2Server
             string station = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine("..", "station"));
             Environment.SetEnvironmentVariable("K2_STATION", station);
             HostState.Root = Path.Combine(station, "K2Server");
+
+            // Every Windows machine has this key; the software inventory of MxServer lists it.
+            Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall").Close();
 
             // SANConfigMgr is one object for the life of the host: it registers a channel of its own.
             LifetimeServices.LeaseTime = TimeSpan.Zero;
@@ -75,7 +81,7 @@ namespace K2Server
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(StorageMgr), "StorageMgr", WellKnownObjectMode.Singleton);
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(FileSystemMgr), "FileSystemMgr", WellKnownObjectMode.Singleton);
 
-            Console.WriteLine("K2Server: serving on http port " + httpPort + "/, state in " + HostState.Root);
+            Console.WriteLine("K2Server: serving on http port " + httpPort + ", state in " + HostState.Root);
             Thread.Sleep(Timeout.Infinite);
         }
 
@@ -91,6 +97,10 @@ namespace K2Server
         /// </summary>
         static void RegisterHttpChannel(int port)
         {
+            // Mono's listener does not report a port that is taken: fail here instead.
+            TcpListener probe = new TcpListener(IPAddress.Any, port);
+            probe.Start();
+            probe.Stop();
             IDictionary props = new Hashtable();
             props["name"] = "K2Server";
             props["port"] = port;

@@ -1,0 +1,98 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Net.Sockets;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Http;
+using System.Threading;
+using IxmeZo.Utility.ServerUtil;
+using Xunit;
+
+namespace K2Tools.Tests
+{
+    /// <summary>
+    /// K2Server.exe (the K2 server's SAN-config service stand-in) started once for the tests of the
+    /// "K2Server" collection: run from bin/ with a station folder of its own (Station), the tool
+    /// stand-ins on its PATH and the MSiSCSI and CvfsPM services installed and running. Get&lt;T&gt;
+    /// gives a proxy to one of its objects at http://localhost:&lt;SAN config port&gt;/&lt;uri&gt;.
+    /// </summary>
+    public class K2ServerFixture : IDisposable
+    {
+        public readonly string Station = Path.Combine(Path.GetTempPath(), "k2server-" + Guid.NewGuid().ToString("N"));
+        public readonly int Port;
+        readonly Process host;
+
+        public K2ServerFixture()
+        {
+            string bin = AppServerTests.Bin;
+            Directory.CreateDirectory(Path.Combine(Station, "services"));
+            foreach (string service in new[] { "MSiSCSI", "CvfsPM" })
+                File.WriteAllText(Path.Combine(Station, "services", service), "State=Running\n");
+
+            int tcpPort, timeout;
+            ChannelSettings.GetSANConfigChannelSettings("K2Tools.Tests", out Port, out tcpPort, out timeout);
+            if (ChannelServices.GetChannel("K2ServerFixture") == null)
+            {
+                // Mono's HTTP remoting client keeps each call's connection: the default limit of two
+                // per host would stall the third call.
+                Hashtable props = new Hashtable();
+                props["name"] = "K2ServerFixture";
+                props["clientConnectionLimit"] = 1000;
+                ChannelServices.RegisterChannel(new HttpChannel(props, new BinaryClientFormatterSinkProvider(), null), false);
+            }
+
+            // Another test run's host may hold the port for a while: wait for it to end.
+            for (int i = 0; i < 300 && PortInUse(); i++)
+                Thread.Sleep(1000);
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "K2Server.exe \"" + Station + "\"")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = bin };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(bin, "..", "stubs", "Windows", "Tools")) + ":" + Environment.GetEnvironmentVariable("PATH");
+            host = new Process { StartInfo = psi };
+            ManualResetEvent ready = new ManualResetEvent(false);
+            StringBuilder output = new StringBuilder();
+            host.OutputDataReceived += (sender, e) => { if (e.Data != null && e.Data.StartsWith("K2Server: serving")) ready.Set(); };
+            host.ErrorDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+            host.Exited += (sender, e) => ready.Set();
+            host.EnableRaisingEvents = true;
+            host.Start();
+            host.BeginOutputReadLine();
+            host.BeginErrorReadLine();
+            ready.WaitOne(60000);
+            Assert.False(host.HasExited, "K2Server.exe did not start: " + output);
+        }
+
+        bool PortInUse()
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", Port).Close();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        public T Get<T>(string uri)
+        {
+            return (T)Activator.GetObject(typeof(T), "http://localhost:" + Port + "/" + uri);
+        }
+
+        public void Dispose()
+        {
+            if (!host.HasExited)
+                host.Kill();
+            host.WaitForExit();
+            Process.Start("rm", "-rf \"" + Station + "\"").WaitForExit();
+        }
+    }
+
+    [CollectionDefinition("K2Server")]
+    public class K2ServerCollection : ICollectionFixture<K2ServerFixture>
+    {
+    }
+}
