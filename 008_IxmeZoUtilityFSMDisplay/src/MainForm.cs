@@ -91,6 +91,9 @@ namespace IxmeZo.Utility.FSMDisplay
 
 			props["proxyName"] = null;
 			props["proxyPort"] = -1;
+			// Mono's HTTP remoting client holds on to each call's connection: the default limit of
+			// two per host would stall the third call of the first update.
+			props["clientConnectionLimit"] = int.MaxValue;
 
 			BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
 			BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider();
@@ -119,14 +122,23 @@ namespace IxmeZo.Utility.FSMDisplay
 			if(1 == parms.Count || 4 == parms.Count)
 				remoteFsm = parms.Pop() as String;
 
-			if(3 == parms.Count)
-			{	// skip username domain and password
-				parms.Pop();
-				parms.Pop();
-				parms.Pop();
-			}
-
 			UserCredentials userCredentials = null;
+
+			if(3 == parms.Count)
+			{	// username, password and domain, in the encrypted form SANConfigApp passes them
+				string user = parms.Pop() as String;
+				string password = parms.Pop() as String;
+				string domain = parms.Pop() as String;
+				userCredentials = new UserCredentials(user, password, domain, true);
+			}
+			else
+			{
+				LoginDlg dlg = new LoginDlg();
+				if (DialogResult.OK == dlg.ShowDialog())
+				{
+					userCredentials = new UserCredentials(dlg.UserName, dlg.Password, dlg.Domain, false);
+				}
+			}
 
 			if (null == localFsm)
 			{

@@ -72,7 +72,6 @@ namespace IxmeZo.Utility.FSMDisplay
         public string Initialize(string fsmName, UserCredentials credentials)
         {
             this.fsmName = fsmName;
-            this.isInitialized = true;
 
             // The credentials are stored in the call context before the first proxy call, so
             // CheckLogin can carry them.
@@ -90,6 +89,8 @@ namespace IxmeZo.Utility.FSMDisplay
                     log.WriteEntry("User/Pwd is not valid or is not authorized for this application.");
                     throw new SecurityException("Invalid User/Password");
                 }
+                // Only a connect that passed the login check counts; a failed one is tried again.
+                this.isInitialized = true;
             }
             catch (Exception e)
             {
