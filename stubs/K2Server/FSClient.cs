@@ -68,8 +68,9 @@ namespace K2Server
 
         public bool GetFileSystemName(out string fileSystemName)
         {
-            fileSystemName = HostState.GetValue(SettingsFile, "FileSystemName");
-            return fileSystemName != null;
+            // No file system configured yet: an empty name.
+            fileSystemName = HostState.GetValue(SettingsFile, "FileSystemName") ?? string.Empty;
+            return fileSystemName.Length > 0;
         }
 
         /// <summary>
