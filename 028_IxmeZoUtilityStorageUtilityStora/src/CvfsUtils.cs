@@ -302,7 +302,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			{
 				// Both old result files must be removable; otherwise the count below could come
 				// from a stale report, so the search stops here.
-				File.Delete(@"C:\logs\FsErrorReport.log");
+				File.Delete(Path.GetFullPath(@"C:\logs\FsErrorReport.log"));
 				File.Delete(mxDir + @"\logFS.txt");
 			}
 			catch (Exception exception)

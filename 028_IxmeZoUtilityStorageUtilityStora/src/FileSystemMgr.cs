@@ -689,7 +689,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
 		private string GetMxDir()
 		{
-			return "C:\\profile";
+			return Path.GetFullPath("C:\\profile");
 		}
 
 		///<summary>

@@ -153,7 +153,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			int numOfMovies = -1;
 			try
 			{
-				File.Delete(@"C:\logs\DBErrorReport.log");
+				File.Delete(Path.GetFullPath(@"C:\logs\DBErrorReport.log"));
 				File.Delete(mxDir + @"\MediaDB.txt");
 			}
 			catch (Exception exception)
