@@ -233,6 +233,20 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 						storageAccessTxt.Text = "This client uses Fiber Channel to access shared storage";
 					}
 				}
+				// A configured Summit shows its write filter as the device reports it; one that
+				// cannot be reached shows none.
+				if (Wizard.GetDeviceConfig().DeviceType == DeviceTypeEnum.K2SUMMITPRODUCTIONCLIENT.ToString())
+				{
+					try
+					{
+						GetWriteFilter(deviceName.Text);
+						writeFilterCheckBox.Visible = true;
+						writeFilterButton.Visible = true;
+					}
+					catch (Exception)
+					{
+					}
+				}
 			}
 			return true; 
 		}
