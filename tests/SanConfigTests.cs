@@ -209,10 +209,14 @@ namespace K2Tools.Tests
                     + "<Device DeviceType='K2Server' Hostname='backup'><DeviceConfiguration><FileSystemServerConfiguration FSServerPriority='1'/></DeviceConfiguration></Device>"
                     + "<Device DeviceType='K2Server' Hostname='[Server 3]'><DeviceConfiguration/></Device></SAN>";
                 Assert.True(k2.Get<ISANServer>("SANServer").SaveSANConfigurationFile(san));
+                Directory.CreateDirectory(Path.Combine(k2.Station, "SanCom"));
+                File.WriteAllText(Path.Combine(k2.Station, "SanCom", "raid.xml"), "<Raid><Vendor Name='K2-RC2' ID='2'><Controller ID='0' PeerID='1' PeerStatus='0' IP='10.1.2.3'>"
+                    + "<Disk Num='0'/><Lun Num='0' Bound='1' Type='1' Disks='0'/></Controller></Vendor></Raid>");
                 string summary = k2.Get<ISANCfgMgr>("SANConfigMgr").GetConfiguration(id);
                 Assert.Equal("<SAN Label=\"" + name + "\" UniqueId=\"" + id + "\">"
                     + "<Device DeviceType=\"K2Server\" Hostname=\"localhost\" PrimaryServer=\"True\" />"
-                    + "<Device DeviceType=\"K2Server\" Hostname=\"backup\" PrimaryServer=\"False\" /></SAN>", summary);
+                    + "<Device DeviceType=\"K2Server\" Hostname=\"backup\" PrimaryServer=\"False\" />"
+                    + "<Device DeviceType=\"RAID\" Hostname=\"10.1.2.3\" PrimaryServer=\"False\" /></SAN>", summary);
 
                 // The SAN server does not answer: the copy that the configuration app keeps is read.
                 system.SetAttribute("Server", "127.0.0.2");

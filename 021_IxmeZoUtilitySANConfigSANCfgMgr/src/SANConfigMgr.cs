@@ -274,7 +274,7 @@ namespace IxmeZo.Utility.SANConfig.SANCfgMgr
             XmlNodeList raidControllerList = xdocFromRAID.SelectNodes("//ns:Controller", csNameSpaces);
             foreach (XmlNode raidController in raidControllerList)
             {
-                string hostName = raidController.Attributes["IPAddress"].Value;
+                string hostName = raidController.Attributes["PrimaryIP"].Value;
 
                 if (string.Empty != hostName)
                 {
