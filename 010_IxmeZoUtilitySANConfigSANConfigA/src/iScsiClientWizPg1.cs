@@ -485,8 +485,10 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
 
             // The finish page is taken out before ModifyPages may append pages and is added again
-            // afterwards, so it stays the last page.
+            // afterwards, so it stays the last page. A generic iSCSI client gets its initiator
+            // page here too.
             if (device.DeviceType == DeviceTypeEnum.K2MediaClient.ToString() ||
+                device.DeviceType == DeviceTypeEnum.iScsiClient.ToString() ||
                 device.DeviceType == DeviceTypeEnum.Mx.ToString() ||
                 device.DeviceType == DeviceTypeEnum.K2Appliance.ToString() ||
                 device.DeviceType == DeviceTypeEnum.NonSAN.ToString() || 
