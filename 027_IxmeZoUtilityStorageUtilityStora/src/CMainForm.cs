@@ -51,8 +51,21 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 
 		private delegate void MsgDelegate(string message);
 
+		/// <summary>
+		/// The program. The M-Series forms leave their read threads waiting on the controller
+		/// sessions, which end with it.
+		/// </summary>
 		[STAThread]
-		public static int Main(string[] args)
+		public static void Main(string[] args)
+		{
+			Environment.Exit(Run(args));
+		}
+
+		/// <summary>
+		/// Starts the utility for the server and credentials on the command line; returns the
+		/// exit code.
+		/// </summary>
+		public static int Run(string[] args)
 		{
 			Application.EnableVisualStyles();
 			if (args.Length != 7)
@@ -67,7 +80,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 			{
 				int port;
 				ChannelSettings.GetStorageUtilityChannelSettings(Utils.STR_TITLE_GVG, out port);
-				ChannelServices.RegisterChannel(new TcpChannel(), false);
+				if (ChannelServices.GetChannel("tcp") == null)
+					ChannelServices.RegisterChannel(new TcpChannel(), false);
 				mainForm = new CMainForm(args[0], port, Convert.ToInt32(args[1]), Convert.ToInt32(args[2]), Convert.ToInt32(args[3]),
 					new UserCredentials(args[4], args[5], args[6], true));
 			}

@@ -83,7 +83,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 			folderLbl.Name = "folderLbl";
 			folderLbl.Size = new System.Drawing.Size(352, 32);
 			folderLbl.TabIndex = 1;
-			folderLbl.Text = @"c:\profile\microcode";
+			folderLbl.Text = @"C:\profile\microcode";
 			selFileBox.Location = new System.Drawing.Point(32, 296);
 			selFileBox.Name = "selFileBox";
 			selFileBox.Size = new System.Drawing.Size(416, 20);

@@ -136,6 +136,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 
             try
             {
+                // GetStatus gives whether the job is complete, then its percentage; the server
+                // forgets the job once it is complete.
                 int pending = 0;
                 int progress = 0;
 
@@ -160,7 +162,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                         }
                         string strProgress = "" + progress + "%";
                         m_progressForm.UpdateItem(controllerName, "In Progress", tstr, strProgress);
-                    } while (pending > 0 || progress < 100);
+                    } while (pending == 0 && progress < 100);
                 }
             }
             catch (Exception e)
