@@ -387,6 +387,14 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		}
 
 		/// <summary>
+		/// The remote software inventory of the device: an MX (DeviceBase) holds it.
+		/// </summary>
+		protected virtual MxSwConfiguration SoftwareSource(Device device)
+		{
+			return (device as DeviceBase).SoftwareConfiguration;
+		}
+
+		/// <summary>
 		/// Tries the device's live software configuration first. If that fails, a navigable wizard
 		/// gives up at once; otherwise the list is built from this host's entry in the stored SAN
 		/// XML. The return value is true only when the live fetch worked, so the stored-XML path
@@ -404,8 +412,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			// Populate list with what's installed on the system
 			try
 			{
-				DeviceBase mx = this.device as DeviceBase;
-				mx.SoftwareConfiguration.GetSoftwareConfiguration(ref this.swConfig);
+				SoftwareSource(this.device).GetSoftwareConfiguration(ref this.swConfig);
 				tempDoc.LoadXml(this.swConfig);
 				nodeList = tempDoc.SelectNodes("//SoftwareConfiguration/SoftwareComponent");
 				useWmi = true;
