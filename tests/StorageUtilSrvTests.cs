@@ -336,6 +336,9 @@ namespace K2Tools.Tests
             Assert.Equal("disabled enabled\n", File.ReadAllText(state));
             File.WriteAllText(state, "enabled enabled\n");   // after the reboot
             Assert.True(h.FileSystem.IsWriteFilterEnabled());
+            h.FileSystem.SetWriteFilter(false);
+            Assert.Equal("enabled disabled\n", File.ReadAllText(state));
+            File.WriteAllText(state, "disabled disabled\n");   // the filter is shared with 005's tests: off again
         }
     }
 }
