@@ -315,9 +315,11 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 		/// </summary>
 		private string PickServerFile()
 		{
-			COpenFileForm openFileForm = new COpenFileForm(m_su);
-			openFileForm.ShowDialog(this);
-			return openFileForm.GetFileName();
+			using (COpenFileForm openFileForm = new COpenFileForm(m_su))
+			{
+				openFileForm.ShowDialog(this);
+				return openFileForm.GetFileName();
+			}
 		}
 
 		private void ShowProgressForm()
@@ -506,6 +508,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 			m_progressBar.SetText(text);
 			new Thread(job).Start();
 			m_progressBar.ShowDialog(this);
+			m_progressBar.Dispose();
 			if (m_jobResult == null)
 				return false;
 			if (m_jobFailed)
@@ -574,7 +577,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 			if (done)
 			{
 				m_exitCode = StorageConfigurationCode.FileSysChanged;
-				new CReportForm(m_jobResult.Message, "The file system was made with this configuration:", "Make New File System").ShowDialog(this);
+				ShowDialog(new CReportForm(m_jobResult.Message, "The file system was made with this configuration:", "Make New File System"));
 			}
 		}
 
@@ -612,7 +615,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 			{
 				if (m_exitCode != StorageConfigurationCode.FileSysChanged)
 					m_exitCode = byBandwidth ? StorageConfigurationCode.FileRestripedChanged : StorageConfigurationCode.StripeGroupChangeOkay;
-				new CReportForm(m_jobResult.Message, "The file system was expanded:", "Expand File System").ShowDialog(this);
+				ShowDialog(new CReportForm(m_jobResult.Message, "The file system was expanded:", "Expand File System"));
 			}
 			else if (m_exitCode == StorageConfigurationCode.NoChange)
 			{
@@ -633,7 +636,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 			delete.onDeleteFilesComplete += new ThreadDeleteUnreferencedFiles.DeleteFilesCompleteHandler(onJobDone);
 			delete.onDeleteFilesError += new ThreadDeleteUnreferencedFiles.DeleteFilesErrorHandler(onJobError);
 			if (RunJob("Deleting the unreferenced files...", new ThreadStart(delete.DeleteUnreferencedFilesProc)))
-				new CReportForm(m_jobResult.Message, "Unreferenced files deleted:", "Delete Unreferenced Files").ShowDialog(this);
+				ShowDialog(new CReportForm(m_jobResult.Message, "Unreferenced files deleted:", "Delete Unreferenced Files"));
 		}
 
 		private void unreferencedMoviesMenuItem_Click(object sender, EventArgs e)
@@ -649,7 +652,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 			delete.onDeleteMoviesComplete += new ThreadDeleteUnreferencedMovies.DeleteMoviesCompleteHandler(onJobDone);
 			delete.onDeleteMoviesError += new ThreadDeleteUnreferencedMovies.DeleteMoviesErrorHandler(onJobError);
 			if (RunJob("Deleting the unreferenced movies...", new ThreadStart(delete.DeleteUnreferencedMoviesProc)))
-				new CReportForm(m_jobResult.Message, "Unreferenced movies deleted:", "Delete Unreferenced Movies").ShowDialog(this);
+				ShowDialog(new CReportForm(m_jobResult.Message, "Unreferenced movies deleted:", "Delete Unreferenced Movies"));
 		}
 
 		/// <summary>
@@ -670,31 +673,45 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 		#region M-Series jobs
 		private void necFirmwareMenuItem_Click(object sender, EventArgs e)
 		{
-			new CCommandLineForm(m_necUser, m_necPassword, m_necIp1, m_necIp2).ShowDialog(this);
+			ShowDialog(new CCommandLineForm(m_necUser, m_necPassword, m_necIp1, m_necIp2));
 		}
 
 		private void necLogsMenuItem_Click(object sender, EventArgs e)
 		{
-			new CMSeriesLogsForm(m_necUser, m_necPassword, m_necIp1, m_necIp2).ShowDialog(this);
+			ShowDialog(new CMSeriesLogsForm(m_necUser, m_necPassword, m_necIp1, m_necIp2));
 		}
 
 		private void necDisable1MenuItem_Click(object sender, EventArgs e)
 		{
-			new CMSeriesDisableControllerForm(m_necUser, m_necPassword, m_necIp1, m_necIp2, true).ShowDialog(this);
+			ShowDialog(new CMSeriesDisableControllerForm(m_necUser, m_necPassword, m_necIp1, m_necIp2, true));
 		}
 
 		private void necDisable2MenuItem_Click(object sender, EventArgs e)
 		{
-			new CMSeriesDisableControllerForm(m_necUser, m_necPassword, m_necIp1, m_necIp2, false).ShowDialog(this);
+			ShowDialog(new CMSeriesDisableControllerForm(m_necUser, m_necPassword, m_necIp1, m_necIp2, false));
 		}
 
 		private void necLoginMenuItem_Click(object sender, EventArgs e)
 		{
-			CNecLoginInfo loginInfo = new CNecLoginInfo(m_necUser, m_necPassword, m_necIp1, m_necIp2);
-			loginInfo.ShowDialog(this);
-			loginInfo.GetLoginInfo(out m_necUser, out m_necPassword, out m_necIp1, out m_necIp2);
+			using (CNecLoginInfo loginInfo = new CNecLoginInfo(m_necUser, m_necPassword, m_necIp1, m_necIp2))
+			{
+				loginInfo.ShowDialog(this);
+				loginInfo.GetLoginInfo(out m_necUser, out m_necPassword, out m_necIp1, out m_necIp2);
+			}
 		}
 		#endregion
+
+		/// <summary>
+		/// Shows a dialog of the utility and disposes of it: Mono's finalizer of a form that had an
+		/// owner fails and ends the program.
+		/// </summary>
+		private void ShowDialog(Form dialog)
+		{
+			using (dialog)
+			{
+				dialog.ShowDialog(this);
+			}
+		}
 
 		private void exitMenuItem_Click(object sender, EventArgs e)
 		{
