@@ -2,7 +2,8 @@
 // It writes the index file of a media file in the layout 020's IndexReader reads: a 512-byte header
 // of little-endian 32-bit values (0 media type, 4 first field, 8 first record, 12 last field,
 // 16 last record, 20 frame rate, 24 lines per frame, 28 fields per frame, 40 bit rate, 44 version,
-// 48 record offset), then one record a frame (64-bit offset, 32-bit size) from the record offset.
+// 48 record offset), then one record a frame (64-bit offset, 32-bit size, 32-bit picture type:
+// 1 I, 2 P, 3 B; intra-only media are all I) from the record offset.
 // The frames are found in the media itself: MPEG picture start codes, fixed DV frame sizes, or the
 // marks given where the generator gets no media.
 using System;
@@ -22,6 +23,7 @@ namespace Interop.IndexFileGenerator
 		public int BitRate;
 		public List<long> Offsets = new List<long>();
 		public List<int> Sizes = new List<int>();
+		public List<uint> Types = new List<uint>();
 
 		/// <summary>A path the callers join with backslashes, in this platform's form.</summary>
 		public static string Native(string path)
@@ -41,6 +43,7 @@ namespace Interop.IndexFileGenerator
 				{
 					w.Write(Offsets[i]);
 					w.Write(Sizes[i]);
+					w.Write(i < Types.Count ? Types[i] : 1u);
 				}
 			}
 		}
@@ -190,6 +193,7 @@ namespace Interop.IndexFileGenerator
 				else if (data[i + 3] == 0x00)
 				{
 					idx.Offsets.Add(i);
+					idx.Types.Add((uint)(data[i + 5] >> 3) & 7);
 				}
 			}
 			for (int i = 0; i < idx.Offsets.Count; i++)
