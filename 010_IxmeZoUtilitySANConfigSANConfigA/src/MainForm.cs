@@ -272,6 +272,12 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             // running. If there is already an instance running, just quit.
             System.Threading.Mutex m = new System.Threading.Mutex(true, appDataPath, out createdNew);
 
+            // A named mutex is seen only inside its own process under Mono, so the running copy
+            // also holds a lock on a file of the same name.
+            System.IO.FileStream instanceLock = new System.IO.FileStream(System.IO.Path.Combine(System.IO.Path.GetTempPath(), appDataPath.Replace('/', '_')),
+                System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
+            try { instanceLock.Lock(0, 1); } catch (System.IO.IOException) { createdNew = false; }
+
             if (createdNew == false)
                 return;
 
@@ -291,6 +297,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             Application.DoEvents();    // fix z-order problem with wizards
 
 			Application.Run(new MainForm());
+            GC.KeepAlive(instanceLock);
         }
 
 		private void AppToolBar_ButtonClick(object sender, System.Windows.Forms.ToolBarButtonClickEventArgs e)

@@ -425,7 +425,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
 			// remoting config file not available.  So use remoting call timeout instead.
 			System.Collections.IDictionary properties = System.Runtime.Remoting.Channels.ChannelServices.GetChannelSinkProperties(svrIf);
-			if (properties != null)
+			if (properties != null && !properties.IsReadOnly)
 				properties["timeout"] = 10000;				
 
             try
@@ -461,7 +461,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             }
             finally
             {
-                if (properties != null)
+                if (properties != null && !properties.IsReadOnly)
                     properties["timeout"] = ServerUtil.Constants.SAN_SERVER_TIMEOUT;
             }
 

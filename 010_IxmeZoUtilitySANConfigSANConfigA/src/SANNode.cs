@@ -384,7 +384,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
 				System.Diagnostics.Process ExProcess = new System.Diagnostics.Process();
 				ExProcess.StartInfo.FileName = "IExplore.exe";
-				ExProcess.StartInfo.Arguments = htmlFileName;
+				ExProcess.StartInfo.Arguments = "\"" + htmlFileName + "\"";
 				ExProcess.Start();
 			}
 			catch (Exception e)
