@@ -8,7 +8,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {
 	/// <summary>
 	/// Asks which kind of device to add to a K2 system. A nearline system takes only K2 Media
-	/// Servers and a proxy storage system only STRATUS servers, as on the New K2 System wizard.
+	/// Servers and Ethernet switches, and a proxy storage system only STRATUS servers and Ethernet
+	/// switches, as on the New K2 System wizard.
 	/// </summary>
 	public class AddDeviceDlg : System.Windows.Forms.Form
 	{
@@ -47,9 +48,9 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				typesListBox.Items.Clear();
 				for (int i = 0; i < deviceTypes.Length; i++)
 				{
-					if (sanType == SANTypeEnum.Nearline.ToString() && deviceTypes[i] != DeviceTypeEnum.K2Server)
+					if (sanType == SANTypeEnum.Nearline.ToString() && deviceTypes[i] != DeviceTypeEnum.K2Server && deviceTypes[i] != DeviceTypeEnum.EthernetSwitch)
 						continue;
-					if (sanType == SANTypeEnum.ProxyStorage.ToString() && deviceTypes[i] != DeviceTypeEnum.StratusServer)
+					if (sanType == SANTypeEnum.ProxyStorage.ToString() && deviceTypes[i] != DeviceTypeEnum.StratusServer && deviceTypes[i] != DeviceTypeEnum.EthernetSwitch)
 						continue;
 					typesListBox.Items.Add(deviceNames[i]);
 				}
