@@ -39,7 +39,7 @@ namespace K2Server
 
         public bool GetSoftwareConfiguration(ref string softwareConfiguration, bool isIScsiClient)
         {
-            softwareConfiguration = SANServer.SoftwareConfiguration();
+            softwareConfiguration = SANServer.SoftwareConfiguration(false);
             return true;
         }
 

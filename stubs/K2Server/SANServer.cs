@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
+using Microsoft.Win32;
 using IxmeZo.Utility.SANConfig.CommonLib;
 using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
 using IxmeZo.Utility.SANConfig.SANServerInterface;
@@ -45,14 +46,14 @@ namespace K2Server
 
         public bool GetSoftwareConfiguration(ref string softwareConfiguration)
         {
-            softwareConfiguration = SoftwareConfiguration();
+            softwareConfiguration = SoftwareConfiguration(true);
             return true;
         }
 
         /// <summary>
-        /// This machine's operating system and file-system client, as the SAN-config objects list them.
+        /// This machine's operating system and file-system client (and a K2 server's own software), as the SAN-config objects list them.
         /// </summary>
-        internal static string SoftwareConfiguration()
+        internal static string SoftwareConfiguration(bool k2Server)
         {
             XmlDocument doc = new XmlDocument();
             XmlElement root = doc.CreateElement(XmlElementToken.SOFTWARE_CONFIGURATION);
@@ -62,6 +63,18 @@ namespace K2Server
             root.AppendChild(ConfigHelper.CreateSoftwareComponentNode(doc, ref label, ref version, ref installed));
             ConfigHelper.GetFileSystemClientSoftwareInformation(ref label, ref version, ref installed);
             root.AppendChild(ConfigHelper.CreateSoftwareComponentNode(doc, ref label, ref version, ref installed));
+            if (k2Server)
+            {
+                // A K2 server: its own software (the K2 software's version key) and the file
+                // system server, installed with the file system's client.
+                label = SoftwareDescription.FSSSW;
+                root.AppendChild(ConfigHelper.CreateSoftwareComponentNode(doc, ref label, ref version, ref installed));
+                label = SoftwareDescription.GVK2SRVSW;
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\IxmeZo Group"))
+                    version = key == null ? "" : Convert.ToString(key.GetValue("version"));
+                installed = (version != "").ToString().ToLower();
+                root.AppendChild(ConfigHelper.CreateSoftwareComponentNode(doc, ref label, ref version, ref installed));
+            }
             return doc.OuterXml;
         }
 
