@@ -52,12 +52,14 @@ namespace K2Server
         }
 
         /// <summary>
-        /// The Fibre Channel host adapters of this machine, or empty when there is none.
+        /// The Fibre Channel host adapters of this machine, else those named for the host in its
+        /// fchba.txt (the adapter to a RAID stand-in), or empty when there is none.
         /// </summary>
         public string GetFCHBAInformation()
         {
             const string fcHosts = "/sys/class/fc_host";
-            return Directory.Exists(fcHosts) ? string.Join(", ", Directory.GetDirectories(fcHosts).Select(Path.GetFileName)) : string.Empty;
+            return Directory.Exists(fcHosts) && Directory.GetDirectories(fcHosts).Length > 0
+                ? string.Join(", ", Directory.GetDirectories(fcHosts).Select(Path.GetFileName)) : (HostState.Read("fchba.txt") ?? string.Empty).Trim();
         }
 
         /// <summary>
