@@ -1,0 +1,323 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using IxmeZo.Mseries.Security;
+using IxmeZo.Utility.SANConfig.CommonLib;
+using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
+using IxmeZo.Utility.SANConfig.SANServerInterface;
+using IxmeZo.Utility.SANConfig.MxClientInterface;
+using IxmeZo.Utility.SANConfig.SANConfigApp;
+using Microsoft.Win32;
+using Xunit;
+
+namespace K2Tools.Tests
+{
+    // 010 K2 System Configuration: the K2 servers of a system, configured from their tree nodes as
+    // the window does against K2Server.exe (server localhost), every dialog answered by the test.
+    [Collection("K2Server")]
+    public class SanConfigServersTests : IDisposable
+    {
+        static readonly string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IxmeZo");
+        readonly K2ServerFixture k2;
+        readonly string name = "S" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        readonly List<string> messages = new List<string>();
+        DialogResult keep = DialogResult.No;
+
+        public SanConfigServersTests(K2ServerFixture k2)
+        {
+            this.k2 = k2;
+            MainForm.sanConfigPort = k2.Port;
+            // The software a K2 server has installed: the K2 software and the file system.
+            foreach (string key in new[] { "Software\\IxmeZo Group", "Software\\ADIC\\CentraVision File System\\1" })
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key))
+                    if (k.GetValue("version") == null && k.GetValue("Version") == null)
+                        k.SetValue(key.StartsWith("Software\\IxmeZo") ? "version" : "Version", "9.0");
+        }
+
+        public void Dispose()
+        {
+            XmlDocument list = new XmlDocument();
+            list.Load(Path.Combine(dir, "K2Config.xml"));
+            foreach (XmlNode san in list.SelectNodes("/Settings/KnownSystems/System[@Name='" + name + "']"))
+                san.ParentNode.RemoveChild(san);
+            list.Save(Path.Combine(dir, "K2Config.xml"));
+            File.Delete(Path.Combine(dir, name + ".xml"));
+        }
+
+        SANNode System(string sanType, string devices)
+        {
+            XmlDocument xml = new XmlDocument();
+            xml.LoadXml("<SAN SANType='" + sanType + "' IsRedundant='False' Label='" + name + "' CustomSANType='' LiveProduction='False' MulticastIPBase='192' MulticastPortBase='31820' UniqueId='" + Guid.NewGuid() + "'>" + devices + "</SAN>");
+            SANNode san = new SANNode();
+            new SANTreeView().Nodes.Add(san);
+            san.Initialize(xml);
+            san.sanDesc.UserCredentials = new UserCredentials("admin", "secret", "K2", false);
+            return san;
+        }
+
+        static DeviceNode Server(SANNode san, string host = "localhost")
+        {
+            return san.Nodes.Cast<DeviceNode>().Single(n => n.Hostname == host);
+        }
+
+        static T Find<T>(Control parent, string control) where T : Control
+        {
+            return (T)parent.Controls.Find(control, true).FirstOrDefault(c => c.Visible);
+        }
+
+        static void Click(Control parent, string button)
+        {
+            Button b = Find<Button>(parent, button);
+            if (b != null && b.Enabled)
+                b.PerformClick();
+        }
+
+        XmlElement Element(SANNode san, string path)
+        {
+            return (XmlElement)san.sanDesc.SANConfigXmlDoc.SelectSingleNode(path);
+        }
+
+        string HostFile(string file, string host = "localhost")
+        {
+            string path = Path.Combine(k2.Station, "K2Server", host, file);
+            return File.Exists(path) ? File.ReadAllText(path) : "";
+        }
+
+        // Runs act while a timer answers the windows it opens: message boxes (Yes) and validation
+        // reports are closed with their texts kept in messages; each wizard page gets input, then
+        // Finish or Next (cancelled after 30 pages).
+        void Answering(Action act, Action<Form> input = null)
+        {
+            bool busy = false;
+            int pages = 0;
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!f.Visible || f is MainForm)
+                        continue;
+                    FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    if (text != null)
+                    {
+                        if (f.DialogResult == DialogResult.None) { messages.Add((string)text.GetValue(f)); f.DialogResult = messages.Last().StartsWith("Would you like to remove all") ? keep : DialogResult.Yes; }
+                    }
+                    else if (f is ValidationReportFrm)
+                    {
+                        // Shown again by the same page: its last result stays set.
+                        f.DialogResult = DialogResult.None;
+                        { messages.AddRange(Find<ListView>(f, "reportListView").Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text)); f.DialogResult = DialogResult.OK; }
+                    }
+                    else if (f.Modal && !busy)
+                    {
+                        // Clicked after the tick returns: a timer does not tick again while its handler runs.
+                        busy = true;
+                        f.BeginInvoke((Action)delegate
+                        {
+                            try
+                            {
+                                if (f is WizardPageHost && ++pages > 60) { Click(f, "m_cancelButton"); return; }
+                                if (input != null) input(f);
+                                if (f is WizardPageHost)
+                                    Click(f, Find<Button>(f, "m_finishButton") != null ? "m_finishButton" : "m_nextButton");
+                            }
+                            finally { busy = false; }
+                        });
+                    }
+                }
+            };
+            timer.Start();
+            // The programs the app starts are found in the working folder first.
+            string before = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(k2.Station, "tools")).FullName;
+            try { act(); }
+            finally { timer.Dispose(); Environment.CurrentDirectory = before; }
+        }
+
+        // StorageUtility.exe as the app starts it (from the working folder): it records its arguments and
+        // exits with the code of what the user changed.
+        string StorageUtility(StorageConfigurationCode exitCode, string program = "StorageUtility.exe")
+        {
+            string tools = Path.Combine(k2.Station, "tools");
+            Directory.CreateDirectory(tools);
+            File.WriteAllText(Path.Combine(tools, program), "#!/bin/sh\necho \"$@\" > " + tools + "/args\nsleep 1\nexit " + (int)exitCode + "\n");
+            Process.Start("chmod", "+x " + tools + "/" + program).WaitForExit();
+            File.Delete(Path.Combine(tools, "args"));
+            return Path.Combine(tools, "args");
+        }
+
+        static void Check(Form page, string box)
+        {
+            CheckBox b = Find<CheckBox>(page, box);
+            if (b != null) b.Checked = true;
+        }
+
+        // A configured server localhost (primary file system server, bridge, database, FTP) and,
+        // when given, a second server.
+        const string Configured = "<Device DeviceType='K2Server' Hostname='localhost'><Roles><Role RoleType='FileSystemServer'/><Role RoleType='iSCSIBridge'/>" +
+            "<Role RoleType='MediaFilesystemServer'/><Role RoleType='MediaFilesystemServerFtpShare' NumFTPClients='0'/></Roles><DeviceConfiguration>" +
+            "<SoftwareConfiguration/><NetworkConfiguration/><FileSystemServerConfiguration FSServerPriority='0'/><DatabaseServerConfiguration/><FtpServerConfiguration/></DeviceConfiguration></Device>";
+
+        [Fact]
+        public void K2ServerIsConfiguredPageByPage()
+        {
+            SANNode san = System("Level2", "<Device DeviceType='K2Server' Hostname='localhost'/>");
+            // The file system Storage Utility makes on the server.
+            k2.Get<IFileSystemClient>("FSClient").CreateFileSystemClientParametersEx(DeviceTypeEnum.K2Server, "V", "default");
+            string launched = StorageUtility(StorageConfigurationCode.FileSysChanged);
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(k2.Station, "K2Server", "localhost")).FullName, "fchba.txt"), "QLogic QLE2562");
+            Answering(Server(san).Configure, page =>
+            {
+                foreach (string box in new[] { "fsmCbx", "bridgeCbx", "dbCbx", "ftpCbx" }) Check(page, box);
+                if (!File.Exists(launched)) Click(page, "launchStorageMgr");
+            });
+            Assert.StartsWith("localhost 0 0 0 ", File.ReadAllText(launched));
+            Assert.Contains("FileSystem=True", HostFile("roles.txt"));
+            Assert.Contains("Database=True", HostFile("roles.txt"));
+            Assert.Contains("iqn.2004-11.com.ixmezogroup:agvtarget", HostFile("bridgetarget.txt"));
+            Assert.Contains("Reboot initiated successfully.", messages);
+            Assert.NotNull(Element(san, "//Device[@Hostname='localhost']/DeviceConfiguration/FtpServerConfiguration"));
+            Assert.Contains("UniqueId", HostFile("san.xml"));
+        }
+
+        [Fact]
+        public void RetrieveConfigurationTakesTheSystemFromTheServerAndItsLock()
+        {
+            k2.Get<ISANServer>("SANServer").SaveSANConfigurationFile("<SAN SANType='Level2' IsRedundant='False' Label='" + name + "' CustomSANType='' UniqueId='" + Guid.NewGuid() + "'>" + Configured + "</SAN>");
+            SANTreeView tree = new SANTreeView();
+            typeof(SANTreeView).GetField("userCredentials", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(tree, new UserCredentials("admin", "secret", "K2", false));
+            Answering(tree.ConnectSAN, dlg =>
+            {
+                Find<TextBox>(dlg, "serverTextBox").Text = "localhost";
+                dlg.DialogResult = DialogResult.OK;
+            });
+            SANNode san = tree.Nodes.Cast<SANNode>().Single(n => n.Text == name);
+            Assert.Equal("localhost", Server(san).Hostname);
+            Assert.Contains("|", HostFile("gateway.lock"));
+            Assert.True(File.Exists(Path.Combine(dir, name + ".xml")));
+        }
+
+        [Fact]
+        public void SaveGoesToThePrimaryOrTheBackupWhenThePrimaryFails()
+        {
+            SANNode san = System("Level2", Configured.Replace("FSServerPriority='0'", "FSServerPriority='1'") +
+                Configured.Replace("localhost", "primary.invalid"));
+            san.sanDesc.SaveSanConfig(false);
+            Assert.Contains("primary.invalid", HostFile("san.xml"));
+        }
+
+        [Fact]
+        public void ServerIsShutDownRebootedAndRemovedWithItsSettings()
+        {
+            SANNode san = System("Level2", Configured);
+            k2.Get<IFileSystemServer>("FileSystemServer").SetFileSystemServerPriority(0);
+            Answering(() => { Run(Server(san), "Shutdown"); Run(Server(san), "Reboot"); });
+            Assert.Contains("Shutdown initiated successfully.", messages);
+            Assert.Contains(" Shutdown\n", HostFile("power.txt"));
+            Assert.Contains(" Reboot\n", HostFile("power.txt"));
+
+            keep = DialogResult.Yes;
+            Answering(Server(san).RemoveDevice);
+            Assert.Null(Element(san, "/SAN/Device"));
+            Assert.Equal("", HostFile("fsserver.txt"));
+        }
+
+        static void Run(SANTreeNodeBase node, string command)
+        {
+            foreach (SANTreeNodeCommand c in node.Commands)
+                if (c.DisplayName == command)
+                    c.Method();
+        }
+
+        [Fact]
+        public void NetworkPageOfAConfiguredServerModifiesASecondPort()
+        {
+            Directory.CreateDirectory(Path.Combine(k2.Station, "K2Server", "localhost"));
+            File.WriteAllText(Path.Combine(k2.Station, "K2Server", "localhost", "network.xml"), "<NetworkConfiguration>" +
+                "<NetworkAdapter Label='eth0' MACAddress='00:11:22:33:44:00' IPAddress='127.0.0.1' SubnetMask='255.0.0.0' DHCPEnabled='False'/>" +
+                "<NetworkAdapter Label='eth1' MACAddress='00:11:22:33:44:01' IPAddress='10.1.1.5' SubnetMask='255.255.255.0' DHCPEnabled='False'/></NetworkConfiguration>");
+            SANNode san = System("Level2", Configured);
+            ConfigPageNode network = Server(san).Nodes.Cast<ConfigPageNode>().Single(n => n.Text == "Network");
+            using (Form page = network.GetConfigurationPage())
+            {
+                page.Show();
+                Find<ListView>(page, "portList").Items[1].Selected = true;
+                Answering(() => Click(page, "modifyBtn"), dlg =>
+                {
+                    if (!(dlg is ModifyIP)) return;
+                    Find<TextBox>(dlg, "ipTextBox").Text = "10.1.1.9";
+                    dlg.DialogResult = DialogResult.OK;
+                });
+            }
+            Assert.Contains("IPAddress=\"10.1.1.9\"", HostFile("network.xml"));
+        }
+
+
+        static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 200 && !condition(); i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        [Fact]
+        public void StorageUtilityStartsOnThePrimaryAndARestripeIsDistributed()
+        {
+            SANNode san = System("Level2", Configured.Replace("<DatabaseServerConfiguration/>", "<iSCSIBridgeConfiguration IsPrimary='True'/>"));
+            IFileSystemServer fss = k2.Get<IFileSystemServer>("FileSystemServer");
+            fss.SetFileSystemServerPriority(0);
+            fss.SetFSConfigurationFile("# default.cfg " + name);
+            string launched = StorageUtility(StorageConfigurationCode.FileRestripedChanged);
+            Answering(() => { Run(san, "Storage Utility"); Assert.True(Eventually(() => messages.Contains("Reboot localhost to complete your storage expansion"))); });
+            Assert.StartsWith("localhost 0 0 0 ", File.ReadAllText(launched));
+            Assert.Equal("# default.cfg " + name, HostFile("bridge.cfg"));
+            Assert.Contains("RestripeTool=True", HostFile("ftp.txt"));
+        }
+
+        [Fact]
+        public void ServerControlPanelStartsWithTheDatabaseServers()
+        {
+            SANNode san = System("Level2", Configured);
+            string launched = StorageUtility(StorageConfigurationCode.NoChange, "FSMDisplay.exe");
+            Answering(() => { Run(san, "Server Control Panel"); Assert.True(Eventually(() => File.Exists(launched))); });
+            Assert.StartsWith("localhost ", File.ReadAllText(launched));
+        }
+
+        [Fact]
+        public void MulticastBaseIsAppliedToTheSummitsOfAProductionSystem()
+        {
+            SANNode san = System("Production", "<Device DeviceType='SummitClient' Hostname='localhost'/>");
+            k2.Get<IWriteFilter>("WriteFilterMgr").Disable();
+            k2.Get<IMxConfiguration>("MxServer").SetProxyConfiguration(192, 31820);
+            using (Form page = san.GetConfigurationPage())
+            {
+                page.Show();
+                Find<NumericUpDown>(page, "ipBaseBox").Value = 201;
+                Find<NumericUpDown>(page, "portBaseBox").Value = 31823;
+                Answering(() => Click(page, "baseButton"));
+            }
+            uint ipBase = 0, portBase = 0;
+            k2.Get<IMxConfiguration>("MxServer").GetProxyConfiguration(ref ipBase, ref portBase);
+            Assert.Equal(new uint[] { 201, 31823 }, new[] { ipBase, portBase });
+            Assert.Equal("201", Element(san, "/SAN").GetAttribute("MulticastIPBase"));
+            Assert.Contains(" Reboot\n", HostFile("power.txt"));
+        }
+
+        [Fact]
+        public void StratusServerIsConfiguredWithItsRoles()
+        {
+            SANNode san = System("ProxyStorage", "<Device DeviceType='StratusServer' Hostname='localhost'/>");
+            Answering(Server(san).Configure, page => Check(page, "httpServerCbx"));
+            Assert.Contains("HTTP=True", HostFile("roles.txt"));
+        }
+    }
+}
