@@ -40,6 +40,9 @@ namespace K2Tools.Tests
                 Hashtable props = new Hashtable();
                 props["name"] = "K2ServerFixture";
                 props["clientConnectionLimit"] = 1000;
+                // Above the SOAP "http client" channel Mono registers from machine.config when an
+                // earlier test calls an http URL with no HTTP channel registered.
+                props["priority"] = 2;
                 ChannelServices.RegisterChannel(new HttpChannel(props, new BinaryClientFormatterSinkProvider(), null), false);
             }
 
