@@ -33,7 +33,8 @@ namespace K2Tools.Tests
             Station = k2.Station;
             // The same install folder every run: K2Server.exe reads CvfsRoot once from a registry it caches.
             Cvfs = Path.Combine(Drive, "SNFS");
-            Run("rm", "-rf \"" + Cvfs + "\"");
+            // The SAN's disks start as the cvlabel stand-in makes them, whatever another class's tests labelled or added.
+            Run("rm", "-rf \"" + Cvfs + "\" \"" + Station + "/SNFS\"");
             string tools = Path.Combine(AppServerTests.Bin, "..", "stubs", "Windows", "Tools");
             foreach (string dir in new[] { Drive + "/logs", Drive + "/profile/microcode/v2", Drive + "/Windows/System32", Cvfs + "/bin", Cvfs + "/config", Station + "/V:/media/default", Station + "/SanCom" })
                 Directory.CreateDirectory(dir);
