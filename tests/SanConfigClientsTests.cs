@@ -257,6 +257,8 @@ namespace K2Tools.Tests
             Assert.True(filter.GetState(ref enabled));
             Assert.True(enabled);
             Assert.Contains("Reboot initiated successfully. Please wait until the device reboots before resuming.", messages);
+            // The write filter is the machine's: it is left off, as the other tests expect.
+            filter.Disable();
         }
 
         [Fact]
