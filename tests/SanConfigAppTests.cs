@@ -171,8 +171,12 @@ namespace K2Tools.Tests
                     Thread.Sleep(4000);
                     using (Process second = Process.Start(start))
                     {
-                        Assert.True(second.WaitForExit(20000));
-                        Assert.False(first.HasExited);
+                        try
+                        {
+                            Assert.True(second.WaitForExit(20000));
+                            Assert.False(first.HasExited);
+                        }
+                        finally { if (!second.HasExited) second.Kill(); }
                     }
                 }
                 finally { if (!first.HasExited) first.Kill(); }
