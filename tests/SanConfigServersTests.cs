@@ -170,7 +170,7 @@ namespace K2Tools.Tests
             SANNode san = System("Level2", "<Device DeviceType='K2Server' Hostname='localhost'/>");
             // The file system Storage Utility makes on the server.
             k2.Get<IFileSystemClient>("FSClient").CreateFileSystemClientParametersEx(DeviceTypeEnum.K2Server, "V", "default");
-            string launched = StorageUtility(StorageConfigurationCode.FileSysChanged);
+            string launched = StorageUtility(StorageConfigurationCode.NoChange);
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(k2.Station, "K2Server", "localhost")).FullName, "fchba.txt"), "QLogic QLE2562");
             Answering(Server(san).Configure, page =>
             {
@@ -258,7 +258,6 @@ namespace K2Tools.Tests
             Assert.Contains("IPAddress=\"10.1.1.9\"", HostFile("network.xml"));
         }
 
-
         static bool Eventually(Func<bool> condition)
         {
             for (int i = 0; i < 200 && !condition(); i++)
@@ -315,9 +314,16 @@ namespace K2Tools.Tests
         [Fact]
         public void StratusServerIsConfiguredWithItsRoles()
         {
-            SANNode san = System("ProxyStorage", "<Device DeviceType='StratusServer' Hostname='localhost'/>");
-            Answering(Server(san).Configure, page => Check(page, "httpServerCbx"));
+            SANNode san = System("B1", "<Device DeviceType='StratusServer' Hostname='localhost'/>");
+            k2.Get<IFileSystemClient>("FSClient").CreateFileSystemClientParametersEx(DeviceTypeEnum.K2Server, "V", "default");
+            string launched = StorageUtility(StorageConfigurationCode.NoChange);
+            Answering(Server(san).Configure, page =>
+            {
+                if (!File.Exists(launched)) Click(page, "launchStorageMgr");
+            });
+            Assert.Contains("FileSystem=True", HostFile("roles.txt"));
             Assert.Contains("HTTP=True", HostFile("roles.txt"));
+            Assert.Contains("Reboot initiated successfully.", messages);
         }
     }
 }
