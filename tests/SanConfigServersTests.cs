@@ -91,53 +91,67 @@ namespace K2Tools.Tests
 
         // Runs act while a timer answers the windows it opens: message boxes (Yes) and validation
         // reports are closed with their texts kept in messages; each wizard page gets input, then
-        // Finish or Next (cancelled after 30 pages).
+        // Finish or Next (cancelled after 100 pages).
         void Answering(Action act, Action<Form> input = null)
         {
-            bool busy = false;
+            bool busy = false, done = false;
             int pages = 0;
-            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += delegate
+            Action<Form> answer = f =>
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                if (done || !f.Visible || f is MainForm)
+                    return;
+                FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (text != null)
                 {
-                    if (!f.Visible || f is MainForm)
-                        continue;
-                    FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                    if (text != null)
+                    string message = (string)text.GetValue(f);
+                    if (f.DialogResult == DialogResult.None) messages.Add(message);
+                    f.DialogResult = DialogResult.None;
+                    f.DialogResult = message.StartsWith("Would you like to remove all") ? keep : DialogResult.Yes;
+                }
+                else if (f is ValidationReportFrm)
+                {
+                    // Shown again by the same page: its last result stays set.
+                    f.DialogResult = DialogResult.None;
+                    messages.AddRange(Find<ListView>(f, "reportListView").Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
+                    f.DialogResult = DialogResult.OK;
+                }
+                else if (f.Modal && !busy)
+                {
+                    busy = true;
+                    try
                     {
-                        if (f.DialogResult == DialogResult.None) { messages.Add((string)text.GetValue(f)); f.DialogResult = messages.Last().StartsWith("Would you like to remove all") ? keep : DialogResult.Yes; }
+                        if (f is WizardPageHost && ++pages > 100) { Click(f, "m_cancelButton"); return; }
+                        if (input != null) input(f);
+                        if (f is WizardPageHost)
+                            Click(f, Find<Button>(f, "m_finishButton") != null ? "m_finishButton" : "m_nextButton");
                     }
-                    else if (f is ValidationReportFrm)
-                    {
-                        // Shown again by the same page: its last result stays set.
-                        f.DialogResult = DialogResult.None;
-                        { messages.AddRange(Find<ListView>(f, "reportListView").Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text)); f.DialogResult = DialogResult.OK; }
-                    }
-                    else if (f.Modal && !busy)
-                    {
-                        // Clicked after the tick returns: a timer does not tick again while its handler runs.
-                        busy = true;
-                        f.BeginInvoke((Action)delegate
-                        {
-                            try
-                            {
-                                if (f is WizardPageHost && ++pages > 60) { Click(f, "m_cancelButton"); return; }
-                                if (input != null) input(f);
-                                if (f is WizardPageHost)
-                                    Click(f, Find<Button>(f, "m_finishButton") != null ? "m_finishButton" : "m_nextButton");
-                            }
-                            finally { busy = false; }
-                        });
-                    }
+                    finally { busy = false; }
                 }
             };
-            timer.Start();
+            // A thread's timer posts the answers to the window thread, where every modal loop,
+            // however nested, runs them.
+            System.Threading.Timer timer = new System.Threading.Timer(delegate
+            {
+                try
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                        if (f.IsHandleCreated && !f.IsDisposed)
+                            f.BeginInvoke(answer, f);
+                }
+                catch (InvalidOperationException) { }
+            }, null, 100, 100);
             // The programs the app starts are found in the working folder first.
             string before = Environment.CurrentDirectory;
             Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(k2.Station, "tools")).FullName;
             try { act(); }
-            finally { timer.Dispose(); Environment.CurrentDirectory = before; }
+            finally
+            {
+                // Windows still open when act returns are answered before the timer stops.
+                for (int i = 0; i < 50 && Application.OpenForms.Cast<Form>().Any(f => f.Visible && f.Modal); i++) { Application.DoEvents(); Thread.Sleep(100); }
+                done = true;
+                timer.Dispose();
+                Environment.CurrentDirectory = before;
+            }
         }
 
         // StorageUtility.exe as the app starts it (from the working folder): it records its arguments and
@@ -146,7 +160,7 @@ namespace K2Tools.Tests
         {
             string tools = Path.Combine(k2.Station, "tools");
             Directory.CreateDirectory(tools);
-            File.WriteAllText(Path.Combine(tools, program), "#!/bin/sh\necho \"$@\" > " + tools + "/args\nsleep 1\nexit " + (int)exitCode + "\n");
+            File.WriteAllText(Path.Combine(tools, program), "#!/bin/sh\necho \"$@\" > " + tools + "/args\nexit " + (int)exitCode + "\n");
             Process.Start("chmod", "+x " + tools + "/" + program).WaitForExit();
             File.Delete(Path.Combine(tools, "args"));
             return Path.Combine(tools, "args");
@@ -171,6 +185,7 @@ namespace K2Tools.Tests
             // The file system Storage Utility makes on the server.
             k2.Get<IFileSystemClient>("FSClient").CreateFileSystemClientParametersEx(DeviceTypeEnum.K2Server, "V", "default");
             string launched = StorageUtility(StorageConfigurationCode.NoChange);
+            TwoPorts();
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(k2.Station, "K2Server", "localhost")).FullName, "fchba.txt"), "QLogic QLE2562");
             Answering(Server(san).Configure, page =>
             {
@@ -228,6 +243,14 @@ namespace K2Tools.Tests
             Assert.Equal("", HostFile("fsserver.txt"));
         }
 
+        // The server's control port and a second port (its iSCSI port on a bridge).
+        void TwoPorts()
+        {
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(k2.Station, "K2Server", "localhost")).FullName, "network.xml"), "<NetworkConfiguration>" +
+                "<NetworkAdapter Label='eth0' MACAddress='00:11:22:33:44:00' IPAddress='127.0.0.1' SubnetMask='255.0.0.0' DHCPEnabled='False'/>" +
+                "<NetworkAdapter Label='eth1' MACAddress='00:11:22:33:44:01' IPAddress='10.1.1.5' SubnetMask='255.255.255.0' DHCPEnabled='False'/></NetworkConfiguration>");
+        }
+
         static void Run(SANTreeNodeBase node, string command)
         {
             foreach (SANTreeNodeCommand c in node.Commands)
@@ -238,10 +261,7 @@ namespace K2Tools.Tests
         [Fact]
         public void NetworkPageOfAConfiguredServerModifiesASecondPort()
         {
-            Directory.CreateDirectory(Path.Combine(k2.Station, "K2Server", "localhost"));
-            File.WriteAllText(Path.Combine(k2.Station, "K2Server", "localhost", "network.xml"), "<NetworkConfiguration>" +
-                "<NetworkAdapter Label='eth0' MACAddress='00:11:22:33:44:00' IPAddress='127.0.0.1' SubnetMask='255.0.0.0' DHCPEnabled='False'/>" +
-                "<NetworkAdapter Label='eth1' MACAddress='00:11:22:33:44:01' IPAddress='10.1.1.5' SubnetMask='255.255.255.0' DHCPEnabled='False'/></NetworkConfiguration>");
+            TwoPorts();
             SANNode san = System("Level2", Configured);
             ConfigPageNode network = Server(san).Nodes.Cast<ConfigPageNode>().Single(n => n.Text == "Network");
             using (Form page = network.GetConfigurationPage())
