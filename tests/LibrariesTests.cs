@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -13,9 +14,17 @@ namespace K2Tools.Tests
     // 022 SystemEx and CommonLib.Logger, 023 ServerUtil
     public class LibrariesTests
     {
-        static EventLogEntry[] Entries(string source)
+        // An entry file that a process killed while writing it left empty can't be read: it is skipped.
+        internal static EventLogEntry[] Entries(string source)
         {
-            return new EventLog("Application").Entries.Cast<EventLogEntry>().Where(e => e.Source == source).ToArray();
+            EventLogEntryCollection all = new EventLog("Application").Entries;
+            List<EventLogEntry> entries = new List<EventLogEntry>();
+            for (int i = 0, count = all.Count; i < count; i++)
+            {
+                try { entries.Add(all[i]); }
+                catch (NullReferenceException) { }
+            }
+            return entries.Where(e => e.Source == source).ToArray();
         }
 
         [Fact]

@@ -339,7 +339,7 @@ namespace K2Tools.Tests
             san.sanDesc.SaveSanConfig(true);
 
             Assert.True(File.Exists(Path.Combine(dir, name + ".xml")));
-            Assert.Contains(new EventLog("Application").Entries.Cast<EventLogEntry>(), e => e.Source == "IxmeZo K2 Config" &&
+            Assert.Contains(LibrariesTests.Entries("IxmeZo K2 Config"), e =>
                 e.InstanceId == TrapGenerator.SAN_CONFIG_CHANGE && e.TimeGenerated >= start && e.ReplacementStrings[0] == id);
             Assert.True(Eventually(() => File.Exists(Path.Combine(store, name + ".xml"))));
 
