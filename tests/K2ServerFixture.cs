@@ -91,6 +91,11 @@ namespace K2Tools.Tests
                 host.Kill();
             host.WaitForExit();
             Process.Start("rm", "-rf \"" + Station + "\"").WaitForExit();
+            // The programs under test register listening channels in this process (010's main form):
+            // a thread blocked in their accept would keep the test domain from unloading.
+            foreach (IChannel channel in ChannelServices.RegisteredChannels)
+                if (channel is IChannelReceiver)
+                    ChannelServices.UnregisterChannel(channel);
         }
     }
 
