@@ -40,6 +40,8 @@ namespace K2Tools.Tests
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses).First(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
             nic = address.Address.ToString();
             mask = address.IPv4Mask.ToString();
+            // localhost starts from this machine's adapters, whatever an earlier test set on it
+            File.Delete(Path.Combine(k2.Station, "K2Server", "localhost", "network.xml"));
             // The bridge's iSCSI portal, which the initiator stand-in connects to.
             portal = new TcpListener(IPAddress.Any, 3260);
             portal.Start();
