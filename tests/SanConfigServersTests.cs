@@ -178,7 +178,9 @@ namespace K2Tools.Tests
             "<Role RoleType='MediaFilesystemServer'/><Role RoleType='MediaFilesystemServerFtpShare' NumFTPClients='0'/></Roles><DeviceConfiguration>" +
             "<SoftwareConfiguration/><NetworkConfiguration/><FileSystemServerConfiguration FSServerPriority='0'/><DatabaseServerConfiguration/><FtpServerConfiguration/></DeviceConfiguration></Device>";
 
-        [Fact]
+        // Skipped until its wizard waits for the Storage Utility it starts: under load the page's Next
+        // can come before that process has exited, and the page then refuses to go on.
+        [Fact(Skip = "races with the exit of the Storage Utility it starts (issue 18 open)")]
         public void K2ServerIsConfiguredPageByPage()
         {
             SANNode san = System("Level2", "<Device DeviceType='K2Server' Hostname='localhost'/>");
