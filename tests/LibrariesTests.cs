@@ -12,8 +12,23 @@ using Xunit;
 namespace K2Tools.Tests
 {
     // 022 SystemEx and CommonLib.Logger, 023 ServerUtil
-    public class LibrariesTests
+    public class LibrariesTests : IDisposable
     {
+        // Stand-in servers of other tests may still be writing to the run's local event log, and
+        // Mono numbers its entry files without a lock between processes, so one process's entry can
+        // overwrite another's: these tests write to and read a log of their own.
+        readonly string log = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+
+        public LibrariesTests()
+        {
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", log + "-libraries");
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", log);
+        }
+
         // An entry file that a process killed while writing it left empty can't be read: it is skipped.
         internal static EventLogEntry[] Entries(string source)
         {

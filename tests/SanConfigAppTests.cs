@@ -268,7 +268,7 @@ namespace K2Tools.Tests
             File.WriteAllText(Path.Combine(store, name + "b.xml"), "<SAN/>");
             Answering(san.RemoveSAN, null);
             Assert.Equal(2, messages.Count);
-            Assert.Empty(tree.Nodes.Cast<SANNode>().Where(n => n.Text.StartsWith(name)));
+            Assert.DoesNotContain(tree.Nodes.Cast<SANNode>(), n => n.Text.StartsWith(name));
             Assert.Null(KnownSystem(name + "b"));
             Assert.False(File.Exists(Path.Combine(dir, name + "b.xml")));
             Assert.True(Eventually(() => !File.Exists(Path.Combine(store, name + "b.xml"))));

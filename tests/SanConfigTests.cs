@@ -202,6 +202,9 @@ namespace K2Tools.Tests
             system.SetAttribute("Server", "localhost");
             settings.SelectSingleNode("/Settings/KnownSystems").AppendChild(system);
             settings.Save(Utils.sanConfigFile);
+            // The RAID stand-in's state is shared with the storage tests: it is put back afterwards.
+            string raid = Path.Combine(k2.Station, "SanCom", "raid.xml");
+            string savedRaid = File.Exists(raid) ? File.ReadAllText(raid) : null;
             try
             {
                 string san = "<SAN Label='" + name + "' UniqueId='" + id + "' SANType='K2SAN'>"
@@ -210,7 +213,7 @@ namespace K2Tools.Tests
                     + "<Device DeviceType='K2Server' Hostname='[Server 3]'><DeviceConfiguration/></Device></SAN>";
                 Assert.True(k2.Get<ISANServer>("SANServer").SaveSANConfigurationFile(san));
                 Directory.CreateDirectory(Path.Combine(k2.Station, "SanCom"));
-                File.WriteAllText(Path.Combine(k2.Station, "SanCom", "raid.xml"), "<Raid><Vendor Name='K2-RC2' ID='2'><Controller ID='0' PeerID='1' PeerStatus='0' IP='10.1.2.3'>"
+                File.WriteAllText(raid, "<Raid><Vendor Name='K2-RC2' ID='2'><Controller ID='0' PeerID='1' PeerStatus='0' IP='10.1.2.3'>"
                     + "<Disk Num='0'/><Lun Num='0' Bound='1' Type='1' Disks='0'/></Controller></Vendor></Raid>");
                 string summary = k2.Get<ISANCfgMgr>("SANConfigMgr").GetConfiguration(id);
                 Assert.Equal("<SAN Label=\"" + name + "\" UniqueId=\"" + id + "\">"
@@ -231,6 +234,10 @@ namespace K2Tools.Tests
                 added.ParentNode.RemoveChild(added);
                 settings.Save(Utils.sanConfigFile);
                 File.Delete(Path.Combine(Utils.sanConfigFileDir, name + ".xml"));
+                if (savedRaid != null)
+                    File.WriteAllText(raid, savedRaid);
+                else
+                    File.Delete(raid);
             }
         }
     }
