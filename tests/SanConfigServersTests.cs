@@ -91,11 +91,11 @@ namespace K2Tools.Tests
 
         // Runs act while a timer answers the windows it opens: message boxes (Yes) and validation
         // reports are closed with their texts kept in messages; each wizard page gets input, then
-        // Finish or Next (cancelled after 100 pages).
+        // Finish or Next (cancelled when still open after a minute).
         void Answering(Action act, Action<Form> input = null)
         {
             bool busy = false, done = false;
-            int pages = 0;
+            DateTime end = DateTime.Now.AddMinutes(1);
             Action<Form> answer = f =>
             {
                 if (done || !f.Visible || f is MainForm)
@@ -120,7 +120,7 @@ namespace K2Tools.Tests
                     busy = true;
                     try
                     {
-                        if (f is WizardPageHost && ++pages > 100) { Click(f, "m_cancelButton"); return; }
+                        if (f is WizardPageHost && DateTime.Now > end) { Click(f, "m_cancelButton"); return; }
                         if (input != null) input(f);
                         if (f is WizardPageHost)
                             Click(f, Find<Button>(f, "m_finishButton") != null ? "m_finishButton" : "m_nextButton");
@@ -178,9 +178,7 @@ namespace K2Tools.Tests
             "<Role RoleType='MediaFilesystemServer'/><Role RoleType='MediaFilesystemServerFtpShare' NumFTPClients='0'/></Roles><DeviceConfiguration>" +
             "<SoftwareConfiguration/><NetworkConfiguration/><FileSystemServerConfiguration FSServerPriority='0'/><DatabaseServerConfiguration/><FtpServerConfiguration/></DeviceConfiguration></Device>";
 
-        // Skipped until its wizard waits for the Storage Utility it starts: under load the page's Next
-        // can come before that process has exited, and the page then refuses to go on.
-        [Fact(Skip = "races with the exit of the Storage Utility it starts (issue 18 open)")]
+        [Fact]
         public void K2ServerIsConfiguredPageByPage()
         {
             SANNode san = System("Level2", "<Device DeviceType='K2Server' Hostname='localhost'/>");
