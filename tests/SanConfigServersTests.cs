@@ -106,7 +106,8 @@ namespace K2Tools.Tests
                     string message = (string)text.GetValue(f);
                     if (f.DialogResult == DialogResult.None) messages.Add(message);
                     f.DialogResult = DialogResult.None;
-                    f.DialogResult = message.StartsWith("Would you like to remove all") ? keep : DialogResult.Yes;
+                    f.DialogResult = message.StartsWith("Would you like to remove all") ? keep
+                        : message.StartsWith("This will delete the saved XML") ? DialogResult.OK : DialogResult.Yes;
                 }
                 else if (f is ValidationReportFrm)
                 {
@@ -199,6 +200,18 @@ namespace K2Tools.Tests
             Assert.Contains("Reboot initiated successfully.", messages);
             Assert.NotNull(Element(san, "//Device[@Hostname='localhost']/DeviceConfiguration/FtpServerConfiguration"));
             Assert.Contains("UniqueId", HostFile("san.xml"));
+        }
+
+        [Fact]
+        public void ReconfigureDropsTheSavedSettingsAndStartsTheWizardAgain()
+        {
+            SANNode san = System("Level2", Configured);
+            DeviceNode server = Server(san);
+            Form wizard = null;
+            Answering(() => Run(server, "Reconfigure"), page => { wizard = page; Click(page, "m_cancelButton"); });
+            Assert.IsType<WizardPageHost>(wizard);
+            Assert.Null(Element(san, "//Device[@Hostname='localhost']/DeviceConfiguration"));
+            Assert.Empty(server.Nodes);
         }
 
         [Fact]
