@@ -28,6 +28,7 @@ namespace K2Tools.Tests
         readonly string name = "S" + Guid.NewGuid().ToString("N").Substring(0, 8);
         readonly List<string> messages = new List<string>();
         DialogResult keep = DialogResult.No;
+        readonly List<SANNode> sans = new List<SANNode>();
 
         public SanConfigServersTests(K2ServerFixture k2)
         {
@@ -42,6 +43,11 @@ namespace K2Tools.Tests
 
         public void Dispose()
         {
+            // A lock the wizard took is renewed by a thread that, once the server is gone, retries
+            // in a catch block the test domain's unload can't abort: it is released here.
+            foreach (SANNode san in sans)
+                if (san.sanDesc.SanLock != null)
+                    san.sanDesc.SanLock.Dispose();
             XmlDocument list = new XmlDocument();
             list.Load(Path.Combine(dir, "K2Config.xml"));
             foreach (XmlNode san in list.SelectNodes("/Settings/KnownSystems/System[@Name='" + name + "']"))
@@ -58,6 +64,7 @@ namespace K2Tools.Tests
             new SANTreeView().Nodes.Add(san);
             san.Initialize(xml);
             san.sanDesc.UserCredentials = new UserCredentials("admin", "secret", "K2", false);
+            sans.Add(san);
             return san;
         }
 
@@ -226,6 +233,7 @@ namespace K2Tools.Tests
                 dlg.DialogResult = DialogResult.OK;
             });
             SANNode san = tree.Nodes.Cast<SANNode>().Single(n => n.Text == name);
+            sans.Add(san);
             Assert.Equal("localhost", Server(san).Hostname);
             Assert.Contains("|", HostFile("gateway.lock"));
             Assert.True(File.Exists(Path.Combine(dir, name + ".xml")));
