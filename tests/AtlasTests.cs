@@ -25,16 +25,18 @@ namespace K2Tools.Tests
                 (host == null ? "" : "<add key=\"ServiceHost\" value=\"" + host + "\"/>") + "</appSettings></configuration>");
         }
 
-        void StartDataStore()
+        // The K2ConfigInfoService stand-in on the store folder, once it answers on its port.
+        internal static Process StartDataStore(string store)
         {
             string bin = Path.GetDirectoryName(Path.GetDirectoryName(typeof(AtlasTests).Assembly.Location));
-            dataStore = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "K2ConfigInfoService.exe") + "\" \"" + store + "\"")
+            Process dataStore = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "K2ConfigInfoService.exe") + "\" \"" + store + "\"")
             { UseShellExecute = false, RedirectStandardInput = true });
             for (int i = 0; i < 100; i++)
             {
-                try { new TcpClient("127.0.0.1", 8735).Close(); return; }
+                try { new TcpClient("127.0.0.1", 8735).Close(); break; }
                 catch (SocketException) { Thread.Sleep(100); }
             }
+            return dataStore;
         }
 
         public void Dispose()
@@ -75,7 +77,7 @@ namespace K2Tools.Tests
         public void AgentRoundTripsThroughTheDataStore()
         {
             WriteServiceHost("127.0.0.1");
-            StartDataStore();
+            dataStore = StartDataStore(store);
             K2ConfigDataStoreAgent agent = new K2ConfigDataStoreAgent();
             agent.SaveDataToStore("SAN1.xml", "<SAN Name=\"SAN1\"/>");
             Assert.Equal("<SAN Name=\"SAN1\"/>", agent.RetrieveDataFromStore("SAN1.xml"));

@@ -118,17 +118,6 @@ namespace K2Tools.Tests
             return display.Controls.Find(name, true)[0];
         }
 
-        static bool Eventually(Func<bool> condition)
-        {
-            for (DateTime end = DateTime.Now.AddSeconds(30); DateTime.Now < end; Thread.Sleep(100))
-            {
-                Application.DoEvents();
-                if (condition())
-                    return true;
-            }
-            return false;
-        }
-
         // Clicks button while a timer answers the message box it asks with answer; gives the
         // captions asked.
         static List<string> Click(Control button, DialogResult answer)
@@ -158,13 +147,13 @@ namespace K2Tools.Tests
             {
                 Watching(display =>
                 {
-                    Assert.True(Eventually(() => Find(display, "mdStatusLabel").Text == "This Metadata Service is running."
+                    Assert.True(SanConfigAppTests.Eventually(() => Find(display, "mdStatusLabel").Text == "This Metadata Service is running."
                         && Find(display, "fmStatusLabel").Text == "This Failover Monitor is primary."
                         && Find(display, "fssStatusLabel").Text == "This File System Server is primary."));
                     FileSystemServer.SetFileSystemServerPriority(1);
-                    Assert.True(Eventually(() => Find(display, "fssStatusLabel").Text == "This File System Server is backup."));
+                    Assert.True(SanConfigAppTests.Eventually(() => Find(display, "fssStatusLabel").Text == "This File System Server is backup."));
                     metadata.Dispose();
-                    Assert.True(Eventually(() => Find(display, "mdStatusLabel").Text == "This Metadata Service is stopped."
+                    Assert.True(SanConfigAppTests.Eventually(() => Find(display, "mdStatusLabel").Text == "This Metadata Service is stopped."
                         && Find(display, "fmStatusLabel").Text == "This Failover Monitor is unknown."));
                     Assert.True(Find(display, "startButton").Enabled);
                 });
@@ -184,7 +173,7 @@ namespace K2Tools.Tests
             {
                 Watching(display =>
                 {
-                    Assert.True(Eventually(() => Find(display, "startButton").Enabled));
+                    Assert.True(SanConfigAppTests.Eventually(() => Find(display, "startButton").Enabled));
                     ((Button)Find(display, "startButton")).PerformClick();
                 });
             }
@@ -199,12 +188,12 @@ namespace K2Tools.Tests
             using (new FailoverMetadataServer(Server))
                 Watching(display =>
                 {
-                    Assert.True(Eventually(() => Find(display, "stopButton").Enabled && Find(display, "fssStatusLabel").Text.EndsWith("primary.")));
+                    Assert.True(SanConfigAppTests.Eventually(() => Find(display, "stopButton").Enabled && Find(display, "fssStatusLabel").Text.EndsWith("primary.")));
                     Assert.Equal(new[] { "Warning!" }, Click(Find(display, "stopButton"), DialogResult.Cancel));
                     Assert.True(FSClient.IsOnline());
                     Assert.Equal(new[] { "Warning!" }, Click(Find(display, "stopButton"), DialogResult.OK));
                     Assert.False(FSClient.IsOnline());
-                    Assert.True(Eventually(() => Find(display, "fssStatusLabel").Text == "This File System Server is stopped."));
+                    Assert.True(SanConfigAppTests.Eventually(() => Find(display, "fssStatusLabel").Text == "This File System Server is stopped."));
                 });
         }
 

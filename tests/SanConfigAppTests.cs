@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -135,18 +134,13 @@ namespace K2Tools.Tests
         {
             Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Northwind Media", "STRATUS"));
             new NetworkConfigurationSettingsDlg().SaveServicesHost("127.0.0.1");
-            dataStore = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "K2ConfigInfoService.exe") + "\" \"" + store + "\"")
-            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
-            for (int i = 0; i < 100; i++)
-            {
-                try { new TcpClient("127.0.0.1", 8735).Close(); return; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
+            dataStore = AtlasTests.StartDataStore(store);
         }
 
-        static bool Eventually(Func<bool> condition)
+        // Pumps the window messages until condition holds or the seconds are up.
+        internal static bool Eventually(Func<bool> condition, int seconds = 30)
         {
-            for (int i = 0; i < 300 && !condition(); i++)
+            for (int i = 0; i < seconds * 10 && !condition(); i++)
             {
                 Application.DoEvents();
                 Thread.Sleep(100);

@@ -55,12 +55,7 @@ namespace K2Tools.Tests
         public void Dispose()
         {
             portal.Stop();
-            XmlDocument list = new XmlDocument();
-            list.Load(Path.Combine(dir, "K2Config.xml"));
-            foreach (XmlNode san in list.SelectNodes("/Settings/KnownSystems/System[@Name='" + name + "']"))
-                san.ParentNode.RemoveChild(san);
-            list.Save(Path.Combine(dir, "K2Config.xml"));
-            File.Delete(Path.Combine(dir, name + ".xml"));
+            SanConfigServersTests.ForgetSystem(name);
         }
 
         // The system's node with its devices, as the tree builds it from the system XML.

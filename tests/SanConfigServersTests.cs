@@ -48,6 +48,12 @@ namespace K2Tools.Tests
             foreach (SANNode san in sans)
                 if (san.sanDesc.SanLock != null)
                     san.sanDesc.SanLock.Dispose();
+            ForgetSystem(name);
+        }
+
+        // Takes the system off the machine's known systems and deletes its saved copy.
+        internal static void ForgetSystem(string name)
+        {
             XmlDocument list = new XmlDocument();
             list.Load(Path.Combine(dir, "K2Config.xml"));
             foreach (XmlNode san in list.SelectNodes("/Settings/KnownSystems/System[@Name='" + name + "']"))
@@ -299,16 +305,6 @@ namespace K2Tools.Tests
             Assert.Contains("IPAddress=\"10.1.1.9\"", HostFile("network.xml"));
         }
 
-        static bool Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++)
-            {
-                Application.DoEvents();
-                Thread.Sleep(100);
-            }
-            return condition();
-        }
-
         [Fact]
         public void StorageUtilityStartsOnThePrimaryAndARestripeIsDistributed()
         {
@@ -317,7 +313,7 @@ namespace K2Tools.Tests
             fss.SetFileSystemServerPriority(0);
             fss.SetFSConfigurationFile("# default.cfg " + name);
             string launched = StorageUtility(StorageConfigurationCode.FileRestripedChanged);
-            Answering(() => { Run(san, "Storage Utility"); Assert.True(Eventually(() => messages.Contains("Reboot localhost to complete your storage expansion"))); });
+            Answering(() => { Run(san, "Storage Utility"); Assert.True(SanConfigAppTests.Eventually(() => messages.Contains("Reboot localhost to complete your storage expansion"), 20)); });
             Assert.StartsWith("localhost 0 0 0 ", File.ReadAllText(launched));
             Assert.Equal("# default.cfg " + name, HostFile("bridge.cfg"));
             Assert.Contains("RestripeTool=True", HostFile("ftp.txt"));
@@ -328,7 +324,7 @@ namespace K2Tools.Tests
         {
             SANNode san = System("Level2", Configured);
             string launched = StorageUtility(StorageConfigurationCode.NoChange, "FSMDisplay.exe");
-            Answering(() => { Run(san, "Server Control Panel"); Assert.True(Eventually(() => File.Exists(launched))); });
+            Answering(() => { Run(san, "Server Control Panel"); Assert.True(SanConfigAppTests.Eventually(() => File.Exists(launched), 20)); });
             Assert.StartsWith("localhost ", File.ReadAllText(launched));
         }
 

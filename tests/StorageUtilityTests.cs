@@ -57,9 +57,7 @@ namespace K2Tools.Tests
 
         static void Until(Func<bool> done, int seconds)
         {
-            for (DateTime end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end; Thread.Sleep(50))
-                Application.DoEvents();
-            Assert.True(done());
+            Assert.True(SanConfigAppTests.Eventually(done, seconds));
         }
 
         // Runs act while a timer answers the modal dialogs of this thread: message boxes get

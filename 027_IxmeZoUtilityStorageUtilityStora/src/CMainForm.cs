@@ -507,8 +507,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 			m_progressBar = new CProgressBarForm();
 			m_progressBar.SetText(text);
 			new Thread(job).Start();
-			m_progressBar.ShowDialog(this);
-			m_progressBar.Dispose();
+			ShowDialog(m_progressBar);
 			if (m_jobResult == null)
 				return false;
 			if (m_jobFailed)

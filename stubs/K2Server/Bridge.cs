@@ -58,8 +58,9 @@ namespace K2Server
         public string GetFCHBAInformation()
         {
             const string fcHosts = "/sys/class/fc_host";
-            return Directory.Exists(fcHosts) && Directory.GetDirectories(fcHosts).Length > 0
-                ? string.Join(", ", Directory.GetDirectories(fcHosts).Select(Path.GetFileName)) : (HostState.Read("fchba.txt") ?? string.Empty).Trim();
+            string[] adapters = Directory.Exists(fcHosts) ? Directory.GetDirectories(fcHosts) : new string[0];
+            return adapters.Length > 0
+                ? string.Join(", ", adapters.Select(Path.GetFileName)) : (HostState.Read("fchba.txt") ?? string.Empty).Trim();
         }
 
         /// <summary>
