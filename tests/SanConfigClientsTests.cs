@@ -12,6 +12,7 @@ using IxmeZo.Utility.SANConfig.MxClientInterface;
 using IxmeZo.Utility.SANConfig.SANConfigApp;
 using Microsoft.Win32;
 using Xunit;
+using static K2Tools.Tests.SanConfigServersTests;
 
 namespace K2Tools.Tests
 {
@@ -23,7 +24,6 @@ namespace K2Tools.Tests
     [Collection("K2Server")]
     public class SanConfigClientsTests : IDisposable
     {
-        static readonly string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IxmeZo");
         readonly K2ServerFixture k2;
         readonly string name = "C" + Guid.NewGuid().ToString("N").Substring(0, 8);
         readonly List<string> messages = new List<string>();
@@ -55,7 +55,7 @@ namespace K2Tools.Tests
         public void Dispose()
         {
             portal.Stop();
-            SanConfigServersTests.ForgetSystem(name);
+            ForgetSystem(name);
         }
 
         // The system's node with its devices, as the tree builds it from the system XML.
@@ -77,18 +77,6 @@ namespace K2Tools.Tests
         static DeviceNode Client(SANNode san)
         {
             return san.Nodes.Cast<DeviceNode>().Single(n => n.Hostname == "localhost");
-        }
-
-        static T Find<T>(Control parent, string control) where T : Control
-        {
-            return (T)parent.Controls.Find(control, true).FirstOrDefault(c => c.Visible);
-        }
-
-        static void Click(Control parent, string button)
-        {
-            Button b = Find<Button>(parent, button);
-            if (b != null && b.Enabled)
-                b.PerformClick();
         }
 
         // Runs action from the message loop, not inside the timer's tick: a timer does not tick

@@ -79,12 +79,12 @@ namespace K2Tools.Tests
             return san.Nodes.Cast<DeviceNode>().Single(n => n.Hostname == host);
         }
 
-        static T Find<T>(Control parent, string control) where T : Control
+        internal static T Find<T>(Control parent, string control) where T : Control
         {
             return (T)parent.Controls.Find(control, true).FirstOrDefault(c => c.Visible);
         }
 
-        static void Click(Control parent, string button)
+        internal static void Click(Control parent, string button)
         {
             Button b = Find<Button>(parent, button);
             if (b != null && b.Enabled)
