@@ -180,6 +180,9 @@ namespace K2Tools.Tests
             tree.SelectedNode = Node(form, "K2-RC6", "Controller0", "Unbound", "Disk0");
             List<string> said = Answering(() => Click(form, "Storage", "Load Disk Firmware to the Selected Disk..."), m => DialogResult.OK, f => Pick(f, "RC6.bin"));
             Assert.Equal(new List<string> { "The disk firmware was loaded to Disk0." }, said);
+            // The window discovers the storage again after the load: closed before that ends, its
+            // discovery reads (and saves) the RAID stand-in's state while Dispose puts the station back.
+            Until(() => Get<ThreadInitStorageSys>(form, "m_initThread").GetXml() != "", 30);
             form.Close();
         }
 
