@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
+using System.Threading;
 using IxmeZo.Mseries.ScheduleEditor;
 using Xunit;
 
@@ -134,8 +135,13 @@ namespace K2Tools.Tests
         [Fact]
         public void ScheduleEditorServesEventsOverRemoting()
         {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "AppService.exe") + "\"")
+            // The host run with a lease of a second, set in its own config; its assemblies stay in bin/.
+            File.Copy(Path.Combine(Bin, "AppService.exe"), Path.Combine(Station, "AppService.exe"));
+            File.WriteAllText(Path.Combine(Station, "AppService.exe.config"), "<configuration><system.runtime.remoting><application>"
+                + "<lifetime leaseTime=\"1S\" renewOnCallTime=\"1S\" leaseManagerPollTime=\"1S\" /></application></system.runtime.remoting></configuration>");
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Station, "AppService.exe") + "\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            psi.EnvironmentVariables["MONO_PATH"] = Bin;
             using (Process host = Process.Start(psi))
             {
                 string url = host.StandardOutput.ReadLine().Substring("ScheduleEditor: ".Length);
@@ -157,7 +163,13 @@ namespace K2Tools.Tests
                 int count = 0;
                 editor.GetXmlChanges(100, ref count);
                 Assert.Equal(6, count);
+
+                // The client edits again past the lease; a second client goes on after its Detach.
+                Thread.Sleep(3000);
+                editor.RemoveEvent(record);
                 editor.Detach();
+                IScheduleEditor second = (IScheduleEditor)Activator.GetObject(typeof(IScheduleEditor), url);
+                Assert.DoesNotContain(record, second.GetListXml());
                 host.StandardInput.WriteLine();
                 host.WaitForExit(10000);
             }

@@ -1,6 +1,8 @@
 // Stand-in host of the K2 AppService's remoting side, which is not here: it publishes the project's
 // ScheduleEditor (003) over the EventServer stand-in (stubs/Interop/EventServerLib) on loopback TCP,
-// as the AppService does for SyncView clients.
+// as the AppService does for SyncView clients. Each call is served by a new ScheduleEditor over the
+// host's one EventServer, so an editor's lease ending or a client's Detach ends that editor alone.
+// The remoting settings of AppService.exe.config apply (e.g. <lifetime leaseTime=".."/>).
 //   AppService.exe [port]     port 0 or none: a free port. Prints the object's URL, then runs
 //                             until Enter is pressed or standard input closes.
 using System;
@@ -16,6 +18,7 @@ namespace IxmeZo.AppServer
 	{
 		static int Main(string[] args)
 		{
+			RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
 			Hashtable props = new Hashtable();
 			props["name"] = "AppService";
 			props["port"] = args.Length > 0 ? Int32.Parse(args[0]) : 0;
@@ -24,16 +27,23 @@ namespace IxmeZo.AppServer
 			TcpChannel channel = new TcpChannel(props, null, null);
 			ChannelServices.RegisterChannel(channel, false);
 
-			IxmeZo.Mseries.ScheduleEditor.ScheduleEditor editor = new IxmeZo.Mseries.ScheduleEditor.ScheduleEditor(new ScheduleEditorClass());
-			RemotingServices.Marshal(editor, "ScheduleEditor");
+			RemotingConfiguration.RegisterWellKnownServiceType(typeof(HostedScheduleEditor), "ScheduleEditor", WellKnownObjectMode.SingleCall);
 			string url = ((ChannelDataStore)channel.ChannelData).ChannelUris[0] + "/ScheduleEditor";
 			Console.WriteLine("ScheduleEditor: {0}", url);
 			Console.WriteLine("Press Enter to stop.");
 			Console.ReadLine();
 
-			RemotingServices.Disconnect(editor);
 			ChannelServices.UnregisterChannel(channel);
 			return 0;
+		}
+	}
+
+	public class HostedScheduleEditor : IxmeZo.Mseries.ScheduleEditor.ScheduleEditor
+	{
+		static readonly ScheduleEditorClass EventServer = new ScheduleEditorClass();
+
+		public HostedScheduleEditor() : base(EventServer)
+		{
 		}
 	}
 }
