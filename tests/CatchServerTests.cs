@@ -120,11 +120,18 @@ namespace K2Tools.Tests
             for (int i = 1; i < lines.Length; i++)
                 lines[i] = lines[i].Replace("2026-01-01T00:00:00", "2026-01-0" + (i + 1) + "T00:00:00");
             File.WriteAllLines(table, lines);
+            // Two shallow copies of the oldest clip keep its media when it is deleted.
+            IxmeZo.Mseries.MediaMgr.IMediaMgr mgr = new AppServerSession(station).CreateMediaMgr("test");
+            mgr.CreateBin("V:", "default");
+            mgr.CopyAsset("V:/Catch/Spot0", "V:/default/Spot0");
+            mgr.CopyAsset("V:/Catch/Spot0", "V:/default/Again");
             Start(new AppServerSession(station));
-            Assert.True(WaitFor(() => File.ReadAllLines(table).Length == 3, 10));
+            Assert.True(WaitFor(() => File.ReadAllLines(table).Length == 5, 10));
             string left = File.ReadAllText(table);
             Assert.Contains("\tSpot5\t", left);
             Assert.Contains("\tSpot6\t", left);
+            Assert.Contains("Media files:   1, 0 missing", (string)mgr.GetProperty("V:/default/Spot0", "summary"));
+            Assert.Contains("Media files:   1, 0 missing", (string)mgr.GetProperty("V:/default/Again", "summary"));
         }
 
         [Fact]

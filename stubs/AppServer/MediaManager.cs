@@ -59,10 +59,45 @@ namespace IxmeZo.MediaMgr
 				if (a == null)
 					throw new ArgumentException("Asset does not exist: " + asset);
 				list.Remove(a);
+				KeepReferredMedia(a, list);
 				if (Directory.Exists(m_store.ClipFolder(a)))
 					Directory.Delete(m_store.ClipFolder(a), true);
 				return a;
 			});
+		}
+
+		/// <summary>
+		/// The media of a deleted clip that other clips refer to ("id/file") move, with their index
+		/// files, into the folder of the first clip naming them, which the others then refer to.
+		/// </summary>
+		void KeepReferredMedia(AssetRecord deleted, List<AssetRecord> list)
+		{
+			Dictionary<string, AssetRecord> holders = new Dictionary<string, AssetRecord>();
+			foreach (AssetRecord c in list)
+			{
+				XmlDocument doc = m_store.ReadClip(c);
+				if (doc == null)
+					continue;
+				bool changed = false;
+				foreach (XmlElement seg in doc.GetElementsByTagName("MediaSegment", "PdrDB__1.0"))
+				{
+					string name = seg.GetAttribute("FileName");
+					if (!name.StartsWith(deleted.MovieId + "/"))
+						continue;
+					name = name.Substring(deleted.MovieId.Length + 1);
+					if (!holders.ContainsKey(name))
+					{
+						holders[name] = c;
+						foreach (string f in new[] { name, name.Replace('.', '_') + ".idx" })
+							if (File.Exists(Path.Combine(m_store.ClipFolder(deleted), f)))
+								File.Move(Path.Combine(m_store.ClipFolder(deleted), f), Path.Combine(m_store.ClipFolder(c), f));
+					}
+					seg.SetAttribute("FileName", holders[name] == c ? name : holders[name].MovieId + "/" + name);
+					changed = true;
+				}
+				if (changed)
+					doc.Save(m_store.ClipXmlPath(c));
+			}
 		}
 
 		/// <summary>
