@@ -279,7 +279,7 @@ namespace MovieHotBin
 				int indexOfDotXml = xmlFileName.LastIndexOf(".xml");
 				int lastIndexOfSlash = xmlFileName.LastIndexOf(Path.DirectorySeparatorChar);
 				String destFilePath = 
-					String.Format("{0}\\media\\{1}\\{2}.cmf", m_destBin.Substring(0, indexOfSlash), m_destBin.Substring(indexOfSlash+1), xmlFileName.Substring(lastIndexOfSlash+1, indexOfDotXml - lastIndexOfSlash -1));
+					Path.GetFullPath(String.Format("{0}\\media\\{1}\\{2}.cmf", m_destBin.Substring(0, indexOfSlash), m_destBin.Substring(indexOfSlash+1), xmlFileName.Substring(lastIndexOfSlash+1, indexOfDotXml - lastIndexOfSlash -1)));
 
 				LogMessage(EntryPtMsgType.eMsgDebug, String.Format("DestFilePath is {0}", destFilePath));
 

@@ -505,7 +505,7 @@ namespace P2Import
                     // "V:\media\Clips\<userClipName>.cmf". With no backslash, index is -1 and
                     // Substring throws.
                     int index = m_destBin.IndexOf('\\');
-                    string destCmf = string.Format("{0}\\media\\{1}\\{2}.cmf", m_destBin.Substring(0, index), m_destBin.Substring(index + 1), userClipName);
+                    string destCmf = Path.GetFullPath(string.Format("{0}\\media\\{1}\\{2}.cmf", m_destBin.Substring(0, index), m_destBin.Substring(index + 1), userClipName));
                     duration = Convert.ToInt32(clipContent.SelectSingleNode("./ns:Duration", xmlnsManager).InnerText);
 
                     LogMessage(EntryPtMsgType.Err_Info, string.Format("New Asset Name = {0}, duration = {1} frames", clipName, duration));

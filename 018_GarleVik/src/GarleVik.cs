@@ -550,8 +550,8 @@ namespace GarleVik
                 // We are getting two track elements that are not intended to be returned.
                 RemoveEmptyAudioTracks(movieNode, nsMgr);
 
-                newMovieDir = String.Format("{0}\\media\\{1}\\{2}.cmf{3}",
-                                    strDataset, strGroup, strProgramName, "\\");
+                newMovieDir = Path.GetFullPath(String.Format("{0}\\media\\{1}\\{2}.cmf{3}",
+                                    strDataset, strGroup, strProgramName, "\\"));
 
                 // Create xml in K2
                 CreatePlayList(xmlDoc, strProgramName, newMovieDir, filesToMove);
@@ -909,8 +909,8 @@ namespace GarleVik
                         if (mediaSegmentNode_xmlNode != null &&
                             trackNode.ParentNode != null)
                         {
-                            mediaFileDir = String.Format("{0}\\media\\{1}\\{2}.cmf{3}",
-                                    dataSetName, groupName, movieNode.Attributes["MovieName"].Value, "\\");
+                            mediaFileDir = Path.GetFullPath(String.Format("{0}\\media\\{1}\\{2}.cmf{3}",
+                                    dataSetName, groupName, movieNode.Attributes["MovieName"].Value, "\\"));
 
                             // RenameMediaFiles changes the FileName in the copy that is appended
                             // to the movie and records the physical move in filesToMove. The files
@@ -952,8 +952,8 @@ namespace GarleVik
                     XmlNode mediaSegmentNode_xmlNode = segmentNodeNew.SelectSingleNode("ns:MediaSegment", nsmgr);
                     if (mediaSegmentNode_xmlNode != null)
                     {
-                        mediaFileDir = String.Format("{0}\\media\\{1}\\{2}.cmf{3}",
-                                dataSetName, groupName, movieNode.Attributes["MovieName"].Value, "\\");
+                        mediaFileDir = Path.GetFullPath(String.Format("{0}\\media\\{1}\\{2}.cmf{3}",
+                                dataSetName, groupName, movieNode.Attributes["MovieName"].Value, "\\"));
 
                         RenameMediaFiles(mediaSegmentNode_xmlNode, mediaFileDir, index, filesToMove);
 
