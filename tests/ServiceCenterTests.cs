@@ -111,6 +111,14 @@ namespace K2Tools.Tests
             return k;
         }
 
+        // Types text into a number box key by key: each key changes the text of its edit box.
+        static void Type(MainForm form, string box, string text)
+        {
+            TextBox edit = System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<TextBox>(Get<NumericUpDown>(form, box).Controls));
+            for (int i = 1; i <= text.Length; i++)
+                edit.Text = text.Substring(0, i);
+        }
+
         static MainForm Open()
         {
             Registry.LocalMachine.CreateSubKey("Software\\IxmeZo Group").Close();
@@ -129,9 +137,9 @@ namespace K2Tools.Tests
             Assert.False((bool)Call(typeof(MainForm), "WriteFilterIsEnabled"));
         }
 
-        // HotBin: the page loads the key, Apply saves it (days back to seconds), leaves the pages
-        // never opened alone, sets the import service to start automatically, restarts it and
-        // turns the write filter on for the next session.
+        // HotBin: the page loads the key, Apply saves it as typed (days back to seconds), leaves
+        // the pages never opened alone, sets the import service to start automatically, restarts
+        // it and turns the write filter on for the next session.
         [Fact]
         public void HotBinApplySavesAndRestartsTheImportService()
         {
@@ -146,14 +154,16 @@ namespace K2Tools.Tests
             Assert.Equal(20m, Get<NumericUpDown>(form, "qtImportDelay").Value);
 
             Get<TextBox>(form, "dstHotbin").Text = "V:\\Clips";
-            Get<NumericUpDown>(form, "hotbinCleanFreq").Value = 2;
+            Type(form, "hotbinCleanFreq", "12");
+            Type(form, "hotbinCheckFreq", "45");
             List<string> said = Answering(() => Get<Button>(form, "ApplyAllChangesButton").PerformClick(), m => DialogResult.Cancel);
             Assert.Single(said);
             Assert.StartsWith("All configuration settings are saved", said[0]);
             using (RegistryKey k = Registry.LocalMachine.OpenSubKey("Software\\IxmeZo Group\\HotBin"))
             {
                 Assert.Equal("V:\\Clips", k.GetValue("DstBin"));
-                Assert.Equal(172800, k.GetValue("DelInterval"));
+                Assert.Equal(1036800, k.GetValue("DelInterval"));
+                Assert.Equal(45, k.GetValue("PollInterval"));
                 Assert.Equal(1, k.GetValue("Enable"));
             }
             Assert.Equal(1, Registry.LocalMachine.OpenSubKey("Software\\IxmeZo Group\\XmlImport").GetValue("Enable"));
@@ -205,8 +215,8 @@ namespace K2Tools.Tests
             form.Close();
         }
 
-        // Behind the licence check: each registry page loads its key and saves it back, and
-        // Melletor's Enable comes back as 1 once the page is enabled again.
+        // Behind the licence check: each registry page loads its key and saves it back as typed,
+        // and Melletor's Enable comes back as 1 once the page is enabled again.
         [Theory]
         [InlineData("MelletorBin", "LoadMelleTorConfig", "SaveMelletorSettings", "MelletorCheckBox", "tbxSrcDir", "tbxDstBin", "melletorCheckFreq")]
         [InlineData("XmlImport", "LoadXmlImportConfig", "SaveXmlImportSettings", "XmlImportCheckBox", "tbxXmlSrcDir", "tbxXmlDstBin", "xmlCheckFreq")]
@@ -231,13 +241,15 @@ namespace K2Tools.Tests
 
             Get<CheckBox>(form, enable).Checked = true;
             Get<TextBox>(form, dst).Text = "V:\\Imported";
+            Type(form, poll, "45");
+            Type(form, poll.Replace("Check", "Clean"), "12");
             Assert.Empty(Answering(() => Call(form, save), m => DialogResult.OK));
             using (RegistryKey k = Registry.LocalMachine.OpenSubKey("Software\\IxmeZo Group\\" + key))
             {
                 Assert.Equal(1, k.GetValue("Enable"));
                 Assert.Equal("V:\\Imported", k.GetValue("DstBin"));
-                Assert.Equal(12, k.GetValue("PollInterval"));
-                Assert.Equal(3, k.GetValue("DelInterval"));
+                Assert.Equal(45, k.GetValue("PollInterval"));
+                Assert.Equal(12, k.GetValue("DelInterval"));
             }
             form.Close();
         }

@@ -408,7 +408,7 @@ namespace IxmeZo.K2.ServiceCenter
             0,
             0,
             0});
-			this.hotbinCleanFreq.TextChanged += new System.EventHandler(this.hotbinCleanFreq_TextChanged);
+			this.hotbinCleanFreq.LostFocus += new System.EventHandler(this.hotbinCleanFreq_TextChanged);
 			// 
 			// hotbinCheckFreq
 			// 
@@ -431,7 +431,7 @@ namespace IxmeZo.K2.ServiceCenter
             0,
             0,
             0});
-			this.hotbinCheckFreq.TextChanged += new System.EventHandler(this.hotbinCheckFreq_TextChanged);
+			this.hotbinCheckFreq.LostFocus += new System.EventHandler(this.hotbinCheckFreq_TextChanged);
 			// 
 			// dstHotbin
 			// 
@@ -560,7 +560,7 @@ namespace IxmeZo.K2.ServiceCenter
             0,
             0,
             0});
-			this.melletorCleanFreq.TextChanged += new System.EventHandler(this.melletorCleanFreq_TextChanged);
+			this.melletorCleanFreq.LostFocus += new System.EventHandler(this.melletorCleanFreq_TextChanged);
 			// 
 			// melletorCheckFreq
 			// 
@@ -583,7 +583,7 @@ namespace IxmeZo.K2.ServiceCenter
             0,
             0,
             0});
-			this.melletorCheckFreq.TextChanged += new System.EventHandler(this.melletorCheckFreq_TextChanged);
+			this.melletorCheckFreq.LostFocus += new System.EventHandler(this.melletorCheckFreq_TextChanged);
 			// 
 			// tbxDstBin
 			// 
