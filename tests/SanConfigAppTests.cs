@@ -177,6 +177,23 @@ namespace K2Tools.Tests
             }
         }
 
+        // Every system and page keeps a trap generator whose event log watches its file. At exit
+        // Mono finalises all objects in no set order: a log finalised after its watcher ended the
+        // program, after File > Exit and its saves, with a crash report and exit code 255.
+        [Fact]
+        public void TrapLogsLetTheProgramExitCleanly()
+        {
+            ProcessStartInfo start = new ProcessStartInfo("csharp", "-r:\"" + Path.Combine(bin, "SANConfigApp.exe") + "\" -e " +
+                "'for (int i = 0; i < 10; i++) new IxmeZo.Utility.SANConfig.SANConfigApp.TrapGenerator().CreateLog(\"IxmeZo K2 Config\");'")
+                { UseShellExecute = false, RedirectStandardError = true };
+            using (Process program = Process.Start(start))
+            {
+                Assert.DoesNotContain("FATAL", program.StandardError.ReadToEnd());
+                program.WaitForExit();
+                Assert.Equal(0, program.ExitCode);
+            }
+        }
+
         [Fact]
         public void NewK2SystemWizardCreatesTheSystemAndRefusesAKnownName()
         {

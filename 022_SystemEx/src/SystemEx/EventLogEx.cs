@@ -14,6 +14,9 @@ namespace SystemEx
             {
                 CreateEventSource(source, "Application");
             }
+            // Only Dispose closes the log: its finaliser would stop the local log's file watcher,
+            // which Mono may have finalised first at exit (a crash report and exit code 255).
+            System.GC.SuppressFinalize(this);
         }
 
         //path of the source below the event-log root
