@@ -162,7 +162,8 @@ namespace K2Tools.Tests
             {
                 try
                 {
-                    Thread.Sleep(4000);
+                    // The first copy's single-instance lock, a POSIX lock listed under its process id.
+                    Assert.True(Eventually(() => File.ReadAllText("/proc/locks").Contains(" " + first.Id + " ")));
                     using (Process second = Process.Start(start))
                     {
                         try
