@@ -231,6 +231,39 @@ namespace K2Tools.Tests
             form.Close();
     }
 
+        // M-Series > Login Information: OK gives the window back (the dialog's Hide left it
+        // disabled under Mono) and the next M-Series job logs in with the edited login, which the
+        // stand-in refuses for a wrong password.
+        [Fact]
+        public void MSeriesLoginInformationIsUsedByTheNextJob()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "mseries-" + Guid.NewGuid().ToString("N"));
+            Process stub = StorageUtilityMSeriesTests.StartMSeries(root);
+            try
+            {
+                CMainForm form = Open();
+                Answering(() => Click(form, "M-Series", "Login Information..."), m => DialogResult.OK, f =>
+                {
+                    Get<TextBox>(f, "usernameBox").Text = "admin";
+                    Get<TextBox>(f, "passwordBox").Text = "wrong";
+                    Get<TextBox>(f, "ip1TextBox").Text = "127.0.0.1";
+                    Get<Button>(f, "okButton").PerformClick();
+                    return f.DialogResult;
+                });
+                Assert.True(form.Enabled);
+                string said = null;
+                Answering(() => Click(form, "M-Series", "Collect Logs..."), m => DialogResult.OK, f =>
+                {
+                    Until(() => Get<Label>(f, "headerLabel").Text == "Could not connect to the Primary Controller", 30);
+                    said = Get<TextBox>(f, "outBox").Text;
+                    return DialogResult.Cancel;
+                });
+                Assert.Contains("Login incorrect", said);
+                form.Close();
+            }
+            finally { StorageUtilityMSeriesTests.Stop(stub, root); }
+        }
+
     // 027's M-Series forms on the NEC controller stand-in (stubs/Devices/MSeries). A form runs its
     // steps from OnShown, so Show returns when they are done.
     public class StorageUtilityMSeriesTests
@@ -241,7 +274,7 @@ namespace K2Tools.Tests
         }
 
         // The NEC M-Series stand-in on two loopback addresses, with its state under root.
-        static Process StartMSeries(string root)
+        internal static Process StartMSeries(string root)
         {
             ThreadConnectionToMSeries.TelnetPort = 2323;
             ThreadConnectionToMSeries.FtpPort = 2121;
@@ -252,7 +285,7 @@ namespace K2Tools.Tests
             return stub;
         }
 
-        static void Stop(Process stub, string root)
+        internal static void Stop(Process stub, string root)
         {
             stub.Kill();
             stub.WaitForExit();

@@ -121,9 +121,9 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 			// value given to the constructor.
 			if(ip2TextBox.Visible == true )
 				m_ip2	= ip2TextBox.Text;
-			// Hides the form instead of closing it, so the caller can still read the entered
-			// values through GetLoginInfo.
-			this.Hide();
+			// Ends the dialog: a modal form is only hidden, so the caller can still read the
+			// entered values through GetLoginInfo (Hide left the owner disabled under Mono).
+			this.DialogResult = DialogResult.OK;
 		}
 
 		/// <summary> 
