@@ -304,8 +304,8 @@ namespace K2Tools.Tests
             }
         }
 
-        // The clip of 020's tests, with its index files, as an asset of the server
-        static void ReferenceClip(MetadataProxy proxy, string client, string volume, string clip)
+        // The clip of 020's tests, with its index files, as an asset of the server; its id
+        static string ReferenceClip(MetadataProxy proxy, string client, string volume, string clip)
         {
             string id = Guid.NewGuid().ToString();
             proxy.CreateAsset(client, clip, Clip(id));
@@ -326,28 +326,37 @@ namespace K2Tools.Tests
   <Track xsi:type='AudioTrack'><Segment xsi:type='AudioSegment' MediaIn='0' MediaOut='120'>
     <HiResFormat AudioType='Pcm16'><MediaFile FileName='audio1.pcm'/></HiResFormat></Segment></Track></Asset>", id), null);
             proxy.CloseAsset(client, volume, id);
+            return id;
         }
 
-        static byte[] WaitForFile(string path)
+        // The file once it is there and differs from the given bytes
+        static byte[] WaitForFile(string path, byte[] before = null)
         {
-            for (int i = 0; i < 60 && !File.Exists(path); i++)
+            for (int i = 0; i < 60 && !(File.Exists(path) && (before == null || !File.ReadAllBytes(path).SequenceEqual(before))); i++)
                 Thread.Sleep(250);
             Thread.Sleep(500);
             return File.ReadAllBytes(path);
         }
 
         [Fact]
-        public void ClosedClipGetsItsReferenceMovie()
+        public void ClosedClipGetsItsReferenceMovieAtEachChangeAndIsDeletedWithIt()
         {
-            string clip = bin + "\\clip";
+            string clip = bin + "\\clip", folder = bin.Replace('\\', '/') + "/clip.cmf";
             Connected("localhost", server.Volume, (proxy, client) =>
             {
                 proxy.CreateBin(client, bin);
-                ReferenceClip(proxy, client, server.Volume, clip);
+                string id = ReferenceClip(proxy, client, server.Volume, clip);
+                byte[] mov = WaitForFile(folder + "/clip.mov");
+                Assert.Equal("moov", Encoding.ASCII.GetString(mov, (int)(mov[3] + 4), 4));   // after ftyp
+                bool readWrite;
+                proxy.OpenAsset(client, clip, proxy.OpenReadWrite, out readWrite);
+                proxy.ModifyAsset(client, server.Volume, id, clip, 0, "<Modify><Attrib xpath='Asset/@MarkIn' value='20'/></Modify>", null);
+                proxy.CloseAsset(client, server.Volume, id);
+                Assert.NotEqual(mov, WaitForFile(folder + "/clip.mov", mov));                 // written again
+                proxy.DeleteAsset(client, clip);
+                Assert.False(Directory.Exists(folder));
                 return 0;
             });
-            byte[] mov = WaitForFile(bin.Replace('\\', '/') + "/clip.cmf/clip.mov");
-            Assert.Equal("moov", Encoding.ASCII.GetString(mov, (int)(mov[3] + 4), 4));   // after ftyp
         }
 
         [Fact]

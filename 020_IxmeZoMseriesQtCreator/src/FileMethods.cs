@@ -37,9 +37,10 @@ namespace IxmeZo.Mseries.QtCreator
             try
             {
                 FileStream fs = new FileStream(fileName, mode, access, (FileShare)(shareMode & 3));
-                // the handle outlives this stream: the caller wraps it in its own stream
+                // the handle outlives this stream and owns the file, as CreateFile's does: closing
+                // it closes the file
                 GC.SuppressFinalize(fs);
-                return fs.SafeFileHandle;
+                return new SafeFileHandle(fs.SafeFileHandle.DangerousGetHandle(), true);
             }
             catch (Exception)
             {

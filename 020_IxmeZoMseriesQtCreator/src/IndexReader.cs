@@ -196,6 +196,7 @@ namespace IxmeZo.Mseries.QtCreator
         {
             if (fh != null)
             {
+                fh.SafeFileHandle.Close();  // Mono's stream doesn't close a handle it was given
                 fh.Close();
                 fh = null;
             }

@@ -206,6 +206,7 @@ namespace IxmeZo.Mseries.QtCreator
 	      }finally{
 			if(movieStream != null){
 				movieStream.Unlock(0,4);
+				movieStream.SafeFileHandle.Close();	// Mono's stream doesn't close a handle it was given
 				movieStream.Close();
 				movieStream = null;
 			}
