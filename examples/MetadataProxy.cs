@@ -21,6 +21,18 @@ namespace K2Tools.Examples
                 proxy.ConnectEx(args[0], null, new string[] { args[1] }, false);
             else
                 proxy.Connect(false);
+            try
+            {
+                Use(proxy, args);
+            }
+            finally
+            {
+                proxy.Disconnect();                  // its connection threads would keep the program running
+            }
+        }
+
+        static void Use(IxmeZo.Mseries.MetadataSrv.MetadataProxy proxy, string[] args)
+        {
             string volume = ((string[])proxy.GetVolumes())[0];
             string client = proxy.RegisterClientEx(Dns.GetHostName(), args.Length > 3 ? args[2] : "", args.Length > 3 ? args[3] : "", "", false);
             Console.WriteLine("connected to {0}, volume {1}, client {2}, admin online: {3}", args.Length >= 2 ? args[0] : "the registry's servers", volume, client, proxy.IsServerConnected(volume));
@@ -57,7 +69,6 @@ namespace K2Tools.Examples
             Console.WriteLine("renamed bin exists: {0}", proxy.BinExists(client, volume + "\\" + renamed));
             proxy.DeleteBin(client, volume + "\\" + renamed);
             proxy.RevokeClient(client);
-            proxy.Disconnect();
         }
 
         static string Try(Func<string> call)

@@ -120,23 +120,40 @@ namespace K2Tools.Tests
             return "<Asset AssetId='" + id + "' Name='" + name + "'><Attributes Construction='DoneConstruction' Locked='false'/></Asset>";
         }
 
-        [Fact]
-        public void ConnectFromTheRegistryRunsTheExampleClient()
+        // Examples.exe MetadataProxy with these arguments, run to its end: its output and exit code
+        Tuple<string, int> Example(string args)
         {
-            server.Registry(@"software\ixmezo group\man", "FSM1", "string", "localhost");
-            ProcessStartInfo start = new ProcessStartInfo("mono", "Examples.exe MetadataProxy")
+            ProcessStartInfo start = new ProcessStartInfo("mono", "Examples.exe MetadataProxy " + args)
             {
                 WorkingDirectory = MetadataServerProcess.Bin, UseShellExecute = false, RedirectStandardOutput = true
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(server.Root, "registry");
             Process example = Process.Start(start);
-            string output = example.StandardOutput.ReadToEnd();
-            Assert.True(example.WaitForExit(60000));
-            Assert.Contains("connected to the registry's servers, volume " + server.Volume, output);
-            Assert.Contains("clip name now: edited", output);
-            Assert.Contains("clip exists after delete: False", output);
-            Assert.Equal(0, example.ExitCode);
+            bool ended = example.WaitForExit(60000);
+            if (!ended)
+                example.Kill();
+            Assert.True(ended);
+            return Tuple.Create(example.StandardOutput.ReadToEnd(), example.ExitCode);
+        }
+
+        [Fact]
+        public void ConnectFromTheRegistryRunsTheExampleClient()
+        {
+            server.Registry(@"software\ixmezo group\man", "FSM1", "string", "localhost");
+            Tuple<string, int> run = Example("");
+            Assert.Contains("connected to the registry's servers, volume " + server.Volume, run.Item1);
+            Assert.Contains("clip name now: edited", run.Item1);
+            Assert.Contains("clip exists after delete: False", run.Item1);
+            Assert.Equal(0, run.Item2);
+        }
+
+        [Fact]
+        public void ExampleClientEndsAfterAServerError()
+        {
+            Tuple<string, int> run = Example("localhost \"" + server.Volume + "\" root wrong");   // logon refused: not registered
+            Assert.Contains("is not registered", run.Item1);
+            Assert.Equal(1, run.Item2);
         }
 
         [Fact]
