@@ -404,22 +404,28 @@ namespace K2Tools.Tests
         readonly string suffix = Guid.NewGuid().ToString("N").Substring(0, 6);
         readonly string volume = Path.Combine(Path.GetTempPath(), "pair" + Guid.NewGuid().ToString("N").Substring(0, 6), "V:");
 
-        Process Heartbeat(params string[] args)
+        // FsmHeartbeat.exe with these arguments, under the StorNext install of a server's registry if given
+        // (else of an empty registry)
+        Process Heartbeat(string args, MetadataServerProcess server = null)
         {
-            return Process.Start(new ProcessStartInfo("mono", "FsmHeartbeat.exe " + string.Join(" ", args))
+            ProcessStartInfo start = new ProcessStartInfo("mono", "FsmHeartbeat.exe " + args)
             {
                 WorkingDirectory = MetadataServerProcess.Bin, UseShellExecute = false, RedirectStandardOutput = true
-            });
+            };
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(server != null ? server.Root : Path.GetDirectoryName(volume), "registry");
+            return Process.Start(start);
         }
 
-        MetadataServerProcess Server(string address, string fileSystem, string peer)
+        MetadataServerProcess Server(string address, string fileSystem, string peer, string switchAddress = "127.0.0.1", Action<MetadataServerProcess> configure = null)
         {
             return new MetadataServerProcess(address, 1, volume, s =>
             {
                 s.Registry(@"software\ixmezo group\man", "RedundantFSM", "string", peer);
-                s.Registry(@"software\ixmezo group\man", "EthernetSwitchIPAddress", "string", "127.0.0.1");
+                s.Registry(@"software\ixmezo group\man", "EthernetSwitchIPAddress", "string", switchAddress);
                 s.Registry(@"software\ixmezo group\man\vfs", "0FileSystemName", "string", fileSystem);
                 File.WriteAllText(Path.Combine(s.Root, "COM1"), address + ":47001 " + peer + ":47001");
+                if (configure != null)
+                    configure(s);
             });
         }
 
@@ -439,7 +445,7 @@ namespace K2Tools.Tests
         public void BackupBecomesPrimaryWhenThePrimarysFileSystemHeartbeatStops()
         {
             Directory.CreateDirectory(volume);
-            Process a = Heartbeat("fsA" + suffix, "active"), b = Heartbeat("fsB" + suffix, "standby", "fsA" + suffix);
+            Process a = Heartbeat("fsA" + suffix + " active"), b = Heartbeat("fsB" + suffix + " standby fsA" + suffix);
             try
             {
                 using (Server("127.0.0.3", "fsA" + suffix, "127.0.0.4"))
@@ -463,7 +469,7 @@ namespace K2Tools.Tests
         public void ClientCallsGoToTheBackupWhenThePrimaryStops()
         {
             Directory.CreateDirectory(volume);
-            Process a = Heartbeat("fsA" + suffix, "active"), b = Heartbeat("fsB" + suffix, "standby", "fsA" + suffix);
+            Process a = Heartbeat("fsA" + suffix + " active"), b = Heartbeat("fsB" + suffix + " standby fsA" + suffix);
             MetadataProxy proxy = new MetadataProxy();
             MetadataServerProcess primary = null;
             try
@@ -488,6 +494,42 @@ namespace K2Tools.Tests
                 if (primary != null) primary.Dispose();
                 if (!a.HasExited) a.Kill();
                 b.Kill();
+            }
+        }
+
+        [Fact]
+        public void ActiveServerHandsOverWhenItsSwitchStopsAnswering()
+        {
+            Directory.CreateDirectory(volume);
+            Process a = null, b = null;
+            MetadataProxy proxy = new MetadataProxy();
+            try
+            {
+                // the active server pings its own switch address; its StorNext install's rmsvc.exe stops its FSM
+                using (Server("127.0.0.3", "fsA" + suffix, "127.0.0.4", "127.0.0.9", s =>
+                {
+                    string cvfs = Path.Combine(s.Root, "cvfs");
+                    s.Registry(@"software\adic\centravision file system\1", "CvfsRoot", "string", cvfs);
+                    Directory.CreateDirectory(Path.Combine(cvfs, "bin"));
+                    File.Copy(Path.Combine(MetadataServerProcess.Bin, "..", "stubs", "Windows", "Tools", "rmsvc"), Path.Combine(cvfs, "bin", "rmsvc.exe"));
+                    a = Heartbeat("fsA" + suffix + " active", s);
+                }))
+                using (Server("127.0.0.4", "fsB" + suffix, "127.0.0.3", configure: s => b = Heartbeat("fsB" + suffix + " standby fsA" + suffix)))
+                {
+                    proxy.ConnectEx("127.0.0.3", "127.0.0.4", new string[] { volume }, false);
+                    string client = proxy.RegisterClientEx("tests", "", "", "", false);
+                    Process.Start("ip", "route add blackhole 127.0.0.9 table local").WaitForExit();   // the switch stops answering
+                    Assert.True(Within(60, () => Admin("127.0.0.4").IsPrimary && !Admin("127.0.0.3").IsPrimary));
+                    proxy.CreateBin(client, volume + "\\after");
+                    Assert.True(Directory.Exists(Path.Combine(volume, "after")));
+                }
+            }
+            finally
+            {
+                Process.Start("ip", "route del blackhole 127.0.0.9 table local").WaitForExit();
+                proxy.Disconnect();
+                if (a != null && !a.HasExited) a.Kill();
+                if (b != null) b.Kill();
             }
         }
     }

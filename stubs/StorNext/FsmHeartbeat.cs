@@ -6,9 +6,12 @@
 // A standby FSM with a peer becomes active when the peer's counter stands still for 5 s, as the
 // StorNext failover does when the active FSM stops. The record: magic, version, length, active,
 // heartbeat (32-bit little-endian values from byte 0), 64 bytes in all.
+// The FSM runs under the file system services of this machine's StorNext install (HKLM CvfsRoot):
+// it ends, no longer active, when they are stopped (rmsvc writes "stopped" to <CvfsRoot>/data/services).
 using System;
 using System.IO;
 using System.Threading;
+using Microsoft.Win32;
 
 namespace Stubs.StorNext
 {
@@ -32,12 +35,16 @@ namespace Stubs.StorNext
 			string peer = args.Length > 2 ? args[2] : null;
 			int lastPeerBeat = -1, still = 0;
 			byte[] record = new byte[Length];
+			string cvfsRoot = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\ADIC\CentraVision File System\1", "CvfsRoot", null);
+			string services = cvfsRoot == null ? null : Path.Combine(cvfsRoot, "data", "services");
 			using (FileStream fs = Record(args[0]))
 			{
 				fs.SetLength(Length);
 				for (int beat = 1; ; beat++)
 				{
-					if (!active && peer != null)
+					bool stopped = services != null && File.Exists(services) && File.ReadAllText(services).Trim() == "stopped";
+					active &= !stopped;
+					if (!active && peer != null && !stopped)
 					{
 						byte[] peerRecord = new byte[Length];
 						using (FileStream p = Record(peer))
@@ -56,6 +63,11 @@ namespace Stubs.StorNext
 					fs.Seek(0, SeekOrigin.Begin);
 					fs.Write(record, 0, Length);
 					fs.Flush();
+					if (stopped)
+					{
+						Console.WriteLine("{0}: the file system services stopped; the FSM ends", args[0]);
+						return 0;
+					}
 					Thread.Sleep(1000);
 				}
 			}
