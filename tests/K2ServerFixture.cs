@@ -17,15 +17,24 @@ namespace K2Tools.Tests
     /// "K2Server" collection: run from bin/ with a station folder of its own (Station), the tool
     /// stand-ins on its PATH and the MSiSCSI and CvfsPM services installed and running. Get&lt;T&gt;
     /// gives a proxy to one of its objects at http://localhost:&lt;SAN config port&gt;/&lt;uri&gt;.
+    /// Given an address, it stands for a second K2 machine on this one: its channels listen on that
+    /// address alone, it has a registry of its own in its station, and san names the station of the
+    /// machine whose labelled LUNs its SAN also shows (K2_SAN).
     /// </summary>
     public class K2ServerFixture : IDisposable
     {
         public readonly string Station = Path.Combine(Path.GetTempPath(), "k2server-" + Guid.NewGuid().ToString("N"));
         public readonly int Port;
         readonly Process host;
+        readonly string address;
 
-        public K2ServerFixture()
+        public K2ServerFixture() : this(null, null)
         {
+        }
+
+        internal K2ServerFixture(string address, string san)
+        {
+            this.address = address;
             string bin = AppServerTests.Bin;
             Directory.CreateDirectory(Path.Combine(Station, "services"));
             foreach (string service in new[] { "MSiSCSI", "CvfsPM" })
@@ -49,9 +58,13 @@ namespace K2Tools.Tests
             // Another test run's host may hold the port for a while: wait for it to end.
             for (int i = 0; i < 300 && PortInUse(); i++)
                 Thread.Sleep(1000);
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "K2Server.exe \"" + Station + "\"")
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "K2Server.exe \"" + Station + "\" " + address)
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = bin };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (address != null)
+                psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Station, "registry");
+            if (san != null)
+                psi.EnvironmentVariables["K2_SAN"] = san;
             psi.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(bin, "..", "stubs", "Windows", "Tools")) + ":" + Environment.GetEnvironmentVariable("PATH");
             host = new Process { StartInfo = psi };
             ManualResetEvent ready = new ManualResetEvent(false);
@@ -71,7 +84,7 @@ namespace K2Tools.Tests
         {
             try
             {
-                new TcpClient("127.0.0.1", Port).Close();
+                new TcpClient(address ?? "127.0.0.1", Port).Close();
                 return true;
             }
             catch (SocketException)

@@ -26,7 +26,7 @@ namespace K2Tools.Tests
         static readonly string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IxmeZo");
         readonly K2ServerFixture k2;
         readonly string name = "S" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        readonly List<string> messages = new List<string>();
+        internal readonly List<string> messages = new List<string>();
         DialogResult keep = DialogResult.No;
         readonly List<SANNode> sans = new List<SANNode>();
 
@@ -62,7 +62,7 @@ namespace K2Tools.Tests
             File.Delete(Path.Combine(dir, name + ".xml"));
         }
 
-        SANNode System(string sanType, string devices)
+        internal SANNode System(string sanType, string devices)
         {
             XmlDocument xml = new XmlDocument();
             xml.LoadXml("<SAN SANType='" + sanType + "' IsRedundant='False' Label='" + name + "' CustomSANType='' LiveProduction='False' MulticastIPBase='192' MulticastPortBase='31820' UniqueId='" + Guid.NewGuid() + "'>" + devices + "</SAN>");
@@ -105,7 +105,7 @@ namespace K2Tools.Tests
         // Runs act while a timer answers the windows it opens: message boxes (Yes) and validation
         // reports are closed with their texts kept in messages; each wizard page gets input, then
         // Finish or Next (cancelled when still open after a minute).
-        void Answering(Action act, Action<Form> input = null)
+        internal void Answering(Action act, Action<Form> input = null)
         {
             bool busy = false, done = false;
             DateTime end = DateTime.Now.AddMinutes(1);
@@ -361,6 +361,74 @@ namespace K2Tools.Tests
             Assert.Contains("FileSystem=True", HostFile("roles.txt"));
             Assert.Contains("HTTP=True", HostFile("roles.txt"));
             Assert.Contains("Reboot initiated successfully.", messages);
+        }
+    }
+
+    // 010's File System Server page of an isolated-metadata system, whose file system spans two K2
+    // machines: the bridge (127.0.0.2) holds the media LUNs, the primary (127.0.0.1) two LUNs of its
+    // own for the metadata and journal stripes. Each is a K2Server.exe of its own, so this class stays
+    // out of the "K2Server" collection, whose server listens on every address.
+    public class IsolatedMetadataTests : IDisposable
+    {
+        readonly K2ServerFixture bridge = new K2ServerFixture("127.0.0.2", null), primary;
+        readonly SanConfigServersTests app;
+
+        public IsolatedMetadataTests()
+        {
+            primary = new K2ServerFixture("127.0.0.1", bridge.Station);
+            app = new SanConfigServersTests(primary);
+            foreach (string station in new[] { bridge.Station, primary.Station })
+            {
+                Directory.CreateDirectory(Path.Combine(station, "cvfs", "config"));
+                Run(station, "cp", "-r \"" + AppServerTests.Bin + "/../stubs/Windows/Tools\" cvfs/bin");
+                Run(station, "mono", "\"" + AppServerTests.Bin + "/Examples.exe\" RegistryEx \"Software\\ADIC\\CentraVision File System\\1\" CvfsRoot \"" + station + "/cvfs\"");
+            }
+            // The bridge has the four LUNs the cvlabel stand-in starts with, the primary two.
+            Directory.CreateDirectory(Path.Combine(primary.Station, "SNFS"));
+            File.WriteAllText(Path.Combine(primary.Station, "SNFS", "disks"), "PhysicalDrive0 156301488 512 SYS0 Windows\nPhysicalDrive1 262144 512 MD0001 -\nPhysicalDrive2 262144 512 MD0002 -\n");
+        }
+
+        public void Dispose()
+        {
+            app.Dispose();
+            primary.Dispose();
+            bridge.Dispose();
+        }
+
+        // Runs a program as the machine of that station: its tools find their disks there, and its registry is its own.
+        static void Run(string station, string program, string args)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(program, args) { UseShellExecute = false, WorkingDirectory = station };
+            psi.EnvironmentVariables["K2_STATION"] = station;
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(station, "registry");
+            Process.Start(psi).WaitForExit();
+        }
+
+        [Fact]
+        public void MakeFileSystemPutsTheStripesOnThePrimarysLunsAndTheMediaOnTheBridgesLabelledLuns()
+        {
+            SANNode san = app.System("IsolatedMetadataSan",
+                "<Device DeviceType='K2Server' Hostname='127.0.0.2'><Roles><Role RoleType='iSCSIBridge'/></Roles><DeviceConfiguration><iSCSIBridgeConfiguration IsPrimary='True'/></DeviceConfiguration></Device>" +
+                "<Device DeviceType='K2Server' Hostname='127.0.0.1'><Roles><Role RoleType='FileSystemServer'/></Roles><DeviceConfiguration>" +
+                "<IsolatedMetadataFileSystemServerConfiguration FSServerPriority='0' RTIOS='0' WindowsSecurity='False'/></DeviceConfiguration></Device>");
+            DeviceNode server = san.Nodes.Cast<DeviceNode>().Single(n => n.Hostname == "127.0.0.1");
+            using (Form page = server.Nodes.Cast<ConfigPageNode>().Single(n => n.Text == "File System Server").GetConfigurationPage())
+            {
+                page.Show();
+                app.Answering(() => SanConfigServersTests.Click(page, "makeFSBtn"));
+                // The media LUNs labelled on the bridge, as its file system will name them.
+                File.WriteAllText(Path.Combine(bridge.Station, "labels"), string.Concat(Enumerable.Range(0, 4).Select(n => "K2Disk" + n + "\tPhysicalDrive" + (n + 1) + "\t1048576\n")));
+                Run(bridge.Station, Path.Combine(bridge.Station, "cvfs", "bin", "cvlabel"), "-f -G -r labels");
+                app.Answering(() => SanConfigServersTests.Click(page, "makeFSBtn"));
+            }
+            Assert.Equal(new[] { "Failed to make the new file system.\r\nDisk K2Disk0 has no volume label.", "Succeeded to make the new file system." },
+                app.messages.Where(m => !m.StartsWith("Are you sure")).Select(m => m.TrimEnd()));
+            string cvfs = Path.Combine(primary.Station, "cvfs"), cfg = File.ReadAllText(Path.Combine(cvfs, "config", "default.cfg")).Replace("\r", "");
+            Assert.Matches(@"\[StripeGroup MetaStripe\][^\[]*\nNode K2Disk4 0\n", cfg);
+            Assert.Matches(@"\[StripeGroup JournalStripe\][^\[]*\nNode K2Disk5 0\n", cfg);
+            Assert.Matches(@"\[StripeGroup VStripe\][^\[]*\nNode K2Disk0 0\nNode K2Disk1 1\nNode K2Disk2 2\nNode K2Disk3 3\n", cfg);
+            Assert.Contains("MD0001 K2Disk4\nPhysicalDrive2 262144 512 MD0002 K2Disk5\n", File.ReadAllText(Path.Combine(primary.Station, "SNFS", "disks")));
+            Assert.Equal("K2Disk0 K2Disk1 K2Disk2 K2Disk3 K2Disk4 K2Disk5", File.ReadAllText(Path.Combine(cvfs, "data", "default", "disks")).Trim().Replace("\n", " "));
         }
     }
 }

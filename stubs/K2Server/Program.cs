@@ -24,9 +24,11 @@ using IxmeZo.Utility.StorageUtility.StorageUtilSrv;
 namespace K2Server
 {
     /// <summary>
-    /// K2Server.exe [stationFolder]: serves until it is killed. The state of the
+    /// K2Server.exe [stationFolder [address]]: serves until it is killed. The state of the
     /// stand-ins is kept under stationFolder/K2Server/&lt;host name&gt;; stationFolder (default
-    /// ../station) is also handed to the tool stand-ins as K2_STATION.
+    /// ../station) is also handed to the tool stand-ins as K2_STATION. With an address, the
+    /// channels listen on it alone, so that a second K2 machine can be served on this one under
+    /// another loopback address.
     /// </summary>
     public static class Program
     {
@@ -34,6 +36,7 @@ namespace K2Server
         {
             string station = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine("..", "station"));
             Environment.SetEnvironmentVariable("K2_STATION", station);
+            string address = args.Length > 1 ? args[1] : null;
             HostState.Root = Path.Combine(station, "K2Server");
 
             // Every Windows machine has this key; the software inventory of MxServer lists it.
@@ -44,7 +47,7 @@ namespace K2Server
 
             int httpPort, tcpPort, timeout;
             ChannelSettings.GetSANConfigChannelSettings("IxmeZo K2 Config", out httpPort, out tcpPort, out timeout);
-            RegisterHttpChannel(httpPort);
+            RegisterHttpChannel(httpPort, address);
 
             // The project's own objects.
             Serve(typeof(MxClientConfiguration), "MxServer");
@@ -75,6 +78,8 @@ namespace K2Server
             IDictionary tcpProps = new Hashtable();
             tcpProps["name"] = "StorageUtility";
             tcpProps["port"] = storageUtilityPort;
+            if (address != null)
+                tcpProps["bindTo"] = address;
             BinaryServerFormatterSinkProvider tcpProvider = new BinaryServerFormatterSinkProvider();
             tcpProvider.TypeFilterLevel = TypeFilterLevel.Full;
             ChannelServices.RegisterChannel(new TcpChannel(tcpProps, null, tcpProvider), false);
@@ -91,19 +96,21 @@ namespace K2Server
         }
 
         /// <summary>
-        /// It listens on every address of the machine: bound to 127.0.0.1 alone, Mono's listener
+        /// It listens on every address of the machine unless given one: bound to 127.0.0.1 alone, Mono's listener
         /// refuses the requests addressed to "localhost". The channel is named so that it does not take the default name "http" that
         /// SANConfigMgr's own channel uses.
         /// </summary>
-        static void RegisterHttpChannel(int port)
+        static void RegisterHttpChannel(int port, string address)
         {
             // Mono's listener does not report a port that is taken: fail here instead.
-            TcpListener probe = new TcpListener(IPAddress.Any, port);
+            TcpListener probe = new TcpListener(address == null ? IPAddress.Any : IPAddress.Parse(address), port);
             probe.Start();
             probe.Stop();
             IDictionary props = new Hashtable();
             props["name"] = "K2Server";
             props["port"] = port;
+            if (address != null)
+                props["bindTo"] = address;
             // Mono 6.8's HTTP remoting client keeps each call's connection; the default limit of
             // two per host would stall the third call this host makes (SANConfigMgr to SANServer).
             props["clientConnectionLimit"] = 1000;
