@@ -8,6 +8,7 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Http;
 using System.Threading;
 using IxmeZo.Utility.ServerUtil;
+using Microsoft.Win32;
 using Xunit;
 
 namespace K2Tools.Tests
@@ -15,12 +16,14 @@ namespace K2Tools.Tests
     /// <summary>
     /// K2Server.exe (the K2 server's SAN-config service stand-in) started once for the tests of the
     /// "K2Server" collection: run from bin/ with a station folder of its own (Station), the tool
-    /// stand-ins on its PATH and the MSiSCSI and CvfsPM services installed and running. Get&lt;T&gt;
+    /// stand-ins on its PATH, the MSiSCSI and CvfsPM services installed and running and the file
+    /// system software installed (CvfsRoot Station/cvfs, as the README's start does). Get&lt;T&gt;
     /// gives a proxy to one of its objects at http://localhost:&lt;SAN config port&gt;/&lt;uri&gt;.
     /// </summary>
     public class K2ServerFixture : IDisposable
     {
         public readonly string Station = Path.Combine(Path.GetTempPath(), "k2server-" + Guid.NewGuid().ToString("N"));
+        public readonly string Cvfs;
         public readonly int Port;
         readonly Process host;
 
@@ -30,6 +33,8 @@ namespace K2Tools.Tests
             Directory.CreateDirectory(Path.Combine(Station, "services"));
             foreach (string service in new[] { "MSiSCSI", "CvfsPM" })
                 File.WriteAllText(Path.Combine(Station, "services", service), "State=Running\n");
+            Cvfs = Path.Combine(Station, "cvfs");
+            InstallSnfs();
 
             int tcpPort, timeout;
             ChannelSettings.GetSANConfigChannelSettings("K2Tools.Tests", out Port, out tcpPort, out timeout);
@@ -65,6 +70,22 @@ namespace K2Tools.Tests
             host.BeginErrorReadLine();
             ready.WaitOne(60000);
             Assert.False(host.HasExited, "K2Server.exe did not start: " + output);
+        }
+
+        /// <summary>
+        /// The file system software with nothing made on it: CvfsRoot with the tool stand-ins, and
+        /// the SAN's disks as the cvlabel stand-in starts them.
+        /// </summary>
+        public void InstallSnfs()
+        {
+            Process.Start("rm", "-rf \"" + Cvfs + "\" \"" + Station + "/SNFS\"").WaitForExit();
+            foreach (string dir in new[] { "bin", "config", "data" })
+                Directory.CreateDirectory(Path.Combine(Cvfs, dir));
+            string tools = Path.Combine(AppServerTests.Bin, "..", "stubs", "Windows", "Tools");
+            foreach (string tool in new[] { "cvlabel", "cvmkfs", "cvadmin", "cvfsck", "cvupdatefs", "instsvc", "rmsvc" })
+                Process.Start("cp", "-p " + tools + "/" + tool + " " + Cvfs + "/bin/").WaitForExit();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ADIC\CentraVision File System\1"))
+                key.SetValue("CvfsRoot", Cvfs);
         }
 
         bool PortInUse()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -180,6 +181,12 @@ namespace K2Tools.Tests
             return Path.Combine(tools, "args");
         }
 
+        // The file system Storage Utility makes on the server: 028's CreateFileSystem on the disks the SAN shows.
+        void MakeFileSystem()
+        {
+            new StorageUtilSrvStation(k2).MakeFileSystem();
+        }
+
         static void Check(Form page, string box)
         {
             CheckBox b = Find<CheckBox>(page, box);
@@ -196,9 +203,8 @@ namespace K2Tools.Tests
         public void K2ServerIsConfiguredPageByPage()
         {
             SANNode san = System("Level2", "<Device DeviceType='K2Server' Hostname='localhost'/>");
-            // The file system Storage Utility makes on the server.
-            k2.Get<IFileSystemClient>("FSClient").CreateFileSystemClientParametersEx(DeviceTypeEnum.K2Server, "V", "default");
-            string launched = StorageUtility(StorageConfigurationCode.NoChange);
+            MakeFileSystem();
+            string launched = StorageUtility(StorageConfigurationCode.FileSysChanged);
             TwoPorts();
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(k2.Station, "K2Server", "localhost")).FullName, "fchba.txt"), "QLogic QLE2562");
             Answering(Server(san).Configure, page =>
@@ -213,6 +219,14 @@ namespace K2Tools.Tests
             Assert.Contains("Reboot initiated successfully.", messages);
             Assert.NotNull(Element(san, "//Device[@Hostname='localhost']/DeviceConfiguration/FtpServerConfiguration"));
             Assert.Contains("UniqueId", HostFile("san.xml"));
+
+            // B5: the configured server's page shows its file system servers, as B1 wrote them.
+            using (Form page = Server(san).Nodes.Cast<ConfigPageNode>().Single(n => n.Text == "File System Server").GetConfigurationPage())
+            {
+                page.Show();
+                Assert.Equal("127.0.0.1", Find<TextBox>(page, "fsServer1").Text);
+                Assert.Equal("Configured correctly", Find<Label>(page, "configState").Text);
+            }
         }
 
         [Fact]
@@ -267,7 +281,8 @@ namespace K2Tools.Tests
             keep = DialogResult.Yes;
             Answering(Server(san).RemoveDevice);
             Assert.Null(Element(san, "/SAN/Device"));
-            Assert.Equal("", HostFile("fsserver.txt"));
+            int priority;
+            Assert.False(k2.Get<IFileSystemServer>("FileSystemServer").GetFileSystemServerPriority(out priority));
         }
 
         // The server's control port and a second port (its iSCSI port on a bridge).
@@ -309,13 +324,15 @@ namespace K2Tools.Tests
         public void StorageUtilityStartsOnThePrimaryAndARestripeIsDistributed()
         {
             SANNode san = System("Level2", Configured.Replace("<DatabaseServerConfiguration/>", "<iSCSIBridgeConfiguration IsPrimary='True'/>"));
-            IFileSystemServer fss = k2.Get<IFileSystemServer>("FileSystemServer");
-            fss.SetFileSystemServerPriority(0);
-            fss.SetFSConfigurationFile("# default.cfg " + name);
+            MakeFileSystem();
+            k2.Get<IPurge>("Bridge").Purge();
             string launched = StorageUtility(StorageConfigurationCode.FileRestripedChanged);
             Answering(() => { Run(san, "Storage Utility"); Assert.True(SanConfigAppTests.Eventually(() => messages.Contains("Reboot localhost to complete your storage expansion"), 20)); });
             Assert.StartsWith("localhost 0 0 0 ", File.ReadAllText(launched));
-            Assert.Equal("# default.cfg " + name, HostFile("bridge.cfg"));
+            // The bridge exposes the drives of the file system Storage Utility made.
+            ArrayList exposed = new ArrayList(), unexposed = new ArrayList();
+            k2.Get<IBridge>("Bridge").EnumerateiSCSIMediaDrives(ref exposed, ref unexposed);
+            Assert.Contains("K2Disk3", exposed.Cast<string>());
             Assert.Contains("RestripeTool=True", HostFile("ftp.txt"));
         }
 
@@ -352,7 +369,7 @@ namespace K2Tools.Tests
         public void StratusServerIsConfiguredWithItsRoles()
         {
             SANNode san = System("B1", "<Device DeviceType='StratusServer' Hostname='localhost'/>");
-            k2.Get<IFileSystemClient>("FSClient").CreateFileSystemClientParametersEx(DeviceTypeEnum.K2Server, "V", "default");
+            MakeFileSystem();
             string launched = StorageUtility(StorageConfigurationCode.NoChange);
             Answering(Server(san).Configure, page =>
             {

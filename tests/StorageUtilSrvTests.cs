@@ -6,17 +6,18 @@ using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Xml;
 using IxmeZo.Mseries.Security;
+using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
 using IxmeZo.Utility.ServerUtil;
 using IxmeZo.Utility.StorageUtility.StorageUtilSrvInterfaces;
-using Microsoft.Win32;
 using Xunit;
 
 namespace K2Tools.Tests
 {
     /// <summary>
     /// What 028 needs beside the K2Server.exe of the "K2Server" collection: in its station a RAID
-    /// model; in its working folder (bin/) C:\profile (microcode, CheckOSAN.exe), C:\logs, the
-    /// system folder with FBWFMGR.exe and the SNFS install with the tool stand-ins.
+    /// model and the file system software with nothing made on it, this machine as the file system
+    /// server named in fsnameservers (as B1 writes it); in its working folder (bin/) C:\profile
+    /// (microcode, CheckOSAN.exe), C:\logs and the system folder with FBWFMGR.exe.
     /// </summary>
     public class StorageUtilSrvStation
     {
@@ -31,15 +32,12 @@ namespace K2Tools.Tests
         {
             K2 = k2;
             Station = k2.Station;
-            // The same install folder every run: K2Server.exe reads CvfsRoot once from a registry it caches.
-            Cvfs = Path.Combine(Drive, "SNFS");
+            Cvfs = k2.Cvfs;
             // The SAN's disks start as the cvlabel stand-in makes them, whatever another class's tests labelled or added.
-            Run("rm", "-rf \"" + Cvfs + "\" \"" + Station + "/SNFS\"");
+            k2.InstallSnfs();
             string tools = Path.Combine(AppServerTests.Bin, "..", "stubs", "Windows", "Tools");
-            foreach (string dir in new[] { Drive + "/logs", Drive + "/profile/microcode/v2", Drive + "/Windows/System32", Cvfs + "/bin", Cvfs + "/config", Station + "/V:/media/default", Station + "/SanCom" })
+            foreach (string dir in new[] { Drive + "/logs", Drive + "/profile/microcode/v2", Drive + "/Windows/System32", Station + "/V:/media/default", Station + "/SanCom" })
                 Directory.CreateDirectory(dir);
-            foreach (string tool in new[] { "cvlabel", "cvmkfs", "cvadmin", "cvfsck", "cvupdatefs", "instsvc", "rmsvc" })
-                Run("cp", "-p " + tools + "/" + tool + " " + Cvfs + "/bin/");
             Run("cp", "-p " + tools + "/FBWFMGR " + Drive + "/Windows/System32/FBWFMGR.exe");
             File.WriteAllText(Drive + "/profile/CheckOSAN.exe", "#!/bin/sh\nexec mono \"" + AppServerTests.Bin + "/CheckOSAN.exe\" \"$@\"\n");
             Run("chmod", "+x " + Drive + "/profile/CheckOSAN.exe");
@@ -49,9 +47,7 @@ namespace K2Tools.Tests
                 + "<Lun Num='0' Bound='1' Type='1' Disks='0 1 2'/><Lun Num='1' Bound='0' Disks='3 4 5'/></Controller></Vendor>"
                 + "<Vendor Name='K2-RC5' ID='5'><Controller ID='0' PeerStatus='1'><Disk Num='0'/><Lun Num='0' Bound='1' Type='1' Disks='0'/></Controller></Vendor>"
                 + "<Vendor Name='K2-RC6' ID='6'><Controller ID='0' PeerStatus='1'><Disk Num='0' ModePages='0'/><Lun Num='0' Bound='0' Disks='0'/></Controller></Vendor></Raid>");
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ADIC\CentraVision File System\1"))
-                key.SetValue("CvfsRoot", Cvfs);
-            File.WriteAllText(Path.Combine(Cvfs, "config", "fsnameservers"), Environment.MachineName + "\n");
+            k2.Get<IFileSystemClient>("FSClient").WriteFSNameserversFile(Environment.MachineName, "");
 
             int port;
             ChannelSettings.GetStorageUtilityChannelSettings("K2Tools.Tests", out port);

@@ -16,7 +16,7 @@ namespace IxmeZo.Utility.SnfsCommonUtil
 		public const string DEFAULT_FS_NAME = "default";
 		public const string DISK_LABEL = "K2Disk";
 
-		private static string GetCvfsRoot()
+		public static string GetCvfsRoot()
 		{
 			RegistryKey key = Registry.LocalMachine.OpenSubKey(SNFS_REGISTRY_LOCATION);
 			string root = key == null ? null : (string)key.GetValue("CvfsRoot");

@@ -1,6 +1,7 @@
 // Stand-in for the K2 server's Bridge object (URI Bridge): the iSCSI bridge's HBAs (this
 // machine's adapters, with the settings given here), and the media drives it exposes as targets,
-// taken from the file system configuration it is given; kept per host in the station folder.
+// taken from the file system configuration of the machine this K2Server.exe is (<CvfsRoot>/config/<fs>.cfg,
+// where the Storage Utility server makes it); the rest kept per host in the station folder.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,7 +17,6 @@ namespace K2Server
 {
     public class Bridge : MarshalByRefObject, IBridge, IPurge
     {
-        const string ConfigFile = "bridge.cfg";
         const string HbaFile = "bridgehba.txt";
         const string ExposedFile = "bridgedrives.txt";
         const string TargetFile = "bridgetarget.txt";
@@ -47,7 +47,8 @@ namespace K2Server
         /// </summary>
         static List<string> ConfiguredDrives()
         {
-            string cfg = HostState.Read(ConfigFile) ?? "";
+            string path = HostState.FileSystemConfig;
+            string cfg = File.Exists(path) ? File.ReadAllText(path) : "";
             return Regex.Matches(cfg, @"^\s*\[Disk\s+(\S+)\]", RegexOptions.Multiline).Cast<Match>().Select(m => m.Groups[1].Value).ToList();
         }
 
@@ -109,7 +110,7 @@ namespace K2Server
 
         public bool SetFSConfigurationFile(string configuration)
         {
-            HostState.Write(ConfigFile, configuration);
+            File.WriteAllText(HostState.FileSystemConfig, configuration);
             return true;
         }
 
@@ -127,7 +128,7 @@ namespace K2Server
 
         public bool Purge()
         {
-            HostState.Delete(ConfigFile, HbaFile, ExposedFile, TargetFile);
+            HostState.Delete(HbaFile, ExposedFile, TargetFile);
             return true;
         }
     }

@@ -1,57 +1,78 @@
-// Stand-in for the K2 machine's FSClient object (URI FSClient): the file-system client's servers,
-// parameters, name-servers file, role and online state, kept per host in the station folder.
+// Stand-in for the K2 machine's FSClient object (URI FSClient): the file-system client of the
+// machine this K2Server.exe is. Its file system name, drive and name servers are where the Storage
+// Utility server keeps them (SnfsCommon: the SNFS registry key and <CvfsRoot>/config/fsnameservers);
+// its role and online state are kept per host in the station folder.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using IxmeZo.Utility.SANConfig.CommonLib;
 using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
+using IxmeZo.Utility.SnfsCommonUtil;
 
 namespace K2Server
 {
     public class FSClient : MarshalByRefObject, IFileSystemClient, IServerRoleState, IDeviceState, IPurge
     {
-        const string ServersFile = "fsservers.txt";
-        const string NameServersFile = "fsnameservers.txt";
+        const string NameServersFile = "fsnameservers";
         const string SettingsFile = "fsclient.txt";
+        readonly SnfsCommon snfs = new SnfsCommon();
+
+        List<string> Servers()
+        {
+            ArrayList servers = new ArrayList();
+            snfs.GetFSServers(ref servers);
+            return servers.Cast<string>().ToList();
+        }
+
+        static void WriteServers(List<string> servers)
+        {
+            File.WriteAllLines(HostState.SnfsConfig(NameServersFile), servers);
+        }
 
         public bool AddFSServer(string server)
         {
-            List<string> servers = HostState.ReadLines(ServersFile);
+            List<string> servers = Servers();
             if (!servers.Contains(server))
                 servers.Add(server);
-            HostState.WriteLines(ServersFile, servers);
+            WriteServers(servers);
             return true;
         }
 
         public bool ModifyFSServer(string oldServer, string newServer)
         {
-            List<string> servers = HostState.ReadLines(ServersFile);
+            List<string> servers = Servers();
             int index = servers.IndexOf(oldServer);
             if (index < 0)
                 return false;
             servers[index] = newServer;
-            HostState.WriteLines(ServersFile, servers);
+            WriteServers(servers);
             return true;
         }
 
         public bool GetFSServers(ref ArrayList servers)
         {
-            servers = new ArrayList(HostState.ReadLines(ServersFile));
+            servers = new ArrayList(Servers());
             return true;
         }
 
+        /// <summary>
+        /// Keeps the file system name recorded for this machine.
+        /// </summary>
         public bool CreateFileSystemClientParameters(DeviceTypeEnum deviceType, string param1)
         {
-            HostState.SetValue(SettingsFile, "DeviceType", deviceType.ToString());
-            HostState.SetValue(SettingsFile, "Drive", param1);
-            return true;
+            string fileSystemName;
+            GetFileSystemName(out fileSystemName);
+            return CreateFileSystemClientParametersEx(deviceType, param1, fileSystemName);
         }
 
+        /// <summary>
+        /// Every device of a K2 SAN mounts the file system from the shared storage.
+        /// </summary>
         public bool CreateFileSystemClientParametersEx(DeviceTypeEnum deviceType, string param1, string fileSystemName)
         {
-            CreateFileSystemClientParameters(deviceType, param1);
-            HostState.SetValue(SettingsFile, "FileSystemName", fileSystemName);
+            snfs.CreateFileSystemClientParameters(SnfsDeviceTypeEnum.SHARED_STORE, param1, fileSystemName);
             return true;
         }
 
@@ -60,7 +81,7 @@ namespace K2Server
         /// </summary>
         public bool GetAvailableDriveLetters(out string[] driveLetters)
         {
-            string used = HostState.GetValue(SettingsFile, "Drive") ?? "";
+            string used = SnfsCommon.GetDriveLetter();
             driveLetters = Enumerable.Range('D', 'Z' - 'D' + 1).Select(c => ((char)c).ToString())
                 .Where(letter => !used.StartsWith(letter, StringComparison.OrdinalIgnoreCase)).ToArray();
             return true;
@@ -68,8 +89,8 @@ namespace K2Server
 
         public bool GetFileSystemName(out string fileSystemName)
         {
-            // No file system configured yet: an empty name.
-            fileSystemName = HostState.GetValue(SettingsFile, "FileSystemName") ?? string.Empty;
+            // No client parameters recorded (they give the drive and the name together): an empty name.
+            fileSystemName = SnfsCommon.GetDriveLetter().Length > 0 ? SnfsCommon.GetFileSystemName() : string.Empty;
             return fileSystemName.Length > 0;
         }
 
@@ -84,7 +105,7 @@ namespace K2Server
 
         public bool ShareFSDrive()
         {
-            if (HostState.GetValue(SettingsFile, "Drive") == null)
+            if (SnfsCommon.GetDriveLetter().Length == 0)
                 return false;
             HostState.SetValue(SettingsFile, "Shared", true.ToString());
             return true;
@@ -92,13 +113,13 @@ namespace K2Server
 
         public bool ValidateFileSystemClientConfiguration(DeviceTypeEnum deviceType)
         {
-            return HostState.GetValue(SettingsFile, "DeviceType") == deviceType.ToString()
-                && HostState.ReadLines(ServersFile).Count > 0;
+            string fileSystemName;
+            return GetFileSystemName(out fileSystemName) && Servers().Count > 0;
         }
 
         public bool WriteFSNameserversFile(string server1, string server2)
         {
-            HostState.WriteLines(NameServersFile, new[] { server1, server2 }.Where(s => !string.IsNullOrEmpty(s)));
+            snfs.WriteFSNameserversFile(server1, server2);
             return true;
         }
 
@@ -124,7 +145,8 @@ namespace K2Server
 
         public bool Purge()
         {
-            HostState.Delete(ServersFile, NameServersFile, SettingsFile);
+            File.Delete(HostState.SnfsConfig(NameServersFile));
+            HostState.Delete(SettingsFile);
             return true;
         }
     }

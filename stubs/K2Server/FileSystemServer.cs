@@ -1,34 +1,52 @@
 // Stand-in for the K2 server's FileSystemServer object (URI FileSystemServer): the file system's
-// configuration file, the server priority (0 = primary), the movie export settings and the RVIO
-// values of each client, kept per host in the station folder.
+// configuration file and the server priority (0 = primary) of the machine this K2Server.exe is,
+// where the Storage Utility server keeps them (<CvfsRoot>/config/<fs>.cfg and fsmlist), and the
+// movie export settings and the RVIO values of each client, kept per host in the station folder.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
 using IxmeZo.Utility.SANConfig.SANServerInterface;
+using IxmeZo.Utility.SnfsCommonUtil;
 
 namespace K2Server
 {
     public class FileSystemServer : MarshalByRefObject, IFileSystemServer, IPurge
     {
-        const string ConfigFile = "fs.cfg";
+        const string FsmListFile = "fsmlist";
         const string SettingsFile = "fsserver.txt";
         const string RvioFile = "rvio.txt";
 
         public string GetFSConfigurationFile()
         {
-            return HostState.Read(ConfigFile) ?? string.Empty;
+            string path = HostState.FileSystemConfig;
+            return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
         }
 
         public bool SetFSConfigurationFile(string configuration)
         {
-            HostState.Write(ConfigFile, configuration);
+            File.WriteAllText(HostState.FileSystemConfig, configuration);
             return true;
         }
 
-        public bool GetFileSystemServerPriority(out int priority) { return GetSetting("Priority", out priority); }
-        public bool SetFileSystemServerPriority(int priority) { return SetSetting("Priority", priority); }
+        /// <summary>
+        /// The priority of the fsmlist line "&lt;fs&gt; . &lt;priority&gt;".
+        /// </summary>
+        public bool GetFileSystemServerPriority(out int priority)
+        {
+            string path = HostState.SnfsConfig(FsmListFile);
+            priority = 0;
+            return File.Exists(path) && int.TryParse(File.ReadAllText(path).Split(new[] { ' ', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault(), out priority);
+        }
+
+        public bool SetFileSystemServerPriority(int priority)
+        {
+            File.WriteAllText(HostState.SnfsConfig(FsmListFile), SnfsCommon.GetFileSystemName() + " . " + priority + "\n");
+            return true;
+        }
+
         public bool GetMXFExportType(out int exportType) { return GetSetting("MXFExportType", out exportType); }
         public bool SetMXFExportType(int exportType) { return SetSetting("MXFExportType", exportType); }
         public bool GetReferenceMovieType(out int movieType) { return GetSetting("ReferenceMovieType", out movieType); }
@@ -90,7 +108,8 @@ namespace K2Server
 
         public bool Purge()
         {
-            HostState.Delete(ConfigFile, SettingsFile, RvioFile);
+            File.Delete(HostState.SnfsConfig(FsmListFile));
+            HostState.Delete(SettingsFile, RvioFile);
             return true;
         }
     }

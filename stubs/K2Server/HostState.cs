@@ -1,6 +1,7 @@
 // Part of the K2 server stand-in: the state of the stand-in objects, kept per host name (the
 // name the caller used in the URL) in files under station/K2Server/<host>/, so that what one call
-// sets the next call reads.
+// sets the next call reads. The StorNext state of the machine this K2Server.exe is stays where the
+// Storage Utility server (028, through SnfsCommon) keeps it: the SNFS registry key and <CvfsRoot>/config.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Messaging;
+using IxmeZo.Utility.SnfsCommonUtil;
 
 namespace K2Server
 {
@@ -100,6 +102,22 @@ namespace K2Server
                 values[key] = value;
                 WriteValues(name, values);
             }
+        }
+
+        /// <summary>
+        /// A file of this machine's StorNext configuration: &lt;CvfsRoot&gt;/config/&lt;name&gt;.
+        /// </summary>
+        public static string SnfsConfig(string name)
+        {
+            return Path.Combine(SnfsCommon.GetCvfsRoot(), "config", name);
+        }
+
+        /// <summary>
+        /// The configuration file of the file system this machine serves or mounts.
+        /// </summary>
+        public static string FileSystemConfig
+        {
+            get { return SnfsConfig(SnfsCommon.GetFileSystemName() + ".cfg"); }
         }
 
         public static List<string> ReadLines(string name)
