@@ -149,19 +149,26 @@ namespace K2Tools.Tests
         }
 
         [Fact]
-        public void BindCheckedDisksThenUnbindTheLun()
+        public void BindCheckedDisksThenUnbindTheLunAndBindAllTheFreeDisks()
         {
             CMainForm form = Open();
-            foreach (string disk in new[] { "Disk3", "Disk4", "Disk5" })
-                Node(form, "K2-RC2", "Controller0", "Unbound", disk).Checked = true;
-            Click(form, "Storage", "Bind Checked Disks", "RAID 5");
-            Until(() => Row(form, "Binding on Controller0") == "Done", 30);
-            Until(() => Node(form, "K2-RC2", "Controller0", "Bound").Nodes.Count == 2, 10);
+            // Part of the free disks, then, once that LUN is unbound, all of them.
+            foreach (string[] disks in new[] { new[] { "Disk3", "Disk4" }, new[] { "Disk3", "Disk4", "Disk5" } })
+            {
+                foreach (string disk in disks)
+                    Node(form, "K2-RC2", "Controller0", "Unbound", disk).Checked = true;
+                Click(form, "Storage", "Bind Checked Disks", "RAID 5");
+                Until(() => Row(form, "Binding on Controller0") == "Done", 30);
+                Until(() => Node(form, "K2-RC2", "Controller0", "Bound").Nodes.Count == 2, 10);
+                Assert.Equal(string.Join(" ", disks).Replace("Disk", ""), h.Raid("Vendor[@Name='K2-RC2']//Lun[@Num='1']/@Disks"));
 
-            Get<TreeView>(form, "storageTree").SelectedNode = Node(form, "K2-RC2", "Controller0", "Bound", "LUN1");
-            Assert.Contains("Unbinding LUN1", Answering(() => Click(form, "Storage", "Unbind LUN"), m => DialogResult.Yes)[0]);
-            Until(() => Row(form, "Unbinding on Controller0") == "Done", 30);
-            Until(() => Node(form, "K2-RC2", "Controller0", "Bound").Nodes.Count == 1, 10);
+                Get<TreeView>(form, "storageTree").SelectedNode = Node(form, "K2-RC2", "Controller0", "Bound", "LUN1");
+                Assert.Contains("Unbinding LUN1", Answering(() => Click(form, "Storage", "Unbind LUN"), m => DialogResult.Yes)[0]);
+                Until(() => Row(form, "Unbinding on Controller0") == "Done", 30);
+                Until(() => Node(form, "K2-RC2", "Controller0", "Bound").Nodes.Count == 1, 10);
+                // The free disks stand in one unbound LUN, as the window shows them.
+                Assert.Equal("3 4 5", h.Raid("Vendor[@Name='K2-RC2']//Lun[@Bound='0']/@Disks"));
+            }
             form.Close();
         }
 

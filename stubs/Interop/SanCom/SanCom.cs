@@ -652,6 +652,16 @@ namespace Interop.SanCom
 				XmlElement me = Me(doc);
 				if (RaidState.Int(me, "Bound", 0) <= 0)
 					throw new COMException("Invalid LUN number.", RaidState.E_INVALID_LUN);
+				// The freed disks join the other free disks of the controller: one unbound slot, in disk order.
+				ArrayList free = new ArrayList(RaidState.Disks(me));
+				XmlElement other;
+				while ((other = (XmlElement)me.ParentNode.SelectSingleNode("Lun[@Bound='0']")) != null)
+				{
+					free.AddRange(RaidState.Disks(other));
+					me.ParentNode.RemoveChild(other);
+				}
+				free.Sort();
+				RaidState.SetDisks(me, free);
 				me.SetAttribute("Binding", "1");
 				me.SetAttribute("BindStart", DateTime.Now.Ticks.ToString());
 				me.RemoveAttribute("Type");
