@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
 using IxmeZo.Utility.SANConfig.MxClientInterface;
+using IxmeZo.Utility.SANConfig.SANCfgCommonInterface;
 using IxmeZo.Utility.SANConfig.SANConfigApp;
 using Microsoft.Win32;
 using Xunit;
@@ -216,12 +217,17 @@ namespace K2Tools.Tests
         public void SummitIsConfiguredAndItsWriteFilterSwitched()
         {
             SANNode san = System("SummitClient");
+            // The write filter on: enabled, and on since the last reboot.
             IWriteFilter filter = k2.Get<IWriteFilter>("WriteFilterMgr");
             filter.Enable();
+            k2.Get<IDevice>("SANDevice").Reboot();
             Answering(Client(san).Configure);
             bool enabled = true;
             Assert.True(filter.GetState(ref enabled));
             Assert.False(enabled);
+            // Asked once: the reboot it asks for turns the filter off.
+            Assert.Single(messages, m => m.StartsWith("You must turn off the write filter"));
+            Assert.NotNull(Element(san, "/SAN/Device[@Hostname='localhost']/DeviceConfiguration"));
             Assert.Contains("Reboot initiated successfully.", messages);
 
             // A Summit is a DeviceBase (an MX): its proxy settings go to the Summit's MxServer.

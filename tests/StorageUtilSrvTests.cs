@@ -331,11 +331,12 @@ namespace K2Tools.Tests
             h.FileSystem.SetWriteFilter(true);
             string state = Path.Combine(h.Station, "FBWF", "state");
             Assert.Equal("disabled enabled\n", File.ReadAllText(state));
-            File.WriteAllText(state, "enabled enabled\n");   // after the reboot
+            IDevice machine = h.K2.Get<IDevice>("SANDevice");
+            machine.Reboot();
             Assert.True(h.FileSystem.IsWriteFilterEnabled());
             h.FileSystem.SetWriteFilter(false);
             Assert.Equal("enabled disabled\n", File.ReadAllText(state));
-            File.WriteAllText(state, "disabled disabled\n");   // the filter is shared with 005's tests: off again
+            machine.Reboot();   // the filter is shared with 005's tests: off again
         }
     }
 }

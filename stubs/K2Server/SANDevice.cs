@@ -1,7 +1,9 @@
-// Stand-in for the K2 machine's SANDevice object (URI SANDevice): reboot and shutdown are only
-// recorded; the network configuration starts from this machine's adapters and keeps what is set.
+// Stand-in for the K2 machine's SANDevice object (URI SANDevice): reboot and shutdown are
+// recorded, and a reboot brings the write filter's next-session state in; the network
+// configuration starts from this machine's adapters and keeps what is set.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -16,8 +18,18 @@ namespace K2Server
         const string NetworkFile = "network.xml";
         const string SystemTypeFile = "systemtype.txt";
 
+        /// <summary>
+        /// The next session starts: the write filter's next-session state (FBWF/state in the
+        /// station, "current next") becomes the current one.
+        /// </summary>
         public bool Reboot()
         {
+            string filter = Path.Combine(Environment.GetEnvironmentVariable("K2_STATION") ?? "", "FBWF", "state");
+            if (File.Exists(filter))
+            {
+                string next = File.ReadAllText(filter).Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries)[1];
+                File.WriteAllText(filter, next + " " + next + "\n");
+            }
             return RecordPowerRequest("Reboot");
         }
 
