@@ -97,8 +97,17 @@ namespace K2Tools.Tests
             string tools = Path.Combine(AppServerTests.Bin, "..", "stubs", "Windows", "Tools");
             foreach (string tool in new[] { "cvlabel", "cvmkfs", "cvadmin", "cvfsck", "cvupdatefs", "instsvc", "rmsvc" })
                 Process.Start("cp", "-p " + tools + "/" + tool + " " + Cvfs + "/bin/").WaitForExit();
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ADIC\CentraVision File System\1"))
-                key.SetValue("CvfsRoot", Cvfs);
+            if (address == null)
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ADIC\CentraVision File System\1"))
+                    key.SetValue("CvfsRoot", Cvfs);
+            else
+            {
+                // A machine of its own keeps the key in its own registry.
+                ProcessStartInfo psi = new ProcessStartInfo("mono", "Examples.exe RegistryEx \"Software\\ADIC\\CentraVision File System\\1\" CvfsRoot \"" + Cvfs + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppServerTests.Bin };
+                psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Station, "registry");
+                Process.Start(psi).WaitForExit();
+            }
         }
 
         bool PortInUse()

@@ -394,12 +394,6 @@ namespace K2Tools.Tests
         {
             primary = new K2ServerFixture("127.0.0.1", bridge.Station);
             app = new SanConfigServersTests(primary);
-            foreach (string station in new[] { bridge.Station, primary.Station })
-            {
-                Directory.CreateDirectory(Path.Combine(station, "cvfs", "config"));
-                Run(station, "cp", "-r \"" + AppServerTests.Bin + "/../stubs/Windows/Tools\" cvfs/bin");
-                Run(station, "mono", "\"" + AppServerTests.Bin + "/Examples.exe\" RegistryEx \"Software\\ADIC\\CentraVision File System\\1\" CvfsRoot \"" + station + "/cvfs\"");
-            }
             // The bridge has the four LUNs the cvlabel stand-in starts with, the primary two.
             Directory.CreateDirectory(Path.Combine(primary.Station, "SNFS"));
             File.WriteAllText(Path.Combine(primary.Station, "SNFS", "disks"), "PhysicalDrive0 156301488 512 SYS0 Windows\nPhysicalDrive1 262144 512 MD0001 -\nPhysicalDrive2 262144 512 MD0002 -\n");
@@ -410,15 +404,6 @@ namespace K2Tools.Tests
             app.Dispose();
             primary.Dispose();
             bridge.Dispose();
-        }
-
-        // Runs a program as the machine of that station: its tools find their disks there, and its registry is its own.
-        static void Run(string station, string program, string args)
-        {
-            ProcessStartInfo psi = new ProcessStartInfo(program, args) { UseShellExecute = false, WorkingDirectory = station };
-            psi.EnvironmentVariables["K2_STATION"] = station;
-            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(station, "registry");
-            Process.Start(psi).WaitForExit();
         }
 
         [Fact]
@@ -435,17 +420,19 @@ namespace K2Tools.Tests
                 app.Answering(() => SanConfigServersTests.Click(page, "makeFSBtn"));
                 // The media LUNs labelled on the bridge, as its file system will name them.
                 File.WriteAllText(Path.Combine(bridge.Station, "labels"), string.Concat(Enumerable.Range(0, 4).Select(n => "K2Disk" + n + "\tPhysicalDrive" + (n + 1) + "\t1048576\n")));
-                Run(bridge.Station, Path.Combine(bridge.Station, "cvfs", "bin", "cvlabel"), "-f -G -r labels");
+                ProcessStartInfo cvlabel = new ProcessStartInfo(Path.Combine(bridge.Cvfs, "bin", "cvlabel"), "-f -G -r labels") { UseShellExecute = false, WorkingDirectory = bridge.Station };
+                cvlabel.EnvironmentVariables["K2_STATION"] = bridge.Station;
+                Process.Start(cvlabel).WaitForExit();
                 app.Answering(() => SanConfigServersTests.Click(page, "makeFSBtn"));
             }
             Assert.Equal(new[] { "Failed to make the new file system.\r\nDisk K2Disk0 has no volume label.", "Succeeded to make the new file system." },
                 app.messages.Where(m => !m.StartsWith("Are you sure")).Select(m => m.TrimEnd()));
-            string cvfs = Path.Combine(primary.Station, "cvfs"), cfg = File.ReadAllText(Path.Combine(cvfs, "config", "default.cfg")).Replace("\r", "");
+            string cfg = File.ReadAllText(Path.Combine(primary.Cvfs, "config", "default.cfg")).Replace("\r", "");
             Assert.Matches(@"\[StripeGroup MetaStripe\][^\[]*\nNode K2Disk4 0\n", cfg);
             Assert.Matches(@"\[StripeGroup JournalStripe\][^\[]*\nNode K2Disk5 0\n", cfg);
             Assert.Matches(@"\[StripeGroup VStripe\][^\[]*\nNode K2Disk0 0\nNode K2Disk1 1\nNode K2Disk2 2\nNode K2Disk3 3\n", cfg);
             Assert.Contains("MD0001 K2Disk4\nPhysicalDrive2 262144 512 MD0002 K2Disk5\n", File.ReadAllText(Path.Combine(primary.Station, "SNFS", "disks")));
-            Assert.Equal("K2Disk0 K2Disk1 K2Disk2 K2Disk3 K2Disk4 K2Disk5", File.ReadAllText(Path.Combine(cvfs, "data", "default", "disks")).Trim().Replace("\n", " "));
+            Assert.Equal("K2Disk0 K2Disk1 K2Disk2 K2Disk3 K2Disk4 K2Disk5", File.ReadAllText(Path.Combine(primary.Cvfs, "data", "default", "disks")).Trim().Replace("\n", " "));
         }
     }
 }
