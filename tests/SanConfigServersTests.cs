@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -26,7 +27,7 @@ namespace K2Tools.Tests
         static readonly string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IxmeZo");
         readonly K2ServerFixture k2;
         readonly string name = "S" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        readonly List<string> messages = new List<string>();
+        internal readonly List<string> messages = new List<string>();
         DialogResult keep = DialogResult.No;
         readonly List<SANNode> sans = new List<SANNode>();
 
@@ -62,7 +63,7 @@ namespace K2Tools.Tests
             File.Delete(Path.Combine(dir, name + ".xml"));
         }
 
-        SANNode System(string sanType, string devices)
+        internal SANNode System(string sanType, string devices)
         {
             XmlDocument xml = new XmlDocument();
             xml.LoadXml("<SAN SANType='" + sanType + "' IsRedundant='False' Label='" + name + "' CustomSANType='' LiveProduction='False' MulticastIPBase='192' MulticastPortBase='31820' UniqueId='" + Guid.NewGuid() + "'>" + devices + "</SAN>");
@@ -105,7 +106,7 @@ namespace K2Tools.Tests
         // Runs act while a timer answers the windows it opens: message boxes (Yes) and validation
         // reports are closed with their texts kept in messages; each wizard page gets input, then
         // Finish or Next (cancelled when still open after a minute).
-        void Answering(Action act, Action<Form> input = null)
+        internal void Answering(Action act, Action<Form> input = null)
         {
             bool busy = false, done = false;
             DateTime end = DateTime.Now.AddMinutes(1);
@@ -180,6 +181,12 @@ namespace K2Tools.Tests
             return Path.Combine(tools, "args");
         }
 
+        // The file system Storage Utility makes on the server: 028's CreateFileSystem on the disks the SAN shows.
+        void MakeFileSystem()
+        {
+            new StorageUtilSrvStation(k2).MakeFileSystem();
+        }
+
         static void Check(Form page, string box)
         {
             CheckBox b = Find<CheckBox>(page, box);
@@ -196,9 +203,8 @@ namespace K2Tools.Tests
         public void K2ServerIsConfiguredPageByPage()
         {
             SANNode san = System("Level2", "<Device DeviceType='K2Server' Hostname='localhost'/>");
-            // The file system Storage Utility makes on the server.
-            k2.Get<IFileSystemClient>("FSClient").CreateFileSystemClientParametersEx(DeviceTypeEnum.K2Server, "V", "default");
-            string launched = StorageUtility(StorageConfigurationCode.NoChange);
+            MakeFileSystem();
+            string launched = StorageUtility(StorageConfigurationCode.FileSysChanged);
             TwoPorts();
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(k2.Station, "K2Server", "localhost")).FullName, "fchba.txt"), "QLogic QLE2562");
             Answering(Server(san).Configure, page =>
@@ -213,6 +219,14 @@ namespace K2Tools.Tests
             Assert.Contains("Reboot initiated successfully.", messages);
             Assert.NotNull(Element(san, "//Device[@Hostname='localhost']/DeviceConfiguration/FtpServerConfiguration"));
             Assert.Contains("UniqueId", HostFile("san.xml"));
+
+            // B5: the configured server's page shows its file system servers, as B1 wrote them.
+            using (Form page = Server(san).Nodes.Cast<ConfigPageNode>().Single(n => n.Text == "File System Server").GetConfigurationPage())
+            {
+                page.Show();
+                Assert.Equal("127.0.0.1", Find<TextBox>(page, "fsServer1").Text);
+                Assert.Equal("Configured correctly", Find<Label>(page, "configState").Text);
+            }
         }
 
         [Fact]
@@ -267,7 +281,8 @@ namespace K2Tools.Tests
             keep = DialogResult.Yes;
             Answering(Server(san).RemoveDevice);
             Assert.Null(Element(san, "/SAN/Device"));
-            Assert.Equal("", HostFile("fsserver.txt"));
+            int priority;
+            Assert.False(k2.Get<IFileSystemServer>("FileSystemServer").GetFileSystemServerPriority(out priority));
         }
 
         // The server's control port and a second port (its iSCSI port on a bridge).
@@ -309,13 +324,15 @@ namespace K2Tools.Tests
         public void StorageUtilityStartsOnThePrimaryAndARestripeIsDistributed()
         {
             SANNode san = System("Level2", Configured.Replace("<DatabaseServerConfiguration/>", "<iSCSIBridgeConfiguration IsPrimary='True'/>"));
-            IFileSystemServer fss = k2.Get<IFileSystemServer>("FileSystemServer");
-            fss.SetFileSystemServerPriority(0);
-            fss.SetFSConfigurationFile("# default.cfg " + name);
+            MakeFileSystem();
+            k2.Get<IPurge>("Bridge").Purge();
             string launched = StorageUtility(StorageConfigurationCode.FileRestripedChanged);
             Answering(() => { Run(san, "Storage Utility"); Assert.True(SanConfigAppTests.Eventually(() => messages.Contains("Reboot localhost to complete your storage expansion"), 20)); });
             Assert.StartsWith("localhost 0 0 0 ", File.ReadAllText(launched));
-            Assert.Equal("# default.cfg " + name, HostFile("bridge.cfg"));
+            // The bridge exposes the drives of the file system Storage Utility made.
+            ArrayList exposed = new ArrayList(), unexposed = new ArrayList();
+            k2.Get<IBridge>("Bridge").EnumerateiSCSIMediaDrives(ref exposed, ref unexposed);
+            Assert.Contains("K2Disk3", exposed.Cast<string>());
             Assert.Contains("RestripeTool=True", HostFile("ftp.txt"));
         }
 
@@ -352,7 +369,7 @@ namespace K2Tools.Tests
         public void StratusServerIsConfiguredWithItsRoles()
         {
             SANNode san = System("B1", "<Device DeviceType='StratusServer' Hostname='localhost'/>");
-            k2.Get<IFileSystemClient>("FSClient").CreateFileSystemClientParametersEx(DeviceTypeEnum.K2Server, "V", "default");
+            MakeFileSystem();
             string launched = StorageUtility(StorageConfigurationCode.NoChange);
             Answering(Server(san).Configure, page =>
             {
@@ -361,6 +378,61 @@ namespace K2Tools.Tests
             Assert.Contains("FileSystem=True", HostFile("roles.txt"));
             Assert.Contains("HTTP=True", HostFile("roles.txt"));
             Assert.Contains("Reboot initiated successfully.", messages);
+        }
+    }
+
+    // 010's File System Server page of an isolated-metadata system, whose file system spans two K2
+    // machines: the bridge (127.0.0.2) holds the media LUNs, the primary (127.0.0.1) two LUNs of its
+    // own for the metadata and journal stripes. Each is a K2Server.exe of its own, so this class stays
+    // out of the "K2Server" collection, whose server listens on every address.
+    public class IsolatedMetadataTests : IDisposable
+    {
+        readonly K2ServerFixture bridge = new K2ServerFixture("127.0.0.2", null), primary;
+        readonly SanConfigServersTests app;
+
+        public IsolatedMetadataTests()
+        {
+            primary = new K2ServerFixture("127.0.0.1", bridge.Station);
+            app = new SanConfigServersTests(primary);
+            // The bridge has the four LUNs the cvlabel stand-in starts with, the primary two.
+            Directory.CreateDirectory(Path.Combine(primary.Station, "SNFS"));
+            File.WriteAllText(Path.Combine(primary.Station, "SNFS", "disks"), "PhysicalDrive0 156301488 512 SYS0 Windows\nPhysicalDrive1 262144 512 MD0001 -\nPhysicalDrive2 262144 512 MD0002 -\n");
+        }
+
+        public void Dispose()
+        {
+            app.Dispose();
+            primary.Dispose();
+            bridge.Dispose();
+        }
+
+        [Fact]
+        public void MakeFileSystemPutsTheStripesOnThePrimarysLunsAndTheMediaOnTheBridgesLabelledLuns()
+        {
+            SANNode san = app.System("IsolatedMetadataSan",
+                "<Device DeviceType='K2Server' Hostname='127.0.0.2'><Roles><Role RoleType='iSCSIBridge'/></Roles><DeviceConfiguration><iSCSIBridgeConfiguration IsPrimary='True'/></DeviceConfiguration></Device>" +
+                "<Device DeviceType='K2Server' Hostname='127.0.0.1'><Roles><Role RoleType='FileSystemServer'/></Roles><DeviceConfiguration>" +
+                "<IsolatedMetadataFileSystemServerConfiguration FSServerPriority='0' RTIOS='0' WindowsSecurity='False'/></DeviceConfiguration></Device>");
+            DeviceNode server = san.Nodes.Cast<DeviceNode>().Single(n => n.Hostname == "127.0.0.1");
+            using (Form page = server.Nodes.Cast<ConfigPageNode>().Single(n => n.Text == "File System Server").GetConfigurationPage())
+            {
+                page.Show();
+                app.Answering(() => SanConfigServersTests.Click(page, "makeFSBtn"));
+                // The media LUNs labelled on the bridge, as its file system will name them.
+                File.WriteAllText(Path.Combine(bridge.Station, "labels"), string.Concat(Enumerable.Range(0, 4).Select(n => "K2Disk" + n + "\tPhysicalDrive" + (n + 1) + "\t1048576\n")));
+                ProcessStartInfo cvlabel = new ProcessStartInfo(Path.Combine(bridge.Cvfs, "bin", "cvlabel"), "-f -G -r labels") { UseShellExecute = false, WorkingDirectory = bridge.Station };
+                cvlabel.EnvironmentVariables["K2_STATION"] = bridge.Station;
+                Process.Start(cvlabel).WaitForExit();
+                app.Answering(() => SanConfigServersTests.Click(page, "makeFSBtn"));
+            }
+            Assert.Equal(new[] { "Failed to make the new file system.\r\nDisk K2Disk0 has no volume label.", "Succeeded to make the new file system." },
+                app.messages.Where(m => !m.StartsWith("Are you sure")).Select(m => m.TrimEnd()));
+            string cfg = File.ReadAllText(Path.Combine(primary.Cvfs, "config", "default.cfg")).Replace("\r", "");
+            Assert.Matches(@"\[StripeGroup MetaStripe\][^\[]*\nNode K2Disk4 0\n", cfg);
+            Assert.Matches(@"\[StripeGroup JournalStripe\][^\[]*\nNode K2Disk5 0\n", cfg);
+            Assert.Matches(@"\[StripeGroup VStripe\][^\[]*\nNode K2Disk0 0\nNode K2Disk1 1\nNode K2Disk2 2\nNode K2Disk3 3\n", cfg);
+            Assert.Contains("MD0001 K2Disk4\nPhysicalDrive2 262144 512 MD0002 K2Disk5\n", File.ReadAllText(Path.Combine(primary.Station, "SNFS", "disks")));
+            Assert.Equal("K2Disk0 K2Disk1 K2Disk2 K2Disk3 K2Disk4 K2Disk5", File.ReadAllText(Path.Combine(primary.Cvfs, "data", "default", "disks")).Trim().Replace("\n", " "));
         }
     }
 }
