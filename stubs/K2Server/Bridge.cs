@@ -47,8 +47,7 @@ namespace K2Server
         /// </summary>
         static List<string> ConfiguredDrives()
         {
-            string path = HostState.FileSystemConfig;
-            string cfg = File.Exists(path) ? File.ReadAllText(path) : "";
+            string cfg = new FileSystemServer().GetFSConfigurationFile();
             return Regex.Matches(cfg, @"^\s*\[Disk\s+(\S+)\]", RegexOptions.Multiline).Cast<Match>().Select(m => m.Groups[1].Value).ToList();
         }
 
@@ -110,8 +109,7 @@ namespace K2Server
 
         public bool SetFSConfigurationFile(string configuration)
         {
-            File.WriteAllText(HostState.FileSystemConfig, configuration);
-            return true;
+            return new FileSystemServer().SetFSConfigurationFile(configuration);
         }
 
         public bool SetISCSIHBAConfiguration(string macAddress, string ipAddress, string subnetMask)
