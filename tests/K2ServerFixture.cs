@@ -10,6 +10,10 @@ using System.Threading;
 using IxmeZo.Utility.ServerUtil;
 using Microsoft.Win32;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+[assembly: TestFramework("K2Tools.Tests.K2TestFramework", "K2Tools.Tests")]
 
 namespace K2Tools.Tests
 {
@@ -47,18 +51,6 @@ namespace K2Tools.Tests
 
             int tcpPort, timeout;
             ChannelSettings.GetSANConfigChannelSettings("K2Tools.Tests", out Port, out tcpPort, out timeout);
-            if (ChannelServices.GetChannel("K2ServerFixture") == null)
-            {
-                // Mono's HTTP remoting client keeps each call's connection: the default limit of two
-                // per host would stall the third call.
-                Hashtable props = new Hashtable();
-                props["name"] = "K2ServerFixture";
-                props["clientConnectionLimit"] = 1000;
-                // Above the SOAP "http client" channel Mono registers from machine.config when an
-                // earlier test calls an http URL with no HTTP channel registered.
-                props["priority"] = 2;
-                ChannelServices.RegisterChannel(new HttpChannel(props, new BinaryClientFormatterSinkProvider(), null), false);
-            }
 
             // Another test run's host may hold the port for a while: wait for it to end.
             for (int i = 0; i < 300 && PortInUse(); i++)
@@ -139,6 +131,29 @@ namespace K2Tools.Tests
             foreach (IChannel channel in ChannelServices.RegisteredChannels)
                 if (channel is IChannelReceiver)
                     ChannelServices.UnregisterChannel(channel);
+        }
+    }
+
+    /// <summary>
+    /// xunit's framework with the binary HTTP client channel the K2 programs call their servers with
+    /// registered before any test runs, for the whole run. A call to an http URL with no HTTP channel
+    /// registered makes Mono load the SOAP "http client" channel of machine.config, and Mono keeps
+    /// that URL's proxy for the rest of the process: every later call to it would be SOAP, which the
+    /// binary servers don't answer. A client channel alone has nothing listening, so the fixtures'
+    /// Dispose leaves it registered.
+    /// </summary>
+    public class K2TestFramework : XunitTestFramework
+    {
+        public K2TestFramework(IMessageSink messageSink) : base(messageSink)
+        {
+            // Mono's HTTP remoting client keeps each call's connection: the default limit of two
+            // per host would stall the third call.
+            Hashtable props = new Hashtable();
+            props["name"] = "K2Tools.Tests";
+            props["clientConnectionLimit"] = 1000;
+            // Ahead of the programs' own HTTP channels (priority 1), which a fixture's Dispose removes.
+            props["priority"] = 2;
+            ChannelServices.RegisterChannel(new HttpClientChannel(props, new BinaryClientFormatterSinkProvider()), false);
         }
     }
 
