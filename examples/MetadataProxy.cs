@@ -17,17 +17,17 @@ namespace K2Tools.Examples
         public static void Run(string[] args)
         {
             IxmeZo.Mseries.MetadataSrv.MetadataProxy proxy = new IxmeZo.Mseries.MetadataSrv.MetadataProxy();
-            if (args.Length >= 2)
-                proxy.ConnectEx(args[0], null, new string[] { args[1] }, false);
-            else
-                proxy.Connect(false);
             try
             {
+                if (args.Length >= 2)
+                    proxy.ConnectEx(args[0], null, new string[] { args[1] }, false);
+                else
+                    proxy.Connect(false);
                 Use(proxy, args);
             }
             finally
             {
-                proxy.Disconnect();                  // its connection threads would keep the program running
+                proxy.Disconnect();                  // its connection threads, also those of a failed connect, would keep the program running
             }
         }
 

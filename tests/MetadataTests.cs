@@ -120,8 +120,8 @@ namespace K2Tools.Tests
             return "<Asset AssetId='" + id + "' Name='" + name + "'><Attributes Construction='DoneConstruction' Locked='false'/></Asset>";
         }
 
-        // Examples.exe MetadataProxy with these arguments, run to its end: its output and exit code
-        Tuple<string, int> Example(string args)
+        // Examples.exe MetadataProxy with these arguments and a server's registry, run to its end: its output and exit code
+        internal static Tuple<string, int> Example(string args, MetadataServerProcess server)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "Examples.exe MetadataProxy " + args)
             {
@@ -141,7 +141,7 @@ namespace K2Tools.Tests
         public void ConnectFromTheRegistryRunsTheExampleClient()
         {
             server.Registry(@"software\ixmezo group\man", "FSM1", "string", "localhost");
-            Tuple<string, int> run = Example("");
+            Tuple<string, int> run = Example("", server);
             Assert.Contains("connected to the registry's servers, volume " + server.Volume, run.Item1);
             Assert.Contains("clip name now: edited", run.Item1);
             Assert.Contains("clip exists after delete: False", run.Item1);
@@ -151,7 +151,7 @@ namespace K2Tools.Tests
         [Fact]
         public void ExampleClientEndsAfterAServerError()
         {
-            Tuple<string, int> run = Example("localhost \"" + server.Volume + "\" root wrong");   // logon refused: not registered
+            Tuple<string, int> run = Example("localhost \"" + server.Volume + "\" root wrong", server);   // logon refused: not registered
             Assert.Contains("is not registered", run.Item1);
             Assert.Equal(1, run.Item2);
         }
@@ -449,11 +449,14 @@ namespace K2Tools.Tests
             try
             {
                 using (Server("127.0.0.3", "fsA" + suffix, "127.0.0.4"))
-                using (Server("127.0.0.4", "fsB" + suffix, "127.0.0.3"))
+                using (MetadataServerProcess backup = Server("127.0.0.4", "fsB" + suffix, "127.0.0.3"))
                 {
                     Assert.True(Admin("127.0.0.3").IsFailoverRunning);
                     Assert.True(Admin("127.0.0.3").IsPrimary);
                     Assert.False(Admin("127.0.0.4").IsPrimary);
+                    Tuple<string, int> run = MetadataTests.Example("127.0.0.4 \"" + volume + "\"", backup);   // the example ends after the connect error
+                    Assert.Contains("does not think it is primary", run.Item1);
+                    Assert.Equal(1, run.Item2);
                     a.Kill();                                            // the primary's file system stops
                     Assert.True(Within(30, () => Admin("127.0.0.4").IsPrimary && !Admin("127.0.0.3").IsPrimary));
                 }
