@@ -552,10 +552,13 @@ namespace CatchServerObj
                      // found a new catch server address
                      // start the monitor thread for the new entry
                      NewServerAddedToCnfgFile(address, systemType);
-                     bNoThreadRemoved = false; 
-                     // One addition per pass; others follow on the next passes, which run without
-                     // the sleep.
-                     break;
+                     if(m_serverMap.ContainsKey(address))
+                     {
+                        bNoThreadRemoved = false; 
+                        // One addition per pass; others follow on the next passes, which run without
+                        // the sleep.
+                        break;
+                     }
                   }
                }
             }
