@@ -82,7 +82,7 @@ namespace CatchServerObj
 						// stored with the media path from the most recent header. Spots before any
 						// header get an empty path.
 						XmlTextReader xmlReader = new XmlTextReader(new System.IO.StringReader(bstrSpotXml));
-						while (xmlReader.Read())
+						while (!xmlReader.EOF)
 						{
 							switch (xmlReader.NodeType)
 							{
@@ -90,14 +90,18 @@ namespace CatchServerObj
 									if (xmlReader.Name.Equals("header"))
 									{
 										ParseHeader(xmlReader.ReadOuterXml(), out nNumSpots,out mediaPath);
+										continue;
 									}
 									else if (xmlReader.Name.Equals("spot"))
 									{
 										AddAsset(xmlReader.ReadOuterXml(), mediaPath);
+										continue;
 									}
 									break;
 							}
+							xmlReader.Read();
 						}
+
 						xmlReader.Close();
 					}
 					catch (Exception exp)

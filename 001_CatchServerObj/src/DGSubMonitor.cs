@@ -207,7 +207,7 @@ namespace CatchServerObj
 
 					// get each spot tages << and check if it is new
 					XmlTextReader xmlReader = new XmlTextReader(new System.IO.StringReader(bstrSpotsReply));
-					while (xmlReader.Read())
+					while (!xmlReader.EOF)
 					{
 						switch (xmlReader.NodeType)
 						{
@@ -215,9 +215,11 @@ namespace CatchServerObj
 								if ((xmlReader.Name.Equals("spot")))
 								{
 									CheckSpot(xmlReader.ReadOuterXml());
+									continue;
 								}
 								break;
 						}
+						xmlReader.Read();
 					} // while
 					xmlReader.Close();
 				}
