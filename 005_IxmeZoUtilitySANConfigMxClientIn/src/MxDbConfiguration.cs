@@ -182,12 +182,12 @@ namespace IxmeZo.Utility.SANConfig.MxClientInterface
                 return;
             }
 
-            // Convert.ToString yields an empty string, not null, for a missing value, so each
-            // output receives the stored text or an empty string.
+            // Convert.ToString yields an empty string, not null, for a missing value, so an
+            // empty slot is tested by its length.
             String tmpServer1 = Convert.ToString(regKey.GetValue(DbServer1Label));
             String tmpServer2 = Convert.ToString(regKey.GetValue(DbServer2Label));
 
-            if (tmpServer1 != null)
+            if (tmpServer1.Length != 0)
             {
                 server1 = tmpServer1;
                 if (tmpServer2 != null)
