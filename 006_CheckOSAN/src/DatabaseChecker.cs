@@ -184,6 +184,11 @@ namespace CheckOSAN
                 string filename = null;
                 string masterId = null;
 
+                // A segment that names no file (a timecode track) has nothing to check.
+                if (node.Attributes["FileName"] == null)
+                    continue;
+
+
                 if (ver8)
                 {
                     filename = node.Attributes["FileName"].Value;
