@@ -254,8 +254,8 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
 				iScsiRegKey, true);
 			if (rk != null)
 			{
-				// Only one label is examined. When a primary value exists, the backup value is
-				// never checked, even if the primary holds a different IP.
+				// Both labels are examined, and each value is removed only when it holds
+				// this IP.
 				if(rk.GetValue(iScsiPrimaryLabel) != null)
 				{
 					string targetIpRegValue = rk.GetValue(iScsiPrimaryLabel).ToString();
@@ -267,7 +267,7 @@ namespace IxmeZo.Utility.SANConfig.iScsiClientInterface
 						}
 					}
 				}
-				else if (rk.GetValue(iScsiBackupLabel) != null)
+				if (rk.GetValue(iScsiBackupLabel) != null)
 				{
 					string targetIpRegValue = rk.GetValue(iScsiBackupLabel).ToString();
 					if (targetIpRegValue != null)
