@@ -620,8 +620,18 @@ namespace IxmeZo.Utility.FSMDisplay
 		{
 			while (m_bContinue)
 			{
-				PerformUpdate();
+				try
+				{
+					if (IsHandleCreated && !IsDisposed)
+					{
+						Invoke(new MethodInvoker(PerformUpdate));
+					}
+				}
+				catch (InvalidOperationException)
+				{ // the control was closed meanwhile
+				}
 				System.Threading.Thread.Sleep(MONITOR_MSECS);
+
 			}
 		}
 	}
