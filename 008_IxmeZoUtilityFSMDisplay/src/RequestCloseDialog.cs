@@ -131,10 +131,9 @@ namespace IxmeZo.Utility.FSMDisplay
         {
             this.timer1.Start();
             RequestStopDelegate ds = new RequestStopDelegate(m_svr.RequestStop);
-            // BeginInvoke queues RequestStop on this form's UI thread, so the dialog is shown
-            // before the stop request runs. While that call blocks, the dialog neither repaints
-            // nor ticks.
-            this.BeginInvoke(ds);
+            // The delegate's BeginInvoke runs RequestStop on a thread-pool thread, so the dialog
+            // keeps repainting and ticking while the stop request runs.
+            ds.BeginInvoke(null, null);
         }
 
         private void timer1_Tick(object sender, EventArgs e)
