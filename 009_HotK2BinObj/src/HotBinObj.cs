@@ -208,7 +208,7 @@ namespace HotK2BinObj
 				                {
 					                // yes, include sub bins, only need to see if
 					                // a bin is an sub string.
-					                if( clipInfo.binName.ToUpper().StartsWith( source.bin.ToUpper() ) == true )
+					                if( IsSameOrSubBin( clipInfo.binName.ToUpper(), source.bin.ToUpper() ) == true )
 						                bInBin = true;
 				                }
 				                else
@@ -316,6 +316,19 @@ namespace HotK2BinObj
         public String GenerateP2ClipName()
         {
             return "";
+        }
+
+        /// <summary>
+        /// True if binName is bin itself or a bin below it.
+        /// </summary>
+        private static bool IsSameOrSubBin( String binName, String bin )
+        {
+            if( !binName.StartsWith( bin ) )
+                return false;
+            if( binName.Length == bin.Length || bin.Length == 0 || bin.EndsWith( "\\" ) || bin.EndsWith( "/" ) )
+                return true;
+            char next = binName[bin.Length];
+            return next == '\\' || next == '/';
         }
 
         public bool PassRuleCheck( String rule )
