@@ -61,13 +61,18 @@ namespace HotK2BinObj
 			m_bStopTransfer = true;
 			// The dummy item only wakes a worker blocked in Get; the stop flag is set first, so
 			// the worker exits without transferring it.
-			AddXfrItem("srcFoo", "dstFoo");
+			AddXfrItem(s_wakeSrc, "dstFoo");
 		}
 
 		/// <summary>
 		/// Stop flag.
 		/// </summary>
 		bool m_bStopTransfer = false;
+
+		/// <summary>
+		/// Distinct instance marking the wake-up item, so whichever worker takes it stops without sending it.
+		/// </summary>
+		static readonly String s_wakeSrc = new String("srcFoo".ToCharArray());
 
 		public void DoTransfer() 
 		{
@@ -92,6 +97,11 @@ namespace HotK2BinObj
 					}
 					
 					XfrItem item = (XfrItem) obj;
+					if (Object.ReferenceEquals(item.srcUml, s_wakeSrc)) 
+					{
+						break;
+					}
+
 					context = String.Format("from {0} to {1}", item.srcUml, item.dstUml);
 					
 					int token = 0;
