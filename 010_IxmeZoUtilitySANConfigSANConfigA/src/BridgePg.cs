@@ -252,6 +252,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
         {
             XmlNodeList list = null;
             bool flag = false;
+            this.portsDetected = false;
             try
             {
                 if (this.device.ISCSIBridgeConfiguration.GetISCSIPortConfiguration(ref this.iscsiPortConfig))
@@ -267,6 +268,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             {
                 base.log.Write("PopulateiSCSIPorts() " + exception.Message);
             }
+            this.portsDetected = flag;
             // portConfigChanged forces the stored list even when the live read worked.
             if (((!flag && !base.Wizard.IsNavigableWizard) || this.portConfigChanged))
             {
@@ -504,15 +506,22 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
         /// <summary>
         /// Reconciles this server's stored ports with the ports detected on it, held in xdoc. Any
         /// stored port whose MAC is absent from xdoc is removed, so xdoc must already hold the
-        /// detected ports when this runs.
+        /// detected ports when this runs. Nothing is changed when the live port list could not be
+        /// read.
         /// </summary>
         private void VerifyiSCSIPorts()
         {
             bool portRemoved = false;
+            if (!this.portsDetected)
+            {
+                this.report.AddLine(false, "The iSCSI ports could not be verified because the port list could not be read from the server.");
+                return;
+            }
             try
             {
                 string xpath = string.Format("/SAN/Device[@Hostname='{0}']/DeviceConfiguration/iSCSIBridgeConfiguration/iSCSIHBA[@MACAddress]", this.device.Hostname);
                 XmlNodeList configuredPorts = this.sanDesc.SANConfigXmlDoc.SelectNodes(xpath);
+                ArrayList removedPorts = new ArrayList();
                 foreach (XmlElement element in configuredPorts)
                 {
                     string macAddress = element.GetAttribute("MACAddress");
@@ -533,11 +542,15 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                             replacement.Attributes.SetNamedItem(attribute);
                             this.report.AddLine(true, "Replaced iSCSI port with old MAC address " + macAddress);
                         }
-                        element.ParentNode.RemoveChild(element);
+                        removedPorts.Add(element);
                         this.report.AddLine(true, "Removed iSCSI port with MAC address " + macAddress + " since it wasn't detected on the server");
                         this.trapper.ReportChange("Removed iSCSI port " + macAddress);
                         portRemoved = true;
                     }
+                }
+                foreach (XmlElement removed in removedPorts)
+                {
+                    removed.ParentNode.RemoveChild(removed);
                 }
                 XmlNodeList detectedPorts = this.xdoc.SelectNodes("//iSCSIBridgeConfiguration/iSCSIHBA");
                 // Ids are reassigned when nothing was stored, a port was removed, or more ports
@@ -557,13 +570,20 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
         /// <summary>
         /// Creates this server's iSCSIBridgeConfiguration node with IsPrimary taken from the
-        /// buttons. The flag stops repeated Next, Back and Check on one page instance from
-        /// appending more nodes. IsPrimary is set only here, so a later change of the buttons is
-        /// not written by this method. The device's DeviceConfiguration node must exist, or
+        /// buttons. When the node already exists, only its IsPrimary is updated from the buttons,
+        /// so no second node is appended. The device's DeviceConfiguration node must exist, or
         /// AppendChild is called on null.
         /// </summary>
         private void CreateiSCSIBridgeConfigurationNode()
         {
+            string bridgeXPath = string.Format("/SAN/Device[@Hostname='{0}']/DeviceConfiguration/iSCSIBridgeConfiguration", this.device.Hostname);
+            XmlElement existing = this.sanDesc.SANConfigXmlDoc.SelectSingleNode(bridgeXPath) as XmlElement;
+            if (existing != null)
+            {
+                existing.SetAttribute("IsPrimary", this.primaryBtn.Checked ? bool.TrueString : bool.FalseString);
+                this.xmlNodeCreated = true;
+                return;
+            }
             if (this.xmlNodeCreated)
             {
                 return;
@@ -670,14 +690,15 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                         }
                     }
                     // Walks the sorted ids and records values that were skipped over. Example:
-                    // used ids {0, 2} leave freeIds [1] and nextId 2. Used ids {0, 1, 2} leave no
+                    // used ids {0, 2} leave freeIds [1] and nextId 3. Used ids {0, 1, 2} leave no
                     // free ids and nextId 3.
                     usedIds.Sort();
                     foreach (int id in usedIds)
                     {
-                        if (id > nextId)
+                        while (id > nextId)
                         {
                             freeIds.Add(nextId);
+                            nextId++;
                         }
                         nextId++;
                     }
@@ -1330,6 +1351,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
         /// configuration.
         /// </summary>
         private bool portConfigChanged;
+        private bool portsDetected;
         private PictureBox pictureBox1;
         private RadioButton primaryBtn;
         private RadioButton backupBtn;
