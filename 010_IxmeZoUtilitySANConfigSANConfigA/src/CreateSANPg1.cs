@@ -511,6 +511,12 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				bUniqueIdCreated = true;
 				sanDescriptor.UniqueId = uniqueId;
 			}
+			else
+			{
+				XmlAttribute uniqueIdXmlAttrib = profileXmlDoc.CreateAttribute("UniqueId");
+				uniqueIdXmlAttrib.Value = sanDescriptor.UniqueId;
+				rootEle.Attributes.SetNamedItem(uniqueIdXmlAttrib);
+			}
 			// need to update the label in the xml
 			XmlNode node = profileXmlDoc.SelectSingleNode("//SAN");
 			node.Attributes.GetNamedItem("Label").Value = sanName.Text;
@@ -563,6 +569,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			{
 				sanDescriptor.SANType = SANTypeEnum.Production.ToString();
 				redundantCbx.Enabled = true;
+				cbxLiveProduction.Enabled = true;
 			}		
 			else if (typeCombo.SelectedItem.ToString() == TYPE8)
 			{
@@ -571,16 +578,19 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				// sanDescriptor.Redundant; disabling alone would keep a stale true.
 				redundantCbx.Checked = false;
 				redundantCbx.Enabled = false;
+				cbxLiveProduction.Enabled = true;
 			}
 			else if (typeCombo.SelectedItem.ToString() == TYPE9)
 			{
 				sanDescriptor.SANType = SANTypeEnum.Edius.ToString();
 				redundantCbx.Enabled = true;
+				cbxLiveProduction.Enabled = true;
 			}
 			else if (typeCombo.SelectedItem.ToString() == TYPE10)
 			{
 				sanDescriptor.SANType = SANTypeEnum.WorkgroupStorage.ToString();
 				redundantCbx.Enabled = true;
+				cbxLiveProduction.Enabled = true;
 			}
 			else if (typeCombo.SelectedItem.ToString() == TYPE11)
 			{
