@@ -243,6 +243,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			{
 				// Without redundancy, secondDbServer keeps its value, normally "", and the second
 				// field is hidden.
+
 				dbsvr2Label.Visible = false;
 				dbServer2.Visible = false;
 			}
@@ -395,7 +396,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				if (svr2.Length > 0)
 				{
 					// does svr2 exist as the primary or the secondary? if so, don't add it
-					if (String.Compare (svr2, ec1, true) != 0 
+					if ((String.Compare (svr2, ec1, true) != 0 || (added && String.Compare (svr1, ec1, true) != 0))
 						&& String.Compare (svr2, ec2, true) != 0)
 					{
 						// doesn't exist - delete the redundant and add this one
