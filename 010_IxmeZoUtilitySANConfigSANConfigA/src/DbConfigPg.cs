@@ -17,10 +17,11 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		private SANDescriptor sanDesc;
 		private SANServer device;
 		/// <summary>
-		/// Set by whichever of OnWizardBack or OnWizardNext runs first. The RedundantDBServer
-		/// attribute keeps the text from that moment.
+		/// Set by whichever of OnWizardBack or OnWizardNext runs first. Later calls refresh the
+		/// RedundantDBServer attribute with the current text.
 		/// </summary>
 		private bool xmlNodeCreated = false;
+		private XmlElement dbSvrConfigNode;
 		private string svrIfName;
 		private ValidationReportFrm report = new ValidationReportFrm();
 		
@@ -301,7 +302,12 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 					fsConfiguration.SetAttribute ("RedundantDBServer", this.dbServer2.Text);
 				}
 				deviceNode.AppendChild (fsConfiguration);
+				this.dbSvrConfigNode = fsConfiguration;
 				this.xmlNodeCreated = true;
+			}
+			else if (this.sanDesc.Redundant && this.dbSvrConfigNode != null)
+			{
+				this.dbSvrConfigNode.SetAttribute ("RedundantDBServer", this.dbServer2.Text);
 			}
 		}
 		#endregion
