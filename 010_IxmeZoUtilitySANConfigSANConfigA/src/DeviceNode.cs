@@ -363,7 +363,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                     XmlNode node = descriptor.SANConfigXmlDoc.SelectSingleNode(path);
 
                     // Update existing client descriptors (done for each client removed)
-                    if (node.SelectSingleNode("DeviceConfiguration/iSCSIInitiatorConfiguration") != null)
+                    if (node != null && node.SelectSingleNode("DeviceConfiguration/iSCSIInitiatorConfiguration") != null)
                     {
                         descriptor.RecalculateSubscribedBandwidth(node);
                     }
