@@ -167,7 +167,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
         }
         /// <summary>
         /// Returns false and puts back the saved hostname when the box is empty, or when text
-        /// containing a dot does not parse as an IP address. Text with no dot is passed as a
+        /// made only of digits and dots does not parse as an IP address. Other text is passed as a
         /// hostname.
         /// </summary>
         private bool ValidateSwitchHostname()
@@ -179,7 +179,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                 switchIP.Text = device.Hostname;
                 return false;
             }
-            if (switchIP.Text.IndexOf(".") != -1)
+            if (switchIP.Text.IndexOf(".") != -1 && switchIP.Text.Trim("0123456789.".ToCharArray()).Length == 0)
             {
                 try
                 {
