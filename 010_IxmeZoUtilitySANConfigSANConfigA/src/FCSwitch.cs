@@ -178,8 +178,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             return "concat('" + value.Replace("'", "',\"'\",'") + "')";
         }
         /// <summary>
-        /// Checks the box before a browser is started. Empty text, or dotted text that
-        /// IPAddress.Parse rejects, restores the saved hostname and returns false.
+        /// Checks the box before a browser is started. Empty text, or text of only digits and
+        /// dots that IPAddress.Parse rejects, restores the saved hostname and returns false.
         /// </summary>
         private bool ValidateSwitchHostname()
         {
@@ -190,7 +190,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                 fcswitchIP.Text = device.Hostname;
                 return false;
             }
-            if (fcswitchIP.Text.IndexOf(".") != -1)
+            if (fcswitchIP.Text.IndexOf(".") != -1 && fcswitchIP.Text.Trim("0123456789.".ToCharArray()).Length == 0)
+
             {
                 try
                 {
