@@ -1387,7 +1387,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
             if (report.AllSuccess)
             {
-                if (backupServerName.ToLower().CompareTo(fsServer2.Text.ToLower()) == 0)
+                if (fsSvrsFromDevice.Contains(fsServer2.Text))
+
                 {
                     return;
                 }
