@@ -23,7 +23,6 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp {
 
         private SANDescriptor sanDesc;
         private SANServer     device;
-        private bool          xmlFtpCfgNodeCreated = false;
 
         //reflects the value of the server's configuration
         private decimal       streamCountXml = 0;
@@ -414,41 +413,40 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp {
         }
 
         /// <summary>
-        /// Appends an FtpServerConfiguration element under this device's DeviceConfiguration,
-        /// filled from the controls. The flag only records that this page instance appended one, so
-        /// a second Next or Back does not append another.
+        /// Fills this device's FtpServerConfiguration element from the controls, appending one under
+        /// DeviceConfiguration when none exists, so a second Next or Back refreshes that element
+        /// with the values then entered and does not append another.
+
         /// </summary>
         private void CreateFtpConfigurationNode() {
-            //if xml node existed already or if it has been created already, don't create again
-            if (!xmlFtpCfgNodeCreated) {
-                //get the parent node
-                string xmlPath = string.Format("/SAN/Device[@Hostname='{0}']/DeviceConfiguration", device.Hostname);
-                XmlElement xmlParent = sanDesc.SANConfigXmlDoc.SelectSingleNode(xmlPath) as XmlElement;
+            //get the parent node
+            string xmlPath = string.Format("/SAN/Device[@Hostname='{0}']/DeviceConfiguration", device.Hostname);
+            XmlElement xmlParent = sanDesc.SANConfigXmlDoc.SelectSingleNode(xmlPath) as XmlElement;
 
-                //create the new node
-                XmlElement xmlFtpNode = sanDesc.SANConfigXmlDoc.CreateElement("FtpServerConfiguration");
+            //create the new node
+            XmlElement xmlFtpNode = xmlParent.SelectSingleNode("FtpServerConfiguration") as XmlElement;
+            if (xmlFtpNode == null)
+                xmlFtpNode = sanDesc.SANConfigXmlDoc.CreateElement("FtpServerConfiguration");
 
-                //Create attributes
-                XmlAttribute attrMaxStreamCount = null;
-                XmlAttribute attrSocketTimeout = null;
-                XmlAttribute attrFtpPortNumber = null;
+            //Create attributes
+            XmlAttribute attrMaxStreamCount = null;
+            XmlAttribute attrSocketTimeout = null;
+            XmlAttribute attrFtpPortNumber = null;
 
-                attrMaxStreamCount = sanDesc.SANConfigXmlDoc.CreateAttribute("MaxStreamCount");
-                xmlFtpNode.Attributes.SetNamedItem(attrMaxStreamCount);
-                xmlFtpNode.SetAttribute("MaxStreamCount", maxFtpStreams.Value.ToString());
+            attrMaxStreamCount = sanDesc.SANConfigXmlDoc.CreateAttribute("MaxStreamCount");
+            xmlFtpNode.Attributes.SetNamedItem(attrMaxStreamCount);
+            xmlFtpNode.SetAttribute("MaxStreamCount", maxFtpStreams.Value.ToString());
 
-                attrSocketTimeout = sanDesc.SANConfigXmlDoc.CreateAttribute("DataSocketTimeout");
-                xmlFtpNode.Attributes.SetNamedItem(attrSocketTimeout);
-                xmlFtpNode.SetAttribute("DataSocketTimeout", socketTimeout.Text);
+            attrSocketTimeout = sanDesc.SANConfigXmlDoc.CreateAttribute("DataSocketTimeout");
+            xmlFtpNode.Attributes.SetNamedItem(attrSocketTimeout);
+            xmlFtpNode.SetAttribute("DataSocketTimeout", socketTimeout.Text);
 
-                attrFtpPortNumber = sanDesc.SANConfigXmlDoc.CreateAttribute("FtpPortNumber");
-                xmlFtpNode.Attributes.SetNamedItem(attrFtpPortNumber);
-                xmlFtpNode.SetAttribute("FtpPortNumber", m_ftpPortNum.Text);
+            attrFtpPortNumber = sanDesc.SANConfigXmlDoc.CreateAttribute("FtpPortNumber");
+            xmlFtpNode.Attributes.SetNamedItem(attrFtpPortNumber);
+            xmlFtpNode.SetAttribute("FtpPortNumber", m_ftpPortNum.Text);
 
+            if (xmlFtpNode.ParentNode == null)
                 xmlParent.AppendChild(xmlFtpNode);
-
-                xmlFtpCfgNodeCreated = true;
-            }
         }
 
         /// <summary>
