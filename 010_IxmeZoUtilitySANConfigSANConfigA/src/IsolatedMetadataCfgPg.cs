@@ -256,6 +256,11 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		/// </summary>
 		public void onMakeFsError(object makeFsThread, MsgEventArgs args)
 		{
+			if (this.InvokeRequired)
+			{
+				this.BeginInvoke(new ThreadMakeFileSystem.MakeFsErrorHandler(this.onMakeFsError), new object[] { makeFsThread, args });
+				return;
+			}
 			progBarForm.Close();
 			MessageBox.Show(this, "Failed to make the new file system.\r\n"+args.Message, "K2 System Configuration", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			fileSystemMade = false;
@@ -263,6 +268,11 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
 		public void onMakeFsComplete(object makeFsThread, System.EventArgs args)
 		{
+			if (this.InvokeRequired)
+			{
+				this.BeginInvoke(new ThreadMakeFileSystem.MakeFsCompleteHandler(this.onMakeFsComplete), new object[] { makeFsThread, args });
+				return;
+			}
 			progBarForm.Close();
 			MessageBox.Show(this, "Succeeded to make the new file system.", "K2 System Configuration", MessageBoxButtons.OK, MessageBoxIcon.Information);
 			fileSystemMade = true;
@@ -433,8 +443,12 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			if (!CreateFsmListFile())
 				return null;
 			
+			report.ClearAll();
 			if (!WriteFSServerFile())
+			{
+				report.ShowDialog();
 				return null;
+			}
 
 			// Only for redundant system
 			if (sanDesc.Redundant || sanDesc.SANType == CommonLib.SANTypeEnum.IsolatedMetadataFailover.ToString())
@@ -795,7 +809,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		private void ReadFileSystemSettingsFromXML()
 		{
 			XmlElement deviceElem = null;
-			string xpath = string.Format("/SAN/Device/DeviceConfiguration/IsolatedMetadataFileSystemServerConfiguration", device.Hostname);
+			string xpath = string.Format("/SAN/Device[@Hostname='{0}']/DeviceConfiguration/IsolatedMetadataFileSystemServerConfiguration", device.Hostname);
 
 			try
 			{
