@@ -427,8 +427,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
         }
 
         /// <summary>
-        /// This repoints the shared svrIf at the given host, so later FTP and bandwidth calls also
-        /// go to that host and not to Hostname.
+        /// This reaches the given host through its own proxy, so the shared svrIf and later FTP and
+        /// bandwidth calls stay on Hostname.
         /// </summary>
         public bool SetProxyConfiguration(string hostname, uint IPAddressStart, uint UDPPortStart)
         {
@@ -436,8 +436,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             {
                 Type ObjectType = typeof(MxClientInterface.IMxConfiguration);
                 string svrObjectUri = String.Format("http://{0}:{1}/MxServer", hostname, MainForm.sanConfigPort);
-                svrIf = Activator.GetObject(ObjectType, svrObjectUri) as MxClientInterface.IMxConfiguration;
-                return svrIf.SetProxyConfiguration(IPAddressStart, UDPPortStart);
+                MxClientInterface.IMxConfiguration proxyIf = Activator.GetObject(ObjectType, svrObjectUri) as MxClientInterface.IMxConfiguration;
+                return proxyIf.SetProxyConfiguration(IPAddressStart, UDPPortStart);
             }
             catch (Exception ex)
             {
@@ -449,7 +449,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
         }
 
         /// <summary>
-        /// This also repoints the shared svrIf at the given host. On failure the error is only
+        /// This also uses its own proxy for the given host and leaves svrIf alone. On failure the error is only
         /// logged, and the ref arguments keep whatever values the remote call had set.
         /// </summary>
         public void GetProxyConfiguration(string hostname, ref uint IPAddressStart, ref uint UDPPortStart)
@@ -458,8 +458,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             {
                 Type ObjectType = typeof(MxClientInterface.IMxConfiguration);
                 string svrObjectUri = String.Format("http://{0}:{1}/MxServer", hostname, MainForm.sanConfigPort);
-                svrIf = Activator.GetObject(ObjectType, svrObjectUri) as MxClientInterface.IMxConfiguration;
-                svrIf.GetProxyConfiguration(ref IPAddressStart, ref UDPPortStart);
+                MxClientInterface.IMxConfiguration proxyIf = Activator.GetObject(ObjectType, svrObjectUri) as MxClientInterface.IMxConfiguration;
+                proxyIf.GetProxyConfiguration(ref IPAddressStart, ref UDPPortStart);
             }
             catch (Exception ex)
             {
