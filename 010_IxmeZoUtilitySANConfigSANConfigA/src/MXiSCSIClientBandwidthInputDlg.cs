@@ -336,6 +336,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             // 
             // vidTypeCombo
             // 
+            this.vidTypeCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.vidTypeCombo.Location = new System.Drawing.Point(184, 56);
             this.vidTypeCombo.Name = "vidTypeCombo";
             this.vidTypeCombo.Size = new System.Drawing.Size(161, 21);
@@ -376,7 +377,9 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             this.audTypeCombo.Items.AddRange(new object[] {
             "16 bit PCM",
             "24 bit PCM"});
+            this.audTypeCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.audTypeCombo.Location = new System.Drawing.Point(184, 24);
+
             this.audTypeCombo.Name = "audTypeCombo";
             this.audTypeCombo.Size = new System.Drawing.Size(161, 21);
             this.audTypeCombo.TabIndex = 0;
