@@ -50,7 +50,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
             url = System.String.Format("http://{0}:{1}/MacClient", hostname, MainForm.sanConfigPort);
 
-            svrMacClientIf = (IMacClient)Activator.GetObject(objType, url);
+            svrMacClientIf = (IMacClient)Activator.GetObject(typeof(IMacClient), url);
          }
          catch (RemotingException e) { log.Write("MacFileSystemClientConfiguration " + e.Message); }
          catch (MemberAccessException e) { log.Write("MacFileSystemClientConfiguration " + e.Message); }
