@@ -297,6 +297,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             Application.DoEvents();    // fix z-order problem with wizards
 
 			Application.Run(new MainForm());
+            GC.KeepAlive(m);
             GC.KeepAlive(instanceLock);
         }
 
