@@ -182,6 +182,15 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             }
 		}
 
+        private static string XPathLiteral(string value)
+        {
+            if (value.IndexOf('\'') < 0)
+                return "'" + value + "'";
+            if (value.IndexOf('"') < 0)
+                return "\"" + value + "\"";
+            return "concat('" + value.Replace("'", "',\"'\",'") + "')";
+        }
+
         public bool CheckSANNameUniqueness(string sanName)
 		{
 			// Check whether SAN is unique or not
@@ -200,9 +209,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                 return true;
 			}
 
-            // The name is placed inside the XPath quotes unescaped. A name containing an
-            // apostrophe makes the expression invalid, and that exception is not caught here.
-            string xPathExprStr = string.Format("/Settings/KnownSystems/System[@Name='{0}']", sanName);
+            // The name is placed in the XPath expression as a quoted string literal.
+            string xPathExprStr = string.Format("/Settings/KnownSystems/System[@Name={0}]", XPathLiteral(sanName));
 			XmlNode sanNode = root.SelectSingleNode(xPathExprStr);
             if (null == sanNode)
             {
@@ -228,7 +236,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                 
                 XmlNode knownSysNode = root.SelectSingleNode("KnownSystems");
                 XmlElement sanNode =  knownSysNode.SelectSingleNode(
-                    "System[@Name='" + sanName + "']") as XmlElement;
+                    "System[@Name=" + XPathLiteral(sanName) + "]") as XmlElement;
 				// An existing known-systems entry keeps its recorded UniqueId. Only a new entry
 				// takes the current one.
 				if (sanNode == null)
@@ -292,7 +300,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                 sanList.Load(Utils.sanConfigFile);
                 XmlNode root = sanList.DocumentElement;
                 XmlNode knownSysNode = root.SelectSingleNode("KnownSystems");
-                XmlNode sanNode = knownSysNode.SelectSingleNode("System[@Name='" + sanName + "']");
+                XmlNode sanNode = knownSysNode.SelectSingleNode("System[@Name=" + XPathLiteral(sanName) + "]");
 				if (sanNode != null)
                     knownSysNode.RemoveChild(sanNode);
                 // The list is saved even when there was no entry to remove.
@@ -444,7 +452,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                     list.Load(Utils.sanConfigFile);
                     XmlNode root = list.DocumentElement;
                     XmlElement sanNode = root.SelectSingleNode(
-                        "KnownSystems/System[@Name='" + sanName + "']") as XmlElement;
+                        "KnownSystems/System[@Name=" + XPathLiteral(sanName) + "]") as XmlElement;
                     if (sanNode != null)
                     {
                         sanNode.SetAttribute("Server", server);
@@ -868,10 +876,14 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		{
 			string masterFSServer = string.Empty;
 			// Get the primary FSServer
-			XmlNodeList fsSvrs = sanCfgXML.SelectNodes(
-				"/SAN/Device[DeviceConfiguration/FileSystemServerConfiguration]");
+			string fsSvrPath = (this.sanType == SANTypeEnum.SummitContent.ToString() ||
+				this.sanType == SANTypeEnum.StorNextContent.ToString()) ?
+				"/SAN/Device[DeviceConfiguration/IsolatedMetadataFileSystemServerConfiguration]" :
+				"/SAN/Device[DeviceConfiguration/FileSystemServerConfiguration]";
+			XmlNodeList fsSvrs = sanCfgXML.SelectNodes(fsSvrPath);
 
-			// Only FileSystemServerConfiguration devices are checked here, whatever the SAN type.
+			// Content SAN types are checked through the isolated metadata configuration, others
+			// through FileSystemServerConfiguration.
 			foreach(XmlElement fsSvr in fsSvrs)
 			{
 				try
@@ -1694,7 +1706,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				sanList.Load(Utils.sanConfigFile);
 				XmlNode root = sanList.DocumentElement;
 				XmlElement sanNode = root.SelectSingleNode(
-					"KnownSystems/System[@Name='" + oldName + "']") as XmlElement;
+					"KnownSystems/System[@Name=" + XPathLiteral(oldName) + "]") as XmlElement;
 				// If the old name is not listed, the list is still resaved and the rename counts
 				// as successful.
 				if(null != sanNode)
@@ -1962,7 +1974,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				XmlNode root = sanList.DocumentElement;
 				// The Server attribute is written only after a successful remote save in
 				// SaveConfig.
-				string xPathExprStr = string.Format("KnownSystems/System[@Server and @Name='{0}']", sanName);
+				string xPathExprStr = string.Format("KnownSystems/System[@Server and @Name={0}]", XPathLiteral(sanName));
 				XmlNode sanNode = root.SelectSingleNode(xPathExprStr);
 				if(null != sanNode)
 				{
@@ -2019,13 +2031,23 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 							if (success == true)
 							{
                                 // DistributeToFSServers skips the host in fsSvrConnected, so it is
-                                // set to the primary whose file was just changed. This also
-                                // repoints it for later calls.
+                                // set to the primary whose file was just changed, and svrIf, from
+                                // which CopyToFSServer reads that file, is pointed at it too. This
+                                // also repoints both for later calls.
+
                                 fsSvrConnected = securepath;
+                                svrIf = Activator.GetObject(typeof(SANServerInterface.ISANServer), string.Format("http://{0}:{1}/FileSystemServer",
+                                    securepath, MainForm.sanConfigPort)) as SANServerInterface.IFileSystemServer;
+
 								// DistributeToFSServers writes to waitDlg on each server other
-								// than fsSvrConnected, so the dialog must already exist when this
-								// runs.
+								// than fsSvrConnected, so the dialog is created here when absent.
+								if (null == waitDlg)
+									waitDlg = new WaitDlg();
+								waitDlg.Show();
+								waitDlg.Update();
 								DistributeToFSServers();
+								waitDlg.Close();
+								waitDlg = null;
 								MessageBox.Show("The file system manager configuration has changed to increase the file system client count. Please reboot your file system server(s)", 
                                     "K2 System Configuration", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 log.Write("Modified fsclient count to " + maxConnection.ToString(), Logger.EventSeverity.Information);
