@@ -5,6 +5,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
     using System.ComponentModel;
     using System.Drawing;
     using System.IO;
+    using System.Linq;
     using System.Net.Sockets;
     using System.Runtime.Remoting;
     using System.Security;
@@ -304,7 +305,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             dlg.Show();
             dlg.Update();
             bool updateFile = false;
-            foreach (XmlElement san in sans)
+            foreach (XmlElement san in sans.Cast<XmlElement>().ToList())
             {
                 string name = san.GetAttribute("Name");
                 string uniqueId = san.GetAttribute("UniqueId");
@@ -317,7 +318,10 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                 {
                     sanlock = new SANLock();
                     dlg.WaitText = "Authenticating login information on server - " + primaryServer;
-                    this.AcquireLock(primaryServer, sanlock);
+                    if (!this.AcquireLock(primaryServer, sanlock))
+                    {
+                        continue;
+                    }
                     try
                     {
                         Type serverType = typeof(ISANServer);
