@@ -490,6 +490,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                             XmlElement nwAdapter = (XmlElement)xdoc.SelectSingleNode(path);
                             nwAdapter.SetAttribute("IPAddress", ipAddress);
                             nwAdapter.SetAttribute("SubnetMask", subnet);
+                            nwAdapter.SetAttribute("DHCPEnabled", modifyPort.DHCP.ToString());
+                            portList.Items[index].SubItems[1].Text = modifyPort.DHCP ? "Yes" : "No";
                             portList.Items[index].SubItems[3].Text = ipAddress;
                             portList.Items[index].SubItems[4].Text = subnet;
                             // Makes the next OnSetActive read the saved configuration, which now
