@@ -575,9 +575,9 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp {
                 }
             }
 
-			// If we're a file system server and this is a redundant system, we'll need to get the ethernet switch address
+			// If we're a metadata server and this is a redundant system, we'll need to get the ethernet switch address
 			// too (unless its a nearline or third party config.)
-			if ( fsmCbx.Checked &&
+			if ( dbCbx.Checked &&
 				sanDesc.Redundant &&
 				sanDesc.SANType != SANTypeEnum.OEMNearline.ToString() &&
 				sanDesc.SANType != SANTypeEnum.ThirdParty.ToString() &&
@@ -939,6 +939,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp {
 					if ( !RemoveFSClientPg() ) {
 						return false;
 					}
+					fsClientPgAdded = false;
 				}
 			}
 
@@ -1298,7 +1299,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp {
 		}
 
 		/// <summary>
-		/// OnWizardNext calls this only for the file system role in a redundant system that is not
+		/// OnWizardNext calls this only for the metadata role in a redundant system that is not
 		/// OEMNearline or ThirdParty. Being last in that condition, it runs only after the other
 		/// tests pass.
 		/// </summary>
