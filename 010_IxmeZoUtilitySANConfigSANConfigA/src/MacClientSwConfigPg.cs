@@ -335,9 +335,11 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			catch (Exception ex)
 			{
 				log.Write(ex.Message);
+				swConfig = "";
 			}
 
 			if ( configRetrieved == false )
+
 			{
 				if ( Wizard.IsNavigableWizard == false )
 				{
@@ -428,8 +430,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		{
 			if ( sanDesc != null && device != null )
 			{
-				// swConfig is a field filled by reference during retrieval, so it holds whatever
-				// the last successful call returned.
+				// swConfig is a field filled by reference during retrieval, and emptied when
+				// that retrieval fails.
 				if ( swConfig != string.Empty )		// When clicking Next or Back, attempt to save the configuration.
 				{
 					// Update the DOM with the retrieved software configuration...

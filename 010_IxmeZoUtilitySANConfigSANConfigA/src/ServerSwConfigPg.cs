@@ -365,8 +365,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             // Try to get the software config from the server
             try
             {
-                // swConfig keeps the last string the server returned; OnKillActive copies it into
-                // the SAN config.
+                // swConfig keeps the last string the server returned, or is emptied when that
+                // fails; OnKillActive copies it into the SAN config.
                 if (device.SoftwareConfiguration.GetSoftwareConfiguration(ref swConfig))
                 {
                     swconfXmlDoc.LoadXml(swConfig);
@@ -379,6 +379,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                 // Failures in retrieval or parsing are logged and handled as "no configuration
                 // from the server".
                 log.Write(ex.Message);
+                swConfig = "";
             }
 
             // If we did not get a software config from the server for some reason then get 

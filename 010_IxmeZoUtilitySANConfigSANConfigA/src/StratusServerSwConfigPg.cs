@@ -436,9 +436,11 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			catch (Exception ex)
 			{
 				// Any failure while contacting the device or parsing its reply is logged and
-				// treated as no connection.
+				// treated as no connection, and a reply that was kept is emptied.
 				log.Write(ex.Message);
+				swConfig = "";
 			}
+
 
 			// A navigable wizard gives up here; otherwise the configuration cached in the SAN XML
 			// is listed instead, and false is still returned.

@@ -420,7 +420,9 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			catch(Exception e)
 			{
 				log.Write(e.Message);
+				this.swConfig = "";
 				useWmi = false;
+
 			}
 
 			if(!useWmi)
