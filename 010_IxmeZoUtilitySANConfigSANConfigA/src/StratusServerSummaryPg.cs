@@ -83,6 +83,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			{
 				// Role boxes are only ever set to true in this loop, never cleared, so a box
 				// checked on an earlier activation stays checked.
+
 				rolesList = sanDesc.SANConfigXmlDoc.SelectNodes(roleBasePath);
 				string rolesString;
 				foreach (XmlNode xn in rolesList)
@@ -213,7 +214,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			// 
 			// configState
 			// 
-			this.configState.Location = new System.Drawing.Point(176, 232);
+			this.configState.Location = new System.Drawing.Point(176, 184);
 			this.configState.Name = "configState";
 			this.configState.Size = new System.Drawing.Size(136, 23);
 			this.configState.TabIndex = 4;
