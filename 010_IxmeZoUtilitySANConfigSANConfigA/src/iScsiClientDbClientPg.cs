@@ -477,6 +477,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 						report.AddLine(true, "Added " + svr1 + " as a database server for this client. Client applications will now be able to connect to the database server.");
 						trapper.ReportChange("Added " + svr1 + " as a database server for " + device.Hostname);
 						firstServerSet = true;
+						currSvr1 = svr1;
 					}
 				}
 
