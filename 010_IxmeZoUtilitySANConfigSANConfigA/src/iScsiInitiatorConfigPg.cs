@@ -2010,6 +2010,10 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 							MessageBoxButtons.OK, MessageBoxIcon.Warning);
 					}
 				}
+				else
+				{
+					bSuccess = false;
+				}
 
 				if (bSuccess == true && device.DeviceType == DeviceTypeEnum.K2Appliance.ToString())
 				{
