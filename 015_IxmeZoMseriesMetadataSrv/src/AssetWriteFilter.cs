@@ -421,10 +421,16 @@ namespace IxmeZo.Mseries.MetadataSrv
                 {
                     MetadataException accessDenied = new MetadataException(uae);
                     accessDenied.LogEntryPoint("AssetWriteFilter.Delete '{0}'", assetPath);
+                    if (fsMetadata != null) { fsMetadata.Close(); fsMetadata = null; }
+                    if (fsQuicktime != null) { fsQuicktime.Close(); fsQuicktime = null; }
+                    if (fsMxf != null) { fsMxf.Close(); fsMxf = null; }
                     accessDenied.ThrowError(ErrorAccessDenied, uae.Message);
                 }
                 catch (Exception e)
                 {
+                    if (fsMetadata != null) { fsMetadata.Close(); fsMetadata = null; }
+                    if (fsQuicktime != null) { fsQuicktime.Close(); fsQuicktime = null; }
+                    if (fsMxf != null) { fsMxf.Close(); fsMxf = null; }
                     string msg = string.Format("Asset '{0}'{1} is in use: {2}", assetPath, mxfInfo, e.Message);
                     MetadataException inUse = new MetadataException(msg, ErrorInUse);
                     inUse.LogEntryPoint("AssetWriteFilter.Delete '{0}'", assetPath);
@@ -709,6 +715,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 {
                     if (metadataDirty && (flushduration.TotalSeconds > 5))
                     {
+                        lock (_updateLock) { _dirty = false; }
                         DoFlush();
                         did_metadata_flush = true;
                     }
@@ -724,7 +731,6 @@ namespace IxmeZo.Mseries.MetadataSrv
                 {
                     if (did_metadata_flush)
                     {
-                        _dirty = false;
                         _lastFlush = DateTime.Now;
                     }
                     if (did_mxfmetadata_flush)
@@ -870,8 +876,10 @@ namespace IxmeZo.Mseries.MetadataSrv
                     
                     try     // to rename the folder containing the asset
                     {
+                        DoFlush();
                         CloseAssetFiles();
                         info.MoveTo(newAssetPath);
+
                     }
                     catch (Exception e)
                     {
@@ -1111,6 +1119,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                     
                     try     // to rename the folder containing the asset
                     {
+                        DoFlush();
                         CloseAssetFiles();
                         info.MoveTo(newPath);
                     }
@@ -1276,6 +1285,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             {
                 MetadataException me = new MetadataException(e);
                 me.LogEntryPoint("AssetWriteFilter.DoFlush '{0}'",_assetPath);
+                lock (_updateLock) { _dirty = true; }
             }
         }
 
