@@ -34,6 +34,11 @@ namespace IxmeZo.Mseries.MetadataSrv
 
 		private Thread monitorThread;
 
+		/// <summary>
+		/// Set by Dispose so the monitor thread leaves its loop before the view is unmapped.
+		/// </summary>
+		private volatile bool stopRequested;
+
 		private FailoverMonitor failoverMonitor;
 		private int retryAttempts;
 		private int frequency;
@@ -123,6 +128,11 @@ namespace IxmeZo.Mseries.MetadataSrv
 
 		public void Dispose()
 		{
+			stopRequested = true;
+			if (monitorThread != null)
+			{
+				monitorThread.Join();
+			}
 			Cleanup();
 		}
 
@@ -172,7 +182,7 @@ namespace IxmeZo.Mseries.MetadataSrv
 			bool	stateOk;
 			int		failureCount = 0;
 
-			while (true)
+			while (!stopRequested)
 			{
 				stateOk = Check();
 
