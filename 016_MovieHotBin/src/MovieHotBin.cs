@@ -491,7 +491,8 @@ namespace MovieHotBin
 				Int32 nMarkOut =  Convert.ToInt32(xNodeMovie.Attributes["MarkOut"].Value);
 
 				String strTrackXml = String.Format("<Movie MovieName=\"{0}\" MarkIn=\"{1}\" MarkOut=\"{2}\" VideoFormat=\"{3}\"><Attributes Construction=\"StreamConstruction\" />", 
-					strMovieName, 
+					System.Security.SecurityElement.Escape(strMovieName), 
+
 					nMarkIn, 
 					nMarkOut, 
 					strVideoFormat);

@@ -762,7 +762,7 @@ namespace P2Import
                     {
                         LogMessage(EntryPtMsgType.Err_Info, string.Format("XML File {0} is not imported. Rename it to {0}.failed", cFile));
                         fi.MoveTo(cFile + ".failed");
-                        continue;
+                        throw (new Exception(String.Format("Raw data files for clip {0} could not be prepared.", userClipName)));
                     }
                     else
                     {
@@ -798,19 +798,6 @@ namespace P2Import
                         }
 
                         LogMessage(EntryPtMsgType.Err_DebugMessage, string.Format("Processing new file {0}: Data files are ready.", userClipName));
-                        try
-                        {
-                            // The source MXF files are removed once the raw copies and index files
-                            // exist. Any error during the delete is ignored.
-                            File.Delete(strVideoTrackFileName);
-                            for (int j = 0; j < numAudioTracks; j++)
-                            {
-                                File.Delete(strAudioTrackFileName[j]);
-                            }
-                        }
-                        catch (Exception)
-                        {
-                        }
                         String properties = "";
 
                         // append audio tracks
@@ -827,7 +814,7 @@ namespace P2Import
                             videoFormat, indexDataVideo, videoClass, fileType, segmentType);
 
                         String sxXml = String.Format("<?xml version=\"1.0\" ?><XML xmlns=\"PdrDB__1.0\"><Header Version=\"1.0\" /><Data><Movie MovieName=\"{0}\" MarkIn=\"0\" MarkOut=\"{1}\" VideoFormat=\"{2}\" ThumbnailMark=\"-1\"><Attributes Construction=\"StreamConstruction\" />{3}</Movie></Data></XML>",
-                            userClipName, duration, videoFormat, properties);
+                            System.Security.SecurityElement.Escape(userClipName), duration, videoFormat, properties);
 
                         simpleEditor.FromXml(sxXml);
 
@@ -890,6 +877,20 @@ namespace P2Import
 
                         simpleEditor.Detach();
                         simpleEditor = null;
+
+                        try
+                        {
+                            // The source MXF files are removed once the import has completed. Any
+                            // error during the delete is ignored.
+                            File.Delete(strVideoTrackFileName);
+                            for (int j = 0; j < numAudioTracks; j++)
+                            {
+                                File.Delete(strAudioTrackFileName[j]);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                        }
 
                         LogMessage(EntryPtMsgType.Err_Info, string.Format("New Movie {0} is imported. Removing file {1}", strNewAssetName, cFile));
 
