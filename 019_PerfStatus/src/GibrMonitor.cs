@@ -91,9 +91,9 @@ namespace PerfStatus
                 value = (UInt64)perfData["ReadDataKb"];
                 lastvalue = (UInt64)lastPerfData["ReadDataKb"];
                 value = base.Delta(value, lastvalue);
-                // Divides before scaling, so rates come out in steps of 1000. For example, 50000
-                // KB over 20000 ms gives 2 * 1000 = 2000 KB/s, and 15000 KB gives 0.
-                UInt64 readrate = value / msecs * 1000;
+                // Scales before dividing. For example, 50000 KB over 20000 ms gives
+                // 50000000 / 20000 = 2500 KB/s, and 15000 KB gives 750.
+                UInt64 readrate = value * 1000 / msecs;
                 rRatePerf.Enter(readrate);
 
                 value = 0;
@@ -102,7 +102,7 @@ namespace PerfStatus
                 value = (UInt64)perfData["WriteDataKb"];
                 lastvalue = (UInt64)lastPerfData["WriteDataKb"];
                 value = base.Delta(value, lastvalue);
-                UInt64 writerate = value / msecs * 1000;
+                UInt64 writerate = value * 1000 / msecs;
                 wRatePerf.Enter(writerate);
             }
             catch (Exception e)
@@ -235,8 +235,8 @@ namespace PerfStatus
             // Sampling runs at a tenth of the period, giving ten samples. For example, 60000 ms
             // gives 6000 ms and 10 iterations.
             intervalWaitMsecs = reportTimeMsecs / 10;
-            // Fails only for a zero period.
-            if (reportTimeMsecs <= intervalWaitMsecs)
+            // Fails for a period shorter than 10 ms.
+            if (intervalWaitMsecs == 0 || reportTimeMsecs <= intervalWaitMsecs)
             {
                 Trace.WriteLine(String.Format("GibrMonitor: report time is shorter than the update time"));
                 return false;
@@ -258,17 +258,18 @@ namespace PerfStatus
                 ManagementClass gibrPortClass = new ManagementClass(@"\\.\root\wmi:GV_gibrPortInfo");
                 foreach (ManagementObject obj in gibrPortClass.GetInstances())
                 {
-                    // A null InstanceName or property value throws here. That stops enumerating
-                    // the remaining ports, but ports already added stay in the list.
+                    // A null InstanceName throws here. That stops enumerating the remaining ports,
+                    // but ports already added stay in the list.
                     Trace.WriteLine(String.Format("++++++++++++ Name {0}", obj["InstanceName"].ToString()));
 
                     string name = (String)obj["InstanceName"];
 
                     // Property list from the table
-                    Trace.WriteLine(String.Format("Property usage for PortPerf: {0}", obj["PortPerf"].ToString()));
+                    Trace.WriteLine(String.Format("Property usage for PortPerf: {0}", obj["PortPerf"]));
+
                     foreach (PropertyData prop in obj.Properties)
                     {
-                        Trace.WriteLine(String.Format("             Name {0} = {1} / {2}", prop.Name, prop.Value.ToString(), prop.Type.ToString()));
+                        Trace.WriteLine(String.Format("             Name {0} = {1} / {2}", prop.Name, prop.Value, prop.Type.ToString()));
 
                         //
                         // PortPerf - stash a handle to it
