@@ -174,7 +174,7 @@ namespace PerfStatus
             }
             catch (Exception e)
             {
-                Trace.WriteLine(String.Format("IntervalStats exception on {0} with: {1}", perfPath.ToString(), e.Message));
+                Trace.WriteLine(String.Format("IntervalStats exception on {0} with: {1}", perfPath, e.Message));
             }
         }
 
