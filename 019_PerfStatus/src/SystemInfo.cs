@@ -70,7 +70,15 @@ namespace PerfStatus
             if (this.managementObject != null) {
                 object val = this.managementObject.GetPropertyValue(propertyName);
                 if (val != null) {
-                    this.absValues = Convert.ToUInt64(val);
+                    ulong start = Convert.ToUInt64(val);
+                    if (this.conversionValue > 0) {
+                        if (this.conversion == ValueConversion.Multiply)
+                            start *= this.conversionValue;
+
+                        if (this.conversion == ValueConversion.Divide)
+                            start /= this.conversionValue;
+                    }
+                    this.absValues = start;
                 }
                 this.oldValue = this.absValues;
             }
@@ -151,10 +159,9 @@ namespace PerfStatus
             }
 
             if (this.type == ValueType.PerSec) {
-                // Largest change per wait scaled to one second: 12000 over a 6000 ms wait gives 2,
+                // Largest change per wait scaled to one second: 12000 over a 6000 ms wait is
                 // printed as 2000.
-                val = this.maxValue / (ulong)msecs;
-                val *= 1000;
+                val = this.maxValue * 1000 / (ulong)msecs;
             }
 
             if (this.type == ValueType.Delta) {

@@ -168,12 +168,14 @@ namespace PerfStatus
 
                             SystemInfo info3 = new SystemInfo(String.Format("Virtual Memory({0})", trackedProcessName));
                             info3.SetSystemPath(m.Path);
+                            // VirtualBytes is in bytes; dividing by 1024*1024 prints MB, so
+                            // 209715200 becomes 200. Set before the property name, whose starting
+                            // value is converted too.
+                            info3.SetConversion(ValueConversion.Divide, 1024 * 1024);
                             info3.SetPropertyName("VirtualBytes");
                             info3.SetStyle(ValueStyle.MB);
-                            // VirtualBytes is in bytes; dividing by 1024*1024 prints MB, so
-                            // 209715200 becomes 200.
-                            info3.SetConversion(ValueConversion.Divide, 1024 * 1024);
                             info3.SetType(ValueType.Absolute);
+
                             this.systemInfoList.Add(info3);
 
                             // Only the first matching instance is tracked; later instances with
