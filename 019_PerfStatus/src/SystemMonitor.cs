@@ -32,7 +32,7 @@ namespace PerfStatus
             // Sample every tenth of the report time; a 60000 ms report gives 6000 ms waits.
             this.intervalWaitMsecs = this.reportTimeMsecs / 10;  // Brief 10 percent intervals
             // A zero report time gives a zero wait and fails here.
-            if (reportTimeMsecs <= intervalWaitMsecs) {
+            if (intervalWaitMsecs == 0 || reportTimeMsecs <= intervalWaitMsecs) {
                 Console.WriteLine("SystemMonitor: report time is shorter than the update time");
                 return false;
             }
