@@ -202,10 +202,10 @@ namespace IxmeZo.Mseries.QtCreator
         // Converts from mediaIn coordinates into local coordinates
         public uint GetReferentialToStartInFrames(uint v1)
         {
-            // Both branches subtract the same way, so the result is in whatever unit minMediaIn
-            // and the argument share.
+            // An interlaced track keeps minMediaIn in fields, so it is halved to frames.
             if (this.IsInterlaced() == true)
-                return (v1 - minMediaIn);
+                return (v1 - minMediaIn / 2);
+
             else
                 return (v1 - minMediaIn);
         }
@@ -646,7 +646,7 @@ namespace IxmeZo.Mseries.QtCreator
             this.SetMinMediaInWithFrames(idxReader.FirstFrame);
             // Clamps the out point to the last frame the index reports, so the sample tables never
             // point past recorded audio.
-            if (GetReferentialToStartInFrames(lastFrame + 1) < GetMediaOutFrames())
+            if ((lastFrame + 1 - idxReader.FirstFrame) < GetMediaOutFrames())
             {
                 this.SetMediaOutWithFrames(lastFrame + 1);
             }
@@ -846,7 +846,7 @@ namespace IxmeZo.Mseries.QtCreator
 			uint chunkNum;
 
             // this is a time tick value converted to a 48kHz sample number
-            currentSample = frameNumber * (48000 * timeShift / frameRate);
+            currentSample = (uint)((ulong)frameNumber * 48000ul * timeShift / frameRate);
 
 			chunkNum = stscAtom.GetChunkFromSample(currentSample);
 
