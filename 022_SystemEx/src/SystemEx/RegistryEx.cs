@@ -30,11 +30,12 @@ namespace SystemEx
             try
             {
                 // CreateSubKey creates any missing part of the path. Every exception, including
-                // access denied, is swallowed, so a failed write leaves no trace.
+                // access denied, is passed on to the caller.
                 regHive.CreateSubKey(regPath).SetValue(keyName, keyValue);
             }
             catch
             {
+                throw;
             }
         }
 
