@@ -76,7 +76,7 @@ namespace IxmeZo.Utility.SnfsCommonUtil
              foreach (ManagementObject queryObj in searcher.Get())
                 {
 				//if Windows 2000
-				if(Environment.OSVersion.ToString().IndexOf("5.0") != -1 )
+				if(Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major == 5 && Environment.OSVersion.Version.Minor == 0 )
 				{
 					// if  address does not match move to next outer object
 					if( nwa.mac != Convert.ToString(queryObj["MACAddress"]))
