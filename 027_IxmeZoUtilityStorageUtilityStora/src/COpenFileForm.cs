@@ -246,7 +246,16 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 				else
 					folder = folderLbl.Text + @"\" + ((ListViewItem)enumList.Current).Text;
 
-				m_su.OpenFolder( folder, out flist, out dlist );
+				try
+				{
+					m_su.OpenFolder( folder, out flist, out dlist );
+				}
+				catch( System.Exception error )
+				{
+					System.Windows.Forms.MessageBox.Show( this, "Failed to open the '" + folder + "' folder on the server. " + error.Message,
+													 "Storage Utility", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error );
+					return;
+				}
 				filesList.Clear();
 				folderLbl.Text = folder;
 				foreach( string dir in dlist )
