@@ -30,6 +30,9 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 		private Int32 m_nStartIndex;
 		private Int32 m_nEndIndex;
 
+		// guards the check and set of the progress form's loading flag
+		private static readonly object s_loadFlagLock = new object();
+
 		//constructor
 		public ThreadLoadDiskFirmware(IStorageMgr su, 
 			string strVendorName,
@@ -61,14 +64,20 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 
 			// Only one disk firmware load runs at a time; later threads poll the form's flag every
 			// 5 seconds until it clears.
-			while (m_progressForm.m_bLoadingDiskFirmware)
+			while (true)
 			{
+				lock (s_loadFlagLock)
+				{
+					if (!m_progressForm.m_bLoadingDiskFirmware)
+					{
+						// The flag is set under the same lock as the check, so only one waiting
+						// thread can pass at a time.
+						m_progressForm.m_bLoadingDiskFirmware = true;
+						break;
+					}
+				}
 				Thread.Sleep(5000);
 			}
-
-			// The flag is not set atomically with the check above, so two waiting threads could
-			// both pass the loop at the same moment.
-			m_progressForm.m_bLoadingDiskFirmware = true;
 			
 			try
 			{
