@@ -61,6 +61,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 						}
 					}
 				}
+				index = diskSection.IndexOf("[Disk");
 			}
 		}
 

@@ -59,8 +59,10 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 						}
 					}
 				}
+				index = diskTypeSection.IndexOf("[DiskType");
 			}
 		}
+
 
 		/// <summary>
 		/// Every type name except "localtype" must be CvfsUtils.STRDISKTYPE followed by a decimal
