@@ -1118,6 +1118,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				foreach (string[] logicalDisk in m_logicalDisksList)
 				{
 					disksInfoList.Add(logicalDisk);
+					logicalDisksToLabel.Add(logicalDisk);
 				}
 			}
 			else
