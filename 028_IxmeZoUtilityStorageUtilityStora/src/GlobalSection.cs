@@ -551,7 +551,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				maxConnections = strValue;
 
 				// Changing MaxConnections also sets ThreadPoolSize. If the pool is below twice the
-				// connections, it is raised to exactly that; otherwise it is reset to 128. For
+				// connections, it is raised to exactly that; otherwise it is reset to 128, or to twice
+				// the connections if that is larger. For
 				// example, 80 connections with a pool of 128 gives 160, and 48 connections with a
 				// pool of 200 gives 128. Non-numeric text throws here, after maxConnections has
 				// already been stored.
@@ -560,7 +561,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				if(newThreadPoolSize < newMaxConnValue * 2)
 					newThreadPoolSize = newMaxConnValue * 2;
 				else
-					newThreadPoolSize = 128;
+					newThreadPoolSize = Math.Max(128, newMaxConnValue * 2);
 
 				threadPoolSize = newThreadPoolSize.ToString();
 				return true;
