@@ -119,7 +119,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             du.getNumOfSPs(out numOfSPs);
             int[] SPs = new int[numOfSPs];
             du.getSPMap(SPs);
-            int ctrlID = SPs[ctrlIndex];
+            int ctrlID = ctrlIndex;
             du.CheckDiskSettings(ctrlID, nDiskNumber);
         }
 
@@ -1124,7 +1124,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 int equalnum = 0;
                 int arrnum = 0;
                 IEnumerator ie = disksList.GetEnumerator();
-                while (ie.MoveNext())
+                while (arrnum < arr2.Length && ie.MoveNext())
                 {
                     int disknum = (int)ie.Current;
                     if (disknum != arr2[arrnum])
