@@ -187,6 +187,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 		/// <exception cref="Exception">If command failed to execute</exception>
 		public static StreamReader Execute (string cmdLine, string arguments, out int exitCode)
 		{
+			string output;
 			Process p = new Process();
 
 			exitCode = 0;
@@ -199,9 +200,9 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				p.StartInfo.RedirectStandardOutput = true;
 
 				p.Start();
-				// The output is not drained before waiting, so a child writing more than the pipe
-				// buffer holds can block here and never exit; callers get the unread stream
-				// afterwards.
+				// The whole output is read before waiting for exit, so a child that fills the
+				// redirected output pipe cannot block; callers get a reader over that output.
+				output = p.StandardOutput.ReadToEnd();
 				p.WaitForExit();
 				exitCode = p.ExitCode;
 			}
@@ -210,7 +211,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				throw new Exception ("Failed to execute the command " + cmdLine + " " + arguments + ".");
 			}
 
-			return p.StandardOutput;
+			return new StreamReader (new MemoryStream (Encoding.UTF8.GetBytes (output)), Encoding.UTF8);
 		}
 
 		/// <summary>

@@ -41,6 +41,7 @@ namespace IxmeZo.Utility.SANConfig.CommonLib
         /// <exception cref="Exception">If the command could not be run.</exception>
         public static StreamReader Execute(string cmdLine, string arguments)
         {
+            string output;
             Process p = new Process();
             try
             {
@@ -51,13 +52,17 @@ namespace IxmeZo.Utility.SANConfig.CommonLib
                 p.StartInfo.RedirectStandardOutput = true;
 
                 p.Start();
+                // The whole output is read before waiting for exit, so a child that fills the
+                // redirected output pipe cannot block.
+                output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
             }
             catch
             {
                 throw new Exception("Failed to execute the command " + cmdLine + " " + arguments + ".");
             }
-            return p.StandardOutput;
+            return new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(output)), System.Text.Encoding.UTF8);
+
         }
     }
 }
