@@ -98,6 +98,9 @@ namespace K2Tools.Tests
             Assert.False(db.AddDatabaseServer("dbthree"));
             Assert.True(db.DeleteDatabaseServer("dbone"));
             Assert.False(db.DeleteDatabaseServer("dbone"));
+            // Only slot 2 is filled: it is given as the first server.
+            db.GetDatabaseServers(ref first, ref second);
+            Assert.Equal("dbtwo", first);
             Assert.True(db.AddDatabaseServer("dbthree"));
             db.GetDatabaseServers(ref first, ref second);
             Assert.Equal("dbthree", first);

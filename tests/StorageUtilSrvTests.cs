@@ -218,6 +218,16 @@ namespace K2Tools.Tests
             h.Storage.SetDiskModePages("K2-RC6", "Controller0", 0);
             h.Storage.CheckDiskModePages("K2-RC6", "Controller0", 0);
             Assert.Throws<Exception>(() => h.Storage.CheckDiskModePages("K2-RC2", "Controller0", 0));
+
+            // A controller whose ID is 1 is checked by that ID, not by its place in the controller list.
+            XmlDocument raid = new XmlDocument();
+            raid.Load(Path.Combine(h.Station, "SanCom", "raid.xml"));
+            XmlElement rc6 = (XmlElement)raid.SelectSingleNode("Raid/Vendor[@Name='K2-RC6']/Controller");
+            rc6.SetAttribute("ID", "1");
+            raid.Save(Path.Combine(h.Station, "SanCom", "raid.xml"));
+            h.Storage.CheckDiskModePages("K2-RC6", "Controller1", 0);
+            rc6.SetAttribute("ID", "0");
+            raid.Save(Path.Combine(h.Station, "SanCom", "raid.xml"));
         }
 
         [Fact]
@@ -270,12 +280,24 @@ namespace K2Tools.Tests
             string value;
             Assert.True(h.FileSystem.GetFileSystemParameter("MaxConnections", out value));
             Assert.Equal("64", value);
+            // A pool already above twice the connections is not shrunk below that.
+            Assert.True(h.FileSystem.SetFileSystemParameter("ThreadPoolSize", "200"));
+            Assert.True(h.FileSystem.SetFileSystemParameter("MaxConnections", "80"));
+            Assert.True(h.FileSystem.GetFileSystemParameter("ThreadPoolSize", out value));
+            Assert.Equal("160", value);
             Assert.False(h.FileSystem.SetFileSystemParameter("NoSuchKey", "1"));
 
             string cfg = h.FileSystem.GetCnfgFile();
             h.FileSystem.SetCnfgFile(cfg.Replace("InodeCacheSize\t\t32768", "InodeCacheSize\t\t65536"));
             Assert.Contains("InodeCacheSize\t\t65536", h.FileSystem.GetCnfgFile());
             Assert.Equal(cfg, File.ReadAllText(Path.Combine(h.Cvfs, "config", "default_0.cfg.keep")));
+
+            // A disk block with an empty Status is dropped; the blocks after it are still read whole.
+            string good = h.FileSystem.GetCnfgFile();
+            h.FileSystem.SetCnfgFile(good.Replace("[Disk K2Disk0]\r\nStatus UP", "[Disk K2Disk0]\r\nStatus"));
+            Assert.True(h.FileSystem.SetFileSystemParameter("MaxConnections", "80"));
+            Assert.Contains("[Disk K2Disk1]\r\nStatus UP", h.FileSystem.GetCnfgFile());
+            h.FileSystem.SetCnfgFile(good);
         }
 
         [Fact]

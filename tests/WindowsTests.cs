@@ -119,6 +119,16 @@ namespace K2Tools.Tests
                 Assert.Contains(all, l => l.Contains(peak) && l.Contains(max));
                 Assert.Contains(all, l => l.Contains("Min: RRate =      0 KB/s"));
                 Assert.Contains(all, l => l.Contains("Bufs Allocated:") && l.Contains("Max =      7"));
+
+                // 150 KB more within one 100 ms sample: 1500 KB/s, not cut to a multiple of 1000
+                WriteGibr("port P0 2 5150 0\nbuffer B64 64 100 200 7 9\n");
+                max = "Max: RRate =   1500 KB/s";
+                for (int i = 0; i < 50 && !lines.All.ToArray().Any(l => l.Contains(peak) && l.Contains(max)); i++)
+                    Thread.Sleep(100);
+                Assert.Contains(lines.All.ToArray(), l => l.Contains(peak) && l.Contains(max));
+                // A period under 10 ms leaves no sampling interval
+                Assert.False(new GibrMonitor(5).Initialize());
+                Assert.False(new SystemMonitor(5).Initialize());
             }
             finally
             {
