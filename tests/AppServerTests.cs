@@ -112,6 +112,9 @@ namespace K2Tools.Tests
             AddClip(Station, "default", "Good", true, true, "g.mpg");
             AddClip(Station, "default", "NoFolder", true, false);
             AddClip(Station, "default", "NoMedia", true, true, "!lost.mpg");
+            AddClip(Station, "default", "Timed", true, true, "t.mpg");                   // with a timecode segment, which names no file
+            string timed = Path.Combine(Station, "V:", "media", "default", "Timed.cmf", "Timed.xml");
+            File.WriteAllText(timed, File.ReadAllText(timed).Replace("</Movie>", "<Track TrackType=\"PdrTimeCodeTrack\"><Segment><MediaSegment MediaIn=\"0\" /></Segment></Track></Movie>"));
             string output;
             Assert.Equal(0, RunProgram(Station, "CheckOSAN.exe", "-d -n localhost", out output));
             Assert.Contains("2 orphaned database entries found", output);
@@ -119,6 +122,7 @@ namespace K2Tools.Tests
             Assert.Contains("deleted 2 movies out of 2", output);
             string table = File.ReadAllText(Path.Combine(Station, "AssetTable.txt"));
             Assert.Contains("\tGood\t", table);
+            Assert.Contains("\tTimed\t", table);
             Assert.DoesNotContain("NoMedia", table);
             Assert.DoesNotContain("NoFolder", table);
         }

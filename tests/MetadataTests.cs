@@ -192,6 +192,11 @@ namespace K2Tools.Tests
                 for (int i = 0; i < 40 && !File.ReadAllText(file).Contains("edited"); i++)
                     Thread.Sleep(250);                                   // flushed after 5 s
                 Assert.Contains("Name=\"edited\"", File.ReadAllText(file));
+                // An edit then at once a rename: the renamed asset's XML holds the edit.
+                proxy.ModifyAsset(client, server.Volume, id, clip, 0, "<Modify><Attrib xpath='Asset/@Name' value='retitled'/></Modify>", null);
+                proxy.RenameAsset(client, server.Volume, id, "take2");
+                Assert.Contains("Name=\"retitled\"", File.ReadAllText(Path.Combine(bin.Replace('\\', '/') + "/take2.cmf", "take2.xml")));
+                proxy.RenameAsset(client, server.Volume, id, "clip");
 
                 proxy.WriteThumbnail(client, server.Volume, id, new byte[] { 1, 2, 3 });
                 proxy.WriteAttachment(client, server.Volume, id, "note", "text");
