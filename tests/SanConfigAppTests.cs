@@ -127,7 +127,7 @@ namespace K2Tools.Tests
         {
             XmlDocument list = new XmlDocument();
             list.Load(knownSystems);
-            return list.SelectSingleNode("/Settings/KnownSystems/System[@Name='" + sanName + "']") as XmlElement;
+            return list.SelectSingleNode("/Settings/KnownSystems/System[@Name=\"" + sanName + "\"]") as XmlElement;
         }
 
         void StartDataStore()
@@ -198,6 +198,8 @@ namespace K2Tools.Tests
         [Fact]
         public void NewK2SystemWizardCreatesTheSystemAndRefusesAKnownName()
         {
+            // An apostrophe in the name, as in "Bob's K2", is taken like any other character.
+            string name = this.name + "'s K2";
             SANTreeView tree = LoggedOnTree();
             // The pages are driven from a posted call, so that the message boxes they open are
             // answered by the timer.
@@ -207,7 +209,8 @@ namespace K2Tools.Tests
                 Find<ComboBox>(host, "typeCombo").SelectedItem = CreateSANPg1.TYPE8;
                 host.BeginInvoke(new Action(() =>
                 {
-                    Click(host, "m_nextButton");
+                    try { Click(host, "m_nextButton"); }
+                    catch (Exception e) { messages.Add(e.Message); }
                     if (messages.Count > 0)
                     {
                         Click(host, "m_cancelButton");

@@ -227,6 +227,31 @@ namespace K2Tools.Tests
                 Assert.Equal("127.0.0.1", Find<TextBox>(page, "fsServer1").Text);
                 Assert.Equal("Configured correctly", Find<Label>(page, "configState").Text);
             }
+
+            // In a redundant system a file system server without the metadata role has no switch
+            // address to give (its box is hidden): the roles page lets it on.
+            SANNode redundant = System("Level2", "<Device DeviceType='K2Server' Hostname='localhost'/>");
+            redundant.sanDesc.Redundant = true;
+            string after = null;
+            Answering(Server(redundant).Configure, page =>
+            {
+                if (Find<CheckBox>(page, "fsmCbx") != null) Check(page, "fsmCbx");
+                else { after = page.Text; Click(page, "m_cancelButton"); }
+            });
+            Assert.DoesNotContain("You must enter the address of the ethernet switch.", messages);
+            Assert.StartsWith("Software Configuration", after);
+
+            // The bridge page of a server that can't be reached keeps its stored iSCSI port on Close.
+            SANNode unreached = System("Level2", Configured.Replace("localhost", "bridge.invalid").Replace("<DatabaseServerConfiguration/>",
+                "<iSCSIBridgeConfiguration IsPrimary='True'><iSCSIHBA MACAddress='00:11:22:33:44:01' IPAddress='10.1.1.5' SubnetMask='255.255.255.0' LogicalId='0' BandwidthSubscribed='120'/></iSCSIBridgeConfiguration>"));
+            using (Form page = Server(unreached, "bridge.invalid").Nodes.Cast<ConfigPageNode>().Single(n => n.Text == "iSCSI Bridge").GetConfigurationPage())
+            {
+                page.Show();
+                page.Close();
+                // Close leaves a message that would end the next modal loop at once: it is taken here.
+                Application.DoEvents();
+            }
+            Assert.NotNull(Element(unreached, "//iSCSIHBA[@MACAddress='00:11:22:33:44:01']"));
         }
 
         [Fact]
