@@ -142,11 +142,11 @@ namespace IxmeZo.Utility.FSMDisplay
             {
                 Type t = typeof(IMetadataSrvAdmin);
                 string address = String.Format("tcp://{0}:50000/IMetadataSrvAdmin", fsmName);
-                IMetadataSrvAdmin mmm = Activator.GetObject(t, address) as IMetadataSrvAdmin;
+                IMetadataSrvAdmin metadataAdmin = Activator.GetObject(t, address) as IMetadataSrvAdmin;
 
-                if (mmm.IsFailoverRunning)
+                if (metadataAdmin.IsFailoverRunning)
                 {
-                    if (mmm.IsPrimary)
+                    if (metadataAdmin.IsPrimary)
                         state = StateOnline;
                     else
                         state = StateBackup;
@@ -343,9 +343,9 @@ namespace IxmeZo.Utility.FSMDisplay
             {
                 Type t = typeof(IMetadataSrvAdmin);
                 string address = String.Format("tcp://{0}:50000/IMetadataSrvAdmin", fsmName);
-                IMetadataSrvAdmin mmm = Activator.GetObject(t, address) as IMetadataSrvAdmin;
+                IMetadataSrvAdmin metadataAdmin = Activator.GetObject(t, address) as IMetadataSrvAdmin;
 
-                if (mmm.IsOnline == true)
+                if (metadataAdmin.IsOnline == true)
                 {
                     isFmRunning = true;
                 }

@@ -257,13 +257,13 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			}
 			else // non-navigable mode: get the values in the K2System node (updated by other wizards)
 			{
-				string d1 = "";
-				string d2 = "";
-				if (GetClientDbServerConfiguration (ref d1, ref d2))
+				string clientDbServer1 = "";
+				string clientDbServer2 = "";
+				if (GetClientDbServerConfiguration (ref clientDbServer1, ref clientDbServer2))
 				{
-					this.dbServer1.Text = d1;
+					this.dbServer1.Text = clientDbServer1;
 					if (this.sanDesc.Redundant)
-						this.dbServer2.Text = d2;
+						this.dbServer2.Text = clientDbServer2;
 				}
 				else
 				{
@@ -343,11 +343,11 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		private bool ApplyConfiguration (string svr1, string svr2)
 		{
 			// get the existing configuration
-			string ec1 = "";
-			string ec2 = "";
+			string existingDbServer1 = "";
+			string existingDbServer2 = "";
 			// Reads the current entries first. On failure the report holds both this line and the
 			// one added by GetClientDbServerConfiguration.
-			if (!GetClientDbServerConfiguration(ref ec1, ref ec2))
+			if (!GetClientDbServerConfiguration(ref existingDbServer1, ref existingDbServer2))
 			{
 				report.AddLine (false,
 					String.Format ("An error occurred while retrieving database client configuration from {0}. Check for network connectivity and that the K2 Configuration service running on the remote machine.",	 
@@ -363,13 +363,13 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				bool added = false;
 
 				// does svr1 exist as the primary or the secondary? if so, don't add it
-				if (String.Compare (svr1, ec1, true) == 0)
+				if (String.Compare (svr1, existingDbServer1, true) == 0)
 								added = true;
-				else if (String.Compare (svr1, ec2, true) != 0)
+				else if (String.Compare (svr1, existingDbServer2, true) != 0)
 				{
 					// doesn't exist - delete the old one and add this one
-					if (ec1 != null)
-						device.DbclientConfiguration.DeleteDatabaseServer (ec1);
+					if (existingDbServer1 != null)
+						device.DbclientConfiguration.DeleteDatabaseServer (existingDbServer1);
 				
 					// A failure here returns at once, so svr2 is not applied.
 					if (!device.DbclientConfiguration.AddDatabaseServer (svr1))
@@ -396,16 +396,16 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				if (svr2.Length > 0)
 				{
 					// does svr2 exist as the primary or the secondary? if so, don't add it
-					if ((String.Compare (svr2, ec1, true) != 0 || (added && String.Compare (svr1, ec1, true) != 0))
-						&& String.Compare (svr2, ec2, true) != 0)
+					if ((String.Compare (svr2, existingDbServer1, true) != 0 || (added && String.Compare (svr1, existingDbServer1, true) != 0))
+						&& String.Compare (svr2, existingDbServer2, true) != 0)
 					{
 						// doesn't exist - delete the redundant and add this one
 						if (added) // don't delete primary data if its been added already (this is not the IP of the client)
 						{
 							// svr1 now holds the primary slot, so the old second entry is the one
 							// replaced.
-							if (ec2 != null)
-								device.DbclientConfiguration.DeleteDatabaseServer (ec2);
+							if (existingDbServer2 != null)
+								device.DbclientConfiguration.DeleteDatabaseServer (existingDbServer2);
 							// A failure adding svr2 adds a false report line but the method still
 							// returns true; callers read report.AllSuccess.
 							if (!device.DbclientConfiguration.AddDatabaseServer (svr2))
@@ -429,8 +429,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 							// svr1 already occupies the second slot, so svr2 replaces the old
 							// primary. Example: existing A and B with svr1 = "B" and svr2 = "C"
 							// end as B and C.
-							if (ec1 != null)
-								device.DbclientConfiguration.DeleteDatabaseServer (ec1);
+							if (existingDbServer1 != null)
+								device.DbclientConfiguration.DeleteDatabaseServer (existingDbServer1);
 							if (!device.DbclientConfiguration.AddDatabaseServer (svr2))
 							{
 								report.AddLine (false,	

@@ -806,12 +806,12 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
         private bool DetermineFSName()
         {
             bool ret = true;
-            string s1 = string.Empty;
-            if (device.FSClientConfiguration.GetFileSystemName(out s1))
+            string fileSystemName = string.Empty;
+            if (device.FSClientConfiguration.GetFileSystemName(out fileSystemName))
             {
-                if (s1 != string.Empty)
+                if (fileSystemName != string.Empty)
                 {
-                    fsName = s1;
+                    fsName = fileSystemName;
                 }
                 else
                 {

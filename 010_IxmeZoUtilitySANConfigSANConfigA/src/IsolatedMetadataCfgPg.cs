@@ -577,8 +577,8 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
 			try
 			{
-				IxmeZo.Utility.SANConfig.SANServerInterface.IFailoverMonitor klass = Activator.GetObject(objType, clientPathURL) as IxmeZo.Utility.SANConfig.SANServerInterface.IFailoverMonitor;
-				retVal = klass.SetRedundantName(redundantSvrName);
+				IxmeZo.Utility.SANConfig.SANServerInterface.IFailoverMonitor failoverMonitor = Activator.GetObject(objType, clientPathURL) as IxmeZo.Utility.SANConfig.SANServerInterface.IFailoverMonitor;
+				retVal = failoverMonitor.SetRedundantName(redundantSvrName);
 
 				if (!retVal)
 					MessageBox.Show("An error occurred while attempting to save the name of the other file system server. Please see the event log on "+device.Hostname+" for more information.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);

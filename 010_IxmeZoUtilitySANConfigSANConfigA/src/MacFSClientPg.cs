@@ -543,7 +543,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
 		private bool GetFSServers()
 		{
-			bool bgot = false;
+			bool gotServers = false;
 			try
 			{
 				if(clientConfig.GetFSServers(ref fsSvrsFromDevice))
@@ -557,7 +557,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 						if(fsSvrsFromDevice.IndexOf(s)==1)
 							fsServer2.Text = s;
 					}
-					bgot = true;
+					gotServers = true;
 				}
 			}
 			catch(Exception ex)
@@ -567,14 +567,14 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			
 			// After a failed read the boxes fall back to the server names from the stored
 			// configuration, not IPs.
-			if(!bgot && !Wizard.IsNavigableWizard)
+			if(!gotServers && !Wizard.IsNavigableWizard)
 			{
 				fsServer1.Text = primaryServerName;
 				if(sanDesc.Redundant)
 					fsServer2.Text = backupServerName;
 			}
 			
-			return bgot;
+			return gotServers;
 		}
 
 		/// <summary>

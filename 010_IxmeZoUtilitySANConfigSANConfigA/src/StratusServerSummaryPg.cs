@@ -124,9 +124,9 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				configState.Text = "Configured";
 				// Only the presence of the iSCSIInitiatorConfiguration node is tested; any
 				// configured device without it is reported as Fiber Channel.
-				string isCSIInitiatorConfigPath = string.Format("/SAN/Device[@Hostname='{0}']/DeviceConfiguration/iSCSIInitiatorConfiguration", svrName.Text);
-				XmlNode isCSIInitConfig = Wizard.GetSANConfig().SANConfigXmlDoc.SelectSingleNode(isCSIInitiatorConfigPath);
-				if (isCSIInitConfig != null)
+				string iscsiInitiatorConfigPath = string.Format("/SAN/Device[@Hostname='{0}']/DeviceConfiguration/iSCSIInitiatorConfiguration", svrName.Text);
+				XmlNode iscsiInitConfig = Wizard.GetSANConfig().SANConfigXmlDoc.SelectSingleNode(iscsiInitiatorConfigPath);
+				if (iscsiInitConfig != null)
 					storageAccessTxt.Text = "This client uses iSCSI to access the shared storage";
 				else
 					storageAccessTxt.Text = "This client uses Fiber Channel to access the shared storage";

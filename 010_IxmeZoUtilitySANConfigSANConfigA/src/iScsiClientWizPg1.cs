@@ -757,12 +757,12 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
             try
             {
-                Type tcls = typeof(MxClientInterface.IWriteFilter);
+                Type objType = typeof(MxClientInterface.IWriteFilter);
                 string url = String.Format("http://{0}:{1}/WriteFilterMgr", hostName, MainForm.sanConfigPort);
                 // Activator.GetObject only builds a .NET Remoting proxy. An unreachable host fails
                 // on the first call and is caught below, which shows the message and returns
                 // false.
-                MxClientInterface.IWriteFilter wfmgr = (MxClientInterface.IWriteFilter)Activator.GetObject(tcls, url);
+                MxClientInterface.IWriteFilter wfmgr = (MxClientInterface.IWriteFilter)Activator.GetObject(objType, url);
                 if (!wfmgr.GetState(ref enabled))
                 {
                     return true;
@@ -823,9 +823,9 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             try
             {
                 //Set the mode configuration on MxServer
-                Type tcls = typeof(MxClientInterface.IMxConfiguration);
+                Type objType = typeof(MxClientInterface.IMxConfiguration);
                 string url = String.Format("http://{0}:{1}/MxServer", hostname, MainForm.sanConfigPort);
-                MxClientInterface.IMxConfiguration mx = Activator.GetObject(tcls, url) as MxClientInterface.IMxConfiguration;
+                MxClientInterface.IMxConfiguration mx = Activator.GetObject(objType, url) as MxClientInterface.IMxConfiguration;
 
                 retval = mx.SetFlushingMode(mode);
             }
@@ -847,9 +847,9 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
         {
             bool rc = true;
 
-            Type tcls = typeof(SANCfgCommonInterface.IDevice);
+            Type objType = typeof(SANCfgCommonInterface.IDevice);
             string url = String.Format("http://{0}:{1}/SANDevice", hostname, MainForm.sanConfigPort);
-            SANCfgCommonInterface.IDevice dev = Activator.GetObject(tcls, url) as SANCfgCommonInterface.IDevice;
+            SANCfgCommonInterface.IDevice dev = Activator.GetObject(objType, url) as SANCfgCommonInterface.IDevice;
             try
             {
                 if (!dev.Reboot())

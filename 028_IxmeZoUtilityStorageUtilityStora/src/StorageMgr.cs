@@ -307,8 +307,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                         int pos = diskName.IndexOf("Disk");
                         if (pos != -1)
                         {
-                            string s1 = diskName.Remove(pos, "Disk".Length);
-                            diskNum = Convert.ToInt32(s1, 16);
+                            string diskNumberText = diskName.Remove(pos, "Disk".Length);
+                            diskNum = Convert.ToInt32(diskNumberText, 16);
                         }
                     }
                     else
@@ -316,8 +316,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                         int pos = diskName.IndexOf("Disk");
                         if (pos != -1)
                         {
-                            string s1 = diskName.Remove(pos, "Disk".Length);
-                            diskNum = Convert.ToInt32(s1);
+                            string diskNumberText = diskName.Remove(pos, "Disk".Length);
+                            diskNum = Convert.ToInt32(diskNumberText);
                         }
                     }
 
@@ -344,8 +344,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                         int pos = diskName.IndexOf("Disk");
                         if (pos != -1)
                         {
-                            string s1 = diskName.Remove(pos, "Disk".Length);
-                            diskNum = Convert.ToInt32(s1, 16);
+                            string diskNumberText = diskName.Remove(pos, "Disk".Length);
+                            diskNum = Convert.ToInt32(diskNumberText, 16);
                         }
                     }
                     else
@@ -353,8 +353,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                         int pos = diskName.IndexOf("Disk");
                         if (pos != -1)
                         {
-                            string s1 = diskName.Remove(pos, "Disk".Length);
-                            diskNum = Convert.ToInt32(s1);
+                            string diskNumberText = diskName.Remove(pos, "Disk".Length);
+                            diskNum = Convert.ToInt32(diskNumberText);
                         }
                     }
 
@@ -1048,8 +1048,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                     int pos = diskName.IndexOf("Disk");
                     if (pos != -1)
                     {
-                        string s1 = diskName.Remove(pos, "Disk".Length);
-                        diskNum = Convert.ToInt32(s1, 16);
+                        string diskNumberText = diskName.Remove(pos, "Disk".Length);
+                        diskNum = Convert.ToInt32(diskNumberText, 16);
                     }
                 }
                 else
@@ -1057,8 +1057,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                     int pos = diskName.IndexOf("Disk");
                     if (pos != -1)
                     {
-                        string s1 = diskName.Remove(pos, "Disk".Length);
-                        diskNum = Convert.ToInt32(s1);
+                        string diskNumberText = diskName.Remove(pos, "Disk".Length);
+                        diskNum = Convert.ToInt32(diskNumberText);
                     }
                 }
 
