@@ -44,9 +44,9 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
         public void Initialize()
         {
             m_doc = new XmlDocument();
-            m_doc.LoadXml("<ns:Data xmlns:ns=\"" + W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI + "\"/>");
+            m_doc.LoadXml("<ns:Data xmlns:ns=\"" + RAID_XML_NAMESPACE_URI + "\"/>");
             m_manager = new XmlNamespaceManager(m_doc.NameTable);
-            m_manager.AddNamespace("ns", W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI);
+            m_manager.AddNamespace("ns", RAID_XML_NAMESPACE_URI);
             m_diskUtils = new DiskUtil[Utils.MAX_NUMBER_VENDORS];
             m_nVendorCount = 0;
             for (int n = 0; n < Utils.MAX_NUMBER_VENDORS; n++)
@@ -486,7 +486,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             du.getVendorID(out vendorId);
 
             // Adding the Vendor nodes to the Data node
-            XmlNode vendorNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Vendor", W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI);
+            XmlNode vendorNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Vendor", RAID_XML_NAMESPACE_URI);
             dataNode.AppendChild(vendorNode);
             XmlAttribute newAttribute = m_doc.CreateAttribute("VendorName");
             newAttribute.Value = strVendorName;
@@ -517,7 +517,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             this.PrintToFile("C:\\outputxml.xml");
         }
 
-        const string W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI = "x-schema:#Schema1";
+        const string RAID_XML_NAMESPACE_URI = "x-schema:#Schema1";
 
         void CreateSingleControllerXml(int nControllerID, XmlNode vendorNode, IDiskUtil du)
         {
@@ -526,7 +526,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             int primaryId, peerId, peerStatus, primarySlotNum, peerSlotNum;
             string primarySerialNum, microcodeVersion, peerMicrocodeVersion, primaryIp, peerIp, primarySlotNumStrValue, peerSlotNumStrValue;
             // Construct Controller node
-            XmlNode ctrlNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Controller", W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI);
+            XmlNode ctrlNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Controller", RAID_XML_NAMESPACE_URI);
             vendorNode.AppendChild(ctrlNode);
 
             CreateXMLAttribute("ControllerName", ctrlName, ctrlNode);
@@ -643,11 +643,11 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             {
                 CreateXMLAttribute("PeerIP", "", ctrlNode);
             }
-            XmlNode boundNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Bound", W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI);
+            XmlNode boundNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Bound", RAID_XML_NAMESPACE_URI);
             ctrlNode.AppendChild(boundNode);
             CreateXMLAttribute("BoundName", "Bound", boundNode);
 
-            XmlNode unboundNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Unbound", W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI);
+            XmlNode unboundNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Unbound", RAID_XML_NAMESPACE_URI);
             ctrlNode.AppendChild(unboundNode);
             CreateXMLAttribute("UnboundName", "Unbound", unboundNode);
 
@@ -793,7 +793,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
             if (isBound > 0)
             {
-                XmlNode lunNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Lun", W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI);
+                XmlNode lunNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Lun", RAID_XML_NAMESPACE_URI);
                 boundNode.AppendChild(lunNode);
 
                 // Handle the hotspare
@@ -867,7 +867,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             {
             }
 
-            XmlNode diskNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Disk", W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI);
+            XmlNode diskNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Disk", RAID_XML_NAMESPACE_URI);
             unboundNode.AppendChild(diskNode);
 
             try
@@ -947,7 +947,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             {
             }
 
-            XmlNode diskNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Disk", W3_ORG_2001_XMLSCHEMA_NAMESPACE_URI);
+            XmlNode diskNode = m_doc.CreateNode(XmlNodeType.Element, "ns:Disk", RAID_XML_NAMESPACE_URI);
             lunNode.AppendChild(diskNode);
 
             if (nLunType == ((int)SpareTypes.DISK_TYPE))
