@@ -107,7 +107,7 @@ namespace CatchServerObj
          // creat a movie help, we don't need clipadded events
          try
          {
-            m_movieHelper = new MovieHelper(5, m_logger, m_iMediaMgr);
+            m_movieHelper = new MovieHelper(Utils.CLIPS_TO_REMOVE, m_logger, m_iMediaMgr);
          }
          catch(Exception e)
          {

@@ -1381,7 +1381,7 @@ namespace GarleVik
 
         public void SetAppServerLog(IAppServer appServer)
         {
-            m_logger = appServer.CreateLog("MelletorBinService");
+            m_logger = appServer.CreateLog(svName);
 
             if (m_logger == null)
             {
@@ -1396,7 +1396,7 @@ namespace GarleVik
 
         public void SetMediaManager(IAppServer appServer)
         {
-            m_iMediaMgr = appServer.CreateMediaMgr("MelletorBinService");
+            m_iMediaMgr = appServer.CreateMediaMgr(svName);
 
             if (m_iMediaMgr == null)
             {

@@ -254,12 +254,12 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				{
 					metaSectorsNum = "1000000";
 				}
-				DiskType localDiskType = new DiskType("localtype", metaSectorsNum, "512"/*sectorSize*/);
+				DiskType localDiskType = new DiskType(Utils.STR_LOCAL_TYPE, metaSectorsNum, "512"/*sectorSize*/);
 				diskTypeList.Add((DiskType)localDiskType);
 			}
 			else if ((!Utils.IsStandalone()) && (!m_isRedundant) && (!m_isSummit) && (m_customLevel == 0))
 			{
-				DiskType localDiskType = new DiskType("localtype", "8000000", "512"/*sectorSize*/);
+				DiskType localDiskType = new DiskType(Utils.STR_LOCAL_TYPE, "8000000", "512"/*sectorSize*/);
 				diskTypeList.Add((DiskType)localDiskType);
 			}
 			int counter = 0;
@@ -299,7 +299,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				if ((!m_isRedundant && m_customLevel == 0) || Utils.IsStandalone())
 				{
 					// need to add on fake local metadata disk!
-					Disk localMetaDisk = new Disk("localmetadata", "UP", "localtype");
+					Disk localMetaDisk = new Disk("localmetadata", "UP", Utils.STR_LOCAL_TYPE);
 					diskList.Add((Disk)localMetaDisk);
 				}
 			}

@@ -77,7 +77,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			{
 				string strType = diskType.GetDiskType();
 
-				if(!strType.Equals("localtype"))
+				if(!strType.Equals(Utils.STR_LOCAL_TYPE))
 				{
 					string num = strType.Remove(0, CvfsUtils.STRDISKTYPE.Length);
 					int typeNum = Convert.ToInt32(num);

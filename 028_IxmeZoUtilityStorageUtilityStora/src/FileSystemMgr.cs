@@ -669,7 +669,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				primaryFsm.ToLower().Equals("localhost"))
 			{
 				if (Utils.IsStandalone() && !SnfsCommon.IsDlcServer())
-					primaryFsm = "192.168.200.200";
+					primaryFsm = Utils.STR_LOOPBACK_IP;
 			}
 
 			string fsName = SnfsCommon.GenerateFileSystemName(true);
@@ -681,7 +681,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			{
 				SnfsCommon snfsCommon = new SnfsCommon();
 				if (SnfsCommon.IsDlcServer())
-					snfsCommon.WriteFSNameserversFile("localhost", "192.168.200.200");
+					snfsCommon.WriteFSNameserversFile("localhost", Utils.STR_LOOPBACK_IP);
 				else
 					snfsCommon.WriteFSNameserversFile(primaryFsm, string.Empty);
 			}

@@ -21,7 +21,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 {
     public class StorageMgr : MarshalByRefObject, IStorageMgr2
     {
-        IDiskUtil[] m_diskUtils = new DiskUtil[7];
+        IDiskUtil[] m_diskUtils = new DiskUtil[Utils.MAX_NUMBER_VENDORS];
         int m_nVendorCount;
         XmlDocument m_doc;
         XmlNamespaceManager m_manager;
@@ -1014,7 +1014,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
         IDiskUtil GetCurrentDU(string strVendorName)
         {
-            for (int n = 0; n < 7; n++)
+            for (int n = 0; n < Utils.MAX_NUMBER_VENDORS; n++)
             {
                 IDiskUtil du = m_diskUtils[n];
                 if (du != null)
