@@ -66,7 +66,7 @@ namespace CatchServerObj
 					catch (Exception exp)
 					{
 						m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_ERR,
-												  (ushort)0,
+												  0,
 												  string.Format("Failed to enumerate spots from catch server at {0}. Ex: {1}",
 																m_address, exp.Message));
 						Thread.Sleep(30*1000);
@@ -107,7 +107,7 @@ namespace CatchServerObj
 					catch (Exception exp)
 					{
 						m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_ERR,
-												  (ushort)0,
+												  0,
 												  string.Format("Failed to parse the spots enumerated from catch server at {0}. Ex: {1}",
 																m_address, exp.Message));
 						Thread.Sleep(10*1000);
@@ -119,7 +119,7 @@ namespace CatchServerObj
 				catch (Exception exp)
 				{
 					m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_ERR,
-											  (ushort)0,
+											  0,
 											  string.Format("Failed to enumerate spots from catch server at {0}. Ex: {1}",
 															m_address, exp.Message));
 					Thread.Sleep(30*1000);
@@ -166,7 +166,7 @@ namespace CatchServerObj
 								m_spotList.Remove(strSpotName);
 								m_metadataList.Remove(strSpotName);
 								m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_WARN,
-														  (ushort)0,
+														  0,
 														  string.Format("A clip with same name '{0}' has already existed in the catch server bin or 'default' bin. Will not ingest this spot.", 
 																		strSpotName));
 
@@ -207,7 +207,7 @@ namespace CatchServerObj
 							if ((int)Utils.EXCEED_QUEUE_CAPACITY_ERR == comExp.ErrorCode)
 							{
 								m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_WARN,
-														  (ushort)0,
+														  0,
 														  "The transfer queue is full. Will retry ingest later.");
 								Thread.Sleep(5*1000);
 							}
@@ -230,7 +230,7 @@ namespace CatchServerObj
 				catch (Exception exp)
 				{
 					m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_ERR,
-											  (ushort)0,
+											  0,
 											  string.Format("Unknown error in IngestThreadProc(). Ex: {0}", exp.Message));
 				}
 			} // while
@@ -286,13 +286,13 @@ namespace CatchServerObj
 																				 bstrClipName, 
 																				 bstrSpotXml);
 									m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_INFO,
-															  (ushort)0,
+															  0,
 															  string.Format("Succeeded to ingest the spot --- {0}", bstrClipName));
 								}
 								else
 								{
 									m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_WARN,
-															  (ushort)0,
+															  0,
 															  string.Format("Succeeded to ingest the spot --- {0}, but failed to set the XML extension.",
 															                bstrClipName));
 								}
@@ -300,7 +300,7 @@ namespace CatchServerObj
 							catch (Exception exp)
 							{
 								m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_ERR,
-														  (ushort)0,
+														  0,
 														  string.Format("Succeeded to ingest the spot --- {0}, but failed to set the XML extension. Ex: {1}",
 																		bstrClipName, exp.Message));
 							}
@@ -318,7 +318,7 @@ namespace CatchServerObj
 						catch (Exception exp)
 						{
 							m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_ERR,
-													  (ushort)0,
+													  0,
 													  string.Format("Failed to create a shallow copy of clip '{0}' in the 'default' bin. Ex: {1}",
 																	bstrClipName, exp.Message));
 						}
@@ -520,7 +520,7 @@ namespace CatchServerObj
 							{
 								m_metadataList.Remove(clipName);
 								m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_ERR,
-														  (ushort)0,
+														  0,
 														  string.Format("Failed to ingest the clip '{0}' from catch server at {1}",
 																		clipName, m_address));
 							}
@@ -536,7 +536,7 @@ namespace CatchServerObj
 			catch (Exception)
 			{
 				m_manager.GetLog().LogMsg(EntryPtMsgType.MSG_ERR,
-										  (ushort)0,
+										  0,
 										  "HandleXfrErr() failed for catch server at " + m_address);
 			}
 		}

@@ -73,7 +73,7 @@ namespace CatchServerObj
 			catch (Exception exp)
 			{
 				m_log.LogMsg(EntryPtMsgType.MSG_ERR,
-							 (ushort)0, 
+							 0, 
 							 string.Format("Failed to ping the DG system at {0}. Ex: {1}", this.m_address, exp.Message));
 				return false;
 			}
@@ -187,7 +187,7 @@ namespace CatchServerObj
 				catch (Exception exp)
 				{
 					m_log.LogMsg(EntryPtMsgType.MSG_ERR,
-								 (ushort)0, 
+								 0, 
 								 string.Format("Failed to ping the monitored DG system at {0}. Ex: {1}", this.m_address, exp.Message));
 				}
 			}

@@ -134,7 +134,7 @@ namespace CatchServerObj
 			catch (Exception exp)
 			{
 				m_log.LogMsg(EntryPtMsgType.MSG_ERR,
-							 (ushort)0, 
+							 0, 
 							 string.Format("Failed to enumerate assets on catch server {0}. Ex: {1}", this.m_address, exp.Message));
 				// Rethrowing exp this way resets its stack trace, though callers still get the
 				// exception.
@@ -226,7 +226,7 @@ namespace CatchServerObj
 				catch (Exception exp)
 				{
 					m_log.LogMsg(EntryPtMsgType.MSG_ERR,
-								 (ushort)0, 
+								 0, 
 							     string.Format("Failed to get new assets on the DG system at {0}. Ex: {1}", this.m_address, exp.Message));
 				}
 

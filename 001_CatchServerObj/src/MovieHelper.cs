@@ -99,7 +99,7 @@ namespace CatchServerObj
 				catch (Exception)
 				{
 					m_log.LogMsg(EntryPtMsgType.MSG_ERR,
-								 (ushort)0, 
+								 0, 
 								 string.Format("Failed to delete movie V:/{0}/{1}",catchServerBin, assetFields[0]));
 
 					// try to remove one more movie next time

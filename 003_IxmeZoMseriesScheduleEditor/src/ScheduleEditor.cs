@@ -69,7 +69,7 @@ namespace IxmeZo.Mseries.ScheduleEditor
                 // Get our existing lifetime lease.
                 ilease = (ILease)base.InitializeLifetimeService();
                 // The sponsor is handed this object as IDisposable, tying the lease to Dispose.
-                ilease.Register(new IxmeZo.Utility.ServerUtil.DisposingSponsor((IDisposable)this));
+                ilease.Register(new IxmeZo.Utility.ServerUtil.DisposingSponsor(this));
             }
             return ilease;
         }

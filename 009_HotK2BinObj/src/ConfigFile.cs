@@ -94,7 +94,7 @@ namespace HotK2BinObj
                {
                    XmlNode exportRuleNode = (XmlNode) enumerator.Current;
                    ExportRule exportRule  = new ExportRule( exportRuleNode , m_logger );
-                   m_exportRuleList.Add( (Object) exportRule );   
+                   m_exportRuleList.Add( exportRule );   
               }
 
                 // A missing StreamCount element throws here after the rule list has already been

@@ -396,7 +396,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 					foreach (XmlElement roleElem in roleList)
 					{
 						// A Role sits under Device/Roles, so two parents up is the Device.
-						XmlNode device = roleElem.ParentNode.ParentNode as XmlNode;
+						XmlNode device = roleElem.ParentNode.ParentNode;
 						if (device != null)
 						{
 							string devHostname = device.Attributes.GetNamedItem ("Hostname").Value;
@@ -1809,7 +1809,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				// even when the role has no NumFTPClients attribute.
 				if (roleList.Count == 1)
 				{
-					XmlNode device = roleNode.ParentNode.ParentNode as XmlNode;
+					XmlNode device = roleNode.ParentNode.ParentNode;
 					if (device != null)
 					{
 						retVal = device.Attributes.GetNamedItem ("Hostname").Value;
@@ -1829,7 +1829,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 						// with 0 clients on it.
 						if (nFTPclients == 0)
 						{
-							XmlNode device = roleNode.ParentNode.ParentNode as XmlNode;
+							XmlNode device = roleNode.ParentNode.ParentNode;
 							if (device != null)
 							{
 								retVal = device.Attributes.GetNamedItem ("Hostname").Value;
@@ -1841,7 +1841,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 							// the first ftp server found is taken as the initial candidate
 							if (nFTPservers == 0)
 							{
-								XmlNode device = roleNode.ParentNode.ParentNode as XmlNode;
+								XmlNode device = roleNode.ParentNode.ParentNode;
 								if (device != null)
 								{
                                     retVal = device.Attributes.GetNamedItem("Hostname").Value;
@@ -1853,7 +1853,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 								// let's establish the ftp server with the lowest number of existing FTP clients
                                 if (nFTPclients <= nMinFTPClients)
 								{
-									XmlNode device = roleNode.ParentNode.ParentNode as XmlNode;
+									XmlNode device = roleNode.ParentNode.ParentNode;
 									if (device != null)
 									{
                                         retVal = device.Attributes.GetNamedItem("Hostname").Value;
@@ -1888,7 +1888,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                 XmlNodeList roleList = sanCfgXML.SelectNodes(roleNodePath);
                 foreach (XmlNode roleNode in roleList)
                 {
-                    XmlNode device = roleNode.ParentNode.ParentNode as XmlNode;
+                    XmlNode device = roleNode.ParentNode.ParentNode;
                     if (device != null)
                     {
                         string hostname = device.Attributes.GetNamedItem("Hostname").Value;
@@ -2119,7 +2119,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                 XmlNodeList roleList = sanCfgXML.SelectNodes(roleNodePath);
                 foreach (XmlNode roleNode in roleList)
                 {
-                    XmlNode device = roleNode.ParentNode.ParentNode as XmlNode;
+                    XmlNode device = roleNode.ParentNode.ParentNode;
                     if (device != null)
                     {
                         string device_hostname = device.Attributes.GetNamedItem("Hostname").Value;

@@ -13,7 +13,6 @@ using IxmeZo.Utility.SANConfig.MxClientInterface;
 using IxmeZo.Utility.StorageUtility.StorageUtilSrvInterfaces;
 
 using DeviceBase = IxmeZo.Utility.SANConfig.SANConfigApp.MX;
-using SANConfigWizard = IxmeZo.Utility.SANConfig.SANConfigApp.WizardForm;
 
 namespace IxmeZo.Utility.SANConfig.SANConfigApp
 {
@@ -333,14 +332,14 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				return (false);
 			}
 
-			sanDesc = ((SANConfigWizard)Wizard).GetSANConfig();
+			sanDesc = Wizard.GetSANConfig();
 			device = Wizard.GetDeviceConfig();
 			if (device == null)
 			{
 				return (false);
 			}
 
-			if (((SANConfigWizard)Wizard).IsNavigableWizard == true)
+			if (Wizard.IsNavigableWizard == true)
 			{
 				Wizard.SetWizardButtons(WizardButton.Back | WizardButton.Next);
 				Wizard.Text = "iSCSI Initiator Configuration - " + device.Hostname;
@@ -466,7 +465,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
 				// The group can no longer be changed once a port is assigned, or when the wizard
 				// is not navigable.
-				if (((SANConfigWizard)Wizard).IsNavigableWizard == false || toe1Assigned.SelectedIndex != -1)
+				if (Wizard.IsNavigableWizard == false || toe1Assigned.SelectedIndex != -1)
 				{
 					primaryGrpBtn.Enabled = false;
 					backupGrpBtn.Enabled = false;
@@ -497,7 +496,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			modifyBtn.Enabled = false;
 			toe1Assigned.Enabled = false;
 			toe2Assigned.Enabled = false;
-			if (((SANConfigWizard)Wizard).IsNavigableWizard == true)
+			if (Wizard.IsNavigableWizard == true)
 			{
 				Wizard.SetWizardButtons(WizardButton.Back);
 			}
@@ -521,7 +520,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 					SaveTOESubscription();
 					SaveInitiatorConfig();
 				}
-				((SANConfigWizard)Wizard).SetSANConfig(sanDesc);
+				Wizard.SetSANConfig(sanDesc);
 				Wizard.SetDeviceConfig(device);
 			}
 			return (true);
@@ -777,7 +776,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				DialogResult result = dlg.ShowDialog();
 				if (result == DialogResult.OK)
 				{
-					((SANConfigWizard)Wizard).SetWizardButtonStatus(WizardButton.Next, false);
+					Wizard.SetWizardButtonStatus(WizardButton.Next, false);
 					// Next stays disabled until ChangeSubscriptionGeneric finishes.
 					bandwidthInput.LoadXml(dlg.BandwidthParameters);
 					int totalBandwidth = dlg.TotalBandwidth;
@@ -808,7 +807,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				ModifyBandwidthSubscriptionForGenericClient(totalBw);
 
 			}
-			((SANConfigWizard)Wizard).SetWizardButtonStatus(WizardButton.Next, true);
+			Wizard.SetWizardButtonStatus(WizardButton.Next, true);
 		}
 
 		private void ChangeSubscriptionMX(string bwParams, int totalBw)
@@ -822,7 +821,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			{
 				ExtractBandwidthParams(bwParams, out numAud, out numAnc);
 
-				((SANConfigWizard)Wizard).SetWizardButtonStatus(WizardButton.Next, false);
+				Wizard.SetWizardButtonStatus(WizardButton.Next, false);
 				bandwidthInput.LoadXml(bwParams);
 				if (toe1Assigned.SelectedIndex == -1)
 				{
@@ -832,7 +831,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				{
 					ModifyBandwidthSubscriptionForMXClient(totalBw, numAud, numAnc);
 				}
-				((SANConfigWizard)Wizard).SetWizardButtonStatus(WizardButton.Next, true);
+				Wizard.SetWizardButtonStatus(WizardButton.Next, true);
 			}
 		}
 
@@ -1470,7 +1469,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			// when this page changed a subscription.
 			if (bandwidthUpdated == true)
 			{
-				SANDescriptor desc = ((SANConfigWizard)Wizard).GetSANConfig();
+				SANDescriptor desc = Wizard.GetSANConfig();
 				string query = String.Format("/SAN/Device[@Hostname='{0}']", device.Hostname);
 				XmlElement e = desc.SANConfigXmlDoc.SelectSingleNode(query) as XmlElement;
 				if (e != null)
@@ -2312,7 +2311,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		{
 			// A group change refills list 1 from the matching pool; it is ignored when the wizard
 			// is not navigable.
-			if (primaryGrpBtn.Checked == true && ((SANConfigWizard)Wizard).IsNavigableWizard == true)
+			if (primaryGrpBtn.Checked == true && Wizard.IsNavigableWizard == true)
 			{
 				toe1Assigned.Items.Clear();
 				PopulateToeList(true, 1);
@@ -2321,7 +2320,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 
 		private void backupGrpBtn_CheckedChanged(object sender, System.EventArgs e)
 		{
-			if (backupGrpBtn.Checked == true && ((SANConfigWizard)Wizard).IsNavigableWizard == true)
+			if (backupGrpBtn.Checked == true && Wizard.IsNavigableWizard == true)
 			{
 				toe1Assigned.Items.Clear();
 				PopulateToeList(false, 1);

@@ -299,15 +299,15 @@ namespace IxmeZo.Mseries.MetadataSrv
           string volName = (string)volReg.GetValue("0");
           if (volName != null)
           {
-            _volumes.Add((string)volName);
+            _volumes.Add(volName);
             volName = (string)volReg.GetValue("1");
             if (volName != null)
             {
-              _volumes.Add((string)volName);
+              _volumes.Add(volName);
               volName = (string)volReg.GetValue("2");
               if (volName != null)
               {
-                _volumes.Add((string)volName);
+                _volumes.Add(volName);
               }
             }
           }

@@ -351,7 +351,7 @@ namespace IxmeZo.Mseries.MetadataSrv
 
         private FileSystemRights PermissionToFileSystemRights(Permissions permission)
         {
-            FileSystemRights retFrs = (FileSystemRights)0;
+            FileSystemRights retFrs = 0;
             switch (permission)
             {
                 case Permissions.ChangePermissions:
@@ -427,8 +427,8 @@ namespace IxmeZo.Mseries.MetadataSrv
                 reader.MoveToContent();
                 reader.MoveToAttribute("User");
                 SecurityIdentifier sid = UserToSid(reader.Value);
-                FileSystemRights deny = (FileSystemRights)0;
-                FileSystemRights allow = (FileSystemRights)0;
+                FileSystemRights deny = 0;
+                FileSystemRights allow = 0;
 
                 allow |= reader.MoveToAttribute("FullAllow") ? (reader.Value == "1" ? _FullControl : 0) : 0;
                 deny |= reader.MoveToAttribute("FullDeny") ? (reader.Value == "1" ? _FullControl : 0) : 0;

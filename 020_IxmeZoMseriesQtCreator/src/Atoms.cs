@@ -400,7 +400,7 @@ namespace IxmeZo.Mseries.QtCreator
 
             // Checks the base length plus the 8-byte header, not the baseLen argument, for
             // overflow past 32 bits.
-            if ((0x08 + (long)this.baseLength) > 0xffffffff)
+            if ((0x08 + this.baseLength) > 0xffffffff)
                 addValue += 0x08;
 
             return (addValue + 8);
@@ -604,7 +604,7 @@ namespace IxmeZo.Mseries.QtCreator
 				{
 					BaseAtom curr = atomList[loc];
 					// Matches by reference, so equal atoms in different positions are told apart.
-					if( (object)lastAtom == (object)curr)
+					if( lastAtom == curr)
 						break;
 				}
 

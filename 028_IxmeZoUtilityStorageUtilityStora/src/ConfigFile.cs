@@ -255,12 +255,12 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 					metaSectorsNum = "1000000";
 				}
 				DiskType localDiskType = new DiskType(Utils.STR_LOCAL_TYPE, metaSectorsNum, "512"/*sectorSize*/);
-				diskTypeList.Add((DiskType)localDiskType);
+				diskTypeList.Add(localDiskType);
 			}
 			else if ((!Utils.IsStandalone()) && (!m_isRedundant) && (!m_isSummit) && (m_customLevel == 0))
 			{
 				DiskType localDiskType = new DiskType(Utils.STR_LOCAL_TYPE, "8000000", "512"/*sectorSize*/);
-				diskTypeList.Add((DiskType)localDiskType);
+				diskTypeList.Add(localDiskType);
 			}
 			int counter = 0;
 			// Each entry is a string array: [0] name, [2] sectors, [3] sector size. Values are
@@ -282,7 +282,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				{
 					DiskType diskType = new DiskType(CvfsUtils.STRDISKTYPE + counter, disk[2]/*sectors*/,
 						disk[3]/*sectorSize*/);
-					diskTypeList.Add((DiskType)diskType);
+					diskTypeList.Add(diskType);
 					counter++;
 				}
 			}
@@ -300,7 +300,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				{
 					// need to add on fake local metadata disk!
 					Disk localMetaDisk = new Disk("localmetadata", "UP", Utils.STR_LOCAL_TYPE);
-					diskList.Add((Disk)localMetaDisk);
+					diskList.Add(localMetaDisk);
 				}
 			}
 			// A disk with no matching type is left out. The first match wins, which can be
@@ -312,7 +312,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 					if (disk[2] == diskType.GetSectors() && disk[3] == diskType.GetSectorSize())
 					{
 						Disk diskEntry = new Disk(disk[0], "UP", diskType.GetDiskType());
-						diskList.Add((Disk)diskEntry);
+						diskList.Add(diskEntry);
 						break;
 					}
 				}

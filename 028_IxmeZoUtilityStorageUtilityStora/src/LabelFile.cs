@@ -72,7 +72,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			
 			foreach(string[] str in m_labelsList)
 			{
-				if(((string)str[0]).Equals((string)newLabel[0]))
+				if(str[0].Equals(newLabel[0]))
 					return;
 			}
 
@@ -106,7 +106,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 					if(str.Length < 3)
 						throw(new Exception("Invalid label found when update the cvlabels file."));
 					
-					sw.WriteLine(((string)str[0]) + "\t" + ((string)str[1]) + "\t" + ((string)str[2]) );
+					sw.WriteLine(str[0] + "\t" + str[1] + "\t" + str[2] );
 				}
 			}
 			catch(Exception e)
@@ -131,7 +131,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				if(li.Length < 3)
 					throw(new Exception("Invalid label found when update the cvlabels file."));
 
-				str = str + ((string)li[0]) + "\t" + ((string)li[1]) + "\t" + ((string)li[2]) + "\r\n";
+				str = str + li[0] + "\t" + li[1] + "\t" + li[2] + "\r\n";
 			}
 			return str;
 		}

@@ -14,7 +14,7 @@ namespace SystemEx
         /// </summary>
         public static void CheckFailed( int nRC )
         {
-            CheckFailedNot( nRC, (ErrorCodes[])null );
+            CheckFailedNot( nRC, null );
         }
 
         public static void CheckFailedNot(int nRC, ErrorCodes expectedError)
