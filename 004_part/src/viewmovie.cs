@@ -563,9 +563,7 @@ class viewmovie
             get
             {
                 // Each call returns a new copy of the list.
-                String[] ret = (String[])defaultArguments.ToArray(typeof(String));
-
-                return ret;
+                return (String[])defaultArguments.ToArray(typeof(String));
             }
         }
     }

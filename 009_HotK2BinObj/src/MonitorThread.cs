@@ -45,8 +45,7 @@ namespace HotK2BinObj
 
         public ClipInfo GetNextClip()
         {
-            ClipInfo clipInfo = (ClipInfo) m_newClipList.Get();      
-            return clipInfo;
+            return (ClipInfo) m_newClipList.Get();
         }
         
         /// <summary>

@@ -39,8 +39,7 @@ namespace HotK2BinObj
 		{
 			lock(m_xfrItemList)
 			{
-				int numItems = m_xfrItemList.Count;
-				return numItems;
+				return m_xfrItemList.Count;
 			}
 		}
 

@@ -976,8 +976,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 									string roleType = role.Attributes.GetNamedItem("RoleType").Value;
 									if (roleType.Equals("iSCSIBridge") || roleType.Equals("FTPServer"))
 									{
-										string bridgeSvrName = xmlNode.Attributes.GetNamedItem("Hostname").Value;
-										return bridgeSvrName;
+										return xmlNode.Attributes.GetNamedItem("Hostname").Value;
 									}
 								}
 							}

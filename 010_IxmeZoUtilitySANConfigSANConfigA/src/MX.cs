@@ -299,9 +299,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		public bool TakeMXOffline()
 		{
 			// This always reports success without contacting the device.
-			bool bSuccess = true;
-
-			return bSuccess;
+			return true;
 		}
 		//*******************************************
 		#endregion

@@ -2006,8 +2006,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		}
 		bool DoSubnetsMatch()
 		{
-            bool retVal = true;
-            return retVal;
+            return true;
 		}
 		private void subnetViewBtn_Click(object sender, System.EventArgs e)
 		{

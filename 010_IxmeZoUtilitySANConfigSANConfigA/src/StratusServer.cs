@@ -141,8 +141,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 		/// </summary>
 		public override WizardPage GetSummaryPage()
 		{
-			WizardPage page = new StratusServerSummaryPg();
-			return page;
+			return new StratusServerSummaryPg();
 		}
 		/// <summary>
 		/// Get the property page based on a unique id something like TK_DEVICE_IDENTIFIER

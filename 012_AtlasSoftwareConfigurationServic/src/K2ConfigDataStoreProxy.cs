@@ -100,8 +100,7 @@ namespace Atlas.SoftwareConfiguration.Services.K2ConfigDataStoreService
 		/// <returns>Returns URL representing the server and port for the serivce</returns>
 		private string GetUrl()
 		{
-			string url = string.Format("http://{0}:8735/K2ConfigInfoService/DataStore", _serviceHost);
-			return url;
+			return string.Format("http://{0}:8735/K2ConfigInfoService/DataStore", _serviceHost);
 		}
 
 		/// <summary>

@@ -160,8 +160,7 @@ namespace IxmeZo.Mseries.QtCreator
           FileMethods.DeviceIoControl(movieHandle, FileMethods.EIoCvfsControlCode.F_ENABLERTIO,
                              IntPtr.Zero, 0, IntPtr.Zero, 0,ref BytesReturned, ref Overlapped);
           
-          FileStream fileStream = new FileStream(movieHandle, System.IO.FileAccess.Write);
-          return fileStream;
+          return new FileStream(movieHandle, System.IO.FileAccess.Write);
 			
 	}
 	/// <summary>

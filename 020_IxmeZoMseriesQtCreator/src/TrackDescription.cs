@@ -442,8 +442,7 @@ namespace IxmeZo.Mseries.QtCreator
         // Create the sample description atom
         public virtual Stsd CreateStsd()
         {
-            Stsd newAtom = new Stsd();
-            return (newAtom);
+            return new Stsd();
         }
 
         /// <summary>
@@ -451,8 +450,7 @@ namespace IxmeZo.Mseries.QtCreator
         /// </summary>
         public virtual Stts CreateStts()
         {
-            Stts newAtom = new Stts();
-            return (newAtom);
+            return new Stts();
         }
 
         /// <summary>
@@ -460,8 +458,7 @@ namespace IxmeZo.Mseries.QtCreator
         /// </summary>
         public virtual Stsc CreateStsc()
         {
-            Stsc newAtom = new Stsc();
-            return (newAtom);
+            return new Stsc();
         }
 
         /// <summary>
@@ -469,8 +466,7 @@ namespace IxmeZo.Mseries.QtCreator
         /// </summary>
         public virtual Stsz CreateStsz()
         {
-            Stsz newAtom = new Stsz();
-            return (newAtom);
+            return new Stsz();
         }
 
         /// <summary>
@@ -480,8 +476,7 @@ namespace IxmeZo.Mseries.QtCreator
         /// </summary>
         public virtual Stco CreateStco()
         {
-            Stco newAtom = new Stco();
-            return (newAtom);
+            return new Stco();
         }
 
 

@@ -840,8 +840,7 @@ namespace IxmeZo.Mseries.QtCreator
         {
             // Integer division truncates. For example, 17500000 bps gives 17, and 35999990 gives
             // 35.
-            uint rval = GetBitRate()/1000000;
-            return rval;
+            return GetBitRate()/1000000;
         }
 
         /// <summary>
