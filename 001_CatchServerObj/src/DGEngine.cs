@@ -136,9 +136,7 @@ namespace CatchServerObj
 			{
 				string strSpotName = "";
 
-				// Bug 6153 begin
 				bool bEnable = true;
-				// Bug 6153 end
 
 				try
 				{
@@ -151,9 +149,7 @@ namespace CatchServerObj
 						IEnumerator it = m_spotList.Keys.GetEnumerator();
 						while (it.MoveNext())
 						{
-							// Bug 6153 begin
 							bEnable = true;
-							// Bug 6153 end
 
 							strSpotName = (string)it.Current;
 
@@ -170,26 +166,20 @@ namespace CatchServerObj
 														  string.Format("A clip with same name '{0}' has already existed in the catch server bin or 'default' bin. Will not ingest this spot.", 
 																		strSpotName));
 
-								// Bug 6153 begin
 								bEnable = false;
-								// Bug 6153 end
 
 								break;
 							}
 
-							// Bug 6153 begin
 							if (bEnable)
 							{
 								break;
 							}
-							// Bug 6153 end
 						}
 					}
 
 					// there is spot does not ingest, otherwise sleep 5 seconds
-					// Bug 6153 begin
 					if (strSpotName.Length > 0 && bEnable != false)
-					// Bug 6153 end
 					{
 						int nToken = 0;
 						try
@@ -249,7 +239,7 @@ namespace CatchServerObj
 
 				try
 				{
-					// Bug 7861: Don't call ExecuteAndWait() on xfr queue. It hangs if we delete one of the movies initiate the xfr, and it can potentially
+					// Don't call ExecuteAndWait() on xfr queue. It hangs if we delete one of the movies initiate the xfr, and it can potentially
 					// cause a slow down of the reporter while the user does move or delete asset on the reporter.
 					m_xfrQueue.GetXfrItemXml(token, out bstrXfrItemXml);
 					// The status is read by polling instead of ExecuteAndWait, as the comment

@@ -71,13 +71,11 @@ namespace CatchServerObj
 			int nErrorCode = (int)Utils.HRESULT.S_OK;
 			string binName = string.Format("bin/cmf//localhost/V:/{0}", catchServerBin);
 
-			// Bug 6149 begin
 			binName = (string)m_mediaMgr.GetProperty(binName, "binId");
 
 			// Oldest changes come first and names starting with '~' are never selected, so the
 			// first m_numClipsToRemove rows are the oldest clips.
 			string bstrQuery = string.Format("Movie.name not like '~%' and Movie.binId = '{0}' ORDER BY Movie.lastChangedTime ASC", binName);
-			// Bug 6149 end
 
 			int nHandle = m_mediaMgr.SelectAssets(bstrQuery, ref nErrorCode);
 
@@ -123,7 +121,6 @@ namespace CatchServerObj
 		public bool BinExist(string groupName)
 		{
 			//
-			// Bug 6149.
 			// Check if we the bin exists.
 			//
 

@@ -380,7 +380,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 						toe1Assigned.SelectedIndex = i;
 						if (sanDesc.SANType == SANTypeEnum.XsanSAN.ToString() && sanDesc.Redundant == false)
 						{
-							toe1Assigned.Enabled = true;  // Allow editing on the Primary for non-redundant systems. (bug 35565)
+							toe1Assigned.Enabled = true;  // Allow editing on the Primary for non-redundant systems.
 						}
 					}
 					else
