@@ -3,7 +3,7 @@ using System.Threading;
 
 namespace K2Tools.Examples
 {
-    // 023 AsyncDelegateHelper: AsyncDelegateHelper <timeout seconds> <call seconds> [failures]
+    // ServerUtil's AsyncDelegateHelper: AsyncDelegateHelper <timeout seconds> <call seconds> [failures]
     // runs a delegate asynchronously under the helper's timeout, retrying on exceptions.
     public static class AsyncDelegateHelper
     {

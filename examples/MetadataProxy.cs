@@ -5,7 +5,7 @@ using IxmeZo.Mseries.MetadataSrv;
 namespace K2Tools.Examples
 {
     /// <summary>
-    /// 014 MetadataProxy as a client of the running metadata server (MetadataSrv.exe):
+    /// MetadataProxy as a client of the running metadata server (MetadataSrv.exe):
     /// MetadataProxy [server volume [user password]]. With a server and volume it connects with
     /// ConnectEx, else with Connect() from the registry (MAN FSM1/FSM2, MAN\vfs). Then it registers,
     /// makes a bin and a clip in it, opens, edits and reads the clip, lists the bin, writes and reads a

@@ -3,7 +3,7 @@ using System;
 namespace K2Tools.Examples
 {
     /// <summary>
-    /// 025 NetworkHelper: the control adapter's MAC address and this machine's adapters as XML.
+    /// SnfsCommonUtil's NetworkHelper: the control adapter's MAC address and this machine's adapters as XML.
     /// Examples.exe NetworkHelper
     /// </summary>
     public static class NetworkHelper

@@ -6,7 +6,7 @@ using PerfStatus;
 namespace K2Tools.Examples
 {
     /// <summary>
-    /// 019 PerfStatus: system, network and iSCSI bridge (GIBR) monitors print min/avg/max lines
+    /// PerfStatus: system, network and iSCSI bridge (GIBR) monitors print min/avg/max lines
     /// once per report period. Examples.exe PerfStatus [console|debug|log] [period ms] [reports]
     /// The period is in milliseconds, as the monitors take it; the network monitor samples every
     /// 20000 ms, so it reports only for periods above that.

@@ -2,7 +2,7 @@ using System;
 
 namespace K2Tools.Examples
 {
-    // 022 SystemEx.RegistryEx: RegistryEx <path> <name> [value] reads a machine setting with a
+    // SystemEx.RegistryEx: RegistryEx <path> <name> [value] reads a machine setting with a
     // default when it is missing, and writes it when a value is given.
     public static class RegistryEx
     {

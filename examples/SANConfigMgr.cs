@@ -7,7 +7,7 @@ using IxmeZo.Utility.ServerUtil;
 
 namespace K2Tools.Examples
 {
-    // 021 SANConfigMgr as a remoting client: SANConfigMgr <K2 server host> <SAN UniqueId> prints the
+    // SANCfgMgr's SANConfigMgr as a remoting client: SANConfigMgr <K2 server host> <SAN UniqueId> prints the
     // summary of that known system's devices from the SANConfigMgr that K2Server.exe serves.
     public static class SANConfigMgr
     {

@@ -6,7 +6,7 @@ using IxmeZo.Mseries.ScheduleEditor;
 namespace K2Tools.Examples
 {
     /// <summary>
-    /// A SyncView-style client of 003's ScheduleEditor, published by the AppService stand-in
+    /// A SyncView-style client of the project's ScheduleEditor, published by the AppService stand-in
     /// (AppService.exe): ScheduleEditor tcp://127.0.0.1:PORT/ScheduleEditor
     /// </summary>
     public static class ScheduleEditor

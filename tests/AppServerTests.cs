@@ -9,7 +9,7 @@ using Xunit;
 
 namespace K2Tools.Tests
 {
-    // 004 viewmovie, 006 CheckOSAN and 003 ScheduleEditor against the AppService stand-in
+    // viewmovie, CheckOSAN and ScheduleEditor against the AppService stand-in
     public class AppServerTests : IDisposable
     {
         internal static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));

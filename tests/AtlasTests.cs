@@ -10,7 +10,7 @@ using Xunit;
 
 namespace K2Tools.Tests
 {
-    // 026 service access and 012's data-store agent against the K2ConfigInfoService stand-in
+    // ServiceAccess and K2ConfigDataStoreService's data-store agent against the K2ConfigInfoService stand-in
     public class AtlasTests : IDisposable
     {
         static readonly string serviceConfig = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),

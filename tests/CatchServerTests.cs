@@ -13,7 +13,7 @@ using Xunit;
 
 namespace K2Tools.Tests
 {
-    // 001's DG catch-server ingest against the DG catch server and AppService stand-ins
+    // CatchServerObj's DG catch-server ingest against the DG catch server and AppService stand-ins
     [Collection("C:\\profile\\config")]
     public class CatchServerTests : IDisposable
     {

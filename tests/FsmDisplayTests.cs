@@ -68,8 +68,8 @@ namespace K2Tools.Tests
         }
     }
 
-    // 008 Server Control Panel: the FsmDisplay pane as MainForm shows it, watching a server on a
-    // loopback address of its own, against K2Server.exe and MetadataSrv.exe.
+    // FSMDisplay (Server Control Panel): the FsmDisplay pane as MainForm shows it, watching a
+    // server on a loopback address of its own, against K2Server.exe and MetadataSrv.exe.
     [Collection("K2Server")]
     public class FsmDisplayTests : IDisposable
     {

@@ -126,7 +126,7 @@ namespace K2Tools.Tests
                 host.Kill();
             host.WaitForExit();
             Process.Start("rm", "-rf \"" + Station + "\"").WaitForExit();
-            // The programs under test register listening channels in this process (010's main form):
+            // The programs under test register listening channels in this process (SANConfigApp's main form):
             // a thread blocked in their accept would keep the test domain from unloading.
             foreach (IChannel channel in ChannelServices.RegisteredChannels)
                 if (channel is IChannelReceiver)

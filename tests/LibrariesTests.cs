@@ -11,7 +11,7 @@ using Xunit;
 
 namespace K2Tools.Tests
 {
-    // 022 SystemEx and CommonLib.Logger, 023 ServerUtil
+    // SystemEx and CommonLib.Logger, ServerUtil
     public class LibrariesTests : IDisposable
     {
         // Stand-in servers of other tests may still be writing to the run's local event log, and

@@ -89,7 +89,7 @@ namespace K2Tools.Tests
         }
     }
 
-    // 013/014/015 metadata server through 014's MetadataProxy
+    // MetadataSrv/MetadataProxy/IxmeZo.Mseries.MetadataSrv metadata server through MetadataProxy
     public class MetadataTests : IClassFixture<MetadataServer>
     {
         readonly MetadataServer server;
@@ -326,7 +326,7 @@ namespace K2Tools.Tests
             }
         }
 
-        // The clip of 020's tests, with its index files, as an asset of the server; its id
+        // The clip of QtCreator's tests, with its index files, as an asset of the server; its id
         static string ReferenceClip(MetadataProxy proxy, string client, string volume, string clip)
         {
             string id = Guid.NewGuid().ToString();
@@ -402,8 +402,9 @@ namespace K2Tools.Tests
 
 namespace K2Tools.Tests
 {
-    // 015 failover monitor with two servers (127.0.0.3 primary, 127.0.0.4 backup) on one volume: the
-    // StorNext heartbeat stand-in (FsmHeartbeat.exe) for each, the serial link stand-in between them
+    // IxmeZo.Mseries.MetadataSrv's failover monitor with two servers (127.0.0.3 primary, 127.0.0.4
+    // backup) on one volume: the StorNext heartbeat stand-in (FsmHeartbeat.exe) for each, the serial
+    // link stand-in between them
     public class MetadataFailoverTests
     {
         readonly string suffix = Guid.NewGuid().ToString("N").Substring(0, 6);

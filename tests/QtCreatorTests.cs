@@ -9,7 +9,7 @@ using Xunit;
 
 namespace K2Tools.Tests
 {
-    // 020 QtCreator: QuickTime reference movies from a clip's XML and index files
+    // QtCreator: QuickTime reference movies from a clip's XML and index files
     public class QtCreatorTests
     {
         const string Xsi = "xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"";

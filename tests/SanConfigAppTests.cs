@@ -15,7 +15,7 @@ using Xunit;
 
 namespace K2Tools.Tests
 {
-    // 010 K2 System Configuration: the K2-system jobs, driven through the tree and its nodes as the
+    // K2 System Configuration (SANConfigApp): the K2-system jobs, driven through the tree and its nodes as the
     // window does, every dialog answered by the test. The known-systems list is the machine's
     // K2Config.xml; each test uses systems of its own names and removes them.
     [Collection("K2Config.xml")]

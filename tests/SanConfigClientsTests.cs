@@ -17,7 +17,7 @@ using static K2Tools.Tests.SanConfigServersTests;
 
 namespace K2Tools.Tests
 {
-    // 010 K2 System Configuration: the client devices of a K2 system, configured from their tree
+    // K2 System Configuration (SANConfigApp): the client devices of a K2 system, configured from their tree
     // nodes as the window does against K2Server.exe. Each system has a configured K2 server
     // (127.0.0.2: an iSCSI bridge whose ports are on this machine's subnet, file system, database
     // and FTP roles) and one client, localhost; the wizards are driven page by page, every dialog

@@ -19,7 +19,7 @@ using Xunit;
 
 namespace K2Tools.Tests
 {
-    // 010 K2 System Configuration: the K2 servers of a system, configured from their tree nodes as
+    // K2 System Configuration (SANConfigApp): the K2 servers of a system, configured from their tree nodes as
     // the window does against K2Server.exe (server localhost), every dialog answered by the test.
     [Collection("K2Server")]
     public class SanConfigServersTests : IDisposable
@@ -181,7 +181,8 @@ namespace K2Tools.Tests
             return Path.Combine(tools, "args");
         }
 
-        // The file system Storage Utility makes on the server: 028's CreateFileSystem on the disks the SAN shows.
+        // The file system Storage Utility makes on the server: StorageUtilSrv's CreateFileSystem on the
+        // disks the SAN shows.
         void MakeFileSystem()
         {
             new StorageUtilSrvStation(k2).MakeFileSystem();
@@ -406,7 +407,7 @@ namespace K2Tools.Tests
         }
     }
 
-    // 010's File System Server page of an isolated-metadata system, whose file system spans two K2
+    // SANConfigApp's File System Server page of an isolated-metadata system, whose file system spans two K2
     // machines: the bridge (127.0.0.2) holds the media LUNs, the primary (127.0.0.1) two LUNs of its
     // own for the metadata and journal stripes. Each is a K2Server.exe of its own, so this class stays
     // out of the "K2Server" collection, whose server listens on every address.

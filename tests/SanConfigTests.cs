@@ -15,7 +15,8 @@ using Xunit;
 
 namespace K2Tools.Tests
 {
-    // 005, 007 and 021 served by K2Server.exe and driven through remoting proxies, as 010 drives them
+    // MxClientInterface, iScsiClientInterface and SANCfgMgr served by K2Server.exe and driven through
+    // remoting proxies, as SANConfigApp drives them
     [Collection("K2Server")]
     public class SanConfigTests
     {

@@ -9,9 +9,9 @@ using Xunit;
 
 namespace K2Tools.Tests
 {
-    // 024 K2ServiceCenter: the settings window, driven as a user would, with every dialog it
+    // K2ServiceCenter: the settings window, driven as a user would, with every dialog it
     // opens answered by the test.
-    // 001 and 009 read the same C:\profile\config files in the working folder.
+    // CatchServerObj and HotK2BinObj read the same C:\profile\config files in the working folder.
     [Collection("C:\\profile\\config")]
     public class ServiceCenterTests
     {
@@ -254,8 +254,8 @@ namespace K2Tools.Tests
             form.Close();
         }
 
-        // Behind the licence check: the DG page lists the servers of the file 001 reads, adds one
-        // through NewServerForm and writes the list, bins and capacity back.
+        // Behind the licence check: the DG page lists the servers of the file CatchServerObj reads,
+        // adds one through NewServerForm and writes the list, bins and capacity back.
         [Fact]
         public void DGPageAddsAServerThroughNewServerForm()
         {
@@ -286,7 +286,7 @@ namespace K2Tools.Tests
             form.Close();
         }
 
-        // Behind the licence check: the HotBinExport page lists the rules of the file 009 reads,
+        // Behind the licence check: the HotBinExport page lists the rules of the file HotK2BinObj reads,
         // adds one through ExportRuleForm (one rule per bin) and writes them back.
         [Fact]
         public void HotBinExportAddsARuleThroughExportRuleForm()

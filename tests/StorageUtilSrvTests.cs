@@ -14,7 +14,7 @@ using Xunit;
 namespace K2Tools.Tests
 {
     /// <summary>
-    /// What 028 needs beside the K2Server.exe of the "K2Server" collection: in its station a RAID
+    /// What StorageUtilSrv needs beside the K2Server.exe of the "K2Server" collection: in its station a RAID
     /// model and the file system software with nothing made on it, this machine as the file system
     /// server named in fsnameservers (as B1 writes it); in its working folder (bin/) C:\profile
     /// (microcode, CheckOSAN.exe), C:\logs and the system folder with FBWFMGR.exe.
@@ -87,7 +87,8 @@ namespace K2Tools.Tests
         }
     }
 
-    // 028 StorageMgr and FileSystemMgr, served by K2Server.exe and driven over TCP remoting as 027 and 010 drive them
+    // StorageUtilSrv's StorageMgr and FileSystemMgr, served by K2Server.exe and driven over TCP remoting
+    // as StorageUtility and SANConfigApp drive them
     [Collection("K2Server")]
     public class StorageUtilSrvTests
     {
@@ -358,7 +359,7 @@ namespace K2Tools.Tests
             Assert.True(h.FileSystem.IsWriteFilterEnabled());
             h.FileSystem.SetWriteFilter(false);
             Assert.Equal("enabled disabled\n", File.ReadAllText(state));
-            machine.Reboot();   // the filter is shared with 005's tests: off again
+            machine.Reboot();   // the filter is shared with MxClientInterface's tests: off again
         }
     }
 }

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace K2Tools.Tests
 {
-    // 027 Storage Utility: the main window on the 028 objects of K2Server.exe, and the M-Series
+    // StorageUtility: the main window on the StorageUtilSrv objects of K2Server.exe, and the M-Series
     // forms on the NEC controller stand-in, driven through their menus and buttons with every
     // dialog answered by the test. The station is put back as it was after each test.
     [Collection("K2Server")]
@@ -271,7 +271,7 @@ namespace K2Tools.Tests
             finally { StorageUtilityMSeriesTests.Stop(stub, root); }
         }
 
-    // 027's M-Series forms on the NEC controller stand-in (stubs/Devices/MSeries). A form runs its
+    // StorageUtility's M-Series forms on the NEC controller stand-in (stubs/Devices/MSeries). A form runs its
     // steps from OnShown, so Show returns when they are done.
     public class StorageUtilityMSeriesTests
     {

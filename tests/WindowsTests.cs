@@ -15,7 +15,7 @@ using Xunit;
 
 namespace K2Tools.Tests
 {
-    // 002 credentials, 025 NetworkHelper and 019 PerfStatus, through the stand-ins of stubs/Windows
+    // Security's credentials, SnfsCommonUtil's NetworkHelper and PerfStatus, through the stand-ins of stubs/Windows
     public class WindowsTests
     {
         static string StationFile(string name)

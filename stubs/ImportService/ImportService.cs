@@ -1,7 +1,8 @@
 // Stand-in for the "IxmeZo Import Service" (a Windows service, not here) that hosts the import
 // plug-ins: it creates the AppService stand-in and its transfer queue on the station folder,
-// constructs each plug-in the service loads (009, 016, 017, 018, 001) in its own try, logging a
-// refusal or failure and going on, and stops them when Enter is pressed or standard input closes.
+// constructs each plug-in the service loads (HotK2BinObj, MovieHotBin, P2Import, GarleVik,
+// CatchServerObj) in its own try, logging a refusal or failure and going on, and stops them when
+// Enter is pressed or standard input closes.
 // The plug-ins read their settings where the code reads them: the registry and the
 // C:\profile\config files under the working folder (run it from the station folder).
 using System;

@@ -1,7 +1,7 @@
 // Part of the K2 server stand-in: the state of the stand-in objects, kept per host name (the
 // name the caller used in the URL) in files under station/K2Server/<host>/, so that what one call
 // sets the next call reads. The StorNext state of the machine this K2Server.exe is stays where the
-// Storage Utility server (028, through SnfsCommon) keeps it: the SNFS registry key and <CvfsRoot>/config.
+// Storage Utility server (StorageUtilSrv, through SnfsCommon) keeps it: the SNFS registry key and <CvfsRoot>/config.
 using System;
 using System.Collections;
 using System.Collections.Generic;

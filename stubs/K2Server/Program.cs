@@ -1,6 +1,7 @@
 // Stand-in for the K2 server's SAN-config service (the Windows service on each K2 machine that
 // serves the SAN configuration objects over .NET Remoting). It serves the project's own objects
-// (005, 007, 021) and the plain stand-ins of this folder for the objects no folder implements.
+// (MxClientInterface, iScsiClientInterface, SANCfgMgr) and the plain stand-ins of this folder for
+// the objects no folder implements.
 using System;
 using System.Collections;
 using System.IO;

@@ -1,5 +1,5 @@
 // Stand-in host of the K2 AppService's remoting side, which is not here: it publishes the project's
-// ScheduleEditor (003) over the EventServer stand-in (stubs/Interop/EventServerLib) on loopback TCP,
+// ScheduleEditor over the EventServer stand-in (stubs/Interop/EventServerLib) on loopback TCP,
 // as the AppService does for SyncView clients. Each call is served by a new ScheduleEditor over the
 // host's one EventServer, so an editor's lease ending or a client's Detach ends that editor alone.
 // The remoting settings of AppService.exe.config apply (e.g. <lifetime leaseTime=".."/>).

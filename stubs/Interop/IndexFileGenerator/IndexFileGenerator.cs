@@ -1,5 +1,5 @@
 // Stand-in for the index file generator COM library (Interop.IndexFileGenerator), which is not here.
-// It writes the index file of a media file in the layout 020's IndexReader reads: a 512-byte header
+// It writes the index file of a media file in the layout QtCreator's IndexReader reads: a 512-byte header
 // of little-endian 32-bit values (0 media type, 4 first field, 8 first record, 12 last field,
 // 16 last record, 20 frame rate, 24 lines per frame, 28 fields per frame, 40 bit rate, 44 version,
 // 48 record offset), then one record a frame (64-bit offset, 32-bit size, 32-bit picture type:

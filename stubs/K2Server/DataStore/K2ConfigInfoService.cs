@@ -1,5 +1,5 @@
 // Stand-in for the K2ConfigInfoService data store of the K2 system's service host (a server that is
-// not here). It serves 011's IK2ConfigDataStore contract over BasicHttpBinding on
+// not here). It serves Services.Contracts' IK2ConfigDataStore contract over BasicHttpBinding on
 // http://127.0.0.1:8735/K2ConfigInfoService/DataStore and keeps the files in a folder:
 //   K2ConfigInfoService.exe [folder]      (default: station/datastore under the working folder)
 using System;

@@ -1,5 +1,5 @@
-// Stand-in for the write filter manager COM class (GVFBWFLib) that 005's WriteFilterMgr creates by
-// reflection. The filter state of the current and the next session is kept in
+// Stand-in for the write filter manager COM class (GVFBWFLib) that MxClientInterface's WriteFilterMgr
+// creates by reflection. The filter state of the current and the next session is kept in
 // $K2_STATION/FBWF/state ("enabled|disabled enabled|disabled"), shared with the FBWFMGR stand-in;
 // a change applies to the next session.
 using System;
