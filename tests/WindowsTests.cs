@@ -113,8 +113,10 @@ namespace K2Tools.Tests
                 // 5000 KB read within one 100 ms sample: 50000 KB/s at the peak
                 WriteGibr("port P0 2 5000 0\nbuffer B64 64 100 200 7 9\n");
                 string peak = "P0", max = "Max: RRate =  50000 KB/s  WRate =      0 KB/s  nClients =  2";
-                for (int i = 0; i < 50 && !lines.All.ToArray().Any(l => l.Contains(peak) && l.Contains(max)); i++)
+                // The buffer lines end the report, after the port lines.
+                for (int i = 0; i < 50 && !lines.All.ToArray().Any(l => l.Contains("Bufs Allocated:") && l.Contains("Max =      7")); i++)
                     Thread.Sleep(100);
+
                 string[] all = lines.All.ToArray();
                 Assert.Contains(all, l => l.Contains(peak) && l.Contains(max));
                 Assert.Contains(all, l => l.Contains("Min: RRate =      0 KB/s"));
