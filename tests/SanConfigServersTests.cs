@@ -221,7 +221,7 @@ namespace K2Tools.Tests
             Assert.NotNull(Element(san, "//Device[@Hostname='localhost']/DeviceConfiguration/FtpServerConfiguration"));
             Assert.Contains("UniqueId", HostFile("san.xml"));
 
-            // B5: the configured server's page shows its file system servers, as B1 wrote them.
+            // The configured server's page shows its file system servers, as the wizard wrote them.
             using (Form page = Server(san).Nodes.Cast<ConfigPageNode>().Single(n => n.Text == "File System Server").GetConfigurationPage())
             {
                 page.Show();

@@ -16,7 +16,7 @@ namespace K2Tools.Tests
     /// <summary>
     /// What StorageUtilSrv needs beside the K2Server.exe of the "K2Server" collection: in its station a RAID
     /// model and the file system software with nothing made on it, this machine as the file system
-    /// server named in fsnameservers (as B1 writes it); in its working folder (bin/) C:\profile
+    /// server named in fsnameservers (as the server wizard writes it); in its working folder (bin/) C:\profile
     /// (microcode, CheckOSAN.exe), C:\logs and the system folder with FBWFMGR.exe.
     /// </summary>
     public class StorageUtilSrvStation
