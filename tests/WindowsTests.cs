@@ -116,7 +116,6 @@ namespace K2Tools.Tests
                 // The buffer lines end the report, after the port lines.
                 for (int i = 0; i < 50 && !lines.All.ToArray().Any(l => l.Contains("Bufs Allocated:") && l.Contains("Max =      7")); i++)
                     Thread.Sleep(100);
-
                 string[] all = lines.All.ToArray();
                 Assert.Contains(all, l => l.Contains(peak) && l.Contains(max));
                 Assert.Contains(all, l => l.Contains("Min: RRate =      0 KB/s"));

@@ -101,7 +101,6 @@ namespace CatchServerObj
 							}
 							xmlReader.Read();
 						}
-
 						xmlReader.Close();
 					}
 					catch (Exception exp)

@@ -188,7 +188,6 @@ namespace CheckOSAN
                 if (node.Attributes["FileName"] == null)
                     continue;
 
-
                 if (ver8)
                 {
                     filename = node.Attributes["FileName"].Value;

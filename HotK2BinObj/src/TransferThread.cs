@@ -100,7 +100,6 @@ namespace HotK2BinObj
 					{
 						break;
 					}
-
 					context = String.Format("from {0} to {1}", item.srcUml, item.dstUml);
 					
 					int token = 0;

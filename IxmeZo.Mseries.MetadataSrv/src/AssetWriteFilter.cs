@@ -879,7 +879,6 @@ namespace IxmeZo.Mseries.MetadataSrv
                         DoFlush();
                         CloseAssetFiles();
                         info.MoveTo(newAssetPath);
-
                     }
                     catch (Exception e)
                     {

@@ -205,7 +205,6 @@ namespace IxmeZo.Mseries.QtCreator
             // An interlaced track keeps minMediaIn in fields, so it is halved to frames.
             if (this.IsInterlaced() == true)
                 return (v1 - minMediaIn / 2);
-
             else
                 return (v1 - minMediaIn);
         }

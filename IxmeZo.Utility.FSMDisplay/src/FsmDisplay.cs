@@ -631,7 +631,6 @@ namespace IxmeZo.Utility.FSMDisplay
 				{ // the control was closed meanwhile
 				}
 				System.Threading.Thread.Sleep(MONITOR_MSECS);
-
 			}
 		}
 	}

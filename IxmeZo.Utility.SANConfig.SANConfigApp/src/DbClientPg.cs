@@ -243,7 +243,6 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			{
 				// Without redundancy, secondDbServer keeps its value, normally "", and the second
 				// field is hidden.
-
 				dbsvr2Label.Visible = false;
 				dbServer2.Visible = false;
 			}

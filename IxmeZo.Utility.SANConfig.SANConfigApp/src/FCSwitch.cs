@@ -191,7 +191,6 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                 return false;
             }
             if (fcswitchIP.Text.IndexOf(".") != -1 && fcswitchIP.Text.Trim("0123456789.".ToCharArray()).Length == 0)
-
             {
                 try
                 {

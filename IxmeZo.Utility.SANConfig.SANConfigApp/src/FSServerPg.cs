@@ -1388,7 +1388,6 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             if (report.AllSuccess)
             {
                 if (fsSvrsFromDevice.Contains(fsServer2.Text))
-
                 {
                     return;
                 }

@@ -416,7 +416,6 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp {
         /// Fills this device's FtpServerConfiguration element from the controls, appending one under
         /// DeviceConfiguration when none exists, so a second Next or Back refreshes that element
         /// with the values then entered and does not append another.
-
         /// </summary>
         private void CreateFtpConfigurationNode() {
             //get the parent node

@@ -379,7 +379,6 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             "24 bit PCM"});
             this.audTypeCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.audTypeCombo.Location = new System.Drawing.Point(184, 24);
-
             this.audTypeCombo.Name = "audTypeCombo";
             this.audTypeCombo.Size = new System.Drawing.Size(161, 21);
             this.audTypeCombo.TabIndex = 0;

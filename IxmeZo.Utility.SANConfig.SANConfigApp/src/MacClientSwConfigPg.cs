@@ -339,7 +339,6 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			}
 
 			if ( configRetrieved == false )
-
 			{
 				if ( Wizard.IsNavigableWizard == false )
 				{

@@ -2034,11 +2034,9 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                                 // set to the primary whose file was just changed, and svrIf, from
                                 // which CopyToFSServer reads that file, is pointed at it too. This
                                 // also repoints both for later calls.
-
                                 fsSvrConnected = securepath;
                                 svrIf = Activator.GetObject(typeof(SANServerInterface.ISANServer), string.Format("http://{0}:{1}/FileSystemServer",
                                     securepath, MainForm.sanConfigPort)) as SANServerInterface.IFileSystemServer;
-
 								// DistributeToFSServers writes to waitDlg on each server other
 								// than fsSvrConnected, so the dialog is created here when absent.
 								if (null == waitDlg)

@@ -83,7 +83,6 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 			{
 				// Role boxes are only ever set to true in this loop, never cleared, so a box
 				// checked on an earlier activation stays checked.
-
 				rolesList = sanDesc.SANConfigXmlDoc.SelectNodes(roleBasePath);
 				string rolesString;
 				foreach (XmlNode xn in rolesList)

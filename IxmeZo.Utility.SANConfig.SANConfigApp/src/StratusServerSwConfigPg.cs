@@ -441,7 +441,6 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				swConfig = "";
 			}
 
-
 			// A navigable wizard gives up here; otherwise the configuration cached in the SAN XML
 			// is listed instead, and false is still returned.
 			if (devConn == false)

@@ -422,7 +422,6 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
 				log.Write(e.Message);
 				this.swConfig = "";
 				useWmi = false;
-
 			}
 
 			if(!useWmi)

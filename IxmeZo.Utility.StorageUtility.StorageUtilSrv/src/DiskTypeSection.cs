@@ -63,7 +63,6 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 			}
 		}
 
-
 		/// <summary>
 		/// Every type name except "localtype" must be CvfsUtils.STRDISKTYPE followed by a decimal
 		/// number. A name with a non-numeric suffix makes Convert.ToInt32 throw. The result is one

@@ -492,7 +492,6 @@ namespace MovieHotBin
 
 				String strTrackXml = String.Format("<Movie MovieName=\"{0}\" MarkIn=\"{1}\" MarkOut=\"{2}\" VideoFormat=\"{3}\"><Attributes Construction=\"StreamConstruction\" />", 
 					System.Security.SecurityElement.Escape(strMovieName), 
-
 					nMarkIn, 
 					nMarkOut, 
 					strVideoFormat);

@@ -266,7 +266,6 @@ namespace PerfStatus
 
                     // Property list from the table
                     Trace.WriteLine(String.Format("Property usage for PortPerf: {0}", obj["PortPerf"]));
-
                     foreach (PropertyData prop in obj.Properties)
                     {
                         Trace.WriteLine(String.Format("             Name {0} = {1} / {2}", prop.Name, prop.Value, prop.Type.ToString()));

@@ -175,7 +175,6 @@ namespace PerfStatus
                             info3.SetPropertyName("VirtualBytes");
                             info3.SetStyle(ValueStyle.MB);
                             info3.SetType(ValueType.Absolute);
-
                             this.systemInfoList.Add(info3);
 
                             // Only the first matching instance is tracked; later instances with

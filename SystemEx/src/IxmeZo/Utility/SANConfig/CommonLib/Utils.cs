@@ -62,7 +62,6 @@ namespace IxmeZo.Utility.SANConfig.CommonLib
                 throw new Exception("Failed to execute the command " + cmdLine + " " + arguments + ".");
             }
             return new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(output)), System.Text.Encoding.UTF8);
-
         }
     }
 }
