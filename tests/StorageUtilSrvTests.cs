@@ -221,14 +221,15 @@ namespace K2Tools.Tests
             Assert.Throws<Exception>(() => h.Storage.CheckDiskModePages("K2-RC2", "Controller0", 0));
 
             // A controller whose ID is 1 is checked by that ID, not by its place in the controller list.
+            string raidFile = Path.Combine(h.Station, "SanCom", "raid.xml");
             XmlDocument raid = new XmlDocument();
-            raid.Load(Path.Combine(h.Station, "SanCom", "raid.xml"));
+            raid.Load(raidFile);
             XmlElement rc6 = (XmlElement)raid.SelectSingleNode("Raid/Vendor[@Name='K2-RC6']/Controller");
             rc6.SetAttribute("ID", "1");
-            raid.Save(Path.Combine(h.Station, "SanCom", "raid.xml"));
+            raid.Save(raidFile);
             h.Storage.CheckDiskModePages("K2-RC6", "Controller1", 0);
             rc6.SetAttribute("ID", "0");
-            raid.Save(Path.Combine(h.Station, "SanCom", "raid.xml"));
+            raid.Save(raidFile);
         }
 
         [Fact]
