@@ -104,6 +104,8 @@ namespace K2Tools.Tests
             Assert.Contains("deleted 1 files out of 1", output);
             Assert.False(Directory.Exists(Path.Combine(Station, "V:", "media", "news", "Orphan.cmf")));
             Assert.True(Directory.Exists(Path.Combine(Station, "V:", "media", "default", "Known.cmf")));
+            Assert.Equal(0, RunProgram(Station, "CheckOSAN.exe", "-f -n localhost", out output));
+            Assert.Contains("not found, performing new scan", output);         // the report was used up
         }
 
         [Fact]
@@ -125,6 +127,8 @@ namespace K2Tools.Tests
             Assert.Contains("\tTimed\t", table);
             Assert.DoesNotContain("NoMedia", table);
             Assert.DoesNotContain("NoFolder", table);
+            Assert.Equal(0, RunProgram(Station, "CheckOSAN.exe", "-d -n localhost", out output));
+            Assert.Contains("0 orphaned database entries found", output);      // a new scan, not the old report
         }
 
         [Fact]

@@ -51,8 +51,8 @@ namespace CheckOSAN
                 //If the log already exists & we want to delete, print delete style output
                 if (File.Exists(LogFilePath))
                 {
-                    // The report from the previous scan switches this run to deletion. This class
-                    // never removes the report, so every later run deletes again.
+                    // The report from the previous scan switches this run to deletion, which then
+                    // removes it.
                     PerformDeletion(nonInteractiveMode);
                 }
                 else
@@ -353,6 +353,8 @@ namespace CheckOSAN
                 }
             } while (movieLine != null);
             reader.Close();
+            // The report is used up: the next run scans again.
+            File.Delete(LogFilePath);
             // Entries and folders have changed, so the next scan must reload both lists.
             ClipManager.Instance.Modified = true;
 

@@ -44,9 +44,8 @@ namespace CheckOSAN
             {
                 //If the log already exists & we want to delete, print delete style output
                 Print("Beginning filesystem check at {0}.", DateTime.Now);
-                // The report from the previous scan switches this run to deletion. This class
-                // never removes the report, so later runs keep taking the deletion path until the
-                // file is gone.
+                // The report from the previous scan switches this run to deletion, which then
+                // removes it.
                 if (File.Exists(LogFilePath))
                 {
                     PerformDeletion(nonInteractiveMode);
@@ -257,6 +256,8 @@ namespace CheckOSAN
                 }
             } while (fileLine != null);
             reader.Close();
+            // The report is used up: the next run scans again.
+            File.Delete(LogFilePath);
             // The folders on disk have changed, so the next scan must reload both lists.
             ClipManager.Instance.Modified = true;
 
