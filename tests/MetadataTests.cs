@@ -151,8 +151,8 @@ namespace K2Tools.Tests
         [Fact]
         public void ExampleClientEndsAfterAServerError()
         {
-            Tuple<string, int> run = Example("localhost \"" + server.Volume + "\" root wrong", server);   // logon refused: not registered
-            Assert.Contains("is not registered", run.Item1);
+            Tuple<string, int> run = Example("localhost \"" + server.Volume + "\" root wrong", server);   // logon refused: registration fails
+            Assert.Contains("COMException: Logon failure", run.Item1);
             Assert.Equal(1, run.Item2);
         }
 
@@ -281,8 +281,7 @@ namespace K2Tools.Tests
             proxy.ConnectEx("localhost", null, new string[] { server.Volume }, false);
             try
             {
-                string refused = proxy.RegisterClientEx("tests", "root", "wrong", "", false);    // logon fails: not registered
-                Assert.Throws<System.Runtime.InteropServices.COMException>(() => proxy.CreateBin(refused, bin));
+                Assert.Throws<System.Runtime.InteropServices.COMException>(() => proxy.RegisterClientEx("tests", "root", "wrong", "", false));   // logon fails
                 string client = proxy.RegisterClientEx("tests", "root", "secret", "", false);
                 proxy.CreateBin(client, bin);
                 proxy.CreateBin(client, bin + "\\sub");
@@ -291,6 +290,9 @@ namespace K2Tools.Tests
                 Assert.Matches("User=\"" + Regex.Escape(user) + "\"[^>]*WriteDeny=\"1\"[^>]*>\\s*<Inherited[^>]*WriteDeny=\"1\"", rules);
                 Assert.False(proxy.VerifyPermission(client, bin + "\\sub", Permissions.Write));
                 Assert.True(proxy.VerifyPermission(client, bin + "\\sub", Permissions.Read));
+                proxy.CreateBin(client, bin + "\\other");
+                proxy.SetAccessRules(client, bin + "\\other", "<Security><Permissions><Entity User='" + user + "' ExploreDeny='1'/></Permissions></Security>");
+                Assert.False(proxy.VerifyPermission(client, bin + "\\other", Permissions.Read));   // a deny of part of Read refuses Read
             }
             finally
             {
@@ -471,6 +473,26 @@ namespace K2Tools.Tests
             {
                 if (!a.HasExited) a.Kill();
                 b.Kill();
+            }
+        }
+
+        [Fact]
+        public void ServerWithoutAPeerStaysPrimaryWhenItsFileSystemReportsBackup()
+        {
+            Directory.CreateDirectory(volume);
+            Process fs = Heartbeat("fsS" + suffix + " standby");
+            try
+            {
+                using (Server("127.0.0.3", "fsS" + suffix, ""))
+                {
+                    Assert.True(Admin("127.0.0.3").IsFailoverRunning);
+                    Thread.Sleep(3000);                                  // the monitor polls every second
+                    Assert.True(Admin("127.0.0.3").IsPrimary);
+                }
+            }
+            finally
+            {
+                fs.Kill();
             }
         }
 

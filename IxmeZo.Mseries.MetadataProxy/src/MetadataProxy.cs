@@ -944,13 +944,15 @@ namespace IxmeZo.Mseries.MetadataSrv
 
     /// <summary>
     /// The proxy creates the client id, a new GUID each call, and sends the same id to every
-    /// primary so all servers agree on it. The id is returned even when no connection is primary.
+    /// primary so all servers agree on it. A server's refusal, or no primary connection, is thrown
+    /// as a COMException.
     /// </summary>
     public string RegisterClientEx(string machine, string name, string password, string domain, bool encrypted)
     {
       String clientId = Guid.NewGuid().ToString();
       Exception mssError;
 
+      bool registered = false;
       List<MetadataConnection> connections = GetConnectionList();
       foreach (MetadataConnection mdcon in connections)
       {
@@ -959,9 +961,16 @@ namespace IxmeZo.Mseries.MetadataSrv
           RegisterClientDelegate del = new RegisterClientDelegate(mdcon.RegisterClient);
           del.Invoke(machine, name, password, domain, encrypted, clientId, out mssError);
           //The client is coming into both servers so no need to resync the slave connection
+          if (mssError is MetadataException)
+            ((MetadataException) mssError).ThrowComError();
+          else if (mssError != null)
+            new MetadataException(mssError).ThrowComError();
+          registered = true;
         }
       }
       connections.Clear();
+      if (!registered)
+        new MetadataException("No metadata server is primary", (int)HRESULT.E_FAIL).ThrowComError();
       return clientId;
     }
 
@@ -973,6 +982,7 @@ namespace IxmeZo.Mseries.MetadataSrv
     {
       Exception mssError;
 
+      bool registered = false;
       List<MetadataConnection> connections = GetConnectionList();
       foreach (MetadataConnection mdcon in connections)
       {
@@ -981,9 +991,16 @@ namespace IxmeZo.Mseries.MetadataSrv
           RegisterClientDelegate del = new RegisterClientDelegate(mdcon.RegisterClient);
           del.Invoke(machine, name, password, domain, encrypted, clientId, out mssError);
           //The client is coming into both servers so no need to resync the slave connection
+          if (mssError is MetadataException)
+            ((MetadataException) mssError).ThrowComError();
+          else if (mssError != null)
+            new MetadataException(mssError).ThrowComError();
+          registered = true;
         }
       }
       connections.Clear();
+      if (!registered)
+        new MetadataException("No metadata server is primary", (int)HRESULT.E_FAIL).ThrowComError();
     }
 
     public void SetAccessRules(string clientId, string path, string rulesXml)

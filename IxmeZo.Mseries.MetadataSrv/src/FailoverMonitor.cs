@@ -515,8 +515,8 @@ namespace IxmeZo.Mseries.MetadataSrv
 		}
 
 		/// <summary>
-		/// Has a side effect: each call while the FSS monitor is ok refreshes activeServer from the
-		/// file system flag.
+		/// Has a side effect in redundant mode: each call while the FSS monitor is ok refreshes
+		/// activeServer from the file system flag, and a server that can't reach its switch is backup.
 		/// </summary>
 		public bool IsLocalFsmOk()
 		{
@@ -525,7 +525,9 @@ namespace IxmeZo.Mseries.MetadataSrv
 			{
 				if (fssMonitor.IsOk())
 				{
-					activeServer = fssMonitor.IsActiveFssSvr();
+					// In single mode the server stays the primary that Initialize made it.
+					if (peerFsmMonitor != null)
+						activeServer = fssMonitor.IsActiveFssSvr() && ipMonitor.IsOk();
 				}
 				else
 				{

@@ -317,7 +317,8 @@ namespace IxmeZo.Mseries.MetadataSrv
                     {
                         if (r.AccessControlType.Equals(AccessControlType.Deny))
                         {
-                            if ((r.FileSystemRights & frs) != frs)
+                            // A deny of any of the requested rights refuses the request.
+                            if ((r.FileSystemRights & frs) == 0)
                                 continue;
 
                             notallowed = true;
