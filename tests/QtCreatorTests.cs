@@ -91,7 +91,9 @@ namespace K2Tools.Tests
         public void SummitMovieFromV2XmlReferencesTheClipMedia()
         {
             string dir = ClipFolder(60);
-            XmlToQt.Instance.SummitCreateQtMovieFromXml(dir, V2Dv(60));
+            XmlDocument doc = V2Dv(60);
+            ((XmlElement)doc.SelectSingleNode("//HiResFormat[@Widescreen]")).SetAttribute("Widescreen", "FALSE");   // the upper-case form
+            XmlToQt.Instance.SummitCreateQtMovieFromXml(dir, doc);
 
             byte[] mov = File.ReadAllBytes(Path.Combine(dir, "clip.mov"));
             Assert.Equal("ftyp moov mdat", string.Join(" ", Atoms(mov, 0, mov.Length).Select(a => a.Item1)));

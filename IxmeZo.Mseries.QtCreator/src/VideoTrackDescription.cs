@@ -866,13 +866,13 @@ namespace IxmeZo.Mseries.QtCreator
         /// </summary>
         public void SetAspectRatioV2(string aspect)
         {
-            // The comparison is case-sensitive, so "TRUE" or "True" falls into the empty-ratio
-            // branch. An empty ratio makes the DV cases in CreateTapt throw.
-            if( aspect == "true" )
+            // The comparison ignores case. Any other value gives an empty ratio, which makes the
+            // DV cases in CreateTapt throw.
+            if( string.Equals(aspect, "true", StringComparison.OrdinalIgnoreCase) )
             {
                 aspectRatio = "9x16";
             }
-            else if( aspect == "false" )
+            else if( string.Equals(aspect, "false", StringComparison.OrdinalIgnoreCase) )
             {
                 aspectRatio = "3x4";
             }
@@ -1609,6 +1609,7 @@ namespace IxmeZo.Mseries.QtCreator
                 if (iFrameOnly)
                 {
                     stsz.AddValues(indexEntry.frameSize);
+                    bytesOfIFramesInParent += indexEntry.frameSize;
                     countOfIFramesInParent++;
                     // Only full chunks are closed inside the loop. Each gets its own stsc row even
                     // when the count repeats; the remainder is closed after the loop.
