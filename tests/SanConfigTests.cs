@@ -214,6 +214,7 @@ namespace K2Tools.Tests
                 string san = "<SAN Label='" + name + "' UniqueId='" + id + "' SANType='K2SAN'>"
                     + "<Device DeviceType='K2Server' Hostname='localhost'><DeviceConfiguration><FileSystemServerConfiguration FSServerPriority='0'/></DeviceConfiguration></Device>"
                     + "<Device DeviceType='K2Server' Hostname='backup'><DeviceConfiguration><FileSystemServerConfiguration FSServerPriority='1'/></DeviceConfiguration></Device>"
+                    + "<Device DeviceType='EthernetSwitch' Hostname='switch1'/>"          // a device that has no configuration
                     + "<Device DeviceType='K2Server' Hostname='[Server 3]'><DeviceConfiguration/></Device></SAN>";
                 Assert.True(k2.Get<ISANServer>("SANServer").SaveSANConfigurationFile(san));
                 Directory.CreateDirectory(Path.Combine(k2.Station, "SanCom"));
@@ -223,6 +224,7 @@ namespace K2Tools.Tests
                 Assert.Equal("<SAN Label=\"" + name + "\" UniqueId=\"" + id + "\">"
                     + "<Device DeviceType=\"K2Server\" Hostname=\"localhost\" PrimaryServer=\"True\" />"
                     + "<Device DeviceType=\"K2Server\" Hostname=\"backup\" PrimaryServer=\"False\" />"
+                    + "<Device DeviceType=\"EthernetSwitch\" Hostname=\"switch1\" PrimaryServer=\"False\" />"
                     + "<Device DeviceType=\"RAID\" Hostname=\"10.1.2.3\" PrimaryServer=\"False\" /></SAN>", summary);
 
                 // The SAN server does not answer: the copy that the configuration app keeps is read.

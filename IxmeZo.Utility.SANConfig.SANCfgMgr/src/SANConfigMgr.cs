@@ -262,9 +262,9 @@ namespace IxmeZo.Utility.SANConfig.SANCfgMgr
                             continue;
                         }
                     }
-
-                    AddDeviceNode(toReturnRootNode, devType, hostName, false);
                 }
+
+                AddDeviceNode(toReturnRootNode, devType, hostName, false);
             }
 
             // Now Populate the RAID info if we need to and it's possible

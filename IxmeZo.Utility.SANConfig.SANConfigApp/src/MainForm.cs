@@ -363,7 +363,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
             ch["clientConnectionLimit"] = 1000;
 
             BinaryServerFormatterSinkProvider provider_server = new BinaryServerFormatterSinkProvider();
-            provider_server.TypeFilterLevel = TypeFilterLevel.Full;     // This allow marshalling of DataSets
+            provider_server.TypeFilterLevel = TypeFilterLevel.Low;      // No server of this app is called back
             BinaryClientFormatterSinkProvider provider_client = new BinaryClientFormatterSinkProvider();
 
             HttpChannel channel = new HttpChannel(ch, provider_client, provider_server);
@@ -375,7 +375,7 @@ namespace IxmeZo.Utility.SANConfig.SANConfigApp
                 ch2["name"] = "AppServer";
 
                 BinaryServerFormatterSinkProvider provider_server2 = new BinaryServerFormatterSinkProvider();
-                provider_server2.TypeFilterLevel = TypeFilterLevel.Full; // Allow DataSets etc
+                provider_server2.TypeFilterLevel = TypeFilterLevel.Low;
                 BinaryClientFormatterSinkProvider provider_client2 = new BinaryClientFormatterSinkProvider();
 
                 HttpChannel channel2 = new HttpChannel(ch2, provider_client2, provider_server2);
