@@ -158,6 +158,7 @@ namespace K2Tools.Tests
             h.Storage.Unbind("K2-RC2", "Controller0", 1, out token);
             WaitForStatus(token);
             Assert.Equal(3, Select(Tree(), "//ns:Vendor[@VendorName='K2-RC2']//ns:Unbound/ns:Disk").Count);
+            Assert.Throws<Exception>(() => h.Storage.BindLun("K2-RC2", "Controller0", 1, new ArrayList { "Disk3", "Disk5" }, 1, 1, 1, ref token));   // the disks differ from the LUN's after the first
         }
 
         [Fact]

@@ -306,8 +306,10 @@ namespace K2Tools.Tests
             Process stub = StartMSeries(root);
             try
             {
-                List<string> said = Answering(() => new CMSeriesLogsForm("admin", "admin", "127.0.0.1", "127.0.0.2").Show(), m => DialogResult.Yes);
+                CMSeriesLogsForm logsForm = new CMSeriesLogsForm("admin", "admin", "127.0.0.1", "127.0.0.2");
+                List<string> said = Answering(() => logsForm.Show(), m => DialogResult.Yes);
                 Assert.StartsWith("The logs have been gathered successful.", said[0]);
+                Assert.False(((Thread)typeof(CMSeriesLogsForm).GetField("m_readThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(logsForm)).IsAlive);   // the session ends with the window
                 string[] logs = Directory.GetFiles(Path.Combine(root, "downloaded", "127.0.0.1"));
                 Assert.Contains("controller 0: login admin", File.ReadAllText(Assert.Single(logs)));
 

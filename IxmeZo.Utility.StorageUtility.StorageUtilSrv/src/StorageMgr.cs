@@ -1140,7 +1140,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
                 int bindkstate;
                 lun.GetBindingState(out bindkstate);
-                if (bindkstate == 0 && equalnum > 0)
+                if (bindkstate == 0 && equalnum > 0 && equalnum == disksList.Count)
                 {
                     return true;
                 }

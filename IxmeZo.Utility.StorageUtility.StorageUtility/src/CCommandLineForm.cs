@@ -123,6 +123,13 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 			{
 				components.Dispose();
 			}
+			// The reader and its telnet session end with the form.
+			if (disposing && m_readThread != null)
+			{
+				m_readThread.Abort();
+				m_currentConnection.Disconnect();
+				m_readThread.Join(JOIN_TIMEOUT);
+			}
 			base.Dispose(disposing);
 		}
         #endregion member_variables
@@ -1682,7 +1689,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                 {
                     // During a load step the connection is expected to close once the controller
                     // restarts. After YES was sent the close is reported as completion; before
-                    // that it is an error.
+                    // that it is an error. Once the step is complete (green) the close is the
+                    // restart it asked for.
                     if (ProgressStatus.loadFirmware1 == m_progressStatus)
                     {
                         if (m_loadFirmwareStarted)
@@ -1690,7 +1698,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                             LoadFirmware1CompleteDelegate loadFirmware1Complete = new LoadFirmware1CompleteDelegate(LoadFirmware1Complete);
                             this.Invoke(loadFirmware1Complete);
                         }
-                        else
+                        else if (loadFirmware1Status.ImageIndex != GREEN)
                         {
                             LoadFirmware1ErrorDelegate loadFirmware1Error = new LoadFirmware1ErrorDelegate(LoadFirmware1Error);
                             this.Invoke(loadFirmware1Error, "Connection Lost before loading firmware...");
@@ -1704,7 +1712,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                             LoadFirmware2CompleteDelegate loadFirmware2Complete = new LoadFirmware2CompleteDelegate(LoadFirmware2Complete);
                             this.Invoke(loadFirmware2Complete);
                         }
-                        else
+                        else if (loadFirmware2Status.ImageIndex != GREEN)
                         {
                             LoadFirmware2ErrorDelegate loadFirmware2Error = new LoadFirmware2ErrorDelegate(LoadFirmware2Error);
                             this.Invoke(loadFirmware2Error, "Connection Lost before loading firmware...");

@@ -153,6 +153,14 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                 this.components.Dispose();
             }
 
+            // The reader and its telnet session end with the form.
+            if (disposing && this.m_readThread != null)
+            {
+                this.m_readThread.Abort();
+                this.m_currentConnection.Disconnect();
+                this.m_readThread.Join(JOIN_TIMEOUT);
+            }
+
             base.Dispose(disposing);
         }
 

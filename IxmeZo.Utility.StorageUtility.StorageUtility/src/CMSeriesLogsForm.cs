@@ -75,6 +75,13 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
             {
                 components.Dispose();
             }
+            // The reader and its telnet session end with the form.
+            if (disposing && m_readThread != null)
+            {
+                m_readThread.Abort();
+                m_currentConnection.Disconnect();
+                m_readThread.Join(JOIN_TIMEOUT);
+            }
             base.Dispose(disposing);
         }
 

@@ -423,8 +423,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
 						while (nCount < 1000 && nTotalProgress != 0);
 
 						// Any failure across all enclosures fails the whole load, even after the
-						// loop ended normally.
-						if (nTotalFailedCount != 0)
+						// loop ended normally, and so does a load still running after the last poll.
+						if (nTotalFailedCount != 0 || nTotalProgress != 0)
 						{
 							m_bindProgForm.UpdateItem("Loading Disk Enclosure Microcode", "Error: Not succeeded on all the DEs", progTime, "");
 							return;
