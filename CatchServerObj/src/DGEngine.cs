@@ -375,7 +375,7 @@ namespace CatchServerObj
 						m_spotList.Add(bstrClipName, 0);
 						// Wraps the spot so IngestAsset can read //spotxml/media_path and
 						// //spotxml/spot/file_name from one document.
-						m_metadataList.Add(bstrClipName, "<spotxml><media_path>" + mediaPath + "</media_path>" + spotXml + "</spotxml>");
+						m_metadataList.Add(bstrClipName, "<spotxml><media_path>" + System.Security.SecurityElement.Escape(mediaPath) + "</media_path>" + spotXml + "</spotxml>");
 					}
 				}
 			}
@@ -488,11 +488,12 @@ namespace CatchServerObj
 				int nTries;
 				lock (m_spotList)
 				{
-					// A name no longer in the list is added back with count 1, so a spot removed
-					// earlier can be queued again.
+					// A name no longer in the list is added back with count 1 only while its spot
+					// XML is still held; an empty name or a dropped spot is not queued again.
 					if (!(m_spotList.ContainsKey(clipName)))
 					{
-						m_spotList.Add(clipName, 1);
+						if (m_metadataList.ContainsKey(clipName))
+							m_spotList.Add(clipName, 1);
 						return;
 					}
 

@@ -332,7 +332,7 @@ namespace GarleVik
                     FileStream fileStream = new FileStream(fileName,
                                                             FileMode.Open,
                                                             FileAccess.Read,
-                                                            FileShare.ReadWrite);
+                                                            FileShare.Read);
 
                     fileStream.Close();
                     break;
@@ -479,7 +479,7 @@ namespace GarleVik
                 String strDataset = m_destBin.Substring(0, m_destBin.IndexOf('\\'));
                 String strGroup = m_destBin.Substring(m_destBin.IndexOf('\\') + 1);
                 int strIndex = edlFileName.LastIndexOf('\\');
-                int strLen = edlFileName.IndexOf(".", strIndex + 1);
+                int strLen = edlFileName.LastIndexOf(".");
 
                 // The program name should be the same as the name of EDL file minus extension
                 String strProgramName = edlFileName.Substring(strIndex + 1, strLen - strIndex - 1);

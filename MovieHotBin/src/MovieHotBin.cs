@@ -295,7 +295,7 @@ namespace MovieHotBin
 				{
 					try
 					{
-						FileStream fileStream = new FileStream(xmlFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); 
+						FileStream fileStream = new FileStream(xmlFileName, FileMode.Open, FileAccess.Read, FileShare.Read); 
 						fileStream.Close();
 						break;
 					}
@@ -380,6 +380,11 @@ namespace MovieHotBin
 						
 						movieEditor.Detach();
 						movieEditor = null;
+						bFlag = true;
+					}
+					else
+					{
+						// The movie was there before this file: the cleanup below must not undo it.
 						bFlag = true;
 					}
 
