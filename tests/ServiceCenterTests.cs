@@ -283,6 +283,11 @@ namespace K2Tools.Tests
                 System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<System.Xml.XmlNode>(doc.SelectNodes("//System")), n => n["Address"].InnerText + " " + n["Type"].InnerText)));
             Assert.Equal("DG", doc.SelectSingleNode("//K2/CatchServerBin").InnerText);
             Assert.Equal("50", doc.SelectSingleNode("//K2/Capacity").InnerText);
+
+            Get<CheckBox>(form, "DGCheckBox").Checked = false;                 // DG is turned off
+            Assert.Empty(Answering(() => Call(form, "SaveDGSettings"), m => DialogResult.OK));
+            Assert.Empty(Answering(() => Call(form, "LoadDGConfig"), m => DialogResult.OK));
+            Assert.False(Get<CheckBox>(form, "DGCheckBox").Checked);
             form.Close();
         }
 

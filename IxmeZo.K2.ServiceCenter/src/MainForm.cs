@@ -1336,7 +1336,8 @@ namespace IxmeZo.K2.ServiceCenter
 		private void MainForm_Load(object sender, System.EventArgs e)
 		{
 			lblWelcome.Text = "Welcome to K2 Capture Services. \r\n\r\nYou may configure the HotBin service and XmlImport service here.";
-			m_csCnfgFile = "C:\\profile\\config\\CatchServerMonitorConfig.xml";
+			// The separator follows the platform, as CatchServerObj reads the file.
+			m_csCnfgFile = "C:\\profile\\config\\CatchServerMonitorConfig.xml".Replace('\\', Path.DirectorySeparatorChar);
 			
 			// Check if the user has the priviledge to set registry. 
 			try
@@ -3005,10 +3006,13 @@ namespace IxmeZo.K2.ServiceCenter
 		{
 			try
 			{
-				// With DG unchecked, nothing on disk changes. The existing file stays, and
-				// LoadDGConfig treats its presence as enabled.
+				// LoadDGConfig treats the file's presence as enabled, so with DG unchecked the
+				// file is removed.
 				if (!DGCheckBox.Checked)
+				{
+					File.Delete(m_csCnfgFile);
 					return;
+				}
 
 				XmlDocument doc = new XmlDocument();
 
