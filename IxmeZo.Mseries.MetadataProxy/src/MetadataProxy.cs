@@ -950,27 +950,7 @@ namespace IxmeZo.Mseries.MetadataSrv
     public string RegisterClientEx(string machine, string name, string password, string domain, bool encrypted)
     {
       String clientId = Guid.NewGuid().ToString();
-      Exception mssError;
-
-      bool registered = false;
-      List<MetadataConnection> connections = GetConnectionList();
-      foreach (MetadataConnection mdcon in connections)
-      {
-        if (mdcon.IsPrimary == true)
-        {
-          RegisterClientDelegate del = new RegisterClientDelegate(mdcon.RegisterClient);
-          del.Invoke(machine, name, password, domain, encrypted, clientId, out mssError);
-          //The client is coming into both servers so no need to resync the slave connection
-          if (mssError is MetadataException)
-            ((MetadataException) mssError).ThrowComError();
-          else if (mssError != null)
-            new MetadataException(mssError).ThrowComError();
-          registered = true;
-        }
-      }
-      connections.Clear();
-      if (!registered)
-        new MetadataException("No metadata server is primary", (int)HRESULT.E_FAIL).ThrowComError();
+      ReregisterClient(clientId, machine, name, password, domain, encrypted);
       return clientId;
     }
 
