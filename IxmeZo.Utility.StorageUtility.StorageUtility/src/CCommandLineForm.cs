@@ -1766,9 +1766,9 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                     break;
                 case ProgressStatus.loadFirmware1:
                     // Host text can arrive split across several reads, so prompts are matched
-                    // against a buffer that grows until LoadFirmware1 clears it. The buffer is
-                    // never trimmed, so a prompt keeps matching once it has been seen.
-                    // m_loadFirmwareStarted is what stops YES from being sent twice.
+                    // against a buffer that grows until LoadFirmware1 clears it. It is also
+                    // cleared once a prompt is answered or the load has exited with status 0, so
+                    // that text arriving later does not match the same prompt again.
                     m_loadFirmwareBuffer += newText;
 
                     // The order of these tests matters. The specific arrayupdate messages are
@@ -1787,12 +1787,14 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                     }
                     else if (!m_loadFirmwareStarted && m_loadFirmwareBuffer.Contains("May I execute rolling update? [YES/NO] :"))
                     {
+                        m_loadFirmwareBuffer = string.Empty;
                         m_loadFirmwareStarted = true;
                         LoadFirmware1YesDelegate loadFirmware1Yes = new LoadFirmware1YesDelegate(LoadFirmware1Yes);
                         this.Invoke(loadFirmware1Yes);
                     }
                     else if (m_loadFirmwareStarted && m_loadFirmwareBuffer.Contains("[ arrayupdate ]Restart Now, please input [ ENTER ] key"))
                     {
+                        m_loadFirmwareBuffer = string.Empty;
                         LoadFirmware1ExecuteDelegate loadFirmware1Execute = new LoadFirmware1ExecuteDelegate(LoadFirmware1Execute);
                         this.Invoke(loadFirmware1Execute);
 
@@ -1803,6 +1805,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                     }
                     else if (m_loadFirmwareBuffer.Contains("ExitStatus:0"))
                     {
+                        m_loadFirmwareBuffer = string.Empty;
                         Thread.Sleep(60000);
                         LoadFirmware1CompleteDelegate loadFirmware1Complete = new LoadFirmware1CompleteDelegate(LoadFirmware1Complete);
                         this.Invoke(loadFirmware1Complete);
@@ -1848,12 +1851,14 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                     }
                     else if (!m_loadFirmwareStarted && m_loadFirmwareBuffer.Contains("May I execute rolling update? [YES/NO] :"))
                     {
+                        m_loadFirmwareBuffer = string.Empty;
                         m_loadFirmwareStarted = true;
                         LoadFirmware2YesDelegate loadFirmware2Yes = new LoadFirmware2YesDelegate(LoadFirmware2Yes);
                         this.Invoke(loadFirmware2Yes);
                     }
                     else if (m_loadFirmwareStarted && m_loadFirmwareBuffer.Contains("[ arrayupdate ]Restart Now, please input [ ENTER ] key"))
                     {
+                        m_loadFirmwareBuffer = string.Empty;
                         LoadFirmware2ExecuteDelegate loadFirmware2Execute = new LoadFirmware2ExecuteDelegate(LoadFirmware2Execute);
                         this.Invoke(loadFirmware2Execute);
 
@@ -1864,6 +1869,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtility
                     }
                     else if (m_loadFirmwareBuffer.Contains("ExitStatus:0"))
                     {
+                        m_loadFirmwareBuffer = string.Empty;
                         Thread.Sleep(60000);
                         LoadFirmware2CompleteDelegate loadFirmware2Complete = new LoadFirmware2CompleteDelegate(LoadFirmware2Complete);
                         this.Invoke(loadFirmware2Complete);
