@@ -227,6 +227,9 @@ namespace GarleVik
                 this.m_doneFiles.Clear();
             }
 
+            // The time is taken before the listing, so that a file created while the folder is
+            // scanned is newer than the time stored below.
+            DateTime listTime = DateTime.Now;
             string[] filesInFolder = Directory.GetFiles(this.m_sourceBin);
 
             bool startNewThread = false;
@@ -313,7 +316,7 @@ namespace GarleVik
                 // This runs for each file in the folder, and not once after the loop.
                 if (startNewThread == false)
                 {
-                    this.m_lastCreateTime = DateTime.Now;
+                    this.m_lastCreateTime = listTime;
                 }
             }
         }
@@ -1454,12 +1457,13 @@ namespace GarleVik
 
         private void GetLastCreatedFileInfo()
         {
+            DateTime listTime = DateTime.Now;
             string[] filesInFolder = Directory.GetFiles(this.m_sourceBin);
 
             if (filesInFolder.Length == 0)
             {
-                // An empty folder starts the watermark at the current time.
-                this.m_lastCreateTime = DateTime.Now;
+                // An empty folder starts the watermark at the time of the listing.
+                this.m_lastCreateTime = listTime;
                 return;
             }
 

@@ -195,6 +195,9 @@ namespace MovieHotBin
 	
 			// Process files
 			//
+			// The time is taken before the listing, so that a file created while the folder is
+			// scanned is newer than the time stored below.
+			DateTime listTime = DateTime.Now;
 			String[] importFileList = Directory.GetFiles(m_sourceBin);
 			Boolean newFile = false;
 			for (int i=0; i<importFileList.Length; ++i)
@@ -263,7 +266,7 @@ namespace MovieHotBin
 
 				if (!newFile)
 				{
-					m_lastCreateTime = DateTime.Now;
+					m_lastCreateTime = listTime;
 				}
 			}
 		}
@@ -1148,11 +1151,12 @@ namespace MovieHotBin
 		{
 			// The purpose of this function is to try to handle the situation of refreshing the application after import is done at least once.  Will not catch all cases.
 			// Check each file in the directory.
+			DateTime listTime = DateTime.Now;
 			String[] fileList = Directory.GetFiles(m_sourceBin);
 			if (fileList.Length == 0)
 			{
-				// The source directory is empty.  Mark the current time as the last modified file since everything else could be well...past.
-				m_lastCreateTime = DateTime.Now;
+				// The source directory is empty.  Mark the time of the listing as the last modified file since everything else could be well...past.
+				m_lastCreateTime = listTime;
 				return;
 			}
 
